@@ -1,0 +1,65 @@
+using System;
+using System.Collections.Generic;
+
+namespace CyteRix.Models.FileBrowser
+{
+    /// <summary>
+    /// A file or directory is allowed only when every restriction allows it. An empty collection
+    /// allows everything.
+    /// </summary>
+    public class FileBrowserCheckRestrictionCollection : List<IFileBrowserCheckRestriction>, IDisposable
+    {
+        public event EventHandler CheckRestrictionChanged;
+
+        /// <summary>
+        /// Disposes each restriction and then subscribes to its settings-changed event. Nothing
+        /// subscribes before Dispose, so CheckRestrictionChanged is not raised before then.
+        /// </summary>
+        public void Dispose()
+        {
+            foreach (var restriction in this)
+            {
+                restriction.Dispose();
+                restriction.RestrictionSettingsChanged += new EventHandler(restriction_RestrictionSettingsChanged);
+            }
+        }
+
+        void restriction_RestrictionSettingsChanged(object sender, EventArgs e)
+        {
+            OnCheckRestrictionChanged();
+        }
+
+        protected virtual void OnCheckRestrictionChanged()
+        {
+            if (CheckRestrictionChanged != null)
+            {
+                CheckRestrictionChanged(this, new EventArgs());
+            }
+        }
+
+        public bool isDirAllowed(string dir)
+        {
+            // Stops at the first refusal, so later restrictions are not asked and do not raise
+            // their hit events.
+            foreach (var restriction in this)
+            {
+                if (!restriction.isDirectoryAllowed(dir))
+                {
+                    return false;
+                }
+            }
+            return true;
+        }
+        public bool isFileAllowed(string file)
+        {
+            foreach (var restriction in this)
+            {
+                if (!restriction.isFileCheckAllowed(file))
+                {
+                    return false;
+                }
+            }
+            return true;
+        }
+    }
+}

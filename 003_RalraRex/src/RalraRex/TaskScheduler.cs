@@ -1,0 +1,272 @@
+using System;
+using System.Timers;
+
+using RalraRex.Scheduling;
+using RalraRex.Utilities;
+using RalraRex.RemoteData;
+using StackCommon = CyteRix.GlobalSettings.StackCommon;
+using CyteRix.GlobalSettings;
+
+namespace RalraRex
+{
+    public class TaskScheduler
+    {
+        private Timer _scheduleTimer;
+        private Timer _pauseResumeTimer;
+        public Backup.BackupAsync _backup;
+        private bool manualPause = false;
+
+        public delegate void ScheduledBackupDueEvent(EventArgs e);
+        public event ScheduledBackupDueEvent ScheduledBackupDue;
+        public delegate void SoftwareUpdateDueEvent(EventArgs e);
+        public event SoftwareUpdateDueEvent SoftwareUpdateDue;
+        public event EventHandler BackupShouldPause;
+        public event EventHandler BackupShouldResume;
+
+        public bool enabled
+        {
+            get { return (this._scheduleTimer == null ? false : this._scheduleTimer.Enabled); }
+            set
+            {
+                if (this._scheduleTimer == null)
+                    return;
+                this._scheduleTimer.Enabled = value;
+                if (this._pauseResumeTimer != null)
+                    this._pauseResumeTimer.Enabled = value;
+            }
+        }
+
+        //The construcctor
+        public TaskScheduler(Backup.BackupAsync backup)
+        {
+            _backup = backup;
+
+            _scheduleTimer = new System.Timers.Timer();
+            _scheduleTimer.Interval = 60000.0; //1 minute
+            _scheduleTimer.Elapsed += new System.Timers.ElapsedEventHandler(_scheduleTimer_Elapsed);
+            _scheduleTimer.Enabled = true;
+            _scheduleTimer.Start();
+
+            _pauseResumeTimer = new System.Timers.Timer();
+            _pauseResumeTimer.Interval = 3000;//3 seconds
+            _pauseResumeTimer.Elapsed += new System.Timers.ElapsedEventHandler(_pauseResumeTimer_Elapsed);
+            _pauseResumeTimer.Enabled = true;//ALWAYS ON!
+            _pauseResumeTimer.Start();
+        }
+
+        private void _pauseResumeTimer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
+        {
+            //Stop the previous one schedule
+            _pauseResumeTimer.Stop();
+
+            //check to see if the backup should be paused
+            if (_backup != null && !_backup.isPaused && checkBackupPauseDue())
+            {
+                bool.TryParse(KVStore.GetValue(KVStore.KVKey.ForcePausedManually).ToString(), out manualPause);
+                OnBackupShouldPause();
+            }
+
+            //check to see if the backup should be resumed
+            if (_backup != null && _backup.isPaused && checkBackupShouldResume())
+            {
+                bool.TryParse(KVStore.GetValue(KVStore.KVKey.ForcePausedManually).Value, out manualPause);
+                if (!manualPause)
+                {
+                    OnBackupShouldResume();
+                }
+            }
+
+            //Restart it on the way out
+            _pauseResumeTimer.Start();
+        }
+
+        private void _scheduleTimer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
+        {
+            //Stop the previous one schedule
+            _scheduleTimer.Stop();
+
+            //is the update uue
+            if (checkSoftwareUpdateSchedule())
+            {
+                OnSoftwareUpdateDue(new EventArgs());
+                //Restart it on the way out
+                _scheduleTimer.Start();
+                return;
+            }
+
+            //is the backup schedule due
+            if (checkBackupSchedule())
+            {
+                OnScheduledBackupDue(new EventArgs());
+            }
+
+            //Restart it on the way out
+            _scheduleTimer.Start();
+        }
+
+        private bool checkBackupSchedule()
+        {
+            if(Settings.isNotTrialAndLicenseIsExpired)
+            {
+                return false;
+            }
+            if (Settings.isTrial)
+            {
+                if (Settings.cachedSettings.TrialDaysLeft < 0)
+                {
+                    return false;
+                }
+
+                RalraRex.ResourceLimits.ResourceLimits.getBackupStats();
+                if (RalraRex.ResourceLimits.ResourceLimits.trialLimitationReached())
+                {
+                    return false;
+                }
+            }
+
+            if (Settings.cachedSettings.BackupSpaceUsed >= Settings.cachedSettings.ResourceLimitAsBytes)
+                return false;
+
+            string bsMode = Settings.GetSetting(Settings.SettingKey.BackupSelectionMode).value.ToLower();
+            if (bsMode == "manual")
+                return false;
+
+            bool hasNeverBackedup = true;
+            bool.TryParse(Settings.GetSetting(Settings.SettingKey.hasNeverBackedUpBefore).value, out hasNeverBackedup);
+
+            double lastDateAsDouble = 0;
+            DateTime lastBackupTime = DateTime.MinValue;
+            if (double.TryParse(Settings.GetSetting(Settings.SettingKey.LastBackup).value, out lastDateAsDouble))
+            {
+                lastBackupTime = StackCommon.Timestamp(lastDateAsDouble);
+            }
+
+            if (hasNeverBackedup && lastBackupTime.Year == 1)
+                return false;
+
+            TimeSpan diff = DateTime.UtcNow.Subtract(lastBackupTime);
+
+            //look at daily
+            if (bsMode == "daily")
+            {
+                TimeSpan backupStart = AdvancedBackupScheduling.getUserStartTime();
+                DateTime nextBackupTime = new DateTime(DateTime.UtcNow.Year, DateTime.UtcNow.Month, DateTime.UtcNow.Day, backupStart.Hours, backupStart.Minutes, backupStart.Seconds);
+                
+                if (lastBackupTime < nextBackupTime && nextBackupTime <= DateTime.UtcNow)//A backup has not been done at the scheduled time today OR ever
+                    return true;
+            }
+
+            //working on hourly
+            if (bsMode == "hourly" && diff.TotalHours >= 1)
+            {
+                return true;
+            }
+
+            if (bsMode == "advanced" && AdvancedBackupScheduling.BackupDue(DateTime.UtcNow))
+                return true;
+
+            return false;
+        }
+
+        private bool checkSoftwareUpdateSchedule()
+        {
+            double updateCheckTime = 0;
+            double.TryParse(Settings.GetSetting(Settings.SettingKey.LastSoftwareUpdate).value, out updateCheckTime);
+
+            DateTime lastCheck = StackCommon.Timestamp(updateCheckTime);
+
+            TimeSpan diff = DateTime.UtcNow - lastCheck;
+
+            //initialize
+            if (lastCheck.Year == 1970)
+            {
+                Settings.SetValue(Settings.SettingKey.LastSoftwareUpdate, StackCommon.Timestamp(DateTime.UtcNow).ToString());
+                return false;
+            }
+
+            if (diff.TotalHours >= 1)
+            {
+                Settings.SetValue(Settings.SettingKey.LastSoftwareUpdate, StackCommon.Timestamp(DateTime.UtcNow).ToString());
+                return true;
+            }
+
+            return false;
+        }
+
+        private bool checkBackupPauseDue()
+        {
+            bool isDue = AdvancedBackupScheduling.BackupShouldPause();
+            if (!isDue)
+            {
+                bool bPowerSource = false;
+                bool.TryParse(Settings.GetSetting(Settings.SettingKey.PauseBackupOnPowerSource).value, out bPowerSource);
+                if (bPowerSource && SystemInfo.isRunningOnBattery())
+                {
+                    isDue = true;
+                }
+            }
+
+            if (!isDue)
+            {
+                bool bScreenSaver1 = false;
+                bool.TryParse(Settings.GetSetting(Settings.SettingKey.PauseBackupOnScreenSaver).value, out bScreenSaver1);
+                if (bScreenSaver1 && !SystemInfo.screenSaverIsActive())
+                {
+                    isDue = true;
+                }
+            }
+
+            return isDue;
+        }
+
+        private bool checkBackupShouldResume()
+        {
+            if (manualPause)//do not resume again if the user has clicked on the pause button
+            {
+                return false;
+            }
+
+            BackupShouldResumeResult result = AdvancedBackupScheduling.BackupShouldResume();
+            bool shouldResume = result.shouldResume || !result.pausingEnabled;
+
+            bool bPowerSource = false;
+            bool.TryParse(Settings.GetSetting(Settings.SettingKey.PauseBackupOnPowerSource).value, out bPowerSource);
+            shouldResume &= (bPowerSource ? !SystemInfo.isRunningOnBattery() : true);
+
+            bool bScreenSaver = false;
+            bool bForceUserPause = false;
+            bool.TryParse(Settings.GetSetting(Settings.SettingKey.PauseBackupOnScreenSaver).value, out bScreenSaver);
+            bool.TryParse(KVStore.GetValue(KVStore.KVKey.ForcePaused).Value, out bForceUserPause);
+            shouldResume &= (bScreenSaver ? bForceUserPause : true);
+
+            return shouldResume;
+        }
+
+        protected virtual void OnScheduledBackupDue(EventArgs e)
+        {
+            if (ScheduledBackupDue != null)
+                ScheduledBackupDue(e);
+        }
+
+        protected virtual void OnSoftwareUpdateDue(EventArgs e)
+        {
+            if (SoftwareUpdateDue != null)
+            {
+                Logger.logMessage("Task scheduler fired a software update", Logger.LogFile.General);
+                SoftwareUpdateDue(e);
+            }
+        }
+
+        protected virtual void OnBackupShouldPause()
+        {
+            if (BackupShouldPause != null)
+                BackupShouldPause(this, new EventArgs());
+        }
+
+        protected virtual void OnBackupShouldResume()
+        {
+            if (BackupShouldResume != null)
+                BackupShouldResume(this, new EventArgs());
+        }
+    }
+}
