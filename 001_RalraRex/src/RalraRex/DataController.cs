@@ -3,7 +3,7 @@ using System.Data.SQLite;
 
 namespace RalraRex
 {
-    using VALVIBEXClient.Utilities;
+    using RalraRex.Utilities;
 
     using RalraRex.DatabaseV2;
 
@@ -49,7 +49,7 @@ namespace RalraRex
             }
             catch (Exception e)
             {
-                LoggerM.logException(e, LoggerM.LogFile.SQLD21);
+                Logger.logException(e, Logger.LogFile.STANDARD_QUERIES);
                 return new SQLiteCommand();
             }
         }
@@ -62,7 +62,7 @@ namespace RalraRex
             }
             catch (Exception e)
             {
-                LoggerM.logException(e, LoggerM.LogFile.SQLD21);
+                Logger.logException(e, Logger.LogFile.STANDARD_QUERIES);
                 return;
             }
         }

@@ -27,7 +27,9 @@ namespace RalraRex
             DefaultHTTP,
             TokenType,
             SetDefaultExplorerIntegrationSettings,
-            MigratedToUtc
+            MigratedToUtc,
+            sync_no_prior_info,
+            sync_indexer_status
         }
 
         private static string dbPath = RalraRex.Database.DBUtils.getSettingsDBPath();

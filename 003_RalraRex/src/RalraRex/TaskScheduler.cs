@@ -4,7 +4,7 @@ using System.Timers;
 using RalraRex.Scheduling;
 using RalraRex.Utilities;
 using RalraRex.RemoteData;
-using StackCommon = CyteRix.GlobalSettings.StackCommon;
+using StackCommon = RalraRex.StackCommon;
 using CyteRix.GlobalSettings;
 
 namespace RalraRex

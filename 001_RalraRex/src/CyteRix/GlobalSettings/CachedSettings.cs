@@ -1,5 +1,4 @@
 using System;
-using CyteRix.Trial;
 using CyteRix.Reseller;
 
 

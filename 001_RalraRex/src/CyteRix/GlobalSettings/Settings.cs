@@ -5,13 +5,11 @@ using System.Linq;
 using System.Threading;
 using RalraRex;
 using RalraRex.Database;
-using CyteRix.Protocol;
 using EvveLio.Request.RequestObjects;
 using EvveLio.Request.RequestObjects.Drive;
 using RalraRex.DatabaseV2;
 using Newtonsoft.Json;
 using CyteRix.Models;
-using RalraRex.Request;
 using RalraRex.InterApp;
 using RalraRex.InterApp.Remoting.ClientServer;
 using RalraRex.InterApp.Remoting.RemotedObjects;
@@ -19,7 +17,6 @@ using RalraRex.Utilities;
 using System.Reflection;
 using CyteRix.RemoteData.Backup;
 using System.Management;
-using CyteRix.PubSub;
 
 
 namespace CyteRix.GlobalSettings
@@ -464,11 +461,8 @@ namespace CyteRix.GlobalSettings
                 settings setting = new settings();
                 setting.Populate(key.ToString(), value);
 
-                dc.Dispose();
-
-            
-                // Save receives dc after dc.Dispose() has already been called on it.
                 int ret = setting.Save(dc);
+                dc.Dispose();
 
                 // also update the cached settings, e.g. so the event handlers on cache updates
                 // won't hit the stale values

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using PELSAREXBackup.Utilities;
+using EvveLio.Utilities;
 using Newtonsoft.Json;
 
 namespace CyteRix.Models

@@ -1,6 +1,5 @@
 using Newtonsoft.Json;
-using PELSAREXBackup.Common;
-using PELSAREXBackup.Utilities;
+using EvveLio.Utilities;
 using CyteRix.NetworkAccess;
 
 namespace CyteRix.Models

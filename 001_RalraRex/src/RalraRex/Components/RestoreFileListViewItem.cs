@@ -1,7 +1,7 @@
 using System;
 using System.Windows.Forms;
 using RalraRex.Utilities;
-using PELSAREXBackup.Request.RequestObjects;
+using EvveLio.Request.RequestObjects;
 
 namespace RalraRex.Components
 {

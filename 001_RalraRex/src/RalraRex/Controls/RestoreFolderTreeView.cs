@@ -8,7 +8,7 @@ using System.Security.Permissions;
 using System.Diagnostics;
 using GetText;
 using System.ComponentModel;
-using PELSAREXBackup.Request.RequestObjects;
+using EvveLio.Request.RequestObjects;
 using RalraRex.Models;
 using RalraRex.Utilities;
 using CheckState = RalraRex.Models.CheckState;

@@ -53,7 +53,7 @@ namespace RalraRex.Database
                 }
                 catch (Exception ex)
                 {
-                    VALVIBEXClient.Utilities.LoggerM.logException(ex, VALVIBEXClient.Utilities.LoggerM.LogFile.DB_UTILS);
+                    RalraRex.Utilities.Logger.logException(ex, RalraRex.Utilities.Logger.LogFile.STANDARD_QUERIES);
                     return 0;
                 }
             }
@@ -98,27 +98,97 @@ namespace RalraRex.Database
 
         public static string getSettingsDBPath()
         {
-            return System.IO.Path.Combine(getDBDir(), "valvibex_settings.db");
+            return createOnFirstAccess("valvibex_settings.db", DB.settings,
+@"CREATE TABLE IF NOT EXISTS settings (key varchar(255) PRIMARY KEY NOT NULL, value text);
+CREATE TABLE IF NOT EXISTS KeyValueStore (Key varchar(255) PRIMARY KEY NOT NULL, Value text);");
         }
 
         public static string getFileCacheDBPath()
         {
-            return System.IO.Path.Combine(getDBDir(), "valvibex_file_cache.db");
+            return createOnFirstAccess("valvibex_file_cache.db", DB.file_cache,
+@"CREATE TABLE IF NOT EXISTS file_journal (
+                        resourceId  varchar(64) PRIMARY KEY NOT NULL,
+                        path        text NOT NULL,
+                        fileName    text NOT NULL,
+                        hash        varchar(65),
+                        size        bigint,
+                        mtime       bigint,
+                        ctime       bigint,
+                        servertime  bigint
+                    );
+CREATE INDEX IF NOT EXISTS journal_path_idx ON file_journal (path);
+CREATE TABLE IF NOT EXISTS deleted_cache (resourceId varchar(64) PRIMARY KEY NOT NULL, servertime float(50,4));");
         }
 
         public static string getBackupConfDBPath()
         {
-            return System.IO.Path.Combine(getDBDir(), "valvibex_backup_conf.db");
+            return createOnFirstAccess("valvibex_backup_conf.db", DB.backup_conf,
+@"CREATE TABLE IF NOT EXISTS includeDir (id integer PRIMARY KEY, dirPath text NOT NULL);
+CREATE TABLE IF NOT EXISTS excludeDir (id integer PRIMARY KEY, dirPath text NOT NULL);
+CREATE TABLE IF NOT EXISTS includeFile (id integer PRIMARY KEY, filePath text NOT NULL);
+CREATE TABLE IF NOT EXISTS excludeFile (id integer PRIMARY KEY, filePath text NOT NULL);");
         }
 
         public static string getQueuesDBPath()
         {
-            return System.IO.Path.Combine(getDBDir(), "valvibex_queues.db");
+            return createOnFirstAccess("valvibex_queues.db", DB.queues,
+@"CREATE TABLE IF NOT EXISTS up (initiatedBy int NOT NULL, resourceId varchar(64), size bigint, filePath text NOT NULL);
+CREATE TABLE IF NOT EXISTS down (
+                        resourceId        varchar(64) PRIMARY KEY NOT NULL,
+                        size              bigint NOT NULL,
+                        parentResourceId  varchar(64) NOT NULL,
+                        name              varchar(120) NOT NULL,
+                        checksum          varchar(32) NOT NULL,
+                        mtime             float(50,4) NOT NULL
+                    );
+CREATE TABLE IF NOT EXISTS inAction (
+                        initiatedBy       int NOT NULL,
+                        actionType        int NOT NULL,
+                        resourceId        varchar(64) NOT NULL,
+                        name              varchar(120) NOT NULL,
+                        resourceType      int NOT NULL,
+                        oldPath           text,
+                        newPath           text,
+                        parentResourceId  varchar(64) NOT NULL,
+                        mtime             float(50,4) NOT NULL,
+                        checksum          varchar(32),
+                        size              bigint NOT NULL
+                    );
+CREATE TABLE IF NOT EXISTS outAction (initiatedBy int NOT NULL, actionType int NOT NULL, resourceId varchar(64), resourceType int NOT NULL, oldPath text, newPath text);");
         }
 
         public static string getSigCacheDBPath()
         {
-            return System.IO.Path.Combine(getDBDir(), "valvibex_sig_cache.db");
+            return createOnFirstAccess("valvibex_sig_cache.db", DB.sig_cache,
+@"CREATE TABLE IF NOT EXISTS signature (resourceId varchar(64) PRIMARY KEY NOT NULL, hash varchar(65), sig blob, sigHash varchar(32));");
+        }
+
+        /// <summary>
+        /// Creates the file and its tables on first access only, as the version queue does.
+        /// </summary>
+        private static string createOnFirstAccess(string fileName, DB database, string schema)
+        {
+            string dbPath = System.IO.Path.Combine(getDBDir(), fileName);
+            if (!File.Exists(dbPath))
+            {
+                System.Data.SQLite.SQLiteConnection.CreateFile(dbPath);
+                StandardQueries.executeNonQuery(schema, database);
+            }
+            return dbPath;
+        }
+
+        public static string getDBPath(DB database)
+        {
+            switch (database)
+            {
+                case DB.file_cache: return getFileCacheDBPath();
+                case DB.sig_cache: return getSigCacheDBPath();
+                case DB.version_queue: return getVersionQueueDBPath();
+                case DB.queues: return getQueuesDBPath();
+                case DB.resumable_upload: return getResumableDBPath();
+                case DB.backup_conf: return getBackupConfDBPath();
+                default: return getSettingsDBPath();
+            }
         }
 
         /// <summary>
@@ -184,7 +254,7 @@ namespace RalraRex.Database
         /// </summary>
         public static string getDBDir()
         {
-            return Path.Combine(getAssemblyPath(), "Database");
+            return Directory.CreateDirectory(Path.Combine(getAssemblyPath(), "Database")).FullName;
         }
 
         private static string getAssemblyPath()

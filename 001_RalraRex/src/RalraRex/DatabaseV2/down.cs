@@ -3,7 +3,7 @@ using RalraRex.Utilities;
 using CyteRix.DatabaseV2;
 using System.Data.SQLite;
 using System.Reflection;
-using PELSAREXBackup.Request.RequestObjects;
+using EvveLio.Request.RequestObjects;
 using RalraRex.Sync;
 
 namespace RalraRex.DatabaseV2

@@ -2,7 +2,7 @@ using RalraRex;
 using RalraRex.Utilities;
 using CyteRix.DatabaseV2;
 using System.Data.SQLite;
-using PELSAREXBackup.Request.RequestObjects;
+using EvveLio.Request.RequestObjects;
 using RalraRex.Sync;
 
 namespace RalraRex.DatabaseV2

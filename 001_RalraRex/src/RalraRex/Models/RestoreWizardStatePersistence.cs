@@ -1,7 +1,6 @@
 using System.Collections.Generic;
-using PELSAREXBackup.DataTransfer;
-using PELSAREXBackup.Common;
-using PELSAREXBackup;
+using EvveLio.DataTransfer;
+using EvveLio;
 using RalraRex.DatabaseV2;
 
 namespace RalraRex.Models

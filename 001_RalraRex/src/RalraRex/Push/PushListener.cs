@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
-using MPCBClient.Utilities;
+using RalraRex.Utilities;
 using Newtonsoft.Json;
 
 namespace RalraRex.Push
@@ -55,7 +55,7 @@ namespace RalraRex.Push
         /// </summary>
         public LogRequestMessage getMostRecentLogRequest(string chnl)
         {
-            LoggerM.logMessage("Checking log request history",LoggerM.LogFile.push_listener);
+            Logger.logMessage("Checking log request history",Logger.LogFile.PUSH);
             List<PushedObject> list = new List<PushedObject>();
             if (historyCache.Count > 0)
             {
@@ -93,7 +93,7 @@ namespace RalraRex.Push
         /// </summary>
         public RunRepairRequestMessage getMostRecentRepairRequest(string chnl)
         {
-            LoggerM.logMessage("Checking log request history", LoggerM.LogFile.push_listener);
+            Logger.logMessage("Checking log request history", Logger.LogFile.PUSH);
             List<PushedObject> list = new List<PushedObject>();
             if (historyCache.Count > 0)
             {
@@ -129,7 +129,7 @@ namespace RalraRex.Push
         /// </summary>
         public RemoteBackupStartMessage getMostRecentRemoteStartMessage(string chnl)
         {
-            LoggerM.logMessage("Checking remote start history", LoggerM.LogFile.push_listener);
+            Logger.logMessage("Checking remote start history", Logger.LogFile.PUSH);
             List<PushedObject> list = new List<PushedObject>();
             if (historyCache.Count > 0)
             {
@@ -197,7 +197,7 @@ namespace RalraRex.Push
             {
             }
 
-            LoggerM.logMessage("getting " + count + " push history items took: " + (DateTime.UtcNow - start).TotalMilliseconds, LoggerM.LogFile.push_listener);
+            Logger.logMessage("getting " + count + " push history items took: " + (DateTime.UtcNow - start).TotalMilliseconds, Logger.LogFile.PUSH);
             return list;
         }
 
@@ -210,7 +210,7 @@ namespace RalraRex.Push
         {
             if (string.IsNullOrEmpty(channel))
             {
-                LoggerM.logMessage("no channel specified, aborting push subscribe",LoggerM.LogFile.push_notify);
+                Logger.logMessage("no channel specified, aborting push subscribe",Logger.LogFile.PUSH);
                 return;
             }
             this.channel = channel;
@@ -221,7 +221,7 @@ namespace RalraRex.Push
             this._abort = false;
             if (listenThread != null && listenThread.IsAlive)
             {
-                LoggerM.logMessage("push listener already running",LoggerM.LogFile.push_notify);
+                Logger.logMessage("push listener already running",Logger.LogFile.PUSH);
                 return;
             }
             try
@@ -234,7 +234,7 @@ namespace RalraRex.Push
             }
             catch (Exception ex)
             {
-                LoggerM.logException(ex,LoggerM.LogFile.push_notify);
+                Logger.logException(ex,Logger.LogFile.PUSH);
             }
         }
 
@@ -253,10 +253,10 @@ namespace RalraRex.Push
                 }
                 catch (Exception exXx)
                 {
-                    LoggerM.logException(exXx,LoggerM.LogFile.push_notify);
+                    Logger.logException(exXx,Logger.LogFile.PUSH);
                 }
             }
-            LoggerM.logMessage("exiting push loop for standard abort", LoggerM.LogFile.push_notify);
+            Logger.logMessage("exiting push loop for standard abort", Logger.LogFile.PUSH);
         }
 
         /// <summary>
@@ -268,7 +268,7 @@ namespace RalraRex.Push
 
             if (_abort)
             {
-                LoggerM.logMessage("push abort",LoggerM.LogFile.push_notify);
+                Logger.logMessage("push abort",Logger.LogFile.PUSH);
                 return false;
             }
 
@@ -358,7 +358,7 @@ namespace RalraRex.Push
             }
             catch (Exception ex)
             {
-                LoggerM.logException(ex,LoggerM.LogFile.push_notify);
+                Logger.logException(ex,Logger.LogFile.PUSH);
             }
 
             return true;

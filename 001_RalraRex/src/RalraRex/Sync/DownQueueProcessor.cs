@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Collections;
 using Logger = RalraRex.Utilities.Logger;
 using DBUtils = RalraRex.Database.DBUtils;
-using PELSAREXBackup.Request.RequestObjects;
+using EvveLio.Request.RequestObjects;
 using System.Threading;
 using VALVIBEXClient.Utilities;
 using RalraRex.DatabaseV2;

@@ -7,7 +7,7 @@ using System.Web.UI.WebControls;
 using System.Web.UI.WebControls.WebParts;
 using System.Xml.Linq;
 using RalraRex.DatabaseV2;
-using alvoza.EvveLio;
+using EvveLio;
 using System.IO;
 using RalraRex.Utilities;
 using System.Threading;
@@ -120,7 +120,7 @@ namespace RalraRex.Sync
             // events raised while a file is being replaced.
             if (!File.Exists(e.FullPath))
             {
-                _queueMarshall.addOutgoingAction(alvoza.EvveLio.Request.RequestObjects.ResourceType.FILE, ActionType.DELETE, e.FullPath, e.FullPath, "");
+                _queueMarshall.addOutgoingAction(EvveLio.Request.RequestObjects.ResourceType.FILE, ActionType.DELETE, e.FullPath, e.FullPath, "");
             }
         }
 
@@ -130,23 +130,23 @@ namespace RalraRex.Sync
             // an excluded name or attribute is not sent.
             if (FileFilter.fileIsAllowed(e.FullPath, new SyncFilterConfiguration(), new FileInfo(e.FullPath).Attributes))
             {
-                _queueMarshall.addOutgoingAction(alvoza.EvveLio.Request.RequestObjects.ResourceType.FILE, ActionType.RENAME, e.FullPath, e.OldFullPath, "");
+                _queueMarshall.addOutgoingAction(EvveLio.Request.RequestObjects.ResourceType.FILE, ActionType.RENAME, e.FullPath, e.OldFullPath, "");
             }
         }
 
         void folderWatcher_Renamed(object sender, RenamedEventArgs e)
         {
-            _queueMarshall.addOutgoingAction(alvoza.EvveLio.Request.RequestObjects.ResourceType.FOLDER, ActionType.RENAME, e.FullPath, e.OldFullPath, "");
+            _queueMarshall.addOutgoingAction(EvveLio.Request.RequestObjects.ResourceType.FOLDER, ActionType.RENAME, e.FullPath, e.OldFullPath, "");
         }
 
         void folderWatcher_Deleted(object sender, FileSystemEventArgs e)
         {
-            _queueMarshall.addOutgoingAction(alvoza.EvveLio.Request.RequestObjects.ResourceType.FOLDER, ActionType.DELETE, e.FullPath, e.FullPath, "");
+            _queueMarshall.addOutgoingAction(EvveLio.Request.RequestObjects.ResourceType.FOLDER, ActionType.DELETE, e.FullPath, e.FullPath, "");
         }
 
         void folderWatcher_Created(object sender, FileSystemEventArgs e)
         {
-            _queueMarshall.addOutgoingAction(alvoza.EvveLio.Request.RequestObjects.ResourceType.FOLDER, ActionType.MAKE_DIR, e.FullPath, e.FullPath, "");
+            _queueMarshall.addOutgoingAction(EvveLio.Request.RequestObjects.ResourceType.FOLDER, ActionType.MAKE_DIR, e.FullPath, e.FullPath, "");
         }
 
 

@@ -9,12 +9,12 @@ using RalraRex.Global.Settings;
 using RalraRex.ResourceLimits;
 using RalraRex.DatabaseV2;
 using RalraRex.InterApp.Remoting.Global.Data;
-using PELSAREXBackup.Request.RequestObjects;
+using EvveLio.Request.RequestObjects;
 using MPCBClient.Utilities;
 using RalraRex.InterApp.Remoting.ClientServer;
 using RalraRex.InterApp.Remoting.RemotedObjects;
 using MPCBClient.Data.SessionData;
-using DataSet = PELSAREXBackup.Request.RequestObjects.DataSet;
+using DataSet = EvveLio.Request.RequestObjects.DataSet;
 
 using RalraRex.RemoteData.FileManagement;
 

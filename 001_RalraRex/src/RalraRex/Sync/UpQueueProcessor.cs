@@ -7,7 +7,7 @@ using DBUtils = RalraRex.Database.DBUtils;
 using RalraRex.Win32;
 using RalraRex.DatabaseV2;
 using RalraRex.RemoteData.FileManagement;
-using PELSAREXBackup.Request.RequestObjects;
+using EvveLio.Request.RequestObjects;
 using System.Collections.Generic;
 
 namespace RalraRex.Sync

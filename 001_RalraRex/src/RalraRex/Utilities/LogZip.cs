@@ -102,7 +102,7 @@ namespace RalraRex.Utilities
                 if (!string.IsNullOrEmpty(zipFilePath))
                 {
 
-                    PELSAREXBackup.DataTransfer.LogUploader.uploadLogsToS3(zipFilePath, logRequestMessage.log_bucket, userID, computerID, logRequestMessage.aws_key_id, logRequestMessage.aws_secret_key);
+                    EvveLio.DataTransfer.LogUploader.uploadLogsToS3(zipFilePath, logRequestMessage.log_bucket, userID, computerID, logRequestMessage.aws_key_id, logRequestMessage.aws_secret_key);
                     return true;
 
                 }
@@ -111,7 +111,7 @@ namespace RalraRex.Utilities
                     //report error here
                     using (MPBClient client = new MPBClient())
                     {
-                        client.sendDeviceDebug(new List<PELSAREXBackup.Request.RequestObjects.DeviceDebugListItem>() { new PELSAREXBackup.Request.RequestObjects.DeviceDebugListItem("sent_logs", DateTime.UtcNow, "") });
+                        client.sendDeviceDebug(new List<EvveLio.Request.RequestObjects.DeviceDebugListItem>() { new EvveLio.Request.RequestObjects.DeviceDebugListItem("sent_logs", DateTime.UtcNow, "") });
                         
                     }
                 }

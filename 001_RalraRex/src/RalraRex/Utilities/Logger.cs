@@ -172,7 +172,7 @@ namespace RalraRex.Utilities
 
             string logDir = SystemInfo.getLogDir();
 
-            string path = logDir + "\\" + source.ToString();
+            string path = Path.Combine(logDir, source.ToString());
 
             string extension = ".log";
 

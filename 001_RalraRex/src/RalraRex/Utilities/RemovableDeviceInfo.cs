@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using PELSAREXBackup.DataTransfer;
+using EvveLio.DataTransfer;
 
 namespace RalraRex.Utilities
 {

@@ -314,8 +314,16 @@ namespace RalraRex.Utilities
 
         public static bool isRunningOnBattery()
         {
-            // Offline means no AC power. An Unknown status is treated as mains power.
-            return SystemInformation.PowerStatus.PowerLineStatus == System.Windows.Forms.PowerLineStatus.Offline;
+            // Offline means no AC power. An Unknown status, or no power status at all (no
+            // display, not Windows), is treated as mains power.
+            try
+            {
+                return SystemInformation.PowerStatus.PowerLineStatus == System.Windows.Forms.PowerLineStatus.Offline;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
         }
 
         public static bool screenSaverIsActive()
@@ -325,7 +333,15 @@ namespace RalraRex.Utilities
 
             // A zero return means the call failed. This is reported as "no screen saver" rather
             // than as an error.
-            int result = SystemParametersInfo(SPI_GETSCREENSAVERRUNNING, 0, ref isActive, 0);
+            int result = 0;
+            try
+            {
+                result = SystemParametersInfo(SPI_GETSCREENSAVERRUNNING, 0, ref isActive, 0);
+            }
+            catch (Exception)
+            {
+                // user32 is not there (not Windows): inconclusive as well.
+            }
            
             if (result == 0)
             {

@@ -1,7 +1,6 @@
 using RalraRex.Utilities;
-using PELSAREXBackup;
-using PELSAREXBackup.Common;
-using PELSAREXBackup.DataTransfer;
+using EvveLio;
+using EvveLio.DataTransfer;
 using System;
 using System.Collections.Generic;
 using System.Linq;

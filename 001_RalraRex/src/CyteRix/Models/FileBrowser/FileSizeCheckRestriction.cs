@@ -1,5 +1,4 @@
-using PELSAREXBackup;
-using PELSAREXBackup.Common;
+using EvveLio;
 using System;
 
 namespace CyteRix.Models.FileBrowser

@@ -1,4 +1,3 @@
-using PELSAREXBackup.Common;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -2,8 +2,8 @@ using System;
 using RalraRex.Database;
 using RalraRex.DatabaseV2;
 using RalraRex.Utilities;
-using PELSAREXBackup.DataTransfer;
-using PELSAREXBackup.Request.RequestObjects.File;
+using EvveLio.DataTransfer;
+using EvveLio.Request.RequestObjects.File;
 
 namespace CyteRix.RemoteData.Backup
 {

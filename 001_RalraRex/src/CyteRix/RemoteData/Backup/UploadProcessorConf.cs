@@ -4,7 +4,7 @@ using System.Security.Permissions;
 using MPBBackupMan;
 using CyteRix.GlobalSettings;
 using System.Data.SQLite;
-using PELSAREXBackup.Request.RequestObjects;
+using EvveLio.Request.RequestObjects;
 
 namespace CyteRix.RemoteData.Backup
 {

@@ -5,10 +5,10 @@ using System.Data.SQLite;
 using RalraRex;
 using RalraRex.DatabaseV2;
 using RalraRex.Utilities;
-using PELSAREXBackup.Request.RequestObjects;
-using PELSAREXBackup.Request.RequestObjects.File;
-using PELSAREXBackup.Async;
-using PELSAREXBackup.Utilities;
+using EvveLio.Request.RequestObjects;
+using EvveLio.Request.RequestObjects.File;
+using EvveLio.Async;
+using EvveLio.Utilities;
 using System.IO;
 using CyteRix.DatabaseV2;
 

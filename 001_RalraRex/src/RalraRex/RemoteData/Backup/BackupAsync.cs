@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Text;
 using System.Threading;
 using System.IO;
-using CyteRix.KeyValueStore;
 using CyteRix.Models;
 using CyteRix.Models.FileBrowser;
 using CyteRix.GlobalSettings;
@@ -165,7 +164,7 @@ namespace RalraRex.RemoteData.Backup {
 	    _pausingDone.Set();
 	    if (isRunning()) {
 		this.progressReporter.signalBackupRunning(this);
-		CyteRix.KeyValueStore.KVStore.SetValue(CyteRix.KeyValueStore.KVStore.KVKey.ManualPauseState, false.ToString());
+		KVStore.SetValue(KVStore.KVKey.ManualPauseState, false.ToString());
 	    }
 	}
 
@@ -396,9 +395,9 @@ namespace RalraRex.RemoteData.Backup {
 			GC.Collect();
 			KVStore.SetValue(KVStore.KVKey.ResumeRequired, false.ToString());
 			if (manuallyStarted) {
-			    Settings.SetValue(CyteRix.GlobalSettings.Settings.SettingKey.LastManualBackupTimeTimestamp, CyteRix.Utilities.StackCommon.Timestamp(DateTime.UtcNow).ToString());
+			    Settings.SetValue(CyteRix.GlobalSettings.Settings.SettingKey.LastManualBackupTimeTimestamp, StackCommon.Timestamp(DateTime.UtcNow).ToString());
 			} else {
-			    Settings.SetValue(CyteRix.GlobalSettings.Settings.SettingKey.LastBackupTimeTimestamp, CyteRix.Utilities.StackCommon.Timestamp(DateTime.UtcNow).ToString());
+			    Settings.SetValue(CyteRix.GlobalSettings.Settings.SettingKey.LastBackupTimeTimestamp, StackCommon.Timestamp(DateTime.UtcNow).ToString());
 			}
 			_threadStop = false;
 			progressReporter.signalBackupStopped(this);
@@ -447,9 +446,9 @@ namespace RalraRex.RemoteData.Backup {
 		    if (_threadStop) {
 			if (!_dragDropBackup) {
 			    if (manuallyStarted) {
-				Settings.SetValue(CyteRix.GlobalSettings.Settings.SettingKey.LastManualBackupTimeTimestamp, CyteRix.Utilities.StackCommon.Timestamp(DateTime.UtcNow).ToString());
+				Settings.SetValue(CyteRix.GlobalSettings.Settings.SettingKey.LastManualBackupTimeTimestamp, StackCommon.Timestamp(DateTime.UtcNow).ToString());
 			    } else {
-				Settings.SetValue(CyteRix.GlobalSettings.Settings.SettingKey.LastBackupTimeTimestamp, CyteRix.Utilities.StackCommon.Timestamp(DateTime.UtcNow).ToString());
+				Settings.SetValue(CyteRix.GlobalSettings.Settings.SettingKey.LastBackupTimeTimestamp, StackCommon.Timestamp(DateTime.UtcNow).ToString());
 			    }
 			    KVStore.SetValue(KVStore.KVKey.ResumeRequired, false.ToString());
 			}
@@ -463,9 +462,9 @@ namespace RalraRex.RemoteData.Backup {
 		    }
 		    if (!_dragDropBackup) {
 			if (manuallyStarted) {
-			    Settings.SetValue(CyteRix.GlobalSettings.Settings.SettingKey.LastManualBackupTimeTimestamp, CyteRix.Utilities.StackCommon.Timestamp(DateTime.UtcNow).ToString());
+			    Settings.SetValue(CyteRix.GlobalSettings.Settings.SettingKey.LastManualBackupTimeTimestamp, StackCommon.Timestamp(DateTime.UtcNow).ToString());
 			} else {
-			    Settings.SetValue(CyteRix.GlobalSettings.Settings.SettingKey.LastBackupTimeTimestamp, CyteRix.Utilities.StackCommon.Timestamp(DateTime.UtcNow).ToString());
+			    Settings.SetValue(CyteRix.GlobalSettings.Settings.SettingKey.LastBackupTimeTimestamp, StackCommon.Timestamp(DateTime.UtcNow).ToString());
 			}
 		    }
 		    progressReporter.signalBackupStopped(this);

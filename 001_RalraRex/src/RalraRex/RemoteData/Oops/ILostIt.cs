@@ -2,7 +2,7 @@ using MPBBackupMan;
 using CyteRix.GlobalSettings;
 using System.Threading;
 using RalraRex.RemoteData.FileManagement;
-using PELSAREXBackup.Request.RequestObjects;
+using EvveLio.Request.RequestObjects;
 
 namespace RalraRex.RemoteData.Oops
 {

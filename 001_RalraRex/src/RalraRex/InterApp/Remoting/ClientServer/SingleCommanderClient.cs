@@ -1,6 +1,6 @@
 using System;
 using System.Threading;
-using VALVIBEXClient.Utilities;
+using RalraRex.Utilities;
 
 namespace RalraRex.InterApp.Remoting.ClientServer
 {
@@ -28,7 +28,7 @@ namespace RalraRex.InterApp.Remoting.ClientServer
 			}
 			catch (Exception ex)
 			{
-				LoggerM.logException(ex, LoggerM.LogFile.REMOTING);
+				Logger.logException(ex, Logger.LogFile.REMOTING);
 			}
 		}
 
@@ -44,7 +44,7 @@ namespace RalraRex.InterApp.Remoting.ClientServer
 			}
 			catch (Exception ex)
 			{
-				LoggerM.logException(ex, LoggerM.LogFile.REMOTING);
+				Logger.logException(ex, Logger.LogFile.REMOTING);
 			}
 		}
 	}
