@@ -21,7 +21,7 @@ namespace EvveLio.Utilities
 
 namespace EvveLio.DataTransfer
 {
-    public static class FileManager
+    public static partial class FileManager
     {
         /// <summary>The drives of this machine that are ready to be read.</summary>
         public static List<DriveInfo> getLocalDrives()

@@ -327,8 +327,8 @@ namespace RalraRex
 				_backup.manuallyStarted = isManuallyStarted;
 				
 				_taskScheduler._backup = _backup;
-				// A NoLicense result is passed on to remoting clients through signalLicenseError.
-				if( _backup.runBackup(false) == global::RalraRex.RemoteData.Backup.RunBackupReturnCode.NoLicense )
+				// A LICENCE_ERROR result is passed on to remoting clients through signalLicenseError.
+				if( _backup.runBackup(false) == global::RalraRex.RemoteData.Backup.RunBackupReturnCode.LICENCE_ERROR )
 					SingleInstanceServers.commands.signalLicenseError();
 			}
 			catch (Exception)

@@ -62,14 +62,14 @@ namespace RalraRex
             //check to see if the backup should be paused
             if (_backup != null && !_backup.isPaused && checkBackupPauseDue())
             {
-                bool.TryParse(KVStore.GetValue(KVStore.KVKey.ForcePausedManually).ToString(), out manualPause);
+                bool.TryParse(KVStore.GetValue(KVStore.KVKey.ManualPauseState).Value, out manualPause);
                 OnBackupShouldPause();
             }
 
             //check to see if the backup should be resumed
             if (_backup != null && _backup.isPaused && checkBackupShouldResume())
             {
-                bool.TryParse(KVStore.GetValue(KVStore.KVKey.ForcePausedManually).Value, out manualPause);
+                bool.TryParse(KVStore.GetValue(KVStore.KVKey.ManualPauseState).Value, out manualPause);
                 if (!manualPause)
                 {
                     OnBackupShouldResume();

@@ -190,7 +190,7 @@ namespace RalraRex.Panels
 			}
 			// When a previous run has already completed, drops still buffered from it are
 			// discarded before the new batch is enqueued.
-			if (this._backupController.runBackup(true) == BackupOperationStatus.COMPLETE)
+			if (this._backupController.runBackup(true) == RalraRex.RemoteData.Backup.RunBackupReturnCode.OK)
 			{
 				this.dropHolder.Clear();
 			}

@@ -1,7 +1,6 @@
 using GetText;
 using System.Windows.Forms;
 using System.Security.Permissions;
-using MPBBackupMan;
 using CyteRix.GlobalSettings;
 using System.Data.SQLite;
 using EvveLio.Request.RequestObjects;

@@ -12,7 +12,6 @@ using RalraRex.Models;
 using RalraRex.Database;
 using System.Data.SQLite;
 using RalraRex.Utilities;
-using RalraRex.Utilities.UploadFile;
 using CyteRix.RemoteData.Backup;
 using CyteRix.Utilities;
 using CyteRix.NetworkAccess.ImpersonatedExecution;
@@ -23,7 +22,7 @@ using DataTransfer = EvveLio.DataTransfer;
 using CyteRix.RemoteData.Queues;
 using CyteRix.InterApp.Remoting.RemotedObjects;
 using RalraRex.DatabaseV2;
-using RalraRex.VSS;
+using CyteRix.VSS;
 using RalraRex.RemoteData.FileManagement;
 using RalraRex.ResourceLimits;
 using GetText;
@@ -496,7 +495,7 @@ namespace RalraRex.RemoteData.Backup {
 			string trimmedResult2 = trimmedResult.TrimEnd('|');
 			string trimmedResult3 = trimmedResult2.TrimStart('|');
 			q = trimmedResult3.TrimStart('|');
-			KVStore.SetValue(KVStore.KVKey.SyneLioFiles, q);
+			KVStore.SetValue(KVStore.KVKey.NickBFiles, q);
 		    }
 		    progressReporter.signalBackupStopped(this);
 

@@ -1,0 +1,18 @@
+namespace RalraRex.Models
+{
+    /// <summary>
+    /// The tick of a folder in the backup selection; INTERMEDIATE means partly selected.
+    /// </summary>
+    public enum CheckState
+    {
+        UNCHECKED, CHECKED, INTERMEDIATE
+    }
+
+    /// <summary>
+    /// Whether the nearest selected or deselected ancestor of a path includes or excludes it.
+    /// </summary>
+    public enum NearestParentInclusionState
+    {
+        NONE, INCLUDED, EXCLUDED
+    }
+}
