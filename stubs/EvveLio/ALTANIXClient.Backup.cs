@@ -70,7 +70,7 @@ namespace EvveLio
 
         /// <summary>
         /// An upload is complete when its bytes are all there and their MD5 is the checksum; its
-        /// bytes then become the content of its key. 413 when the content would not fit.
+        /// bytes then become the content of the key named. 413 when the content would not fit.
         /// </summary>
         public UploadCompleteGoogleResponse completeUploads(List<UploadCompleteGoogleRequestItem> items)
         {
@@ -85,7 +85,7 @@ namespace EvveLio
                     {
                         result.error.code = QUOTA_FULL;
                     }
-                    else if (item.upload_key != null && s.uploads.TryGetValue(item.upload_key, out upload) && upload.datakey == item.datakey
+                    else if (item.upload_key != null && s.uploads.TryGetValue(item.upload_key, out upload)
                         && File.Exists(upload.file) && new FileInfo(upload.file).Length == item.size && md5(upload.file) == item.checksum)
                     {
                         string blob = Path.Combine(ServerStore.BlobDir, item.datakey);

@@ -377,8 +377,8 @@ namespace RalraRex.Models
             List<string> toRemove = new List<string>();
             foreach (string dir in dictToRemove.Keys)
             {
-                string[] comparisonComponents = dir.Split('\\');
-                string[] parentComponents = parentDir.Split('\\');
+                string[] comparisonComponents = dir.Split(Path.DirectorySeparatorChar);
+                string[] parentComponents = parentDir.Split(Path.DirectorySeparatorChar);
                 int nLoops = parentComponents.Length > comparisonComponents.Length ? comparisonComponents.Length : parentComponents.Length;
                 string comparisonPath = "";
                 string parentPath = "";
@@ -386,8 +386,8 @@ namespace RalraRex.Models
                 //a hit - the path we are testing is a child of the parent dir.
                 for (var i = 0; i < nLoops; i++)
                 {
-                    comparisonPath += comparisonComponents[i] + "\\";
-                    parentPath += parentComponents[i] + "\\";
+                    comparisonPath += comparisonComponents[i] + Path.DirectorySeparatorChar;
+                    parentPath += parentComponents[i] + Path.DirectorySeparatorChar;
                     if (parentComponents[i] == Path.GetFileName(parentDir) && parentPath == comparisonPath)
                         toRemove.Add(dir);
                 }
@@ -408,8 +408,8 @@ namespace RalraRex.Models
         {
             foreach (string includedDir in _includeFolders.Keys)
             {
-                string[] comparisonComponents = includedDir.Split('\\');
-                string[] parentComponents = dir.Split('\\');
+                string[] comparisonComponents = includedDir.Split(Path.DirectorySeparatorChar);
+                string[] parentComponents = dir.Split(Path.DirectorySeparatorChar);
                 int nLoops = parentComponents.Length > comparisonComponents.Length ? comparisonComponents.Length : parentComponents.Length;
                 string comparisonPath = "";
                 string parentPath = "";
@@ -417,8 +417,8 @@ namespace RalraRex.Models
                 //a hit - the path we are testing is a child of the parent dir.
                 for (var i = 0; i < nLoops; i++)
                 {
-                    comparisonPath += comparisonComponents[i] + "\\";
-                    parentPath += parentComponents[i] + "\\";
+                    comparisonPath += comparisonComponents[i] + Path.DirectorySeparatorChar;
+                    parentPath += parentComponents[i] + Path.DirectorySeparatorChar;
                     if (parentComponents[i] == Path.GetFileName(dir) && parentPath == comparisonPath)
                         return true;
                 }
@@ -487,7 +487,7 @@ namespace RalraRex.Models
 
             // Cutting at the last backslash: "C:\a\b.txt" gives "C:\a", and "C:\a" gives "C:",
             // which then becomes "C:\".
-            int cutOff = filePath.LastIndexOf("\\");
+            int cutOff = filePath.LastIndexOf(Path.DirectorySeparatorChar);
             if (cutOff < 1) cutOff = 0;
             string dir = filePath.Substring(0, cutOff);
             if (dir.EndsWith(":"))

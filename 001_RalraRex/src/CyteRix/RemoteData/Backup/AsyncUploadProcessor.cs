@@ -736,9 +736,7 @@ namespace CyteRix.RemoteData.Backup
                                         var modifiedTime = changedFile.LastWriteTime;
                                         if (modifiedTime.ToBinary() != nextResumable.mtime)
                                         {
-                                            UploadQueueItem changedUpload = new UploadQueueItem(new DataCheckQueueItem(new BackupQueueItem(nextResumable.filePath, changedFile.Length, changedFile.LastWriteTime.ToBinary(), nextResumable.existingChecksum, nextResumable.existingResourceId), _fileAccessor), _fileAccessor, nextResumable.signedUpload) { failedUploadAttempts = nextResumable.failedUploadAttempts++ };
-                                            nextResumable.Dispose();
-                                            nextResumable = changedUpload;
+                                            UploadQueueItem changedUpload = new UploadQueueItem(new DataCheckQueueItem(new BackupQueueItem(nextResumable.filePath, changedFile.Length, changedFile.LastWriteTime.ToBinary(), nextResumable.existingChecksum, nextResumable.existingResourceId), _fileAccessor), _fileAccessor, nextResumable.signedUpload) { failedUploadAttempts = nextResumable.failedUploadAttempts + 1 };
                                             if (!disposed)
                                             {
                                                 // The byte total is adjusted by the difference
@@ -746,7 +744,8 @@ namespace CyteRix.RemoteData.Backup
                                                 // adds 500.
                                                 progress.incrementBytesTotal(changedFile.Length - nextResumable.size);
                                             }
-                                            continue;
+                                            nextResumable.Dispose();
+                                            nextResumable = changedUpload;
                                         }
                                     }
                                     else
@@ -1977,6 +1976,7 @@ namespace CyteRix.RemoteData.Backup
                                     _outOfSpace = true;
 
                                     failedCompletes[resultItem.ikey].Dispose();
+                                    failedCompletes.Remove(resultItem.ikey);
                                     continue;
                                 }
                             }
@@ -2039,6 +2039,7 @@ namespace CyteRix.RemoteData.Backup
                                     _outOfSpace = true;
 
                                     failedCompletes[resultItem.ikey].Dispose();
+                                    failedCompletes.Remove(resultItem.ikey);
                                     continue;
                                 }
                             }

@@ -148,8 +148,8 @@ namespace RalraRex.RemoteData.Backup {
 	    if (isRunning()) {
 		try {
 		    _threadStop = true;
-		    processor.setProcessingDone();
-		    processor.processingDone.WaitOne(2000, false); //spend 2 seconds trying to flush remaining data to db
+		    processor?.setProcessingDone();
+		    processor?.processingDone.WaitOne(2000, false); //spend 2 seconds trying to flush remaining data to db
 		    // Signalling the pause event releases any loop blocked on pause, so it can see
 		    // _threadStop and exit.
 		    _pausingDone.Set(); //make sure backup isn't paused so it can be shut down
