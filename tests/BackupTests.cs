@@ -58,7 +58,7 @@ namespace RalraRex.Tests
             string path = Path.Combine(source, name);
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             byte[] data = new byte[size];
-            new Random(name.GetHashCode()).NextBytes(data);
+            new Random((device + name).GetHashCode()).NextBytes(data);
             File.WriteAllBytes(path, data);
             return path;
         }
@@ -74,9 +74,9 @@ namespace RalraRex.Tests
         }
 
         /// <summary>Starts a run as runBackup's thread does once the licence check has passed.</summary>
-        BackupAsync start()
+        BackupAsync start(BackupAsync backup = null)
         {
-            BackupAsync backup = new BackupAsync(reporter, progress);
+            backup = backup ?? new BackupAsync(reporter, progress);
             typeof(BackupAsync).GetField("riskFilesQueue", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(backup, new List<BackupQueueItem>());
             MethodInfo body = typeof(BackupAsync).GetMethod("startBackupWithImpersonation", BindingFlags.NonPublic | BindingFlags.Instance);
             Thread thread = new Thread(() => body.Invoke(backup, null)) { IsBackground = true };
@@ -88,13 +88,23 @@ namespace RalraRex.Tests
         BackupAsync run()
         {
             BackupAsync backup = start();
-            Assert.True(((Thread)typeof(BackupAsync).GetField("_backupThread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(backup)).Join(60000));
+            Assert.True(thread(backup).Join(60000));
             return backup;
         }
 
         List<ServerResource> stored()
         {
-            return ServerStore.Update(s => s.resources.Values.Where(r => !r.isFolder).ToList());
+            return ServerStore.Update(s => s.resources.Values.Where(r => !r.isFolder && !r.deleted).ToList());
+        }
+
+        Thread thread(BackupAsync backup)
+        {
+            return (Thread)typeof(BackupAsync).GetField("_backupThread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(backup);
+        }
+
+        ServerResource named(string name)
+        {
+            return stored().Single(r => r.name == name);
         }
 
         [Fact]
@@ -107,6 +117,122 @@ namespace RalraRex.Tests
             Assert.Equal(300010, progress.bytesStored);
             Assert.Equal(3, StandardQueries.countOnly("SELECT Count(*) FROM file_journal WHERE path LIKE '{source:" + device + "}%' AND hash <> ''", DB.file_cache));
             Assert.Equal(new[] { "running", "stopped" }, reporter.signals.Distinct());
+        }
+    
+        [Fact]
+        public void RunBackupFromItsStartEndsInTheLicenceError()
+        {
+            Assert.Equal(RunBackupReturnCode.LICENCE_ERROR, new BackupAsync(reporter, progress).runBackup(false));
+            Assert.Empty(reporter.signals);
+        }
+
+        [Fact]
+        public void ASecondRunSkipsUnchangedFiles()
+        {
+            run();
+            List<ServerResource> first = stored();
+            progress = new RemoteBackupProgress();
+
+            run();
+
+            Assert.Equal(first.Select(r => r.id + r.version + r.changed), stored().Select(r => r.id + r.version + r.changed));
+            Assert.Equal(3, progress.filesComplete);
+            Assert.Equal(0, ServerStore.Update(s => s.uploads.Count));
+        }
+
+        [Fact]
+        public void AChangedFileBecomesANewVersion()
+        {
+            run();
+            string oldChecksum = named("a.txt").checksum;
+            File.WriteAllText(Path.Combine(source, "docs/a.txt"), "changed content");
+            File.SetLastWriteTime(Path.Combine(source, "docs/a.txt"), DateTime.Now.AddMinutes(1));
+
+            run();
+
+            ServerResource a = named("a.txt");
+            Assert.Equal(2, a.version);
+            Assert.Equal("5ed97f8a0ac8ab8e2d7e1b2e5a8a66ba".Length, a.checksum.Length);
+            Assert.NotEqual(oldChecksum, a.checksum);
+            Assert.Equal(oldChecksum, ServerStore.Update(s => s.versions[a.id].Single().checksum));
+            Assert.Equal(a.checksum, StandardQueries.executeScalarString("SELECT hash FROM file_journal WHERE resourceId = '" + a.id + "'", DB.file_cache));
+        }
+
+        [Fact]
+        public void AFullQuotaStopsTheRun()
+        {
+            ServerStore.Update(s => s.quotaBytes = 1000);
+
+            run();
+
+            Assert.DoesNotContain("b.bin", stored().Select(r => r.name));
+            Assert.Contains("stopped", reporter.signals);
+        }
+
+        [Fact]
+        public void PauseHoldsTheRunAndResumeFinishesIt()
+        {
+            BackupAsync backup = start();
+            backup.pauseBackup();
+            Thread.Sleep(1500);
+            Assert.True(backup.isPaused);
+            Assert.Equal(0, progress.totalFiles);
+
+            backup.resumeBackup();
+
+            Assert.True(thread(backup).Join(60000));
+            Assert.Equal(3, stored().Count);
+            Assert.Contains("paused", reporter.signals);
+            Assert.Equal("stopped", reporter.signals.Last());
+        }
+
+        [Fact]
+        public void StopEndsTheRunBeforeItStoresAnything()
+        {
+            BackupAsync backup = start();
+            backup.stopBackup();
+
+            Assert.True(thread(backup).Join(20000));
+            Assert.Empty(stored());
+            Assert.Contains("stopped", reporter.signals);
+        }
+
+        [Fact]
+        public void ADragDropRunStoresTheDroppedFiles()
+        {
+            string dropped = Path.Combine(source, "other/d.txt");
+            BackupAsync backup = new BackupAsync(reporter, progress);
+            typeof(BackupAsync).GetField("_dragDropBackup", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(backup, true);
+            start(backup);
+            backup.addQueueItem(new BackupQueueItem(dropped, 20, new FileInfo(dropped).LastWriteTime.ToBinary(), "", ""));
+            backup._queueingDone = true;
+
+            Assert.True(thread(backup).Join(60000));
+            Assert.Equal(new[] { "d.txt" }, stored().Select(r => r.name));
+        }
+
+        [Fact]
+        public void FilesDeletedOnTheServerLeaveTheJournalAndAreStoredAgain()
+        {
+            run();
+            string oldId = named("a.txt").id;
+            ServerStore.Update(s => s.resources[oldId].deleted = true);
+
+            run();
+
+            Assert.Equal(0, StandardQueries.countOnly("SELECT Count(*) FROM file_journal WHERE resourceId = '" + oldId + "'", DB.file_cache));
+            Assert.NotEqual(oldId, named("a.txt").id);
+        }
+
+        [Fact]
+        public void ARunWithShadowCopiesReadsThroughThem()
+        {
+            Settings.SetValue(Settings.SettingKey.EnableVSS, "true");
+            Settings.SetValue(Settings.SettingKey.EnabledVSSDrives, "/");
+
+            run();
+
+            Assert.Equal(3, stored().Count);
         }
     }
 }
