@@ -36,6 +36,7 @@ namespace RalraRex.Tests
         {
             Environment.SetEnvironmentVariable("RALRAREX_SERVER_DIR", Path.Combine(Path.GetTempPath(), "srv-" + Guid.NewGuid().ToString("N")));
             Settings.SetValue(Settings.SettingKey.ComputerSourceID, device);
+            // The runs below start behind the licence check, as runs of a plan that is no trial.
             Settings.SetValue(Settings.SettingKey.SubscriptionType, "annual");
             Settings.SetValue(Settings.SettingKey.BackupUserMaxFileSize, "500");
             Settings.SetValue(Settings.SettingKey.UserFileExclusions, ".tmp");
@@ -122,8 +123,11 @@ namespace RalraRex.Tests
         [Fact]
         public void RunBackupFromItsStartEndsInTheLicenceError()
         {
+            Settings.ImportThread(Settings.ImportFlags.DEVICE_LICENCE);
+
             Assert.Equal(RunBackupReturnCode.LICENCE_ERROR, new BackupAsync(reporter, progress).runBackup(false));
             Assert.Empty(reporter.signals);
+            Assert.Empty(ServerStore.Update(s => s.backups));
         }
 
         [Fact]
