@@ -10,6 +10,9 @@ using RalraRex;
 using RalraRex.DatabaseV2;
 using RalraRex.InterApp.Remoting.RemotedObjects;
 using RalraRex.Models;
+using RalraRex.Queues;
+using RalraRex.RemoteData.FileManagement;
+using CyteRix.RemoteData.Queues;
 using RalraRex.RemoteData.Backup;
 using ServerStandIn;
 using Xunit;
@@ -237,6 +240,104 @@ namespace RalraRex.Tests
             run();
 
             Assert.Equal(3, stored().Count);
+        }
+    
+        [Fact]
+        public void FilterRulesRejectPrefixesExcludedAndVideoTypesOversizedFilesAndDisallowedFolders()
+        {
+            BackupFilterConfiguration filter = new BackupFilterConfiguration();
+            filter.LoadUserSettings();
+            filter.MaxFileSize = 1000;
+            UpsellCounter counter = new UpsellCounter();
+
+            Assert.True(FileFilter.fileIsAllowed("/x/a.txt", filter, FileAttributes.Normal, 1000, counter));
+            Assert.False(FileFilter.fileIsAllowed("/x/a.txt", filter, FileAttributes.Normal, 1001, counter));
+            Assert.False(FileFilter.fileIsAllowed("/x/~a.txt", filter, FileAttributes.Normal, 10, counter));
+            Assert.False(FileFilter.fileIsAllowed("/x/a.TMP", filter, FileAttributes.Normal, 10, counter));
+            Assert.False(FileFilter.fileIsAllowed("/x/clip.mp4", filter, FileAttributes.Normal, 10, counter));
+            Assert.Equal(1, counter.failFiles[CounterType.VIDEO]);
+            Assert.True(FileFilter.folderIsAllowed(source, filter));
+            Assert.False(FileFilter.folderIsAllowed(Path.Combine(source, "missing"), filter));
+            filter.disallowedFolders[source.ToUpper()] = true;
+            Assert.False(FileFilter.folderIsAllowed(source, filter));
+        }
+
+        [Fact]
+        public void SelectionIsInheritedFromTheNearestSelectedOrDeselectedFolder()
+        {
+            select("/d");
+            FileBrowserStatePersistence state = StatePersistence.getStatePersistence();
+            state.setDirCheckState("/d/sub", false);
+            state.setFileCheckState("/d/sub/keep.txt", true);
+
+            Assert.True(state.getFileCheckState("/d/x/y/a.txt"));
+            Assert.False(state.getFileCheckState("/d/sub/b.txt"));
+            Assert.True(state.getFileCheckState("/d/sub/keep.txt"));
+            Assert.False(state.getFileCheckState("/e/a.txt"));
+            Assert.Equal(CheckState.INTERMEDIATE, state.getDirCheckState("/d"));
+            Assert.Equal(CheckState.CHECKED, state.getDirCheckState("/d/x"));
+            Assert.Equal(CheckState.INTERMEDIATE, state.getDirCheckState("/d/sub"));
+            Assert.Equal(CheckState.UNCHECKED, state.getDirCheckState("/e"));
+
+            state.setDirCheckState("/d", true);
+            Assert.True(state.getFileCheckState("/d/sub/b.txt"));
+        }
+
+        [Fact]
+        public void QueuesSpillToDiskKeepTheirOrderAndServeLowPrioritiesFirst()
+        {
+            DualBufferedQueue<BackupQueueItem> queue = new DualBufferedQueue<BackupQueueItem>("spillTest", 10);
+            DualBufferedPriorityQueue<BackupQueueItem> priorities = new DualBufferedPriorityQueue<BackupQueueItem>("priorityTest", 10);
+            for (int i = 0; i < 25; i++)
+            {
+                queue.Add(new BackupQueueItem("/f" + i, i, i, "", ""));
+                priorities.Add(new BackupQueueItem("/p" + i, i, i, "", ""), i < 20 ? 20 : 10);
+            }
+            queue.finishBatch();
+
+            Assert.Equal(25, queue.Count);
+            Assert.Equal(Enumerable.Range(0, 25).Select(i => "/f" + i), queue.Pop(25).Select(item => item.filePath));
+            Assert.Equal(0, queue.Count);
+            Assert.Equal(new[] { "/p20", "/p21", "/p22", "/p23", "/p24", "/p0" }, priorities.Pop(6).Select(item => item.filePath));
+        }
+
+        [Fact]
+        public void AResumableUploadIsResumedUntilItIsExpunged()
+        {
+            string checksum = new string('a', 32), sighash = new string('b', 32);
+            using (MPBClient client = new MPBClient())
+            {
+                EvveLio.DataTransfer.UploadRequest first = ResumableHelper.getResumableUrl(checksum, sighash, "/x/big.bin", client);
+                EvveLio.DataTransfer.UploadRequest again = ResumableHelper.getResumableUrl(checksum, sighash, "/x/big.bin", client);
+                ResumableHelper.expungeResumableUpload(checksum + "." + sighash);
+                EvveLio.DataTransfer.UploadRequest fresh = ResumableHelper.getResumableUrl(checksum, sighash, "/x/big.bin", client);
+
+                Assert.False(first.AttemptResume);
+                Assert.True(again.AttemptResume);
+                Assert.Equal(first.Url, again.Url);
+                Assert.NotEqual(first.Url, fresh.Url);
+                ResumableHelper.expungeResumableUpload(checksum + "." + sighash);
+            }
+        }
+
+        [Fact]
+        public void TheVersionValidatorJournalsValidatedVersions()
+        {
+            run();
+            ServerResource a = named("a.txt");
+            StandardQueries.executeNonQuery("INSERT INTO version_queue (resourceId, version, mtime, checksum, sighash, size, signature, requestTime, path, validateAfter)"
+                + " VALUES ('" + a.id + "', 1, 5, '" + a.checksum + "', '" + a.sighash + "', 11, x'00', 0, '/x', 0)", DB.version_queue);
+            VersionValidator validator = new VersionValidator();
+
+            validator.startValidator();
+            for (int i = 0; i < 50 && StandardQueries.countOnly("SELECT Count(*) FROM version_queue WHERE resourceId = '" + a.id + "'", DB.version_queue) > 0; i++)
+            {
+                Thread.Sleep(100);
+            }
+            validator.stopValidator();
+
+            Assert.Equal(0, StandardQueries.countOnly("SELECT Count(*) FROM version_queue WHERE resourceId = '" + a.id + "'", DB.version_queue));
+            Assert.Equal(11, StandardQueries.executeScalarLong("SELECT size FROM file_journal WHERE resourceId = '" + a.id + "'", DB.file_cache));
         }
     }
 }
