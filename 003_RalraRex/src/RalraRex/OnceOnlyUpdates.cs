@@ -20,33 +20,34 @@ namespace RalraRex
 
         private static void switchToHTTP()
         {
-            if(!KVStore.GetValue(KVStore.KVKey.BindAutoSync).Value.ToLower().Contains("true"))
+            if(!KVStore.GetValue(KVStore.KVKey.DefaultHTTP).Value.ToLower().Contains("true"))
             {
-                Settings.SetValue(Settings.SettingKey.UseConnectionHTTPS, false.ToString());
-                KVStore.SetValue(KVStore.KVKey.BindAutoSync, true.ToString());
+                Settings.SetValue(Settings.SettingKey.UseHTTPS, false.ToString());
+                KVStore.SetValue(KVStore.KVKey.DefaultHTTP, true.ToString());
             }
         }
 
         private static void randomizeBackupStartTime()
         {
-            if (Settings.GetSetting(Settings.SettingKey.StartTimeRandomizedOnce).value.ToLower().Contains("true"))//already done, skip
+            if (Settings.GetSetting(Settings.SettingKey.BackupStartTimeRandomized).value.ToLower().Contains("true"))//already done, skip
                 return;
 
-            TimeSpan backupStart = new TimeSpan(20, 0, 0);
-            TimeSpan.TryParse(Settings.GetSetting(Settings.SettingKey.BackupStartTime).value, out backupStart);
+            TimeSpan backupStart;
+            if (!TimeSpan.TryParse(Settings.GetSetting(Settings.SettingKey.BackupStartTime).value, out backupStart))
+                backupStart = new TimeSpan(20, 0, 0);
             if (backupStart.CompareTo(new TimeSpan(20, 0, 0)) == 0)
             {
                 TimeSpan newStartTime = getRandomStartime();
                 Settings.SetValue(Settings.SettingKey.BackupStartTime, newStartTime.ToString());
             }
 
-            Settings.SetValue(Settings.SettingKey.StartTimeRandomizedOnce, true.ToString());
+            Settings.SetValue(Settings.SettingKey.BackupStartTimeRandomized, true.ToString());
         }
 
         private static TimeSpan getRandomStartime()
         {
             Random rand = new Random();
-            TimeSpan startTime = new TimeSpan(rand.Next(0, 23), rand.Next(0, 3) * 15, 0);
+            TimeSpan startTime = new TimeSpan(rand.Next(0, 24), rand.Next(0, 4) * 15, 0);
 
             return startTime;
         }
@@ -54,7 +55,7 @@ namespace RalraRex
         private static void updateDbFromDatetimeToTimestamp()
         {
             bool isComplete;
-            bool.TryParse(KVStore.GetValue(KVStore.KVKey.DatetimeToTimestampComplete).Value.ToString(), out isComplete);
+            bool.TryParse(KVStore.GetValue(KVStore.KVKey.MigratedToUtc).Value.ToString(), out isComplete);
             if (isComplete)
             {
                 return;
@@ -129,15 +130,15 @@ namespace RalraRex
                             realNewValue,
                             settingObj.value,
                             typed);
-                        Logger.logMessage(logMessage, Logger.LogFile.SystemBackup);
+                        Logger.logMessage(logMessage, Logger.LogFile.UTC_MIGRATION);
 
+                        toUpdate.Remove(toUpdate.Find(p => p.Equals(settingObj.key, StringComparison.InvariantCultureIgnoreCase)));
                         settingObj.key = updatedKeyName;
                         settingObj.Save(dc);
-                        toUpdate.Remove(toUpdate.Find(p => p.Equals(settingObj.key, StringComparison.InvariantCultureIgnoreCase)));
                     }
                     catch(Exception e)
                     {
-                        Logger.logException(e, Logger.LogFile.SystemBackup);
+                        Logger.logException(e, Logger.LogFile.UTC_MIGRATION);
                     }
                     return settingObj;
                 });
@@ -164,16 +165,16 @@ namespace RalraRex
                         missingSettingObj.Save(dc);
 
                         string msg = string.Format("Added {0} with value {1}", missingSettingObj.key, missingSettingObj.value);
-                        Logger.logMessage(msg, Logger.LogFile.SystemBackup);
+                        Logger.logMessage(msg, Logger.LogFile.UTC_MIGRATION);
                     }
                     catch (Exception e)
                     {
-                        Logger.logException(e, Logger.LogFile.SystemBackup);
+                        Logger.logException(e, Logger.LogFile.UTC_MIGRATION);
                     }
                 });
 
             dc.Dispose();
-            KVStore.SetValue(KVStore.KVKey.DatetimeToTimestampComplete, bool.TrueString);
+            KVStore.SetValue(KVStore.KVKey.MigratedToUtc, bool.TrueString);
         }
 
         private enum ParsedAs

@@ -45,7 +45,7 @@ namespace RalraRex
    }
    catch (Exception e)
    {
-    Logger.logException(e, Logger.LogFile.Service);
+    Logger.logException(e, Logger.LogFile.SERVICE);
    }
   }
 
@@ -61,7 +61,7 @@ namespace RalraRex
    }
    catch (Exception e)
    {
-    Logger.logException(e, Logger.LogFile.Service);
+    Logger.logException(e, Logger.LogFile.SERVICE);
    }
   }
  }

@@ -47,6 +47,8 @@ namespace RalraRex
 
 		public RalraRexService()
 		{
+			// The name the installer registers the service under.
+			this.ServiceName = "RalraRex";
 			AppDomain.CurrentDomain.UnhandledException += new UnhandledExceptionEventHandler(CurrentDomain_UnhandledException);
 			System.Windows.Forms.Application.ThreadException += new ThreadExceptionEventHandler(Application_ThreadException);
 			
@@ -74,13 +76,13 @@ namespace RalraRex
 				// The settings consumer is set before anything else reads settings. ServiceMain
 				// sets it again on its own thread.
 				CyteRix.GlobalSettings.Settings.settingsConsumer = 
-					global::CyteRix.GlobalSettings.Settings.SettingsConsumer.Service;
+					global::CyteRix.GlobalSettings.Settings.SettingsConsumer.SERVICE;
 			}
 			catch (Exception) { }
 			
 			try
 			{
-				Logger.logMessage("computer backup service starting...", Logger.LogFile.Service);
+				Logger.logMessage("computer backup service starting...", Logger.LogFile.SERVICE);
 				
 				//save start args for when things go wrong, and we need to auto start
 				startArgs = args;
@@ -90,7 +92,7 @@ namespace RalraRex
 			}
 			catch (Exception ex)
 			{
-				Logger.logException(ex, Logger.LogFile.Service);
+				Logger.logException(ex, Logger.LogFile.SERVICE);
 			}
 
 			try
@@ -103,7 +105,7 @@ namespace RalraRex
 			}
 			catch (Exception ex)
 			{
-				Logger.logException(ex, Logger.LogFile.Service);
+				Logger.logException(ex, Logger.LogFile.SERVICE);
 			}
 				
 			base.OnStart(args);
@@ -113,7 +115,7 @@ namespace RalraRex
 		#region OnStop
 		protected override void OnStop()
 		{
-			Logger.logMessage("computer backup service stopping...", Logger.LogFile.Service);
+			Logger.logMessage("computer backup service stopping...", Logger.LogFile.SERVICE);
 			
 			if (_versionValidator != null)
 			{
@@ -123,27 +125,27 @@ namespace RalraRex
 			try
 			{
 				//signal to clients that we are shutting down..
-				SingleInstanceServers.commands.backupState = RemoteCommands.BackupState.off;
+				SingleInstanceServers.commands.backupState = RemoteCommands.BackupState.STOPPED;
 			}
 			catch (Exception ex)
 			{
-				Logger.logException(ex, Logger.LogFile.Service);
+				Logger.logException(ex, Logger.LogFile.SERVICE);
 			}
 			
 			try
 			{
-				Logger.logMessage("Stopping remoting servers", Logger.LogFile.Service);
+				Logger.logMessage("Stopping remoting servers", Logger.LogFile.SERVICE);
 				SingleInstanceServers.stopAllServers();
 			}
 			catch (Exception ex)
 			{
-				Logger.logException(ex, Logger.LogFile.Service);
+				Logger.logException(ex, Logger.LogFile.SERVICE);
 			}
 
 			try
 			{
 
-				Logger.logMessage("stopping sync timer", Logger.LogFile.Service);
+				Logger.logMessage("stopping sync timer", Logger.LogFile.SERVICE);
 				if (_syncTimer != null)
 				{
 					_syncTimer.Stop();
@@ -154,7 +156,7 @@ namespace RalraRex
 
 			try
 			{
-				Logger.logMessage("stopping push listener", Logger.LogFile.Service);
+				Logger.logMessage("stopping push listener", Logger.LogFile.SERVICE);
 				_pushListener.stop();
 			}
 			catch (Exception) { }
@@ -170,7 +172,7 @@ namespace RalraRex
 				//ensure we are not stuck running a sync
 				if (_syncThread != null && _syncThread.IsAlive)
 				{
-					Logger.logMessage("stopping sync", Logger.LogFile.Service);
+					Logger.logMessage("stopping sync", Logger.LogFile.SERVICE);
 					// The sync thread is aborted before backups and queues are stopped, so a sync
 					// in progress cannot keep feeding the queues.
 					_syncThread.Abort();
@@ -180,39 +182,39 @@ namespace RalraRex
 
 			try
 			{
-				Logger.logMessage("stopping running backups", Logger.LogFile.Service);
+				Logger.logMessage("stopping running backups", Logger.LogFile.SERVICE);
 				
 				//stop backup
 				_backup.stopBackup();
 
-				Logger.logMessage("aborting sync queue (d)", Logger.LogFile.Service);
+				Logger.logMessage("aborting sync queue (d)", Logger.LogFile.SERVICE);
 				//stop sync queue		
 				_downQueueProcessor.abort();
 
-				Logger.logMessage("aborting sync queue (u)", Logger.LogFile.Service);
+				Logger.logMessage("aborting sync queue (u)", Logger.LogFile.SERVICE);
 				_upQueueProcessor.abort();
 			}
 			catch (Exception ex)
 			{
-				Logger.logException(ex, Logger.LogFile.Service);
+				Logger.logException(ex, Logger.LogFile.SERVICE);
 			}
 
 			try
 			{
 				if (_indexer != null)
 				{
-					Logger.logMessage("aborting sync indexer", Logger.LogFile.Service);
+					Logger.logMessage("aborting sync indexer", Logger.LogFile.SERVICE);
 					_indexer.abortIndexing();
 				}
 			}
 			catch (Exception) { }
 
-			Logger.logMessage("waiting for threads to complete", Logger.LogFile.Service);
+			Logger.logMessage("waiting for threads to complete", Logger.LogFile.SERVICE);
 			
 			//sleep ensures that threads have a chance to wind up
 			Thread.Sleep(2000);
 			
-			Logger.logMessage("computer backup service stopped", Logger.LogFile.Service);
+			Logger.logMessage("computer backup service stopped", Logger.LogFile.SERVICE);
 
 			// Releases the ServiceMain loop, then waits at most 10 s for that thread before
 			// finishing the stop.
@@ -242,13 +244,13 @@ namespace RalraRex
 					}
 					catch (Exception ex)
 					{
-						Logger.logException(ex, Logger.LogFile.Service);
+						Logger.logException(ex, Logger.LogFile.SERVICE);
 					}
 				});
 			}
 			catch (Exception ex)
 			{
-				Logger.logException(ex, Logger.LogFile.Service);
+				Logger.logException(ex, Logger.LogFile.SERVICE);
 			}
 		}
 		#endregion
@@ -269,7 +271,7 @@ namespace RalraRex
 			// folder.
 			string updaterPath = String.Format("\"{0}\\{1}\"",appDir,UPDATER_NAME);
 
-			Logger.logMessage("Starting software update...", Logger.LogFile.Service);
+			Logger.logMessage("Starting software update...", Logger.LogFile.SERVICE);
 
 			Process updateProcess = new Process();
 			updateProcess.StartInfo.UseShellExecute = true;
@@ -287,14 +289,14 @@ namespace RalraRex
 				//if the updater returns 1, that means stuff got updated..
 				if( updateResult == 1 )
 				{
-					Logger.logMessage("Updates installed, reboot required", Logger.LogFile.Service);
+					Logger.logMessage("Updates installed, reboot required", Logger.LogFile.SERVICE);
 					SingleInstanceServers.commands.signalApplicationUpdated();
 				}
 
 			}
 			catch (Exception ex)
 			{
-				Logger.logException(ex, Logger.LogFile.Service);
+				Logger.logException(ex, Logger.LogFile.SERVICE);
 			}
 		}
 		#endregion
@@ -307,15 +309,15 @@ namespace RalraRex
 		{
 			try
 			{
-				Logger.logMessage("starting backup...", Logger.LogFile.Service);
+				Logger.logMessage("starting backup...", Logger.LogFile.SERVICE);
 				// A request made while a backup is running is ignored and does not restart it.
 				if (_backup != null && _backup.isRunning())
 				{
-					Logger.logMessage("backup already running", Logger.LogFile.Service);
+					Logger.logMessage("backup already running", Logger.LogFile.SERVICE);
 					return;
 				}
 				
-				Logger.logMessage("forcing db cache update", Logger.LogFile.Service);
+				Logger.logMessage("forcing db cache update", Logger.LogFile.SERVICE);
 				// The settings cache is reloaded from the database before each backup so the run
 				// uses current settings.
 				Settings.populateCacheFromDB();
@@ -328,7 +330,7 @@ namespace RalraRex
 				
 				_taskScheduler._backup = _backup;
 				// A NoLicense result is passed on to remoting clients through signalLicenseError.
-				if( _backup.runBackup(false) == global::RalraRex.RemoteData.Backup.RunBackupReturnCode.NoLicense )
+				if( _backup.runBackup(false) == global::RalraRex.RemoteData.Backup.RunBackupReturnCode.LICENCE_ERROR )
 					SingleInstanceServers.commands.signalLicenseError();
 			}
 			catch (Exception)
@@ -341,7 +343,7 @@ namespace RalraRex
 		#region _taskScheduler_ScheduledBackupDue
 		private void _taskScheduler_ScheduledBackupDue(EventArgs e)
 		{
-			Logger.logMessage("Scheduled backup is due", Logger.LogFile.Service);
+			Logger.logMessage("Scheduled backup is due", Logger.LogFile.SERVICE);
 			startBackup(false);
 		}
 		#endregion
@@ -354,7 +356,7 @@ namespace RalraRex
 		/// </summary>
 		public void _remoteCommands_StartBackup(object sender, EventArgs e)
 		{
-			Logger.logMessage("start message received from remoting client", Logger.LogFile.Service);
+			Logger.logMessage("start message received from remoting client", Logger.LogFile.SERVICE);
 			startBackup(true);
 		}
 
@@ -433,7 +435,7 @@ namespace RalraRex
 		#region ServiceMain
 		public void ServiceMain()
 		{
-            Logger.logMessage("initializing services...", Logger.LogFile.Service);
+            Logger.logMessage("initializing services...", Logger.LogFile.SERVICE);
 
 			try
 			{
@@ -441,13 +443,13 @@ namespace RalraRex
 			}
 			catch (Exception ex)
 			{
-				Logger.logException(ex, Logger.LogFile.Service);
+				Logger.logException(ex, Logger.LogFile.SERVICE);
 			}
 
 			try
 			{
 				global::CyteRix.GlobalSettings.Settings.settingsConsumer =
-				global::CyteRix.GlobalSettings.Settings.SettingsConsumer.Service;
+				global::CyteRix.GlobalSettings.Settings.SettingsConsumer.SERVICE;
 			}
 			catch (Exception) { }
 			
@@ -465,18 +467,18 @@ namespace RalraRex
 					}
 					catch (Exception ex)
 					{
-						Logger.logException(ex, Logger.LogFile.NetworkJobQ);
+						Logger.logException(ex, Logger.LogFile.SERVICE);
 					}
 				});
 
 			}
 			catch (Exception ex)
 			{
-				Logger.logException(ex, Logger.LogFile.Service);
+				Logger.logException(ex, Logger.LogFile.SERVICE);
 			}
 
 			#region do one time updates
-			Logger.logMessage("Running onetime updates...", Logger.LogFile.Service);
+			Logger.logMessage("Running onetime updates...", Logger.LogFile.SERVICE);
 			try
 			{
 				OnceOnlyUpdates.runOnceOnlyUpdates();
@@ -490,7 +492,7 @@ namespace RalraRex
 				System.Net.ServicePointManager.DefaultConnectionLimit = 1000;
 			}
 			catch (Exception) { }
-			Logger.logMessage("computer backup service started", Logger.LogFile.Service);
+			Logger.logMessage("computer backup service started", Logger.LogFile.SERVICE);
 
 			bool quit;
 			#region init syncfolder
@@ -498,11 +500,11 @@ namespace RalraRex
 
 			try
 			{
-				SyncPath = Settings.GetSetting(Settings.SettingKey.SyncPath_Location).value;
+				SyncPath = Settings.GetSetting(Settings.SettingKey.SyncFolderPath).value;
 			}
 			catch (Exception ex)
 			{
-				Logger.logException(ex, Logger.LogFile.Service);
+				Logger.logException(ex, Logger.LogFile.SERVICE);
 			}
 
 			//this flag is set, and, if the sync folder is still empty, the index function will take care
@@ -523,7 +525,7 @@ namespace RalraRex
 					{
 						try
 						{
-							Logger.logMessage("Initializing sync folder", Logger.LogFile.Service);
+							Logger.logMessage("Initializing sync folder", Logger.LogFile.SERVICE);
 
 							//update status..
 							KVStore.SetValue(KVStore.KVKey.sync_indexer_status, "Initializing sync folder");
@@ -536,7 +538,7 @@ namespace RalraRex
 							qm.Dispose();
 
 							//start queue processors
-							Logger.logMessage("Initializing sync queue processors", Logger.LogFile.Service);
+							Logger.logMessage("Initializing sync queue processors", Logger.LogFile.SERVICE);
 
 							_upQueueProcessor = new RalraRex.Sync.UpQueueProcessor();
 							_downQueueProcessor = new RalraRex.Sync.DownQueueProcessor();
@@ -545,25 +547,25 @@ namespace RalraRex
 							_downQueueProcessor.startDownQueueProcessor();
 
 							//start fs event monitoring.
-							Logger.logMessage("Initializing sync fs monitor", Logger.LogFile.Service);
+							Logger.logMessage("Initializing sync fs monitor", Logger.LogFile.SERVICE);
 
 							_eventor = new RalraRex.Sync.FSEventListener();
 							_eventor.startListening(SyncPath);
 
 							//start the indexer
-							Logger.logMessage("initializing sync indexer", Logger.LogFile.Service);
+							Logger.logMessage("initializing sync indexer", Logger.LogFile.SERVICE);
 
 							_indexer = new RalraRex.Sync.Indexer();
 
 							_indexer.IndexerComplete += new Indexer.IndexerCompleteEvent(_indexer_IndexerComplete);
 
-							Logger.logMessage("starting sync index", Logger.LogFile.Service);
+							Logger.logMessage("starting sync index", Logger.LogFile.SERVICE);
 							startIndexing();
 
 						}
 						catch (Exception ex)
 						{
-							Logger.logException(ex, Logger.LogFile.Service);
+							Logger.logException(ex, Logger.LogFile.SERVICE);
 						}
 
 						//ensure timer is on..
@@ -580,19 +582,19 @@ namespace RalraRex
 						}
 						catch (Exception ex)
 						{
-							Logger.logException(ex, Logger.LogFile.Service);
+							Logger.logException(ex, Logger.LogFile.SERVICE);
 						}
 					});
 
 				}
 				catch(Exception ex)
 				{
-					Logger.logMessage("error initiating syncfolder: " + ex.ToString(), Logger.LogFile.Service);
+					Logger.logMessage("error initiating syncfolder: " + ex.ToString(), Logger.LogFile.SERVICE);
 				}
 			}
 			else
 			{
-				Logger.logMessage("sync folder unavailable", Logger.LogFile.Service);
+				Logger.logMessage("sync folder unavailable", Logger.LogFile.SERVICE);
 				KVStore.SetValue(KVStore.KVKey.sync_indexer_status, "Sync folder unavailable");
 			}
 			#endregion
@@ -613,7 +615,7 @@ namespace RalraRex
 			}
 			catch (Exception ex)
 			{
-				Logger.logException(ex, Logger.LogFile.Service);
+				Logger.logException(ex, Logger.LogFile.SERVICE);
 			}
 
             #region push notifications
@@ -621,7 +623,7 @@ namespace RalraRex
 			{
 				try
 				{
-					Logger.logMessage("Initializing push listener", Logger.LogFile.Service);
+					Logger.logMessage("Initializing push listener", Logger.LogFile.SERVICE);
 
 					_pushListener = new PushListener(PUSH_SUBSCRIBE_KEY);
 					(_pushListener).SyncNotifyMessageReceived += new PushListener.SyncNotifyMessageReceivedEventArgs(_pushListener_SyncNotifyMessageReceived);
@@ -631,11 +633,11 @@ namespace RalraRex
 				}
 				catch (Exception ex)
 				{
-					Logger.logException(ex, Logger.LogFile.Service);
+					Logger.logException(ex, Logger.LogFile.SERVICE);
 				}
 				// This reads the setting even when creating the listener above failed. In that
 				// case start() below throws, and the outer catch logs it.
-				string user_id = global::CyteRix.GlobalSettings.Settings.GetSetting(global::CyteRix.GlobalSettings.Settings.SettingKey.RMC_User_ID).value;
+				string user_id = global::CyteRix.GlobalSettings.Settings.GetSetting(global::CyteRix.GlobalSettings.Settings.SettingKey.UserID).value;
 
 				try
 				{
@@ -644,14 +646,14 @@ namespace RalraRex
 						bool skip_push;
 						skip_push = false;
 
-						string trial_check = global::CyteRix.GlobalSettings.Settings.GetSetting(global::CyteRix.GlobalSettings.Settings.SettingKey.RMC_Stats_AccountType).value;
+						string trial_check = global::CyteRix.GlobalSettings.Settings.GetSetting(global::CyteRix.GlobalSettings.Settings.SettingKey.SubscriptionType).value;
 						// For trial accounts the push listener starts only if syncLicenseCheck
 						// passes. In that case missed push requests are not replayed either.
 						if (trial_check.ToLower().Contains("trial"))
 						{
 							if (!RalraRex.ResourceLimits.ResourceLimits.syncLicenseCheck())
 							{
-								Logger.logMessage("skipping push", Logger.LogFile.Service);
+								Logger.logMessage("skipping push", Logger.LogFile.SERVICE);
 								skip_push = true;
 							}
 						}
@@ -668,7 +670,7 @@ namespace RalraRex
                 }
                 catch (Exception ex)
                 {
-                    Logger.logException(ex, Logger.LogFile.NetworkJobQ);
+                    Logger.logException(ex, Logger.LogFile.SERVICE);
                 }
             }
             #endregion
@@ -680,7 +682,7 @@ namespace RalraRex
 
 			doSoftwareUpdateAsync();
 
-			Logger.logMessage("setting device online", Logger.LogFile.Service);
+			Logger.logMessage("setting device online", Logger.LogFile.SERVICE);
 			setDeviceOnline();
 			// enter a loop
 			try
@@ -698,7 +700,7 @@ namespace RalraRex
 					Execute();
 				}
 			} catch (Exception ex) {
-				Logger.logException(ex, Logger.LogFile.Service);
+				Logger.logException(ex, Logger.LogFile.SERVICE);
 
 				//restart
 				OnStart(startArgs);
@@ -712,7 +714,7 @@ namespace RalraRex
 		{
 			#region 3 single instance servers
 			#region backup progress server
-			Logger.logMessage("Starting remoting services...", Logger.LogFile.Service);
+			Logger.logMessage("Starting remoting services...", Logger.LogFile.SERVICE);
 			
 			try
 			{
@@ -720,29 +722,29 @@ namespace RalraRex
 			}
 			catch (Exception ex)
 			{
-				Logger.logMessage("error starting single instance servers", Logger.LogFile.Service);
-				Logger.logException(ex, Logger.LogFile.Service);
+				Logger.logMessage("error starting single instance servers", Logger.LogFile.SERVICE);
+				Logger.logException(ex, Logger.LogFile.SERVICE);
 			}
 			#endregion
 			#endregion
 
 			#region trap remote commands
-			Logger.logMessage("Getting remoting commands...", Logger.LogFile.Service);
+			Logger.logMessage("Getting remoting commands...", Logger.LogFile.SERVICE);
 			try
 			{
 				_remoteCommands = SingleInstanceServers.commands;
 			}
 			catch (Exception ex)
 			{
-				Logger.logMessage("error getting remote command object", Logger.LogFile.Service);
-				Logger.logException(ex, Logger.LogFile.Service);
+				Logger.logMessage("error getting remote command object", Logger.LogFile.SERVICE);
+				Logger.logException(ex, Logger.LogFile.SERVICE);
 			}
 
-			Logger.logMessage("hooking command events...", Logger.LogFile.Service);
+			Logger.logMessage("hooking command events...", Logger.LogFile.SERVICE);
 			try
 			{
 				if (_remoteCommands == null) {
-					Logger.logMessage("remoteCommands object was null", Logger.LogFile.Service);
+					Logger.logMessage("remoteCommands object was null", Logger.LogFile.SERVICE);
 				}
 				_remoteCommands.StartBackup.addHandler(_remoteCommands_StartBackup);
 				_remoteCommands.StopBackup.addHandler(_remoteCommands_StopBackup);
@@ -752,8 +754,8 @@ namespace RalraRex
 			}
 			catch (Exception ex)
 			{
-				Logger.logMessage("error adding remote event handlers", Logger.LogFile.Service);
-				Logger.logException(ex, Logger.LogFile.Service);
+				Logger.logMessage("error adding remote event handlers", Logger.LogFile.SERVICE);
+				Logger.logException(ex, Logger.LogFile.SERVICE);
 			}
 			#endregion
 
@@ -777,7 +779,7 @@ namespace RalraRex
 				}
 				catch (Exception ex)
 				{
-					Logger.logException(ex, Logger.LogFile.Service);
+					Logger.logException(ex, Logger.LogFile.SERVICE);
 				}
 			}
 		}
@@ -790,7 +792,7 @@ namespace RalraRex
 			{
 				// The stamp is saved before the backup starts, so checkMissedPushRequests sees
 				// this request as handled even if the backup itself fails.
-				global::CyteRix.GlobalSettings.Settings.SetValue(global::CyteRix.GlobalSettings.Settings.SettingKey.rsm_stamp, e.timestamp.ToString());
+				global::CyteRix.GlobalSettings.Settings.SetValue(global::CyteRix.GlobalSettings.Settings.SettingKey.LastRemoteStartMessageTimeStamp, e.timestamp.ToString());
 				
 				this._taskScheduler_ScheduledBackupDue(new EventArgs());
 			}
@@ -801,8 +803,8 @@ namespace RalraRex
 		{
 			try
 			{
-				Logger.logMessage("trapped unhandled thread exception", Logger.LogFile.Service);
-				Logger.logException(e.Exception, Logger.LogFile.Service);
+				Logger.logMessage("trapped unhandled thread exception", Logger.LogFile.SERVICE);
+				Logger.logException(e.Exception, Logger.LogFile.SERVICE);
 			}
 			catch (Exception) { }
 
@@ -821,9 +823,9 @@ namespace RalraRex
 				// The repair runs only when the timestamp differs from the stored
 				// RMC_Time_RepairReq value. The same message can come from both the live push and
 				// the history check, and this filters the repeat.
-				if ( global::CyteRix.GlobalSettings.Settings.GetSetting(global::CyteRix.GlobalSettings.Settings.SettingKey.RMC_Time_RepairReq).value != e.timestamp.ToString() )
+				if ( global::CyteRix.GlobalSettings.Settings.GetSetting(global::CyteRix.GlobalSettings.Settings.SettingKey.LastRepairTimeStamp).value != e.timestamp.ToString() )
 				{
-					RalraRex.Utilities.Logger.logMessage( "RTool tstamp " + global::CyteRix.GlobalSettings.Settings.GetSetting(global::CyteRix.GlobalSettings.Settings.SettingKey.RMC_Time_RepairReq).value + " <> " + e.timestamp.ToString(), Logger.LogFile.Service_Repair);
+					RalraRex.Utilities.Logger.logMessage( "RTool tstamp " + global::CyteRix.GlobalSettings.Settings.GetSetting(global::CyteRix.GlobalSettings.Settings.SettingKey.LastRepairTimeStamp).value + " <> " + e.timestamp.ToString(), Logger.LogFile.RTOOL);
 					CyteRix.RepairTool.RepairToolDownloader.RunRepairAsync(e.repair_type, e.timestamp);
 					
 				}
@@ -833,7 +835,7 @@ namespace RalraRex
 
 		private void _pushListener_LogRequestMessageReceived(object sender, Push.LogRequestMessage e)
 		{
-			Logger.logMessage("send logs message received", Logger.LogFile.Service);
+			Logger.logMessage("send logs message received", Logger.LogFile.SERVICE);
 			sendLogsAsync(e);
 		}
 
@@ -872,7 +874,7 @@ namespace RalraRex
 				// is never started.
 				PushListener _pushListener = new PushListener(PUSH_SUBSCRIBE_KEY);
 
-				string user_id = global::CyteRix.GlobalSettings.Settings.GetSetting(global::CyteRix.GlobalSettings.Settings.SettingKey.RMC_User_ID).value;
+				string user_id = global::CyteRix.GlobalSettings.Settings.GetSetting(global::CyteRix.GlobalSettings.Settings.SettingKey.UserID).value;
 
 				//Log Req
 				LogRequestMessage recentLogRequest = _pushListener.getMostRecentLogRequest(user_id);
@@ -880,14 +882,14 @@ namespace RalraRex
 				if (recentLogRequest == null)
 				{
 					//no log requests
-					Logger.logMessage("no recent log requests", Logger.LogFile.Service);
+					Logger.logMessage("no recent log requests", Logger.LogFile.SERVICE);
 				}
 				else
 				{
-					Logger.logMessage("recent log request time: " + recentLogRequest.timestamp, Logger.LogFile.Service);
+					Logger.logMessage("recent log request time: " + recentLogRequest.timestamp, Logger.LogFile.SERVICE);
 
 					int last_Req = 0;
-					int.TryParse( global::CyteRix.GlobalSettings.Settings.GetSetting(global::CyteRix.GlobalSettings.Settings.SettingKey.rs_stamp).value, out last_Req);
+					int.TryParse( global::CyteRix.GlobalSettings.Settings.GetSetting(global::CyteRix.GlobalSettings.Settings.SettingKey.LastAutoLogTime).value, out last_Req);
 
 					// Logs are sent when no stamp is stored, when the stored value does not parse
 					// (TryParse leaves 0), or when the request is newer than the last one sent.
@@ -907,7 +909,7 @@ namespace RalraRex
 				RunRepairRequestMessage recentRepairRequest = _pushListener.getMostRecentRepairRequest(user_id);
 				if (recentRepairRequest != null)
 				{
-					Logger.logMessage("collected RTool request from push history", Logger.LogFile.Service);
+					Logger.logMessage("collected RTool request from push history", Logger.LogFile.SERVICE);
 					_pushListener_RunRepairMessageReceived(this, recentRepairRequest);
 				}
 
@@ -918,7 +920,7 @@ namespace RalraRex
 				{
 					// The stored rsm_stamp is compared with the message timestamp so that a remote
 					// start already acted on is not repeated after a restart.
-					if (global::CyteRix.GlobalSettings.Settings.GetSetting(global::CyteRix.GlobalSettings.Settings.SettingKey.rsm_stamp).value != recentRemoteStartMessage.timestamp.ToString())
+					if (global::CyteRix.GlobalSettings.Settings.GetSetting(global::CyteRix.GlobalSettings.Settings.SettingKey.LastRemoteStartMessageTimeStamp).value != recentRemoteStartMessage.timestamp.ToString())
 					{
 						_pushListener_RemoteBackupStartMessageReceived(this, recentRemoteStartMessage);
 					}
@@ -927,13 +929,13 @@ namespace RalraRex
 			}
 			catch (Exception ex)
 			{
-				Logger.logException(ex, Logger.LogFile.Service);
+				Logger.logException(ex, Logger.LogFile.SERVICE);
 			}
 		}
 
 		private void sendLogs(Object param)
 		{
-			Logger.logMessage("auto sending logs", Logger.LogFile.Service);
+			Logger.logMessage("auto sending logs", Logger.LogFile.SERVICE);
 			try
 			{
 				if (param == null)
@@ -943,14 +945,14 @@ namespace RalraRex
 				LogRequestMessage logMessage = param as LogRequestMessage;
 
 				//send logs, but ensure that the user ID from the push message matches this user ID.
-				if( global::CyteRix.GlobalSettings.Settings.GetSetting(global::CyteRix.GlobalSettings.Settings.SettingKey.RMC_User_Id).value.ToLower() == logMessage.device_id && 
+				if( global::CyteRix.GlobalSettings.Settings.GetSetting(global::CyteRix.GlobalSettings.Settings.SettingKey.UserID).value.ToLower() == logMessage.device_id && 
 					LogZip.sendLogs(logMessage)
 				  )
 				{
 					// A timestamp of 0 is stored as "1" because checkMissedPushRequests treats a
 					// stored 0 as "never sent" and would send the logs again.
-					global::CyteRix.GlobalSettings.Settings.SetValue(global::CyteRix.GlobalSettings.Settings.SettingKey.rs_stamp, logMessage.timestamp == 0 ? "1" : logMessage.timestamp.ToString() );
-					Logger.logMessage("log send success", Logger.LogFile.Service);
+					global::CyteRix.GlobalSettings.Settings.SetValue(global::CyteRix.GlobalSettings.Settings.SettingKey.LastAutoLogTime, logMessage.timestamp == 0 ? "1" : logMessage.timestamp.ToString() );
+					Logger.logMessage("log send success", Logger.LogFile.SERVICE);
 				}
 			}
 			catch (Exception) { }
@@ -964,7 +966,7 @@ namespace RalraRex
 
 		private void _pushListener_SyncNotifyMessageReceived(object sender, SyncNotifyMessage e)
 		{
-			Logger.logMessage("sync notify message received", Logger.LogFile.Service);
+			Logger.logMessage("sync notify message received", Logger.LogFile.SERVICE);
 
 			//first, determine if the message tells us that we should update our settings
 			try
@@ -974,10 +976,12 @@ namespace RalraRex
 					// An empty device_id applies the settings import to every device. Otherwise it
 					// applies only when the ID matches this one.
 					if ((string.IsNullOrEmpty(e.device_id) ||
-						e.device_id == Settings.GetSetting(global::CyteRix.GlobalSettings.Settings.SettingKey.RMC_User_Id).value))
+						e.device_id == Settings.GetSetting(global::CyteRix.GlobalSettings.Settings.SettingKey.UserID).value))
 					{
-						Logger.logMessage("sync notify message indicated get settings", Logger.LogFile.Service);
-						Settings.Import(global::CyteRix.GlobalSettings.Settings.ImportFlags.all);
+						Logger.logMessage("sync notify message indicated get settings", Logger.LogFile.SERVICE);
+						Settings.Import(global::CyteRix.GlobalSettings.Settings.ImportFlags.DEVICE_USAGE | global::CyteRix.GlobalSettings.Settings.ImportFlags.DEVICE_LICENCE |
+							global::CyteRix.GlobalSettings.Settings.ImportFlags.ACCOUNT_USAGE | global::CyteRix.GlobalSettings.Settings.ImportFlags.ACCOUNT_LICENCE |
+							global::CyteRix.GlobalSettings.Settings.ImportFlags.ACCOUNT_DETAILS | global::CyteRix.GlobalSettings.Settings.ImportFlags.EXTERNAL_DRIVES);
 					}
 				}
 			}
@@ -995,7 +999,7 @@ namespace RalraRex
 			}
 			catch (Exception ex)
 			{
-				Logger.logException(ex, Logger.LogFile.Service);
+				Logger.logException(ex, Logger.LogFile.SERVICE);
 			}
 		}
 		#endregion
@@ -1019,7 +1023,7 @@ namespace RalraRex
 			}
 			catch (Exception ex)
 			{
-				Logger.logException(ex, Logger.LogFile.Service);
+				Logger.logException(ex, Logger.LogFile.SERVICE);
 			}
 		}
 		#endregion
@@ -1047,7 +1051,7 @@ namespace RalraRex
 			}
 			catch (Exception ex)
 			{
-				Logger.logException(ex, Logger.LogFile.Sync);
+				Logger.logException(ex, Logger.LogFile.SYNC);
 			}
 		}
 		#endregion
@@ -1061,7 +1065,7 @@ namespace RalraRex
 			{
 				_backup.resumeBackup();
 				
-				Logger.logMessage("Resuming Backup: Auto Pause", Logger.LogFile.Service_BackupMeter );
+				Logger.logMessage("Resuming Backup: Auto Pause", Logger.LogFile.POWER_MANAGEMENT );
 			}
 		}
 
@@ -1071,7 +1075,7 @@ namespace RalraRex
 			{
 				_backup.pauseBackup();
 				
-				Logger.logMessage("Pausing Backup (Auto Pause)", Logger.LogFile.Service_BackupMeter );
+				Logger.logMessage("Pausing Backup (Auto Pause)", Logger.LogFile.POWER_MANAGEMENT );
 			}
 		}
 		#endregion
@@ -1079,11 +1083,11 @@ namespace RalraRex
 		#region last resort error handling
 		private void CurrentDomain_UnhandledException(object sender, UnhandledExceptionEventArgs e)
 		{
-			Logger.logMessage("unhandled exception", Logger.LogFile.Service);
+			Logger.logMessage("unhandled exception", Logger.LogFile.SERVICE);
 
 			try
 			{
-				Logger.logException(e.ExceptionObject as Exception, Logger.LogFile.Service);
+				Logger.logException(e.ExceptionObject as Exception, Logger.LogFile.SERVICE);
 			}
 			catch (Exception) { }
 			
@@ -1130,7 +1134,7 @@ namespace RalraRex
 				// Gives the aborted threads a moment to stop before the service restarts.
 				Thread.Sleep(1000);
 				
-				Logger.logMessage("recovering from unhandled exception...", Logger.LogFile.Service);
+				Logger.logMessage("recovering from unhandled exception...", Logger.LogFile.SERVICE);
 			}
             catch { }
 			
@@ -1155,7 +1159,7 @@ namespace RalraRex
 		#region user resource check timer
 		private void _userResourceTimer_Elapsed(object sender, ElapsedEventArgs e)
 		{
-			Logger.logMessage("user resource timer triggered", Logger.LogFile.Service);
+			Logger.logMessage("user resource timer triggered", Logger.LogFile.SERVICE);
 			
 			setDeviceOnline();
 			grabEssentialUserResources();
@@ -1165,8 +1169,9 @@ namespace RalraRex
 		{
 			// This imports only backup rules and user info, not all settings.
 			global::CyteRix.GlobalSettings.Settings.Import( 
-				CyteRix.GlobalSettings.Settings.ImportFlags.BackupRules |
-				CyteRix.GlobalSettings.Settings.ImportFlags.UpdateUserInfo );
+				CyteRix.GlobalSettings.Settings.ImportFlags.ACCOUNT_LICENCE | CyteRix.GlobalSettings.Settings.ImportFlags.DEVICE_LICENCE |
+				CyteRix.GlobalSettings.Settings.ImportFlags.EXTERNAL_DRIVES | CyteRix.GlobalSettings.Settings.ImportFlags.ACCOUNT_DETAILS |
+				CyteRix.GlobalSettings.Settings.ImportFlags.ACCOUNT_USAGE | CyteRix.GlobalSettings.Settings.ImportFlags.DEVICE_USAGE );
 		}
 		#endregion
 
@@ -1181,7 +1186,7 @@ namespace RalraRex
 			}
 			catch (Exception)
 			{
-				Logger.logMessage("failed to start sendDviceOnline background task", Logger.LogFile.Service);
+				Logger.logMessage("failed to start sendDviceOnline background task", Logger.LogFile.SERVICE);
 			}
 		}
 
@@ -1241,7 +1246,7 @@ namespace RalraRex
 			}
 			catch (Exception ex)
 			{
-				Logger.logException(ex, Logger.LogFile.Service);
+				Logger.logException(ex, Logger.LogFile.SERVICE);
 			}
 		}
 		private void _indexer_IndexerComplete(object sender, EventArgs e)
@@ -1252,18 +1257,18 @@ namespace RalraRex
 				// reported as up to date only after a pass ends with no such request pending.
 				if (_reIndexRequired)
 				{
-					Logger.logMessage("reindex required", Logger.LogFile.Indexer);
+					Logger.logMessage("reindex required", Logger.LogFile.INDEXER);
 					startIndexing(false);
 				}
 				else
 				{
-					Logger.logMessage("signaling indexer complete", Logger.LogFile.Indexer);
+					Logger.logMessage("signaling indexer complete", Logger.LogFile.INDEXER);
 					KVStore.SetValue(KVStore.KVKey.sync_indexer_status, "Sync folder files up to date");
 				}
 			}
 			catch (Exception ex)
 			{
-				RalraRex.Utilities.Logger.logException(ex, Logger.LogFile.Sync);
+				RalraRex.Utilities.Logger.logException(ex, Logger.LogFile.SYNC);
 			}
 		}
 		/// <summary>

@@ -13,7 +13,7 @@ namespace RalraRex
     {
         private Timer _scheduleTimer;
         private Timer _pauseResumeTimer;
-        public Backup.BackupAsync _backup;
+        public RalraRex.RemoteData.Backup.BackupAsync _backup;
         private bool manualPause = false;
 
         public delegate void ScheduledBackupDueEvent(EventArgs e);
@@ -37,7 +37,7 @@ namespace RalraRex
         }
 
         //The construcctor
-        public TaskScheduler(Backup.BackupAsync backup)
+        public TaskScheduler(RalraRex.RemoteData.Backup.BackupAsync backup)
         {
             _backup = backup;
 
@@ -58,32 +58,40 @@ namespace RalraRex
         {
             //Stop the previous one schedule
             _pauseResumeTimer.Stop();
+            try
+            {
 
             //check to see if the backup should be paused
             if (_backup != null && !_backup.isPaused && checkBackupPauseDue())
             {
-                bool.TryParse(KVStore.GetValue(KVStore.KVKey.ForcePausedManually).ToString(), out manualPause);
+                bool.TryParse(KVStore.GetValue(KVStore.KVKey.ManualPauseState).Value, out manualPause);
                 OnBackupShouldPause();
             }
 
             //check to see if the backup should be resumed
             if (_backup != null && _backup.isPaused && checkBackupShouldResume())
             {
-                bool.TryParse(KVStore.GetValue(KVStore.KVKey.ForcePausedManually).Value, out manualPause);
+                bool.TryParse(KVStore.GetValue(KVStore.KVKey.ManualPauseState).Value, out manualPause);
                 if (!manualPause)
                 {
                     OnBackupShouldResume();
                 }
             }
 
-            //Restart it on the way out
-            _pauseResumeTimer.Start();
+            }
+            finally
+            {
+                //Restart it on the way out, even after an error
+                _pauseResumeTimer.Start();
+            }
         }
 
         private void _scheduleTimer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
             //Stop the previous one schedule
             _scheduleTimer.Stop();
+            try
+            {
 
             //is the update uue
             if (checkSoftwareUpdateSchedule())
@@ -100,8 +108,12 @@ namespace RalraRex
                 OnScheduledBackupDue(new EventArgs());
             }
 
-            //Restart it on the way out
-            _scheduleTimer.Start();
+            }
+            finally
+            {
+                //Restart it on the way out, even after an error
+                _scheduleTimer.Start();
+            }
         }
 
         private bool checkBackupSchedule()
@@ -127,16 +139,16 @@ namespace RalraRex
             if (Settings.cachedSettings.BackupSpaceUsed >= Settings.cachedSettings.ResourceLimitAsBytes)
                 return false;
 
-            string bsMode = Settings.GetSetting(Settings.SettingKey.BackupSelectionMode).value.ToLower();
+            string bsMode = Settings.GetSetting(Settings.SettingKey.ScheduleType).value.ToLower();
             if (bsMode == "manual")
                 return false;
 
             bool hasNeverBackedup = true;
-            bool.TryParse(Settings.GetSetting(Settings.SettingKey.hasNeverBackedUpBefore).value, out hasNeverBackedup);
+            bool.TryParse(Settings.GetSetting(Settings.SettingKey.FirstBackupRun).value, out hasNeverBackedup);
 
             double lastDateAsDouble = 0;
             DateTime lastBackupTime = DateTime.MinValue;
-            if (double.TryParse(Settings.GetSetting(Settings.SettingKey.LastBackup).value, out lastDateAsDouble))
+            if (double.TryParse(Settings.GetSetting(Settings.SettingKey.LastBackupTimeTimestamp).value, out lastDateAsDouble))
             {
                 lastBackupTime = StackCommon.Timestamp(lastDateAsDouble);
             }
@@ -171,7 +183,7 @@ namespace RalraRex
         private bool checkSoftwareUpdateSchedule()
         {
             double updateCheckTime = 0;
-            double.TryParse(Settings.GetSetting(Settings.SettingKey.LastSoftwareUpdate).value, out updateCheckTime);
+            double.TryParse(Settings.GetSetting(Settings.SettingKey.LastSoftwareUpdateTimestamp).value, out updateCheckTime);
 
             DateTime lastCheck = StackCommon.Timestamp(updateCheckTime);
 
@@ -180,13 +192,13 @@ namespace RalraRex
             //initialize
             if (lastCheck.Year == 1970)
             {
-                Settings.SetValue(Settings.SettingKey.LastSoftwareUpdate, StackCommon.Timestamp(DateTime.UtcNow).ToString());
+                Settings.SetValue(Settings.SettingKey.LastSoftwareUpdateTimestamp, StackCommon.Timestamp(DateTime.UtcNow).ToString());
                 return false;
             }
 
             if (diff.TotalHours >= 1)
             {
-                Settings.SetValue(Settings.SettingKey.LastSoftwareUpdate, StackCommon.Timestamp(DateTime.UtcNow).ToString());
+                Settings.SetValue(Settings.SettingKey.LastSoftwareUpdateTimestamp, StackCommon.Timestamp(DateTime.UtcNow).ToString());
                 return true;
             }
 
@@ -199,7 +211,7 @@ namespace RalraRex
             if (!isDue)
             {
                 bool bPowerSource = false;
-                bool.TryParse(Settings.GetSetting(Settings.SettingKey.PauseBackupOnPowerSource).value, out bPowerSource);
+                bool.TryParse(Settings.GetSetting(Settings.SettingKey.PauseBackupOnBattery).value, out bPowerSource);
                 if (bPowerSource && SystemInfo.isRunningOnBattery())
                 {
                     isDue = true;
@@ -209,7 +221,7 @@ namespace RalraRex
             if (!isDue)
             {
                 bool bScreenSaver1 = false;
-                bool.TryParse(Settings.GetSetting(Settings.SettingKey.PauseBackupOnScreenSaver).value, out bScreenSaver1);
+                bool.TryParse(Settings.GetSetting(Settings.SettingKey.OnlyBackupWhenScreenSaverActive).value, out bScreenSaver1);
                 if (bScreenSaver1 && !SystemInfo.screenSaverIsActive())
                 {
                     isDue = true;
@@ -230,13 +242,13 @@ namespace RalraRex
             bool shouldResume = result.shouldResume || !result.pausingEnabled;
 
             bool bPowerSource = false;
-            bool.TryParse(Settings.GetSetting(Settings.SettingKey.PauseBackupOnPowerSource).value, out bPowerSource);
+            bool.TryParse(Settings.GetSetting(Settings.SettingKey.PauseBackupOnBattery).value, out bPowerSource);
             shouldResume &= (bPowerSource ? !SystemInfo.isRunningOnBattery() : true);
 
             bool bScreenSaver = false;
             bool bForceUserPause = false;
-            bool.TryParse(Settings.GetSetting(Settings.SettingKey.PauseBackupOnScreenSaver).value, out bScreenSaver);
-            bool.TryParse(KVStore.GetValue(KVStore.KVKey.ForcePaused).Value, out bForceUserPause);
+            bool.TryParse(Settings.GetSetting(Settings.SettingKey.OnlyBackupWhenScreenSaverActive).value, out bScreenSaver);
+            bool.TryParse(KVStore.GetValue(KVStore.KVKey.ScreenSaverActive).Value, out bForceUserPause);
             shouldResume &= (bScreenSaver ? bForceUserPause : true);
 
             return shouldResume;
@@ -252,7 +264,7 @@ namespace RalraRex
         {
             if (SoftwareUpdateDue != null)
             {
-                Logger.logMessage("Task scheduler fired a software update", Logger.LogFile.General);
+                Logger.logMessage("Task scheduler fired a software update", Logger.LogFile.UPDATER);
                 SoftwareUpdateDue(e);
             }
         }

@@ -133,17 +133,19 @@ namespace RalraRex.Scheduling{
 			int deltaStart = dayOfweek;
 			DateTime forwardSearcher = dt - dt.TimeOfDay;
 
-			// The loop stops at the first weekday match; the limit is an iteration count starting
-			// from the day of week, not a count of days.
+			// The loop stops at the first weekday match after the last backup, as the month-day
+			// search does; the limit is an iteration count starting from the day of week, not a
+			// count of days.
 			for ( int i = deltaStart; i < 60 && weekDayDueMatch > lastBackupDateTime; i++ ){
 				int weekDayMatch = getDayOfWeek ( forwardSearcher );
 				int nt = nthWeekDayOccurance ( forwardSearcher );
 				bool lastDayOccuranceMonth = isLastWeekDayOccuranceInMonth ( forwardSearcher );
+				DateTime candidate = new DateTime ( forwardSearcher.Year, forwardSearcher.Month, forwardSearcher.Day, startTime.Hours, startTime.Minutes, startTime.Seconds);
 				try{
 					// Rows are nth occurrence from first to fifth and columns run Monday to
 					// Sunday; a missing row or column throws and is skipped.
-					if ( weekDayStates [nt - 1] [weekDayMatch] ) {
-						weekDayDueMatch = new DateTime ( forwardSearcher.Year, forwardSearcher.Month, forwardSearcher.Day, startTime.Hours, startTime.Minutes, startTime.Seconds);
+					if ( weekDayStates [nt - 1] [weekDayMatch] && candidate > lastBackupDateTime ) {
+						weekDayDueMatch = candidate;
 						break;
 					}
 				}catch(Exception){}
@@ -152,8 +154,8 @@ namespace RalraRex.Scheduling{
 				try{
 					// Row five also means the last occurrence, so a month with only four of that
 					// weekday still matches on the fourth.
-					if ( lastDayOccuranceMonth && weekDayStates[ 4 ][ weekDayMatch ] ){
-						weekDayDueMatch = new DateTime ( forwardSearcher.Year, forwardSearcher.Month, forwardSearcher.Day, startTime.Hours, startTime.Minutes, startTime.Seconds);
+					if ( lastDayOccuranceMonth && weekDayStates[ 4 ][ weekDayMatch ] && candidate > lastBackupDateTime ){
+						weekDayDueMatch = candidate;
 						break;
 					}
 				}catch(Exception){}
