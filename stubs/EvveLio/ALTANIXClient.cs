@@ -111,6 +111,11 @@ namespace EvveLio
             });
         }
 
+        public void sendDevicePoll()
+        {
+            ServerStore.Update(s => { s.deviceLastPoll = s.Now(); });
+        }
+
         public void Dispose()
         {
         }

@@ -40,6 +40,8 @@ namespace ServerStandIn
         /// <summary>Server time at which the device first asked for its licence.</summary>
         public double deviceFirstSeen;
         public string deviceName = "";
+        /// <summary>Server time of the device's last online poll.</summary>
+        public double deviceLastPoll;
         public string deviceType = "";
         public string currency = "USD";
         public long resolvedPartnerId = 0;

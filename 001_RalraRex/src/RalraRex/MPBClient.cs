@@ -1,8 +1,10 @@
 using System;
+using System.Data.SQLite;
 using CyteRix.GlobalSettings;
 using EvveLio;
 using EvveLio.Request.RequestObjects;
 using EvveLio.Request.RequestObjects.Drive;
+using RalraRex.DatabaseV2;
 using RalraRex.Utilities;
 
 namespace RalraRex
@@ -55,6 +57,50 @@ namespace RalraRex
         public void setDeviceSettings(string deviceName, DeviceType deviceType)
         {
             _client.setDeviceSettings(deviceName, deviceType);
+        }
+
+        /// <summary>
+        /// Tells the server that this device is online.
+        /// </summary>
+        public void sendDevicePoll()
+        {
+            _client.sendDevicePoll();
+        }
+
+        private static System.Timers.Timer _cacheCleanTimer;
+
+        /// <summary>
+        /// Cleans the local cache of resumable upload addresses now and then every hour, so that
+        /// no upload resumes on an address whose time has run out.
+        /// </summary>
+        public static void startCacheCleanTimer()
+        {
+            if (_cacheCleanTimer != null)
+            {
+                return;
+            }
+            _cacheCleanTimer = new System.Timers.Timer(60 * 60 * 1000);
+            _cacheCleanTimer.Elapsed += (sender, e) => cleanCache();
+            _cacheCleanTimer.Start();
+            cleanCache();
+        }
+
+        private static void cleanCache()
+        {
+            try
+            {
+                using (DataController dc = StandardQueries.getControllerFromType(DB.resumable_upload))
+                using (SQLiteCommand command = dc.GetEmptyCommand())
+                {
+                    command.CommandText = "DELETE FROM resumable_upload WHERE urlExpires < @now";
+                    command.Parameters.AddWithValue("@now", DateTime.UtcNow.ToBinary());
+                    command.ExecuteNonQuery();
+                }
+            }
+            catch (Exception ex)
+            {
+                Logger.logException(ex, Logger.LogFile.CORE);
+            }
         }
 
         public void Dispose()

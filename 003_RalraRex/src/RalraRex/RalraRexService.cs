@@ -267,9 +267,8 @@ namespace RalraRex
 
 			const string UPDATER_NAME = "Updater.exe";
 
-			// The path is wrapped in quotes so shell execution handles spaces in the application
-			// folder.
-			string updaterPath = String.Format("\"{0}\\{1}\"",appDir,UPDATER_NAME);
+			// Shell execution takes the file as one path, spaces and all, so it is not quoted.
+			string updaterPath = Path.Combine(appDir, UPDATER_NAME);
 
 			Logger.logMessage("Starting software update...", Logger.LogFile.SERVICE);
 
