@@ -18,7 +18,7 @@ namespace EvveLio
 
         /// <summary>
         /// The licence server always refuses: the device's trial ended when it was first seen,
-        /// with no licence id.
+        /// with no licence id and so no seat on the account.
         /// </summary>
         public DeviceLicenceResponse getDeviceLicence()
         {
@@ -40,7 +40,8 @@ namespace EvveLio
                 trial_file_limit = 0,
                 trial_file_delay = 0,
                 unlimited = false,
-                primary_device = true,
+                // Without a licence the device holds no seat of the account.
+                primary_device = false,
                 expired = true
                 };
             });
