@@ -1,4 +1,3 @@
-using MPBBackupMan;
 using CyteRix.GlobalSettings;
 using System.Threading;
 using RalraRex.RemoteData.FileManagement;
