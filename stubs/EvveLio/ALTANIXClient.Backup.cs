@@ -28,7 +28,11 @@ namespace EvveLio
 
         public IEnumerable<string> getDeletedResources(string deviceId)
         {
-            return ServerStore.Update(s => s.resources.Values.Where(r => r.deleted && r.dataSet == "BACKUP").Select(r => r.id).ToList());
+            return ServerStore.Update(s =>
+            {
+                string root = s.DeviceRoot(deviceId);
+                return s.resources.Values.Where(r => r.deleted && r.dataSet == "BACKUP" && s.IsUnder(r, root)).Select(r => r.id).ToList();
+            });
         }
 
         public FileDatacheckResponse fileDataCheck(List<string> datakeys)

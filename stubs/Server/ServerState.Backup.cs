@@ -56,6 +56,20 @@ namespace ServerStandIn
             return resource;
         }
 
+        public bool IsUnder(ServerResource resource, string folderId)
+        {
+            ServerResource parent;
+            while (resource.parentId != null && resources.TryGetValue(resource.parentId, out parent))
+            {
+                if (parent.id == folderId)
+                {
+                    return true;
+                }
+                resource = parent;
+            }
+            return false;
+        }
+
         public string DeviceRoot(string deviceId)
         {
             string id;
