@@ -5,7 +5,7 @@ using Logger = RalraRex.Utilities.Logger;
 using DBUtils = RalraRex.Database.DBUtils;
 using EvveLio.Request.RequestObjects;
 using System.Threading;
-using VALVIBEXClient.Utilities;
+using RalraRex.Utilities;
 using RalraRex.DatabaseV2;
 using Settings = CyteRix.GlobalSettings;
 using System.Linq;
@@ -186,7 +186,7 @@ namespace RalraRex.Sync
         /// Picks the queue to work next by comparing the oldest mtime in each. A time of 0 stands
         /// for "nothing found", so a row whose mtime really is 0 counts as absent. The failed
         /// tables are only read when their live table is empty. Example: oldest inAction 100 and
-        /// oldest down 90 give "down". Equal non-zero times give "no queues" for this pass.
+        /// oldest down 90 give "down". Equal times give "inaction".
         /// </summary>
         private string getNextQueue()
         {
@@ -241,7 +241,7 @@ namespace RalraRex.Sync
             {
                 return "no queues";
             }
-            if (inActionNext == 0 && downNext == 0 && inActionFailedNext <= downFailedNext)
+            if (inActionNext == 0 && downNext == 0 && inActionFailedNext != 0 && (downFailedNext == 0 || inActionFailedNext <= downFailedNext))
             {
                 return "inaction";
             }
@@ -257,7 +257,7 @@ namespace RalraRex.Sync
             {
                 return "inaction";
             }
-            if (inActionNext < downNext)
+            if (inActionNext <= downNext)
             {
                 return "inaction";
             }
@@ -512,10 +512,8 @@ namespace RalraRex.Sync
                     // is. Example: stored 200 and action mtime 150 leave 200. A missing or
                     // unparsable setting reads as 0 and is overwritten.
                     double lastSuccessTime = 0; double.TryParse(Settings.Settings.GetSetting(CyteRix.GlobalSettings.Settings.SettingKey.LastSyncSuccessTime).value, out lastSuccessTime);
-                    if (lastSuccessTime > 0 && action.mtime < lastSuccessTime)
-                        return;
-
-                    Settings.Settings.SetValue(Settings.Settings.SettingKey.LastSyncSuccessTime, action.mtime.ToString());
+                    if (lastSuccessTime <= 0 || action.mtime >= lastSuccessTime)
+                        Settings.Settings.SetValue(Settings.Settings.SettingKey.LastSyncSuccessTime, action.mtime.ToString());
                 }
                 else
                 {
@@ -563,10 +561,8 @@ namespace RalraRex.Sync
                     }
 
                     double lastSuccessTime = 0; double.TryParse(Settings.Settings.GetSetting(CyteRix.GlobalSettings.Settings.SettingKey.LastSyncSuccessTime).value, out lastSuccessTime);
-                    if (lastSuccessTime > 0 && action.mtime < lastSuccessTime)
-                        return;
-
-                    Settings.Settings.SetValue(Settings.Settings.SettingKey.LastSyncSuccessTime, action.mtime.ToString());
+                    if (lastSuccessTime <= 0 || action.mtime >= lastSuccessTime)
+                        Settings.Settings.SetValue(Settings.Settings.SettingKey.LastSyncSuccessTime, action.mtime.ToString());
                 }
                 else
                 {
@@ -580,8 +576,7 @@ namespace RalraRex.Sync
 
         /// <summary>
         /// Returns NO_FILE when the resource has no local path or when any exception occurs. The
-        /// caller then downloads instead. The target is the parent folder with its trailing
-        /// backslashes trimmed, then one backslash, then the server name.
+        /// caller then downloads instead. The target is the server name in the parent folder.
         /// </summary>
         private FileManagement.FileRenameResult processFileRename(down down)
         {
@@ -598,8 +593,7 @@ namespace RalraRex.Sync
 
                 if (!String.IsNullOrEmpty(fullPath))
                 {
-                    var newPath = _fileManagement.syncPathToFileSystemPath(parentPath).TrimEnd(new Char[] { '\\' })
-                                    + "\\" + down.name;
+                    var newPath = Path.Combine(_fileManagement.syncPathToFileSystemPath(parentPath), down.name);
 
                     var oldPath = _fileManagement.syncPathToFileSystemPath(fullPath);
 
@@ -618,12 +612,10 @@ namespace RalraRex.Sync
 
         private FileManagement.FileRenameResult tryRenameFile(string oldPath, string newPath, string resourceId, string hash)
         {
-            DownQueueProcessor.ignoreRenameList.Add(newPath);
             FileManagement.FileRenameResult ret = _fileManagement.renameFileNoAPI(oldPath, newPath, hash);
             if (ret == FileManagement.FileRenameResult.SUCCESS)
             {
                 _fileManagement.insertFileNoAPI(resourceId, newPath);
-                DownQueueProcessor.ignoreRenameList.Remove(newPath); //removing this gives the queue time to catch up
             }
             return ret;
         }

@@ -120,7 +120,7 @@ namespace RalraRex.Sync
             // events raised while a file is being replaced.
             if (!File.Exists(e.FullPath))
             {
-                _queueMarshall.addOutgoingAction(EvveLio.Request.RequestObjects.ResourceType.FILE, ActionType.DELETE, e.FullPath, e.FullPath, "");
+                _queueMarshall.addOutgoingAction(ResourceType.FILE, ActionType.DELETE, e.FullPath, e.FullPath, "");
             }
         }
 
@@ -128,25 +128,25 @@ namespace RalraRex.Sync
         {
             // Renames go through the sync filter using the new file's attributes, so a rename into
             // an excluded name or attribute is not sent.
-            if (FileFilter.fileIsAllowed(e.FullPath, new SyncFilterConfiguration(), new FileInfo(e.FullPath).Attributes))
+            if (FileFilter.fileIsAllowed(e.FullPath, new SyncFilterConfiguration(), new FileInfo(e.FullPath).Attributes, new FileInfo(e.FullPath).Length))
             {
-                _queueMarshall.addOutgoingAction(EvveLio.Request.RequestObjects.ResourceType.FILE, ActionType.RENAME, e.FullPath, e.OldFullPath, "");
+                _queueMarshall.addOutgoingAction(ResourceType.FILE, ActionType.RENAME, e.FullPath, e.OldFullPath, "");
             }
         }
 
         void folderWatcher_Renamed(object sender, RenamedEventArgs e)
         {
-            _queueMarshall.addOutgoingAction(EvveLio.Request.RequestObjects.ResourceType.FOLDER, ActionType.RENAME, e.FullPath, e.OldFullPath, "");
+            _queueMarshall.addOutgoingAction(ResourceType.FOLDER, ActionType.RENAME, e.FullPath, e.OldFullPath, "");
         }
 
         void folderWatcher_Deleted(object sender, FileSystemEventArgs e)
         {
-            _queueMarshall.addOutgoingAction(EvveLio.Request.RequestObjects.ResourceType.FOLDER, ActionType.DELETE, e.FullPath, e.FullPath, "");
+            _queueMarshall.addOutgoingAction(ResourceType.FOLDER, ActionType.DELETE, e.FullPath, e.FullPath, "");
         }
 
         void folderWatcher_Created(object sender, FileSystemEventArgs e)
         {
-            _queueMarshall.addOutgoingAction(EvveLio.Request.RequestObjects.ResourceType.FOLDER, ActionType.MAKE_DIR, e.FullPath, e.FullPath, "");
+            _queueMarshall.addOutgoingAction(ResourceType.FOLDER, ActionType.MAKE_DIR, e.FullPath, e.FullPath, "");
         }
 
 

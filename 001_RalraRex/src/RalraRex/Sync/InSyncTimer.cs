@@ -81,7 +81,7 @@ namespace RalraRex.Sync
             startInSync();
             getSyncChangesDone.WaitOne();
             // A missing or non-numeric setting parses as 0 and is raised to the 1000 ms minimum.
-            int.TryParse(GlobalSettings.Settings.GetSetting(GlobalSettings.Settings.SettingKey.SyncRetryDelay).value, out _syncRetryDelay);
+            int.TryParse(CyteRix.GlobalSettings.Settings.GetSetting(CyteRix.GlobalSettings.Settings.SettingKey.SyncRetryDelay).value, out _syncRetryDelay);
             if (_syncRetryDelay < 1000)
             {
                 _syncRetryDelay = 1000;

@@ -10,7 +10,6 @@ using RalraRex.ResourceLimits;
 using RalraRex.DatabaseV2;
 using RalraRex.InterApp.Remoting.Global.Data;
 using EvveLio.Request.RequestObjects;
-using MPCBClient.Utilities;
 using RalraRex.InterApp.Remoting.ClientServer;
 using RalraRex.InterApp.Remoting.RemotedObjects;
 using MPCBClient.Data.SessionData;
