@@ -6,6 +6,7 @@ using System.Threading;
 using CyteRix.GlobalSettings;
 using CyteRix.Sync;
 using RalraRex.DatabaseV2;
+using RalraRex.RemoteData.FileManagement;
 using RalraRex.Sync;
 using ServerStandIn;
 using Xunit;
@@ -126,13 +127,22 @@ namespace RalraRex.Tests
         }
 
         [Fact]
-        public void IndexerQueuesAFileCopiedInWhileNothingWatched()
+        public void IndexerSendsWhatChangedWhileNothingWatched()
         {
-            string file = local("copied.txt", "c");
+            string gone = local("gone.txt", "g");
+            string id;
+            using (FileManagement files = new FileManagement(EvveLio.Request.RequestObjects.DataSet.SYNC))
+            {
+                Assert.True(files.createFile(gone, out id));
+            }
+            File.Delete(gone);
+            local("copied.txt", "c");
+            up = new UpQueueProcessor();
+            up.startUpQueueProcessor();
             Indexer indexer = new Indexer();
             indexer.startIndexing();
 
-            Assert.True(until(() => rows("up", "filePath = '" + file + "'") == 1));
+            Assert.True(until(() => server() == "copied.txt", 40));
             indexer.abortIndexing();
         }
 
