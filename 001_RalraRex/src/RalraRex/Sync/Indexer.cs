@@ -187,8 +187,8 @@ namespace RalraRex.Sync
                     while (_queueMarshall.indexerShouldWait())
                         Thread.Sleep(10000);
                     string resourceId = _fileManagement.getResourceIdByPath(subFolder);
-                    // A folder still there with no resource id in the cache is treated as new and queued for
-                    // creation before its children are scanned.
+                    // A folder still there with no resource id in the cache is treated as new and
+                    // queued for creation before its children are scanned.
                     if (String.IsNullOrEmpty(resourceId) && Directory.Exists(subFolder))
                     {
                         _queueMarshall.addOutgoingAction(ResourceType.FOLDER, ActionType.MAKE_DIR, subFolder, "", "");
