@@ -114,14 +114,14 @@ namespace RalraRex.InterApp.Remoting
             clientChannelProperties["tokenImpersonationLevel"] = TokenImpersonationLevel.Impersonation;
             clientChannelProperties["connectionTimeout"] = 2000;
 
-            BinaryClientFormatterSinkProvider clientProvider = new BinaryClientFormatterSinkProvider(clientChannelProperties, null);
+            BinaryClientFormatterSinkProvider clientProvider = new BinaryClientFormatterSinkProvider();
             BinaryServerFormatterSinkProvider serverProvider = new BinaryServerFormatterSinkProvider();
             serverProvider.TypeFilterLevel = TypeFilterLevel.Full;
 
             try
             {
                 channel = new IpcChannel(clientChannelProperties, clientProvider, serverProvider);
-                channel.IsSecured = true;
+                IPCServer.secure(channel);
                 ChannelServices.RegisterChannel(channel, false);
             }
             catch (RemotingException e)

@@ -39,13 +39,13 @@ namespace RalraRex.InterApp.Remoting
 
 
             BinaryClientFormatterSinkProvider clientProvider = new BinaryClientFormatterSinkProvider();
-            BinaryServerFormatterSinkProvider serverProvider = new BinaryServerFormatterSinkProvider(serverChannelProperties, null);
+            BinaryServerFormatterSinkProvider serverProvider = new BinaryServerFormatterSinkProvider();
             serverProvider.TypeFilterLevel = TypeFilterLevel.Full;
 
             try
             {
                 channel = new IpcChannel(serverChannelProperties, clientProvider, serverProvider);
-                channel.IsSecured = true;
+                secure(channel);
                 ChannelServices.RegisterChannel(channel, false);
             }
             catch (RemotingException e)
@@ -112,6 +112,26 @@ namespace RalraRex.InterApp.Remoting
                 // if we got here the remote object must be valid
                 break;
             }
+        }
+
+        /// <summary>
+        /// Mono's IpcChannel has no IsSecured: the missing member fails when this method is
+        /// compiled, which is at its call, and is ignored there.
+        /// </summary>
+        internal static void secure(IpcChannel channel)
+        {
+            try
+            {
+                setSecured(channel);
+            }
+            catch (MissingMethodException)
+            {
+            }
+        }
+
+        private static void setSecured(IpcChannel channel)
+        {
+            channel.IsSecured = true;
         }
 
         public void Disconnect()

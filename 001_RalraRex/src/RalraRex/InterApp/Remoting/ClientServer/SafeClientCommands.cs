@@ -43,6 +43,16 @@ namespace RalraRex.InterApp.Remoting.ClientServer
 			{
 				if (cholder != null)
 				{
+					// The client side starts here, where it is first needed; its connection is
+					// made on another thread within this thread's 100 ms.
+					if (SingleInstanceClients.commands == null)
+					{
+						SingleInstanceClients.connectClients();
+					}
+					while (SingleInstanceClients.commands.remoteObject == null)
+					{
+						Thread.Sleep(10);
+					}
 					cholder.obj = (RemoteCommands)SingleInstanceClients.commands.remoteObject.remotedObject;
 				}
 			}

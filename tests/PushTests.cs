@@ -1,0 +1,88 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading;
+using CyteRix.GlobalSettings;
+using CyteRix.RepairTool;
+using RalraRex.Push;
+using RalraRex.Utilities;
+using ServerStandIn;
+using Xunit;
+
+namespace RalraRex.Tests
+{
+    /// <summary>
+    /// Push messages are published as the README says: one JSON line appended to the user's
+    /// channel in the server stand-in's folder.
+    /// </summary>
+    public class PushTests
+    {
+        const string Key = "YOUR-PUSH-SUBSCRIBE-KEY";
+        readonly string channel = Guid.NewGuid().ToString("N");
+
+        public PushTests()
+        {
+            Environment.SetEnvironmentVariable("RALRAREX_SERVER_DIR", Path.Combine(Path.GetTempPath(), "srv-" + Guid.NewGuid().ToString("N")));
+        }
+
+        void publish(string type, string data)
+        {
+            string dir = Directory.CreateDirectory(Path.Combine(ServerStore.Dir, "push")).FullName;
+            File.AppendAllText(Path.Combine(dir, channel + ".jsonl"), "{\"push_type\":\"" + type + "\",\"data\":" + data + "}\n");
+        }
+
+        static void waitFor(Func<bool> done)
+        {
+            for (int i = 0; i < 100 && !done(); i++) Thread.Sleep(100);
+        }
+
+        [Fact]
+        public void PublishedMessagesReachTheirEventsForTheTypesListenedTo()
+        {
+            var listener = new PushListener(Key);
+            var seen = new List<string>();
+            listener.SyncNotifyMessageReceived += (s, e) => seen.Add("sync " + e.sync + " " + e.settings);
+            listener.RemoteBackupStartMessageReceived += (s, e) => seen.Add("start " + e.timestamp);
+            listener.LogRequestMessageReceived += (s, e) => seen.Add("log");
+            listener.start(channel, PushType.sync_notify | PushType.initiate_backup);
+            Thread.Sleep(1000);
+
+            publish("sync_notify", "{\"sync\":true,\"settings\":false}");
+            publish("log_request", "{\"timestamp\":5}");
+            publish("initiate_backup", "{\"timestamp\":7}");
+            waitFor(() => seen.Count >= 2);
+            listener.stop();
+
+            Assert.Equal(new[] { "sync True False", "start 7" }, seen);
+        }
+
+        [Fact]
+        public void HistoryReplayFindsTheNewestRequestOfEachType()
+        {
+            publish("log_request", "{\"timestamp\":1,\"log_bucket\":\"old\"}");
+            publish("run_repair_request", "{\"timestamp\":2,\"repair_type\":\"index\"}");
+            publish("log_request", "{\"timestamp\":3,\"log_bucket\":\"new\"}");
+            publish("initiate_backup", "{\"timestamp\":4}");
+            publish("log_request", "\"unreadable\"");
+
+            var listener = new PushListener(Key);
+
+            Assert.Equal("new", listener.getMostRecentLogRequest(channel).log_bucket);
+            Assert.Equal("index", listener.getMostRecentRepairRequest(channel).repair_type);
+            Assert.Equal(4, listener.getMostRecentRemoteStartMessage(channel).timestamp);
+        }
+
+        [Fact]
+        public void RepairRequestRunsTheServersToolAndStoresItsTimestamp()
+        {
+            string toolLog = Path.Combine(SystemInfo.getRepairToolPath(), "RepairTool.log");
+            File.Delete(toolLog);
+
+            RepairToolDownloader.RunRepairAsync("index", 1234);
+            waitFor(() => File.Exists(toolLog));
+
+            Assert.Equal("1234", Settings.GetSetting(Settings.SettingKey.LastRepairTimeStamp).value);
+            Assert.EndsWith("repair index", File.ReadAllText(toolLog).Trim());
+        }
+    }
+}
