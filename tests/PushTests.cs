@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using CyteRix.GlobalSettings;
 using CyteRix.RepairTool;
+using Ionic.Zip;
 using RalraRex.Push;
 using RalraRex.Utilities;
 using ServerStandIn;
@@ -70,6 +72,23 @@ namespace RalraRex.Tests
             Assert.Equal("new", listener.getMostRecentLogRequest(channel).log_bucket);
             Assert.Equal("index", listener.getMostRecentRepairRequest(channel).repair_type);
             Assert.Equal(4, listener.getMostRecentRemoteStartMessage(channel).timestamp);
+        }
+
+        [Fact]
+        public void LogRequestLeavesAZipOfTheLogsInTheServersFolder()
+        {
+            Settings.SetValue(Settings.SettingKey.UserID, "u1");
+            Settings.SetValue(Settings.SettingKey.ComputerSourceID, "pc1");
+            Logger.logMessage("before the log request", Logger.LogFile.PUSH);
+
+            Assert.True(LogZip.sendLogs(new LogRequestMessage { device_id = "u1", log_bucket = "logs", timestamp = 5 }));
+
+            string zip = Directory.GetFiles(Path.Combine(ServerStore.Dir, "logs", "logs", "u1", "pc1")).Single();
+            using (ZipFile logs = ZipFile.Read(zip))
+            {
+                Assert.Contains("PUSH.log", logs.EntryFileNames);
+                Assert.Contains("DEBUG_INFO.log", logs.EntryFileNames);
+            }
         }
 
         [Fact]

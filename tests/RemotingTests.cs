@@ -5,6 +5,8 @@ using System.IO;
 using System.Threading;
 using RalraRex.InterApp.Remoting.ClientServer;
 using RalraRex.InterApp.Remoting.RemotedObjects;
+using RalraRex.RemoteData.Backup;
+using CyteRix.RemoteData.Backup;
 using Xunit;
 
 namespace RalraRex.Tests
@@ -20,7 +22,14 @@ namespace RalraRex.Tests
         {
             public List<string> seen = new List<string>();
             public void record(string name) { lock (seen) seen.Add(name); Console.WriteLine("handled " + name); }
-            public void onStart(object s, EventArgs e) { record("StartBackup"); SingleInstanceServers.commands.signalLicenseError(); }
+            /// <summary>What the service's startBackup does: the run stops at the licence check.</summary>
+            public void onStart(object s, EventArgs e)
+            {
+                record("StartBackup");
+                BackupAsync backup = new BackupAsync(new RemotingBackupProgressReporter(), SingleInstanceServers.backupProgress);
+                if (backup.runBackup(false) == RunBackupReturnCode.LICENCE_ERROR)
+                    SingleInstanceServers.commands.signalLicenseError();
+            }
             public void onStop(object s, EventArgs e) { record("StopBackup"); }
             public void onPause(object s, EventArgs e) { record("PauseBackup"); }
             public void onResume(object s, EventArgs e) { record("ResumeBackup"); }
@@ -41,7 +50,9 @@ namespace RalraRex.Tests
             commands.ClientChangedPerformanceSettings.addHandler(service.onPerformance);
             SingleInstanceServers.backupProgress.incrementTotalFiles(3);
             SingleInstanceServers.backupProgress.incrementBytesTotal(4096);
-            commands.backupState = RemoteCommands.BackupState.PAUSED;
+            BackupAsync paused = new BackupAsync(null, SingleInstanceServers.backupProgress);
+            paused.BackupPaused += (s, e) => service.record("BackupPaused");
+            new RemotingBackupProgressReporter().signalBackupPaused(paused);
             Console.WriteLine("ready");
             Console.In.ReadLine();
         }
@@ -55,7 +66,8 @@ namespace RalraRex.Tests
             psi.EnvironmentVariables["MONO_PATH"] = dir;
             using (Process service = Process.Start(psi))
             {
-                Assert.Equal("ready", service.StandardOutput.ReadLine());
+                string handled = "", line;
+                while ((line = service.StandardOutput.ReadLine()) != null && line != "ready") handled += line + "\n";
 
                 Assert.Equal(RemoteCommands.BackupState.PAUSED, SafeClientCommands.getBackupState());
                 RemoteCommands commands = (RemoteCommands)SingleInstanceClients.commands.remoteObject.remotedObject;
@@ -68,11 +80,11 @@ namespace RalraRex.Tests
                     Assert.True(SafeClientCommands.runSafeCommand(command));
                 }
                 service.StandardInput.Close();
-                string handled = service.StandardOutput.ReadToEnd();
+                handled += service.StandardOutput.ReadToEnd();
                 service.WaitForExit();
 
                 Assert.Equal(new[] { "LicenseError" }, client.seen);
-                Assert.Equal("handled StartBackup\nhandled StopBackup\nhandled PauseBackup\nhandled ResumeBackup\nhandled ClientChangedPerformanceSettings", handled.Trim());
+                Assert.Equal("handled BackupPaused\nhandled StartBackup\nhandled StopBackup\nhandled PauseBackup\nhandled ResumeBackup\nhandled ClientChangedPerformanceSettings", handled.Trim());
             }
         }
     }
