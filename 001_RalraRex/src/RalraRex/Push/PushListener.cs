@@ -93,7 +93,7 @@ namespace RalraRex.Push
         /// </summary>
         public RunRepairRequestMessage getMostRecentRepairRequest(string chnl)
         {
-            Logger.logMessage("Checking log request history", Logger.LogFile.PUSH);
+            Logger.logMessage("Checking repair request history", Logger.LogFile.PUSH);
             List<PushedObject> list = new List<PushedObject>();
             if (historyCache.Count > 0)
             {

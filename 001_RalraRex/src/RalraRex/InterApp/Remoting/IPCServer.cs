@@ -53,7 +53,7 @@ namespace RalraRex.InterApp.Remoting
                 Logger.logMessage("error registering ipc channel", Logger.LogFile.REMOTING);
                 Logger.logException(e, Logger.LogFile.REMOTING);
                 // getting existing channel
-                Logger.logMessage("getting existing channel " + serverChannelProperties["name"], Logger.LogFile.SETTINGS);
+                Logger.logMessage("getting existing channel " + serverChannelProperties["name"], Logger.LogFile.REMOTING);
                 try
                 {
                     channel = (IpcChannel)ChannelServices.GetChannel(serverChannelProperties["name"].ToString());

@@ -110,7 +110,7 @@ namespace RalraRex.InterApp.Remoting.ClientServer
 				}
 				catch (Exception ex2)
 				{
-					Logger.logMessage("exception while starting backup progress server", Logger.LogFile.REMOTING);
+					Logger.logMessage("exception while starting commands server", Logger.LogFile.REMOTING);
 					Logger.logException(ex2, Logger.LogFile.REMOTING);
 				}
 			}
