@@ -115,8 +115,8 @@ namespace RalraRex.InterApp.Remoting
         }
 
         /// <summary>
-        /// Mono's IpcChannel has no IsSecured: the missing member fails when this method is
-        /// compiled, which is at its call, and is ignored there.
+        /// Mono's IpcChannel has no IsSecured: setSecured then fails as it is compiled, which is at
+        /// its call here, and the channel stays as it is.
         /// </summary>
         internal static void secure(IpcChannel channel)
         {
