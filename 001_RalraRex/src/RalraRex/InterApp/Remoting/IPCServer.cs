@@ -39,13 +39,13 @@ namespace RalraRex.InterApp.Remoting
 
 
             BinaryClientFormatterSinkProvider clientProvider = new BinaryClientFormatterSinkProvider();
-            BinaryServerFormatterSinkProvider serverProvider = new BinaryServerFormatterSinkProvider(serverChannelProperties, null);
+            BinaryServerFormatterSinkProvider serverProvider = new BinaryServerFormatterSinkProvider();
             serverProvider.TypeFilterLevel = TypeFilterLevel.Full;
 
             try
             {
                 channel = new IpcChannel(serverChannelProperties, clientProvider, serverProvider);
-                channel.IsSecured = true;
+                secure(channel);
                 ChannelServices.RegisterChannel(channel, false);
             }
             catch (RemotingException e)
@@ -53,7 +53,7 @@ namespace RalraRex.InterApp.Remoting
                 Logger.logMessage("error registering ipc channel", Logger.LogFile.REMOTING);
                 Logger.logException(e, Logger.LogFile.REMOTING);
                 // getting existing channel
-                Logger.logMessage("getting existing channel " + serverChannelProperties["name"], Logger.LogFile.SETTINGS);
+                Logger.logMessage("getting existing channel " + serverChannelProperties["name"], Logger.LogFile.REMOTING);
                 try
                 {
                     channel = (IpcChannel)ChannelServices.GetChannel(serverChannelProperties["name"].ToString());
@@ -112,6 +112,26 @@ namespace RalraRex.InterApp.Remoting
                 // if we got here the remote object must be valid
                 break;
             }
+        }
+
+        /// <summary>
+        /// Mono's IpcChannel has no IsSecured: setSecured then fails as it is compiled, which is at
+        /// its call here, and the channel stays as it is.
+        /// </summary>
+        internal static void secure(IpcChannel channel)
+        {
+            try
+            {
+                setSecured(channel);
+            }
+            catch (MissingMethodException)
+            {
+            }
+        }
+
+        private static void setSecured(IpcChannel channel)
+        {
+            channel.IsSecured = true;
         }
 
         public void Disconnect()
