@@ -55,6 +55,7 @@ namespace RalraRex.Tests
         public void Dispose()
         {
             Directory.Delete(source, true);
+            Directory.Delete(ServerStore.Dir, true);
         }
 
         string write(string name, int size)

@@ -1630,7 +1630,7 @@ namespace CyteRix.RemoteData.Backup
                         storeFiles(storeItems, client, parameters.completeHandler);
                     }
                 }
-                Logger.logMessage(parameters.completeHandler.GetType().Name + " queue finished processing", Logger.LogFile.BACKUP);
+                Logger.logMessage(parameters.id + " queue finished processing", Logger.LogFile.BACKUP);
                 // Completion is signalled only after the storeNewFiles thread exits, whatever the
                 // reason.
                 if (parameters.responsibleForBackupComplete)
