@@ -205,7 +205,7 @@ namespace RalraRex
 				string pendingLabelText = string.Format("{0:N0} ({1})",
 				                                         _backupProgress.totalFiles - filesComplete,
 				                                         Converters.autoConvertBytes(_backupProgress.realTimeTotalBytesPending));
-                Controls.SkinV2.ProgressBar.ColorThemeType totalProgressBarType = queueingComplete ? Controls.SkinV2.ProgressBar.ColorThemeType.GREEN : Controls.SkinV2.ProgressBar.ColorThemeType.SILVER;
+                RalraRex.Controls.SkinV2.ProgressBar.ColorThemeType totalProgressBarType = queueingComplete ? RalraRex.Controls.SkinV2.ProgressBar.ColorThemeType.GREEN : RalraRex.Controls.SkinV2.ProgressBar.ColorThemeType.SILVER;
 
                 float totalProgressSubBarValue = this._backupProgress.totalUploadPercent; 
 

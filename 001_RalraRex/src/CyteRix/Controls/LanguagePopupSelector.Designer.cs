@@ -79,7 +79,7 @@ namespace CyteRix.Controls
             // 
             // imageList
             // 
-            this.imageList.ImageStream = ((System.Windows.Forms.ImageListStreamer)(resources.GetObject("imageList.ImageStream")));
+            global::CyteRix.Properties.Resources.addBlankImages(this.imageList, 247);
             this.imageList.TransparentColor = System.Drawing.Color.Transparent;
             this.imageList.Images.SetKeyName(0, "ad.png");
             this.imageList.Images.SetKeyName(1, "ae.png");

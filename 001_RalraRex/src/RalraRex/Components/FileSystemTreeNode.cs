@@ -100,7 +100,7 @@ namespace RalraRex.Components
         {
             foreach (Folder folder in subFolders)
             {
-                string newPath = folder.path.Substring(folder.path.LastIndexOf("\\") + 1, folder.path.Length - folder.path.LastIndexOf("\\") - 1);
+                string newPath = folder.path.Substring(folder.path.LastIndexOf(System.IO.Path.DirectorySeparatorChar) + 1, folder.path.Length - folder.path.LastIndexOf(System.IO.Path.DirectorySeparatorChar) - 1);
                 if (newPath.StartsWith("$")) { continue; }
 
                 TreeNode childnode = node.Nodes.Add(newPath);

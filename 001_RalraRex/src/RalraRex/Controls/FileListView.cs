@@ -13,8 +13,7 @@ using RalraRex.Models;
 using RalraRex.Components;
 using BlackFox.Win32;
 using CyteRix.Models;
-using MBFS = MBFileSieveClient;
-using MBFileSieveClient;
+using CyteRix.Models.FileBrowser;
 using RalraRex.RemoteData.FileManagement;
 
 namespace RalraRex.Controls
@@ -158,8 +157,8 @@ namespace RalraRex.Controls
             }
             #endregion
             //Retrieve file size property
-            string fileAttributes = IEFunc.getFileAttributes(fileName);
-            string fileSize = IEFunc.getFileSize(fileName);
+            System.IO.FileAttributes fileAttributes = IEFunc.getFileAttributes(fileName);
+            long fileSize = IEFunc.getFileSize(fileName);
             
             // State is keyed by full path. The item is only tracked here, not added to Items until
             // refreshList.

@@ -251,7 +251,7 @@ namespace RalraRex.Controls
             // 
             // imageList
             // 
-            this.imageList.ImageStream = ((System.Windows.Forms.ImageListStreamer)(resources.GetObject("imageList.ImageStream")));
+            global::CyteRix.Properties.Resources.addBlankImages(this.imageList, 8);
             this.imageList.TransparentColor = System.Drawing.Color.Transparent;
             this.imageList.Images.SetKeyName(0, "folder");
             this.imageList.Images.SetKeyName(1, "disk");
@@ -264,7 +264,7 @@ namespace RalraRex.Controls
             // 
             // stateImageList
             // 
-            this.stateImageList.ImageStream = ((System.Windows.Forms.ImageListStreamer)(resources.GetObject("stateImageList.ImageStream")));
+            global::CyteRix.Properties.Resources.addStateImages(this.stateImageList);
             this.stateImageList.TransparentColor = System.Drawing.Color.Transparent;
             this.stateImageList.Images.SetKeyName(0, "Unchecked");
             this.stateImageList.Images.SetKeyName(1, "Checked");
@@ -335,7 +335,7 @@ namespace RalraRex.Controls
             this.CausesValidation = false;
             this.CheckBoxes = true;
             this.Dock = System.Windows.Forms.DockStyle.Fill;
-            this.DrawMode = System.Windows.Forms.TreeViewDrawMode.OwnerDrawAll;
+            this.DrawMode = System.Windows.Forms.TreeViewDrawMode.Normal;
             this.FullRowSelect = true;
             this.HideSelection = false;
             this.ImageKey = "folder";
@@ -572,6 +572,10 @@ namespace RalraRex.Controls
                     try
                     {
                         Graphics g = this.CreateGraphics();
+                        // The Normal draw mode (Mono draws no check boxes when owner-drawn) raises
+                        // no OnDrawNode, so the visible part-ticked nodes are queued here.
+                        for (TreeNode node = TopNode; node != null && node.Bounds.Top < ClientSize.Height; node = node.NextVisibleNode)
+                            if (node.StateImageIndex == 1) _intermediateNodes.Add(node);
                         foreach (TreeNode node in _intermediateNodes)
                         {
                             g.DrawImage(_intermediateImage, GetCheckRect(node).Location);

@@ -13,8 +13,6 @@ using RalraRex.Models;
 using RalraRex.Components;
 using BlackFox.Win32;
 using CyteRix.Models;
-using MBFS=MBFileSieveClient;
-using MBFSOperator = MBFileSieveClient.MBFileSieveClientOperator;
 
 namespace RalraRex.Controls
 {

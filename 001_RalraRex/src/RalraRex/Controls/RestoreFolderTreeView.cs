@@ -17,8 +17,8 @@ namespace RalraRex.Controls
 {
     /// <summary>
     /// Folder tree whose check marks mirror the shared state store. StateImageIndex carries the
-    /// mark (0 Unchecked, 1 Checked, 2 Intermediate, as keyed in stateImageList), and assignState
-    /// keeps the native Checked flag in step with it.
+    /// mark as a CheckState (0 CHECKED, 1 INTERMEDIATE, 2 UNCHECKED), and assignState keeps the
+    /// native Checked flag in step with it.
     /// </summary>
     public class RestoreFolderTreeView : TreeView
     {
@@ -88,7 +88,7 @@ namespace RalraRex.Controls
             // 
             // imageList
             // 
-            this.imageList.ImageStream = ((System.Windows.Forms.ImageListStreamer)(resources.GetObject("imageList.ImageStream")));
+            global::CyteRix.Properties.Resources.addBlankImages(this.imageList, 6);
             this.imageList.TransparentColor = System.Drawing.Color.Transparent;
             this.imageList.Images.SetKeyName(0, "folder");
             this.imageList.Images.SetKeyName(1, "disk");
@@ -99,7 +99,7 @@ namespace RalraRex.Controls
             // 
             // stateImageList
             // 
-            this.stateImageList.ImageStream = ((System.Windows.Forms.ImageListStreamer)(resources.GetObject("stateImageList.ImageStream")));
+            global::CyteRix.Properties.Resources.addStateImages(this.stateImageList);
             this.stateImageList.TransparentColor = System.Drawing.Color.Transparent;
             this.stateImageList.Images.SetKeyName(0, "Unchecked");
             this.stateImageList.Images.SetKeyName(1, "Checked");
@@ -111,7 +111,7 @@ namespace RalraRex.Controls
             this.CausesValidation = false;
             this.CheckBoxes = true;
             this.Dock = System.Windows.Forms.DockStyle.Fill;
-            this.DrawMode = System.Windows.Forms.TreeViewDrawMode.OwnerDrawAll;
+            this.DrawMode = System.Windows.Forms.TreeViewDrawMode.Normal;
             this.FullRowSelect = true;
             this.HideSelection = false;
             this.ImageKey = "folder";
@@ -369,6 +369,10 @@ namespace RalraRex.Controls
             {
                 //--Draw the item in its client space
                 Graphics g = this.CreateGraphics();
+                // The Normal draw mode (Mono draws no check boxes when owner-drawn) raises no
+                // OnDrawNode, so the visible part-ticked nodes are queued here.
+                for (TreeNode node = TopNode; node != null && node.Bounds.Top < ClientSize.Height; node = node.NextVisibleNode)
+                    if (node.StateImageIndex == 1) _intermediateNodes.Add(node);
                 // 0xF is WM_PAINT. The queue is drawn after the base has painted so the image sits
                 // on top; clearing it means each paint draws only nodes queued in that pass.
                 foreach (TreeNode node in _intermediateNodes)

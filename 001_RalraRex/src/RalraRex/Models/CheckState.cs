@@ -5,7 +5,7 @@ namespace RalraRex.Models
     /// </summary>
     public enum CheckState
     {
-        UNCHECKED, CHECKED, INTERMEDIATE
+        CHECKED, INTERMEDIATE, UNCHECKED
     }
 
     /// <summary>

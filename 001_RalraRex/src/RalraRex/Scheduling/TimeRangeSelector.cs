@@ -20,8 +20,7 @@ namespace RalraRex.Scheduling
         /// to it to make a picker value, so only the time part matters; for example, 14:30 becomes
         /// dateFix plus 14h30m.
         /// </summary>
-        private readonly DateTime dateFix =
-            DateTime.Now.ToLocalTime() - DateTime.Now.ToLocalTime().TimeOfDay;
+        private readonly DateTime dateFix = DateTime.Today;
 
         /// <summary>
         /// Fires when any changes occur in the selection / checkbox state

@@ -50,22 +50,20 @@ namespace RalraRex.Win32
 
             // make sure we can properly pass the flags and everything to ShellAPI...
             SHFILEINFO shinfo = new SHFILEINFO();
-            SHGetFileInfo(file, 0, ref shinfo, (uint)Marshal.SizeOf(shinfo),
-                SHGFI_ICON | flags);
-
             try
             {
+                SHGetFileInfo(file, 0, ref shinfo, (uint)Marshal.SizeOf(shinfo),
+                    SHGFI_ICON | flags);
                 // initialize the icon variable with the icon we got from ShellAPI,
                 // clone it as the handle is destroyed below
                 ico = (Icon)Icon.FromHandle(shinfo.hIcon).Clone();
+                // ...dispose resources used by ShellAPI
+                DestroyIcon(shinfo.hIcon);
             }
             catch (Exception e)
             {
                 Debug.Write(e.ToString());
             }
-
-            // ...dispose resources used by ShellAPI
-            DestroyIcon(shinfo.hIcon);
 
             // if we were able to get an icon from ShellAPI...
             if (ico != null)

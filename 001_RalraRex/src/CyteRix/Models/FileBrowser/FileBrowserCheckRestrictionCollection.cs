@@ -12,15 +12,14 @@ namespace CyteRix.Models.FileBrowser
         public event EventHandler CheckRestrictionChanged;
 
         /// <summary>
-        /// Disposes each restriction and then subscribes to its settings-changed event. Nothing
-        /// subscribes before Dispose, so CheckRestrictionChanged is not raised before then.
+        /// Disposes each restriction and stops listening to its settings-changed event.
         /// </summary>
         public void Dispose()
         {
             foreach (var restriction in this)
             {
                 restriction.Dispose();
-                restriction.RestrictionSettingsChanged += new EventHandler(restriction_RestrictionSettingsChanged);
+                restriction.RestrictionSettingsChanged -= new EventHandler(restriction_RestrictionSettingsChanged);
             }
         }
 
