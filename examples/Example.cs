@@ -46,6 +46,7 @@ namespace RalraRex.Example
         private readonly RestoreFolderTreeView restoreTree = new RestoreFolderTreeView();
         private readonly RestoreFileListView restoreFiles = new RestoreFileListView { Dock = DockStyle.Fill };
         private readonly AutoHeightLabel status = new AutoHeightLabel { Dock = DockStyle.Bottom };
+        private readonly System.Collections.Generic.Dictionary<TreeNode, string> restoreDirs = new System.Collections.Generic.Dictionary<TreeNode, string>();
 
         public ExampleForm()
         {
@@ -121,10 +122,11 @@ namespace RalraRex.Example
             files.refreshList();
         }
 
-        private static void addRestoreFolder(TreeNodeCollection parent, string path, int depth)
+        private void addRestoreFolder(TreeNodeCollection parent, string path, int depth)
         {
             TreeNode node = parent.Add(Path.GetFileName(path));
             node.Tag = new FolderDetail();
+            restoreDirs[node] = path;
             if (depth == 0) return;
             try
             {
@@ -141,13 +143,13 @@ namespace RalraRex.Example
         private void listRestoreFiles(TreeNode node)
         {
             restoreFiles.clearList();
-            string nodePath = node.FullPath.Substring(restoreTree.Nodes[0].Text.Length);
-            string dir = Path.Combine(Path.GetDirectoryName(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile)), nodePath.Replace('\\', '/').TrimStart('/'));
-            if (!Directory.Exists(dir)) return;
+            string dir;
+            if (!restoreDirs.TryGetValue(node, out dir)) return;
+            string nodePath = node.FullPath.Substring(restoreTree.Nodes[0].Text.Length + 1);
             foreach (FileInfo file in new DirectoryInfo(dir).GetFiles())
             {
                 FileDetail detail = new FileDetail { filename = file.Name, size = file.Length, modified = file.LastWriteTime };
-                restoreFiles.Add(new RestoreFileListViewItem(detail, node.FullPath.Replace(restoreTree.Nodes[0].Text + "\\", "") + "\\" + file.Name));
+                restoreFiles.Add(new RestoreFileListViewItem(detail, Path.Combine(nodePath, file.Name)));
             }
             restoreFiles.refreshList();
         }

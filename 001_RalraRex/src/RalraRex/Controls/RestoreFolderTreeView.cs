@@ -120,6 +120,7 @@ namespace RalraRex.Controls
             this.Indent = 19;
             this.LineColor = System.Drawing.Color.Black;
             this.Margin = new System.Windows.Forms.Padding(0);
+            this.PathSeparator = System.IO.Path.DirectorySeparatorChar.ToString();
             this.SelectedImageIndex = 0;
             this.StateImageList = this.stateImageList;
             this.ResumeLayout(false);
@@ -192,13 +193,13 @@ namespace RalraRex.Controls
         }
         /// <summary>
         /// Store key for a node: its full path with the root's label and separator removed. With
-        /// root "Computer", "Computer\C:\Users" becomes "C:\Users". An empty tree gives "".
+        /// root "Computer" on Windows, "Computer\C:\Users" becomes "C:\Users". An empty tree gives "".
         /// </summary>
         private string getNodePath(TreeNode node)
         {
             if (Nodes.Count == 0)
                 return "";
-            string pattern = Nodes[0].Text+"\\";
+            string pattern = Nodes[0].Text+PathSeparator;
             return node.FullPath.Replace(pattern, "");
         }
         public void refreshAllNodes()

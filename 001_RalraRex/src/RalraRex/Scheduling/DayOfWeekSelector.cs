@@ -241,7 +241,7 @@ namespace RalraRex.Scheduling
             // 
             this.mondayLabel.Location = new System.Drawing.Point(56, 6);
             this.mondayLabel.Name = "mondayLabel";
-            this.mondayLabel.Size = new System.Drawing.Size(15, 13);
+            this.mondayLabel.Size = new System.Drawing.Size(15, 16);
             this.mondayLabel.TabIndex = 35;
             this.mondayLabel.TabStop = true;
             this.mondayLabel.Tag = "0";
@@ -252,7 +252,7 @@ namespace RalraRex.Scheduling
             // 
             this.tuesdayLabel.Location = new System.Drawing.Point(79, 6);
             this.tuesdayLabel.Name = "tuesdayLabel";
-            this.tuesdayLabel.Size = new System.Drawing.Size(15, 13);
+            this.tuesdayLabel.Size = new System.Drawing.Size(15, 16);
             this.tuesdayLabel.TabIndex = 36;
             this.tuesdayLabel.TabStop = true;
             this.tuesdayLabel.Tag = "1";
@@ -263,7 +263,7 @@ namespace RalraRex.Scheduling
             // 
             this.wednesdayLabel.Location = new System.Drawing.Point(101, 6);
             this.wednesdayLabel.Name = "wednesdayLabel";
-            this.wednesdayLabel.Size = new System.Drawing.Size(15, 13);
+            this.wednesdayLabel.Size = new System.Drawing.Size(15, 16);
             this.wednesdayLabel.TabIndex = 37;
             this.wednesdayLabel.TabStop = true;
             this.wednesdayLabel.Tag = "2";
@@ -274,7 +274,7 @@ namespace RalraRex.Scheduling
             // 
             this.thursdayLabel.Location = new System.Drawing.Point(125, 6);
             this.thursdayLabel.Name = "thursdayLabel";
-            this.thursdayLabel.Size = new System.Drawing.Size(15, 13);
+            this.thursdayLabel.Size = new System.Drawing.Size(15, 16);
             this.thursdayLabel.TabIndex = 38;
             this.thursdayLabel.TabStop = true;
             this.thursdayLabel.Tag = "3";
@@ -285,7 +285,7 @@ namespace RalraRex.Scheduling
             // 
             this.fridayLabel.Location = new System.Drawing.Point(148, 6);
             this.fridayLabel.Name = "fridayLabel";
-            this.fridayLabel.Size = new System.Drawing.Size(15, 13);
+            this.fridayLabel.Size = new System.Drawing.Size(15, 16);
             this.fridayLabel.TabIndex = 39;
             this.fridayLabel.TabStop = true;
             this.fridayLabel.Tag = "4";
@@ -296,7 +296,7 @@ namespace RalraRex.Scheduling
             // 
             this.saturdayLabel.Location = new System.Drawing.Point(171, 6);
             this.saturdayLabel.Name = "saturdayLabel";
-            this.saturdayLabel.Size = new System.Drawing.Size(15, 13);
+            this.saturdayLabel.Size = new System.Drawing.Size(15, 16);
             this.saturdayLabel.TabIndex = 40;
             this.saturdayLabel.TabStop = true;
             this.saturdayLabel.Tag = "5";
@@ -307,7 +307,7 @@ namespace RalraRex.Scheduling
             // 
             this.sundayLabel.Location = new System.Drawing.Point(194, 6);
             this.sundayLabel.Name = "sundayLabel";
-            this.sundayLabel.Size = new System.Drawing.Size(15, 13);
+            this.sundayLabel.Size = new System.Drawing.Size(15, 16);
             this.sundayLabel.TabIndex = 41;
             this.sundayLabel.TabStop = true;
             this.sundayLabel.Tag = "6";
@@ -318,7 +318,7 @@ namespace RalraRex.Scheduling
             // 
             this.weekOneLabel.Location = new System.Drawing.Point(0, 28);
             this.weekOneLabel.Name = "weekOneLabel";
-            this.weekOneLabel.Size = new System.Drawing.Size(51, 13);
+            this.weekOneLabel.Size = new System.Drawing.Size(51, 16);
             this.weekOneLabel.TabIndex = 42;
             this.weekOneLabel.TabStop = true;
             this.weekOneLabel.Tag = "0";
@@ -330,7 +330,7 @@ namespace RalraRex.Scheduling
             // 
             this.weekTwoLabel.Location = new System.Drawing.Point(0, 50);
             this.weekTwoLabel.Name = "weekTwoLabel";
-            this.weekTwoLabel.Size = new System.Drawing.Size(51, 13);
+            this.weekTwoLabel.Size = new System.Drawing.Size(51, 16);
             this.weekTwoLabel.TabIndex = 43;
             this.weekTwoLabel.TabStop = true;
             this.weekTwoLabel.Tag = "1";
@@ -342,7 +342,7 @@ namespace RalraRex.Scheduling
             // 
             this.weekThreeLabel.Location = new System.Drawing.Point(0, 72);
             this.weekThreeLabel.Name = "weekThreeLabel";
-            this.weekThreeLabel.Size = new System.Drawing.Size(51, 13);
+            this.weekThreeLabel.Size = new System.Drawing.Size(51, 16);
             this.weekThreeLabel.TabIndex = 44;
             this.weekThreeLabel.TabStop = true;
             this.weekThreeLabel.Tag = "2";
@@ -354,7 +354,7 @@ namespace RalraRex.Scheduling
             // 
             this.lastWeekLabel.Location = new System.Drawing.Point(0, 116);
             this.lastWeekLabel.Name = "lastWeekLabel";
-            this.lastWeekLabel.Size = new System.Drawing.Size(51, 13);
+            this.lastWeekLabel.Size = new System.Drawing.Size(51, 16);
             this.lastWeekLabel.TabIndex = 46;
             this.lastWeekLabel.TabStop = true;
             this.lastWeekLabel.Tag = "4";
@@ -366,7 +366,7 @@ namespace RalraRex.Scheduling
             // 
             this.weekFourLabel.Location = new System.Drawing.Point(0, 94);
             this.weekFourLabel.Name = "weekFourLabel";
-            this.weekFourLabel.Size = new System.Drawing.Size(51, 13);
+            this.weekFourLabel.Size = new System.Drawing.Size(51, 16);
             this.weekFourLabel.TabIndex = 45;
             this.weekFourLabel.TabStop = true;
             this.weekFourLabel.Tag = "3";

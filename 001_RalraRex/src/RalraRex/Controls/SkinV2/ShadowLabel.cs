@@ -81,7 +81,12 @@ namespace RalraRex.Controls.SkinV2
         private void updateSize()
         {
             if (!_autoSize) return;
-            Size textSize = TextRenderer.MeasureText(_text.Length == 0 ? " " : _text, this.Font);
+            Size textSize;
+            using (Bitmap bitmap = new Bitmap(1, 1))
+            using (Graphics g = Graphics.FromImage(bitmap))
+            {
+                textSize = Size.Ceiling(g.MeasureString(_text.Length == 0 ? " " : _text, this.Font));
+            }
             this.Size = new Size(
                 System.Math.Max(textSize.Width + 1, this.MinimumSize.Width),
                 System.Math.Max(textSize.Height + 1, this.MinimumSize.Height));
