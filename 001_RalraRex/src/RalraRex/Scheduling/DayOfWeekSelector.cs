@@ -323,7 +323,7 @@ namespace RalraRex.Scheduling
             this.weekOneLabel.TabStop = true;
             this.weekOneLabel.Tag = "0";
             this.weekOneLabel.Text = "First";
-            this.weekOneLabel.TextAlign = System.Drawing.ContentAlignment.MiddleRight;
+            this.weekOneLabel.TextAlign = System.Drawing.ContentAlignment.MiddleLeft;
             this.weekOneLabel.Click += new EventHandler(this.weekClickHandler);
             // 
             // weekTwoLabel
@@ -335,7 +335,7 @@ namespace RalraRex.Scheduling
             this.weekTwoLabel.TabStop = true;
             this.weekTwoLabel.Tag = "1";
             this.weekTwoLabel.Text = "Second";
-            this.weekTwoLabel.TextAlign = System.Drawing.ContentAlignment.MiddleRight;
+            this.weekTwoLabel.TextAlign = System.Drawing.ContentAlignment.MiddleLeft;
             this.weekTwoLabel.Click += new EventHandler(this.weekClickHandler);
             // 
             // weekThreeLabel
@@ -347,7 +347,7 @@ namespace RalraRex.Scheduling
             this.weekThreeLabel.TabStop = true;
             this.weekThreeLabel.Tag = "2";
             this.weekThreeLabel.Text = "Third";
-            this.weekThreeLabel.TextAlign = System.Drawing.ContentAlignment.MiddleRight;
+            this.weekThreeLabel.TextAlign = System.Drawing.ContentAlignment.MiddleLeft;
             this.weekThreeLabel.Click += new EventHandler(this.weekClickHandler);
             // 
             // lastWeekLabel
@@ -359,7 +359,7 @@ namespace RalraRex.Scheduling
             this.lastWeekLabel.TabStop = true;
             this.lastWeekLabel.Tag = "4";
             this.lastWeekLabel.Text = "Last";
-            this.lastWeekLabel.TextAlign = System.Drawing.ContentAlignment.MiddleRight;
+            this.lastWeekLabel.TextAlign = System.Drawing.ContentAlignment.MiddleLeft;
             this.lastWeekLabel.Click += new EventHandler(this.weekClickHandler);
             // 
             // weekFourLabel
@@ -371,7 +371,7 @@ namespace RalraRex.Scheduling
             this.weekFourLabel.TabStop = true;
             this.weekFourLabel.Tag = "3";
             this.weekFourLabel.Text = "Fourth";
-            this.weekFourLabel.TextAlign = System.Drawing.ContentAlignment.MiddleRight;
+            this.weekFourLabel.TextAlign = System.Drawing.ContentAlignment.MiddleLeft;
             this.weekFourLabel.Click += new EventHandler(this.weekClickHandler);
             // 
             // DayOfWeekSelector
