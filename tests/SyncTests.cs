@@ -174,7 +174,7 @@ namespace RalraRex.Tests
             Assert.True(until(() => File.Exists(local("Docs/r.txt")) && File.ReadAllText(local("Docs/r.txt")) == "remote"));
 
             ServerStore.Update(s => { s.SyncMove(file.id, docs.id, "s.txt"); s.SyncMove(docs.id, docs.parentId, "Papers"); });
-            put(null, "new.txt", "new");
+            ServerResource added = put(null, "new.txt", "new");
             pull();
             Assert.True(until(() => File.Exists(local("Papers/s.txt")) && File.Exists(local("new.txt")) && !Directory.Exists(local("Docs"))));
 
@@ -182,6 +182,12 @@ namespace RalraRex.Tests
             pull();
             Assert.True(until(() => !Directory.Exists(local("Papers"))));
             Assert.Equal("new.txt", server());
+
+            // A delete older than the last sync time leaves no stale entry on the ignore list.
+            Settings.SetValue(Settings.SettingKey.LastSyncSuccessTime, (added.changed + 1000).ToString());
+            ServerStore.Update(s => s.SyncDelete(new[] { added.id }));
+            using (InSyncer syncer = new InSyncer()) syncer.sync(true);
+            Assert.True(until(() => !File.Exists(local("new.txt")) && DownQueueProcessor.ignoreDeleteList.Count == 0));
         }
 
         [Fact]
