@@ -48,7 +48,6 @@ namespace RalraRex.RemoteData.FileManagement
         /// </summary>
         public string convertToRemotePath(string fsPath)
         {
-            string syncFolder = Settings.GetSetting(Settings.SettingKey.SyncFolderPath).value.TrimEnd('\\', '/');
             if (String.IsNullOrEmpty(syncFolder) || !fsPath.StartsWith(syncFolder, StringComparison.OrdinalIgnoreCase))
             {
                 return fsPath;
