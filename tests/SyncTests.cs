@@ -91,8 +91,9 @@ namespace RalraRex.Tests
         [Fact]
         public void ListenerQueuesLocalChanges()
         {
-            new FSEventListener().startListening(folder);
-            Thread.Sleep(500);
+            FSEventListener listener = new FSEventListener();
+            listener.startListening(folder);
+            until(() => !listener.isRunning());
             string file = local("a.txt", "a");
             Directory.CreateDirectory(local("Docs"));
 
