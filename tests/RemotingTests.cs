@@ -75,10 +75,10 @@ namespace RalraRex.Tests
         /// Runs one side in a mono process of its own, with a temp folder of its own for the
         /// remoting socket, and this test assembly on its path for the other side's handlers.
         /// </summary>
-        static Process start(string side, string tempDir)
+        internal static Process start(string side, string tempDir)
         {
             string dir = AppDomain.CurrentDomain.BaseDirectory;
-            var psi = new ProcessStartInfo("csharp", "-r:RalraRex.Tests.dll -e \"RalraRex.Tests.RemotingTests." + side + "();\"")
+            var psi = new ProcessStartInfo("csharp", "-r:RalraRex.Tests.dll -e \"RalraRex.Tests." + side + "();\"")
             { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardInput = true, WorkingDirectory = dir };
             psi.EnvironmentVariables["MONO_PATH"] = dir;
             psi.EnvironmentVariables["TMPDIR"] = tempDir;
@@ -89,12 +89,12 @@ namespace RalraRex.Tests
         public void ClientCommandsReachTheServiceAndTheClientSeesStateSignalsAndProgress()
         {
             string tempDir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "ipc-" + Guid.NewGuid().ToString("N"))).FullName;
-            using (Process service = start("runService", tempDir))
+            using (Process service = start("RemotingTests.runService", tempDir))
             {
                 string handled = "", line;
                 while ((line = service.StandardOutput.ReadLine()) != null && line != "ready") handled += line + "\n";
                 string seen;
-                using (Process client = start("runClient", tempDir))
+                using (Process client = start("RemotingTests.runClient", tempDir))
                 {
                     seen = client.StandardOutput.ReadToEnd();
                     client.WaitForExit();
