@@ -23,7 +23,7 @@ namespace RalraRex.Tests
             public string Registrations(string bits) { return File.ReadAllText(Path.Combine(ToolDir, "RegisterExtensionDotNet20_" + bits + ".registrations")); }
         }
 
-        static string RepoRoot()
+        internal static string RepoRoot()
         {
             string dir = AppDomain.CurrentDomain.BaseDirectory;
             while (!File.Exists(Path.Combine(dir, "RalraRex.sln"))) dir = Path.GetDirectoryName(dir);

@@ -97,8 +97,7 @@ namespace RalraRex
             if (checkSoftwareUpdateSchedule())
             {
                 OnSoftwareUpdateDue(new EventArgs());
-                //Restart it on the way out
-                _scheduleTimer.Start();
+                //the finally block restarts it on the way out
                 return;
             }
 

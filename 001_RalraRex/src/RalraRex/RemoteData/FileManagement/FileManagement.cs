@@ -48,11 +48,12 @@ namespace RalraRex.RemoteData.FileManagement
         /// </summary>
         public string convertToRemotePath(string fsPath)
         {
-            if (String.IsNullOrEmpty(syncFolder) || !fsPath.StartsWith(syncFolder, StringComparison.OrdinalIgnoreCase))
+            string folder = syncFolder;
+            if (String.IsNullOrEmpty(folder) || !fsPath.StartsWith(folder, StringComparison.OrdinalIgnoreCase))
             {
                 return fsPath;
             }
-            return SYNC_ROOT + fsPath.Substring(syncFolder.Length).Replace('/', '\\');
+            return SYNC_ROOT + fsPath.Substring(folder.Length).Replace('/', '\\');
         }
 
         /// <summary>
