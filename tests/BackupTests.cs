@@ -37,6 +37,7 @@ namespace RalraRex.Tests
 
         public BackupTests()
         {
+            SettingsTests.holdBackgroundImport();
             Environment.SetEnvironmentVariable("RALRAREX_SERVER_DIR", Path.Combine(Path.GetTempPath(), "srv-" + Guid.NewGuid().ToString("N")));
             Settings.SetValue(Settings.SettingKey.ComputerSourceID, device);
             // The runs below start behind the licence check, as runs of a plan that is no trial.

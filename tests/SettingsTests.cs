@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Reflection;
+using System.Threading;
 using CyteRix.GlobalSettings;
 using RalraRex;
 using RalraRex.DatabaseV2;
@@ -15,6 +17,21 @@ namespace RalraRex.Tests
         const Settings.ImportFlags AllFlags = Settings.ImportFlags.DEVICE_USAGE | Settings.ImportFlags.DEVICE_LICENCE
             | Settings.ImportFlags.ACCOUNT_USAGE | Settings.ImportFlags.ACCOUNT_LICENCE
             | Settings.ImportFlags.ACCOUNT_DETAILS | Settings.ImportFlags.EXTERNAL_DRIVES;
+
+        /// <summary>
+        /// Marks the settings as just refreshed and waits for an import under way, so that no
+        /// background licence import from the server stand-in overwrites, in the middle of a
+        /// test, what the test has set.
+        /// </summary>
+        internal static void holdBackgroundImport()
+        {
+            typeof(Settings).GetField("lastSettingsUpdate", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, (long)Environment.TickCount);
+            Thread running = (Thread)typeof(Settings).GetField("importThread", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            if (running != null)
+            {
+                running.Join();
+            }
+        }
 
         public SettingsTests()
         {

@@ -22,6 +22,7 @@ namespace RalraRex.Tests
 
         public SyncTests()
         {
+            SettingsTests.holdBackgroundImport();
             Environment.SetEnvironmentVariable("RALRAREX_SERVER_DIR", Path.Combine(Path.GetTempPath(), "srv-" + Guid.NewGuid().ToString("N")));
             Directory.CreateDirectory(folder);
             Settings.SetValue(Settings.SettingKey.SyncFolderPath, folder);
