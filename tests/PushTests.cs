@@ -24,6 +24,7 @@ namespace RalraRex.Tests
 
         public PushTests()
         {
+            SettingsTests.holdBackgroundImport();
             Environment.SetEnvironmentVariable("RALRAREX_SERVER_DIR", Path.Combine(Path.GetTempPath(), "srv-" + Guid.NewGuid().ToString("N")));
         }
 

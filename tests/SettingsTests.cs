@@ -35,6 +35,7 @@ namespace RalraRex.Tests
 
         public SettingsTests()
         {
+            holdBackgroundImport();
             Environment.SetEnvironmentVariable("RALRAREX_SERVER_DIR", Path.Combine(Path.GetTempPath(), "srv-" + Guid.NewGuid().ToString("N")));
         }
 
