@@ -97,6 +97,13 @@ namespace RalraRex.Tests
         }
 
         [Fact]
+        public void EmailCheckAcceptsAnAddressAndRejectsOtherText()
+        {
+            Assert.True(CyteRix.Utilities.Valid.email("user@example.com"));
+            Assert.False(CyteRix.Utilities.Valid.email("not an email"));
+        }
+
+        [Fact]
         public void StandardQueriesLogAFailingStatementAndAnswerEmpty()
         {
             Assert.Equal("", StandardQueries.executeScalarString("SELECT nothing FROM no_such_table", DB.queues));

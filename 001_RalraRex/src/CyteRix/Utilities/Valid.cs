@@ -12,15 +12,15 @@ namespace CyteRix.Utilities
             {
                 return false;
             }
-            string patternStrict = @"/^[_a-z0-9-]+(\.[_a-z0-9-]+)*@[a-z0-9-]+(\.[a-z0-9-]+)*(\.[a-z]{2,3})$/";
+            string patternStrict = @"^[_a-z0-9-]+(\.[_a-z0-9-]+)*@[a-z0-9-]+(\.[a-z0-9-]+)*(\.[a-z]{2,3})$";
             Regex reStrict = new Regex(patternStrict, RegexOptions.IgnoreCase);
 
             if (reStrict.IsMatch(email))
             {
-                return false;
+                return true;
             }
 
-            return true;
+            return false;
         }
     }
 }
