@@ -228,6 +228,12 @@ namespace RalraRex.RemoteData.Backup {
 
 		this._backupQueueZipper = new DualBufferedPriorityQueue<BackupQueueItem>("backupQueue", 2000);
 
+		Logger.logMessage("starting queue analyser", Logger.LogFile.BACKUP);
+		// The analyser starts before queueing, so it filters items concurrently while the
+		// drives are still being walked, and before submitters are released, so addQueueItem
+		// finds it running instead of starting a second one.
+		this.analyseQueueAsync();
+
 		//queue is set up, release threads waiting to submit
 		_filterQueueReady.Set();
 
@@ -291,10 +297,6 @@ namespace RalraRex.RemoteData.Backup {
 			}
 		    }
 
-		    Logger.logMessage("starting queue analyser", Logger.LogFile.BACKUP);
-		    // The analyser starts before queueing, so it filters items concurrently while the
-		    // drives are still being walked.
-		    this.analyseQueueAsync();
 		    try {
 			lock (progress) {
 			    progress.miscAction = L._("Connecting to server...");

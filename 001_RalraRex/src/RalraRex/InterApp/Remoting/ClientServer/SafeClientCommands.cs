@@ -8,22 +8,26 @@ namespace RalraRex.InterApp.Remoting.ClientServer
 	public static class SafeClientCommands
 	{
 		/// <summary>
-		/// Gives the remote lookup 100 ms on a helper thread; when it takes longer the thread is
-		/// aborted, so a UI caller never blocks on a hung service.
+		/// Gives the remote lookup 100 ms on a helper thread, so a UI caller never blocks on a hung
+		/// service. A lookup that takes longer ends on its own in the background: aborting it in the
+		/// middle of a remoting call broke the client's connection for the calls after it.
 		/// </summary>
 		private static RemoteCommands getRemoteCommands()
 		{
 			try
 			{
+				// The client side starts here, where it is first needed; its connection is
+				// made on another thread.
+				if (SingleInstanceClients.commands == null)
+				{
+					SingleInstanceClients.connectClients();
+				}
 				Thread thread = new Thread(new ParameterizedThreadStart(SafeClientCommands.getRemoteCommands));
+				thread.IsBackground = true;
 				SafeClientCommands.CHolder cholder = new SafeClientCommands.CHolder();
 				thread.Start(cholder);
-				bool flag = thread.Join(100);
-				if (!flag)
-				{
-					thread.Abort();
-				}
-				// Null when the lookup timed out or failed, since the holder was never filled.
+				thread.Join(100);
+				// Null when the lookup timed out or failed, since the holder was not filled in time.
 				return (RemoteCommands)cholder.obj;
 			}
 			catch (Exception)
@@ -43,12 +47,6 @@ namespace RalraRex.InterApp.Remoting.ClientServer
 			{
 				if (cholder != null)
 				{
-					// The client side starts here, where it is first needed; its connection is
-					// made on another thread within this thread's 100 ms.
-					if (SingleInstanceClients.commands == null)
-					{
-						SingleInstanceClients.connectClients();
-					}
 					while (SingleInstanceClients.commands.remoteObject == null)
 					{
 						Thread.Sleep(10);
