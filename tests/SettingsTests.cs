@@ -87,6 +87,23 @@ namespace RalraRex.Tests
         }
 
         [Fact]
+        public void LoggerKeepsEveryEntryThatThreadsWriteAtOnce()
+        {
+            string log = Path.Combine(SystemInfo.getLogDir(), "GHOST.log");
+            File.Delete(log);
+            Thread[] writers = new Thread[4];
+            for (int t = 0; t < writers.Length; t++)
+            {
+                int writer = t;
+                writers[t] = new Thread(() => { for (int i = 0; i < 200; i++) Logger.logMessage("writer " + writer + " entry " + i, Logger.LogFile.GHOST); });
+                writers[t].Start();
+            }
+            foreach (Thread thread in writers) thread.Join();
+
+            Assert.Equal(800, File.ReadAllLines(log).Length);
+        }
+
+        [Fact]
         public void KeyValueStoreKeepsTheLastValueOfAKey()
         {
             KVStore.SetValue(KVStore.KVKey.sync_indexer_status, "Indexing...");

@@ -67,9 +67,19 @@ namespace InstMgr
             Process[] appProcesses = Process.GetProcesses();
             foreach (Process current in appProcesses)
             {
+                string processName;
+                try
+                {
+                    processName = current.ProcessName;
+                }
+                catch (InvalidOperationException)
+                {
+                    // The process exited after the list was taken.
+                    continue;
+                }
                 // Matches "RalraRex" or the given name exactly and case-sensitively; each
                 // failure is logged and the loop carries on.
-                if (current.ProcessName == "RalraRex" || current.ProcessName == appName)
+                if (processName == "RalraRex" || processName == appName)
                 {
                     string result = " Stopped Successfully";
                     try
@@ -80,7 +90,7 @@ namespace InstMgr
                     {
                         result = " Failed to stop";
                     }
-                    InstMgr.TxtDebugWriter.outputMessage(current.ProcessName + " " + result);
+                    InstMgr.TxtDebugWriter.outputMessage(processName + " " + result);
                 }
             }
         }

@@ -18,6 +18,12 @@ namespace RalraRex.Utilities
         private const long MAX_LOGFILE_SIZE = 5L * 1024 * 1024;
 
         /// <summary>
+        /// Held while an entry is written: two threads that both moved to the end of the same file
+        /// would write at the same position, and the later entry would overwrite the earlier one.
+        /// </summary>
+        private static readonly object LOG_LOCK = new object();
+
+        /// <summary>
         /// Each member name becomes a log file name, for example BACKUP.log. Renaming a member
         /// renames its file.
         /// </summary>
@@ -87,6 +93,7 @@ namespace RalraRex.Utilities
                 // FileShare.ReadWrite lets several writers and readers keep the file open at once.
                 // Appending is done by moving the position to the end rather than with
                 // FileMode.Append.
+                lock (LOG_LOCK)
                 using (FileStream fs = new FileStream(getLogFilePath(source), FileMode.OpenOrCreate, FileAccess.Write, FileShare.ReadWrite))
                 {
                     fs.Position = fs.Length;
@@ -118,6 +125,7 @@ namespace RalraRex.Utilities
             {
                 string logMessage = string.Format("{0:dd-MM-yyyy HH:mm:ss:ffff} ({1:dd-MM-yyyy HH:mm:ss:ffff}) - {2}", DateTime.UtcNow, DateTime.Now, message);
 
+                lock (LOG_LOCK)
                 using (FileStream fs = new FileStream(getLogFilePath(source), FileMode.OpenOrCreate, FileAccess.Write, FileShare.ReadWrite))
                 {
                     fs.Position = fs.Length;
