@@ -103,7 +103,7 @@ namespace RalraRex.InterApp.Remoting
         private void initClientChannel()
         {
             IDictionary clientChannelProperties = new Hashtable();
-            clientChannelProperties.Add("typeFilterLevel", "Full");
+            clientChannelProperties.Add("typeFilterLevel", "Low");
             currentChannelName = Guid.NewGuid().ToString().Replace("-", string.Empty).Substring(0, 16);
             clientChannelProperties["name"] = currentChannelName;
             clientChannelProperties["portName"] = currentChannelName;
@@ -116,7 +116,7 @@ namespace RalraRex.InterApp.Remoting
 
             BinaryClientFormatterSinkProvider clientProvider = new BinaryClientFormatterSinkProvider();
             BinaryServerFormatterSinkProvider serverProvider = new BinaryServerFormatterSinkProvider();
-            serverProvider.TypeFilterLevel = TypeFilterLevel.Full;
+            serverProvider.TypeFilterLevel = TypeFilterLevel.Low;
 
             try
             {
