@@ -32,6 +32,7 @@ namespace RalraRex
 		protected Indexer _indexer;
         protected PushListener _pushListener;
 		private Thread _syncThread;
+		private readonly object _syncThreadLock = new object();
 		private System.Timers.Timer _syncTimer;
 		protected RalraRex.Sync.UpQueueProcessor _upQueueProcessor;
 		protected RalraRex.Sync.DownQueueProcessor _downQueueProcessor;
@@ -1010,15 +1011,18 @@ namespace RalraRex
 		{
 			try
 			{
-				//if we are already syncing, return
-				if (_syncThread != null && _syncThread.IsAlive)
+				lock (_syncThreadLock)
 				{
-					return;
-				}
+					//if we are already syncing, return
+					if (_syncThread != null && _syncThread.IsAlive)
+					{
+						return;
+					}
 
-				_syncThread = new Thread(new ThreadStart(sync));
-				_syncThread.IsBackground = true;
-				_syncThread.Start();
+					_syncThread = new Thread(new ThreadStart(sync));
+					_syncThread.IsBackground = true;
+					_syncThread.Start();
+				}
 			}
 			catch (Exception ex)
 			{
@@ -1035,10 +1039,10 @@ namespace RalraRex
 				CyteRix.Sync.IInSyncer InSync =
 					new CyteRix.Sync.InSyncer();
 				// Environment.TickCount is a signed 32-bit count of milliseconds and wraps around,
-				// so the subtraction stays correct across a wrap. lastSyncPushMessage starts at 0,
-				// so the first sync passes true unless the machine has been up for under 30
-				// minutes (1000 * 60 * 30 = 1,800,000 ms).
-				if (Environment.TickCount - lastSyncPushMessage >= 1000 * 60 * 30)
+				// so the difference is taken as unsigned 32 bits, which stays correct across a wrap.
+				// lastSyncPushMessage starts at 0, so the first sync passes true unless the machine
+				// has been up for under 30 minutes (1000 * 60 * 30 = 1,800,000 ms).
+				if ((uint)(Environment.TickCount - lastSyncPushMessage) >= 1000 * 60 * 30)
 				{
 					//30 min.
 					InSync.sync(true);
