@@ -137,8 +137,8 @@ namespace RalraRex.Utilities
 			try
 			{
 				byte[] imageBytes = Convert.FromBase64String(base64Image);
-				using(Stream imageStream = new MemoryStream(imageBytes))
-					return Image.FromStream(imageStream);
+				// Left open: the image reads from its stream for as long as it lives.
+				return Image.FromStream(new MemoryStream(imageBytes));
 			}
 			catch(Exception) { return defaultImage; }
 		}
@@ -169,8 +169,9 @@ namespace RalraRex.Utilities
 
 		public static string imageToBase64String(Image image)
 		{
-			// Saves in the image's own format, falling back to PNG when none is set.
-			return imageToBase64String(image, (image.RawFormat == null ? ImageFormat.Png : image.RawFormat));
+			// Saves in the image's own format, falling back to PNG when that format has no encoder
+			// (a bitmap made in memory, an icon).
+			return imageToBase64String(image, (Array.Exists(ImageCodecInfo.GetImageEncoders(), codec => codec.FormatID == image.RawFormat.Guid) ? image.RawFormat : ImageFormat.Png));
 		}
 
 		public static string iconToBase64String(Icon icon)
@@ -203,11 +204,12 @@ namespace RalraRex.Utilities
 					graphics.DrawImage(image, 0, 0, width, height);
 				}
 
-				//Serialize the image so that it no longer has filesystem references
+				//Serialize the image so that it no longer has filesystem references; the image
+				//reads from its stream for as long as it lives, so it gets one of its own
 				using(MemoryStream ms = new MemoryStream())
 				{
 					destkopImg.Save(ms, ImageFormat.Png);
-					return Image.FromStream(ms);
+					return Image.FromStream(new MemoryStream(ms.ToArray()));
 				}
 			}
 		}

@@ -9,12 +9,11 @@ namespace RalraRex.Utilities
     {
         /// <summary>
         /// File name example: brand "Acme" at 14:05 UTC on 3 March 2024 gives
-        /// LOGS_Acme03032024_02_05.Zip. "hh" is a 12-hour clock, so 02:05 and 14:05 produce the
-        /// same name.
+        /// LOGS_Acme03032024_14_05.Zip.
         /// </summary>
         public static string ZipLogFilesToDesktop(string brandName)
         {
-            string outputFile = Environment.GetFolderPath(Environment.SpecialFolder.Desktop) + "\\LOGS_" + brandName + DateTime.UtcNow.ToString("ddMMyyyy_hh_mm") + ".Zip";
+            string outputFile = Environment.GetFolderPath(Environment.SpecialFolder.Desktop) + "\\LOGS_" + brandName + DateTime.UtcNow.ToString("ddMMyyyy_HH_mm") + ".Zip";
 
             return ZipLogFiles(outputFile);
         }
@@ -69,7 +68,7 @@ namespace RalraRex.Utilities
 
             DateTime time = DateTime.UtcNow;
 
-            string zipFilePath = path + zipFileName + time.ToString("ddMMyyyy_hh_mm") + ".Zip";
+            string zipFilePath = path + zipFileName + time.ToString("ddMMyyyy_HH_mm") + ".Zip";
             return ZipLogFiles(zipFilePath);
 
         }

@@ -1,6 +1,7 @@
 using System;
 using System.Text;
 using System.IO;
+using System.Security.AccessControl;
 using RalraRex.DatabaseV2;
 using System.Data.SQLite;
 using System.Data;
@@ -18,8 +19,7 @@ namespace RalraRex.Utilities
         private const long MAX_LOGFILE_SIZE = 5L * 1024 * 1024;
 
         /// <summary>
-        /// Held while an entry is written: two threads that both moved to the end of the same file
-        /// would write at the same position, and the later entry would overwrite the earlier one.
+        /// Held while an entry is written, so that the entries of two threads do not mix.
         /// </summary>
         private static readonly object LOG_LOCK = new object();
 
@@ -91,12 +91,11 @@ namespace RalraRex.Utilities
             try
             {
                 // FileShare.ReadWrite lets several writers and readers keep the file open at once.
-                // Appending is done by moving the position to the end rather than with
-                // FileMode.Append.
+                // The file is opened to append data alone, so each write lands at the file's end as
+                // it is then, also when another process has written there since.
                 lock (LOG_LOCK)
-                using (FileStream fs = new FileStream(getLogFilePath(source), FileMode.OpenOrCreate, FileAccess.Write, FileShare.ReadWrite))
+                using (FileStream fs = new FileStream(getLogFilePath(source), FileMode.Append, FileSystemRights.AppendData, FileShare.ReadWrite, 4096, FileOptions.None))
                 {
-                    fs.Position = fs.Length;
                     using (TextWriter tw = new StreamWriter(fs))
                     {
                         tw.WriteLine(sb.ToString()); 
@@ -126,9 +125,8 @@ namespace RalraRex.Utilities
                 string logMessage = string.Format("{0:dd-MM-yyyy HH:mm:ss:ffff} ({1:dd-MM-yyyy HH:mm:ss:ffff}) - {2}", DateTime.UtcNow, DateTime.Now, message);
 
                 lock (LOG_LOCK)
-                using (FileStream fs = new FileStream(getLogFilePath(source), FileMode.OpenOrCreate, FileAccess.Write, FileShare.ReadWrite))
+                using (FileStream fs = new FileStream(getLogFilePath(source), FileMode.Append, FileSystemRights.AppendData, FileShare.ReadWrite, 4096, FileOptions.None))
                 {
-                    fs.Position = fs.Length;
                     using (TextWriter tw = new StreamWriter(fs))
                     {
                         tw.WriteLine(logMessage);
