@@ -203,7 +203,7 @@ namespace RalraRex
                 // lastSettingsUpdate starts at 0, so the first read after boot usually starts an
                 // import. Import runs on a background thread, so the cache returned here still
                 // holds the old values.
-                if ((uint)(Environment.TickCount - lastSettingsUpdate) > 10 * 60 * 1000) //Once every ten minutes
+                if (Environment.TickCount - lastSettingsUpdate > 10 * 60 * 1000) //Once every ten minutes
                 {
                     Import(ImportFlags.ACCOUNT_DETAILS | ImportFlags.DEVICE_LICENCE | ImportFlags.DEVICE_USAGE | ImportFlags.ACCOUNT_LICENCE);
                     lastSettingsUpdate = Environment.TickCount;

@@ -203,7 +203,7 @@ namespace CyteRix.GlobalSettings
 
                     if (!string.IsNullOrEmpty(_cachedSettings.UserID) &&
                         !string.IsNullOrEmpty(_cachedSettings.ComputerSourceID) &&
-                        (uint)(Environment.TickCount - Settings.lastSettingsUpdate) > 600000)
+                        Environment.TickCount - Settings.lastSettingsUpdate > 600000)
                     {
                         // Runs at most once per 600000 ms (10 minutes) of Environment.TickCount
                         // and only once both UserID and ComputerSourceID are set. Each flag is

@@ -244,8 +244,8 @@ namespace RalraRex.Utilities
                             System.Int64.TryParse(m["Size"].ToString(),out  capacity);
 
                             //convert byte to gigabyte
-                            capacity = (long)Math.Round(capacity / 1000d / 1000 / 1000);
-                            capacity *= 1000 * 1000 * 1000;
+                            capacity = (long)Math.Round((double)(capacity / 1000 / 1000 / 1000));
+                            capacity *= 1024 * 1024 * 1024;
                             int partitions=1;
 
                             string manufacturer = m["Manufacturer"].ToString();
