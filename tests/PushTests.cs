@@ -104,5 +104,32 @@ namespace RalraRex.Tests
             Assert.Equal("1234", Settings.GetSetting(Settings.SettingKey.LastRepairTimeStamp).value);
             Assert.EndsWith("repair index", File.ReadAllText(toolLog).Trim());
         }
+
+        [Fact]
+        public void ListenerWaitsBeforeSubscribingAgainWhileTheServerIsUnreachable()
+        {
+            // The server's folder lies below a plain file, so each Subscribe throws at once.
+            string file = Path.Combine(Path.GetTempPath(), "unreachable-" + Guid.NewGuid().ToString("N"));
+            File.WriteAllText(file, "");
+            Environment.SetEnvironmentVariable("RALRAREX_SERVER_DIR", Path.Combine(file, "srv"));
+            Func<int> failures = () => new[] { "PUSH_prev.log", "PUSH.log" }
+                .Select(name => Path.Combine(SystemInfo.getLogDir(), name)).Where(File.Exists)
+                .Sum(log =>
+                {
+                    using (StreamReader reader = new StreamReader(new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete)))
+                    {
+                        return reader.ReadToEnd().Split('\n').Count(line => line.Contains(file) && line.Contains("Exception"));
+                    }
+                });
+
+            var listener = new PushListener(Key);
+            listener.start(channel, PushType.All);
+            waitFor(() => failures() > 0);
+            Thread.Sleep(1000);
+            listener.stop();
+            File.Delete(file);
+
+            Assert.Equal(1, failures());
+        }
     }
 }

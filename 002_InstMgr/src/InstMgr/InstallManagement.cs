@@ -48,12 +48,17 @@ namespace InstMgr
             {
                 foreach (Process proc in Process.GetProcesses())
                 {
-                    // Matching ignores case; any exception, including one from Kill, ends the
-                    // whole loop silently.
-                    if (proc.ProcessName.ToLower() == appName.ToLower())
+                    // Matching ignores case; a process that can't be read or killed is skipped
+                    // and the loop carries on.
+                    try
                     {
-                        proc.Kill();
+                        if (proc.ProcessName.ToLower() == appName.ToLower())
+                        {
+                            proc.Kill();
+                        }
                     }
+                    catch (Exception)
+                    { }
                 }
             }
             catch (Exception)

@@ -79,10 +79,11 @@ namespace RalraRex.InterApp
                 Logger.logException(ex, Logger.LogFile.SERVICE_STARTER);
             }
 
-            // The final status decides the result. A null or unreachable controller ends up in the
-            // catch and returns false.
+            // The final status decides the result, read afresh since the helper may have started the
+            // service. A null or unreachable controller ends up in the catch and returns false.
             try
             {
+                sc.Refresh();
                 if (sc.Status != ServiceControllerStatus.Running)
                 {
                     return false;

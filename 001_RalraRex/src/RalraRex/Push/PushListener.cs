@@ -26,6 +26,7 @@ namespace RalraRex.Push
         /// </summary>
         private volatile bool _abort;
         private PushType listenFlags;
+        private const int RESUBSCRIBE_DELAY_MS = 5000;
 
         public event SyncNotifyMessageReceivedEventArgs SyncNotifyMessageReceived;
         public event OpenFolderMessageReceivedEventArgs OpenFolderMessageReceived;
@@ -193,8 +194,9 @@ namespace RalraRex.Push
                 historyCache = list;
 
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Logger.logException(ex, Logger.LogFile.PUSH);
             }
 
             Logger.logMessage("getting " + count + " push history items took: " + (DateTime.UtcNow - start).TotalMilliseconds, Logger.LogFile.PUSH);
@@ -240,6 +242,8 @@ namespace RalraRex.Push
 
         /// <summary>
         /// Re-enters Subscribe whenever it returns or throws, until stop() sets the abort flag.
+        /// Each new try waits RESUBSCRIBE_DELAY_MS, so a Subscribe that fails at once (such as
+        /// while the network is down) does not spin.
         /// </summary>
         private void listen()
         {
@@ -254,6 +258,10 @@ namespace RalraRex.Push
                 catch (Exception exXx)
                 {
                     Logger.logException(exXx,Logger.LogFile.PUSH);
+                }
+                if (_abort != true)
+                {
+                    Thread.Sleep(RESUBSCRIBE_DELAY_MS);
                 }
             }
             Logger.logMessage("exiting push loop for standard abort", Logger.LogFile.PUSH);

@@ -109,6 +109,9 @@ namespace RalraRex.RemoteData.FileManagement
 
             MaxFileSize = Settings.cachedSettings.FileSizeLimit;
 
+            // Removed first, so loading again does not hook the handlers twice.
+            Settings.AutoVideoUpgraded -= new EventHandler(Settings_AutoVideoUpgraded);
+            Settings.MaxFileSizeUpgraded -= new EventHandler(Settings_MaxFileSizeUpgraded);
             Settings.AutoVideoUpgraded += new EventHandler(Settings_AutoVideoUpgraded);
             Settings.MaxFileSizeUpgraded += new EventHandler(Settings_MaxFileSizeUpgraded);
         }
