@@ -113,6 +113,17 @@ namespace RalraRex.Tests
             return stored().Single(r => r.name == name);
         }
 
+        void queueVersion(string resourceId, string checksum, string sighash, string path)
+        {
+            StandardQueries.executeNonQuery("INSERT OR REPLACE INTO version_queue (resourceId, version, mtime, checksum, sighash, size, signature, requestTime, path, validateAfter)"
+                + " VALUES ('" + resourceId + "', 1, 5, '" + checksum + "', '" + sighash + "', 11, x'00', " + StackCommon.Timestamp(DateTime.UtcNow) + ", '" + path + "', 0)", DB.version_queue);
+        }
+
+        long queuedVersions(params string[] resourceIds)
+        {
+            return StandardQueries.countOnly("SELECT Count(*) FROM version_queue WHERE resourceId IN ('" + string.Join("', '", resourceIds) + "')", DB.version_queue);
+        }
+
         [Fact]
         public void ABackupRunStoresTheSelectedFilesAndJournalsThem()
         {
@@ -327,19 +338,52 @@ namespace RalraRex.Tests
         {
             run();
             ServerResource a = named("a.txt");
-            StandardQueries.executeNonQuery("INSERT INTO version_queue (resourceId, version, mtime, checksum, sighash, size, signature, requestTime, path, validateAfter)"
-                + " VALUES ('" + a.id + "', 1, 5, '" + a.checksum + "', '" + a.sighash + "', 11, x'00', 0, '/x', 0)", DB.version_queue);
+            queueVersion(a.id, a.checksum, a.sighash, "/x");
             VersionValidator validator = new VersionValidator();
 
             validator.startValidator();
-            for (int i = 0; i < 50 && StandardQueries.countOnly("SELECT Count(*) FROM version_queue WHERE resourceId = '" + a.id + "'", DB.version_queue) > 0; i++)
+            for (int i = 0; i < 50 && queuedVersions(a.id) > 0; i++)
             {
                 Thread.Sleep(100);
             }
             validator.stopValidator();
 
-            Assert.Equal(0, StandardQueries.countOnly("SELECT Count(*) FROM version_queue WHERE resourceId = '" + a.id + "'", DB.version_queue));
+            Assert.Equal(0, queuedVersions(a.id));
             Assert.Equal(11, StandardQueries.executeScalarLong("SELECT size FROM file_journal WHERE resourceId = '" + a.id + "'", DB.file_cache));
+        }
+
+        [Fact]
+        public void TheVersionValidatorKeepsVersionsItCouldNotRecordOrUploadForALaterTry()
+        {
+            run();
+            ServerResource a = named("a.txt"), b = named("b.bin");
+            // a's version is valid, but its journal row can't be written; b's is not, and its
+            // upload again is refused by the full quota.
+            queueVersion(a.id, a.checksum, a.sighash, "/x");
+            queueVersion(b.id, new string('0', 32), b.sighash, write("docs/sub/b.bin", 1000));
+            ServerStore.Update(s => s.quotaBytes = 1000);
+            StandardQueries.executeNonQuery("CREATE TRIGGER journal_full BEFORE UPDATE ON file_journal WHEN NEW.resourceId = '" + a.id + "' BEGIN SELECT RAISE(ABORT, 'database or disk is full'); END;", DB.file_cache);
+            MethodInfo validate = typeof(VersionValidator).GetMethod("validationProcess", BindingFlags.NonPublic | BindingFlags.Instance);
+            using (MPBClient client = new MPBClient())
+            {
+                try
+                {
+                    validate.Invoke(new VersionValidator(), new object[] { client });
+                }
+                finally
+                {
+                    StandardQueries.executeNonQuery("DROP TRIGGER journal_full;", DB.file_cache);
+                }
+                Assert.Equal(2, queuedVersions(a.id, b.id));
+
+                ServerStore.Update(s => s.quotaBytes = 1L << 40);
+                StandardQueries.executeNonQuery("UPDATE version_queue SET validateAfter = 0 WHERE resourceId IN ('" + a.id + "', '" + b.id + "')", DB.version_queue);
+                validate.Invoke(new VersionValidator(), new object[] { client });
+            }
+
+            Assert.Equal(0, queuedVersions(a.id, b.id));
+            Assert.Equal(11, StandardQueries.executeScalarLong("SELECT size FROM file_journal WHERE resourceId = '" + a.id + "'", DB.file_cache));
+            Assert.Equal(2, named("b.bin").version);
         }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
  
 namespace CyteRix.NetworkAccess
@@ -65,6 +66,10 @@ namespace CyteRix.NetworkAccess
                     if (_queue.Count == 0)
                     {
                         _queueHasDataEvent.Reset();
+                        // A refresh asked for after the check above has set its flag before the
+                        // event, so it is seen here and its wake-up is not lost.
+                        if (_shouldRefreshImpersonation)
+                            _queueHasDataEvent.Set();
 
                         continue;
                     }
@@ -119,7 +124,8 @@ namespace CyteRix.NetworkAccess
         /// </summary>
         private static void impersonate()
         {
-            foreach (var impersonation in _impersonations)
+            // Each impersonation restores the one made before it, so they are undone newest first.
+            foreach (var impersonation in Enumerable.Reverse(_impersonations))
             {
                 try
                 {

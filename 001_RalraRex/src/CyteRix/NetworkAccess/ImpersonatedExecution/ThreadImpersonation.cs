@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace CyteRix.NetworkAccess.ImpersonatedExecution
 {
@@ -16,15 +17,26 @@ namespace CyteRix.NetworkAccess.ImpersonatedExecution
         {
             _impersonations = new List<Impersonate>();
 
-            foreach (var networkAcl in GlobalSettings.Settings.networkShareACL)
+            try
             {
-                _impersonations.Add(new Impersonate(networkAcl.username, networkAcl.password, networkAcl.sharePath));
+                foreach (var networkAcl in GlobalSettings.Settings.networkShareACL)
+                {
+                    _impersonations.Add(new Impersonate(networkAcl.username, networkAcl.password, networkAcl.sharePath));
+                }
+            }
+            catch
+            {
+                // The caller gets no object to dispose, so the shares impersonated before the
+                // failed one are undone here.
+                Dispose();
+                throw;
             }
         }
 
         public void Dispose()
         {
-            foreach (var impersonation in _impersonations)
+            // Each impersonation restores the one made before it, so they are undone newest first.
+            foreach (var impersonation in Enumerable.Reverse(_impersonations))
             {
                 try
                 {

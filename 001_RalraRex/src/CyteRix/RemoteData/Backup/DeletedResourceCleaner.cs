@@ -68,8 +68,9 @@ namespace CyteRix.RemoteData.Backup
                 foreach (string x in folders)
                 {
                     // Each folder adds an OR'd prefix match, so every row under a deleted folder
-                    // is removed even if its own id was not in the list.
-                    sbQuery.Append(string.Format(" {0}path LIKE '{1}%'", isFirstItem ? "" : "OR ", DBUtils.sqliteEscapeString(x)));
+                    // is removed even if its own id was not in the list. A % or _ in the folder
+                    // path is escaped, so it matches only itself.
+                    sbQuery.Append(string.Format(" {0}path LIKE '{1}%' ESCAPE '^'", isFirstItem ? "" : "OR ", DBUtils.sqliteEscapeString(x.Replace("^", "^^").Replace("%", "^%").Replace("_", "^_"))));
                     isFirstItem = false;
                 }
                 int count = StandardQueries.executeNonQuery(sbQuery.ToString(), DB.file_cache);

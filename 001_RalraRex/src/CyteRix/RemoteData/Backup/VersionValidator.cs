@@ -229,10 +229,11 @@ namespace CyteRix.RemoteData.Backup
                             }
                             catch (Exception)
                             {
-                                // After a rollback the exception is not rethrown, so expungeItems
-                                // below still removes these rows even though nothing was recorded.
+                                // After a rollback the exception is rethrown, so expungeItems
+                                // below is skipped and the rows stay queued to be recorded later.
                                 sigTransaction.Rollback();
                                 fileTransaction.Rollback();
+                                throw;
                             }
                         }
                     }
@@ -243,6 +244,9 @@ namespace CyteRix.RemoteData.Backup
             catch (Exception ex)
             {
                 Logger.logException(ex, Logger.LogFile.QUEUE_VERSION);
+                // Rows that could not be recorded wait like undecided ones rather than being
+                // fetched again at once.
+                processQueuedItems(items);
             }
         }
 
@@ -289,9 +293,9 @@ namespace CyteRix.RemoteData.Backup
                 }
 
                 processCompleteItems(completeItems);
-                // Every failed item is expunged, even when its re-upload threw or was rejected, so
-                // it will not be retried from this queue.
-                expungeItems(items);
+                // An item whose re-upload threw or was rejected stays queued and waits like an
+                // undecided one, so it is retried later.
+                processQueuedItems(items.FindAll(item => !completeItems.Contains(item)));
             }
             catch (Exception ex)
             {

@@ -54,27 +54,32 @@ namespace CyteRix.RemoteData.Queues
         }
 
         /// <summary>
-        /// These loops run without the lock, so an Add that creates a new priority at the same time
-        /// can break the enumeration.
+        /// These loops run under the lock, so an Add that creates a new priority at the same time
+        /// waits for the enumeration to end.
         /// </summary>
         public void finishBatch()
         {
-            foreach (DualBufferedQueue<T> queue in _queueLookup.Values)
+            lock (this)
             {
-                queue.finishBatch();
+                foreach (DualBufferedQueue<T> queue in _queueLookup.Values)
+                {
+                    queue.finishBatch();
+                }
             }
         }
 
         public void flushAllQueues()
         {
-            foreach (DualBufferedQueue<T> queue in _queueLookup.Values)
+            lock (this)
             {
-                queue.flushAllQueues();
-            }
+                foreach (DualBufferedQueue<T> queue in _queueLookup.Values)
+                {
+                    queue.flushAllQueues();
+                }
 
-            // This is a plain write and is not synchronized with Interlocked increments from a
-            // concurrent Add.
-            _count = 0;
+                // Reset under the lock, so no concurrent Add's increment is lost.
+                _count = 0;
+            }
         }
 
         public T Pop()
