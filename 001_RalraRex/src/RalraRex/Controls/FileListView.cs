@@ -145,8 +145,8 @@ namespace RalraRex.Controls
                 String.IsNullOrEmpty(extension) == false)
             {
                 imageFile = fileListViewItem.fileInfo.Extension;
-                fileListViewItem.ImageKey = imageFile;
             }
+            fileListViewItem.ImageKey = imageFile;
             
             //Add if icon does not exist
             if (this.SmallImageList.Images.ContainsKey(imageFile) == false)
@@ -179,8 +179,9 @@ namespace RalraRex.Controls
             if (e.Item is FileListViewItem)
             {
                 // If any restriction refuses the file, the mark is forced off with events
-                // suppressed, so neither the store nor ItemChecked subscribers see the change.
-                // This also applies when unchecking, where the item already reads unchecked.
+                // suppressed and the store records the file unticked; ItemChecked subscribers do
+                // not see the change. This also applies when unchecking, where the item already
+                // reads unchecked.
                 FileListViewItem item = e.Item as FileListViewItem;
                 //Also make sure the parent node is not in any kind
                 //of state that prevents this form a check state
@@ -191,6 +192,7 @@ namespace RalraRex.Controls
                         _fireCheckEvents = false;
                         e.Item.Checked = false;
                         _fireCheckEvents = true;
+                        _statePersistance.setFileCheckState(item.fileInfo.FullName, false);
                         return;
                     }
                 }

@@ -581,6 +581,7 @@ namespace RalraRex.Controls
                             g.DrawImage(_intermediateImage, GetCheckRect(node).Location);
                         }
                         _intermediateNodes.Clear();
+                        g.Dispose();
                     }
                     catch (Exception) { }
                 }

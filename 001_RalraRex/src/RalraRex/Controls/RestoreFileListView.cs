@@ -89,8 +89,8 @@ namespace RalraRex.Controls
                 String.IsNullOrEmpty(extension) == false)
             {
                 imageFile = fileListViewItem.extension;
-                fileListViewItem.ImageKey = imageFile;
             }
+            fileListViewItem.ImageKey = imageFile;
             //Add if icon does not exist
             if (this.SmallImageList.Images.ContainsKey(imageFile) == false)
             {

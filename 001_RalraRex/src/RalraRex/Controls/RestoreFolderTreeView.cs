@@ -381,6 +381,7 @@ namespace RalraRex.Controls
                     g.DrawImage(_intermediateImage, GetCheckRect(node).Location);
                 }
                 _intermediateNodes.Clear();
+                g.Dispose();
             }
 
             //Fire after event ONLY when the user scrolls

@@ -279,9 +279,8 @@ namespace RalraRex.Models
             List<string> toRemove = new List<string>();
             foreach (string filePath in _includeFiles.Keys)
             {
-                // The match is on a substring of the file's folder. Files directly in dir are
-                // kept, and only those in deeper folders are removed.
-                if (Path.GetDirectoryName(filePath).Contains(dir) && Path.GetDirectoryName(filePath) != dir)
+                // Files directly in dir are removed as well as those in deeper folders.
+                if (isPathInDir(Path.GetDirectoryName(filePath), dir))
                     toRemove.Add(filePath);
             }
             foreach (string filePath in toRemove)
@@ -300,8 +299,8 @@ namespace RalraRex.Models
             List<string> toRemove = new List<string>();
             foreach (string filePath in _excludeFiles.Keys)
             {
-                // Unlike the inclusion case, files directly inside dir are removed here as well.
-                if (Path.GetDirectoryName(filePath).Contains(dir))
+                // Files directly inside dir are removed here as well.
+                if (isPathInDir(Path.GetDirectoryName(filePath), dir))
                     toRemove.Add(filePath);
             }
             foreach (string filePath in toRemove)
@@ -436,7 +435,7 @@ namespace RalraRex.Models
             foreach (string includedFile in _includeFiles.Keys)
             {
                 string fileDir = Path.GetDirectoryName(includedFile);
-                if (fileDir.Contains(dir))
+                if (isPathInDir(fileDir, dir))
                     return true;
             }
             return false;
@@ -452,7 +451,7 @@ namespace RalraRex.Models
         {
             foreach (string excludedDir in _excludeFolders.Keys)
             {
-                if (excludedDir.Contains(dir) && excludedDir != dir) return true;
+                if (isPathInDir(excludedDir, dir) && excludedDir != dir) return true;
             }
             return false;
         }
@@ -462,10 +461,18 @@ namespace RalraRex.Models
             foreach (string excludedFile in _excludeFiles.Keys)
             {
                 string fileDir = Path.GetDirectoryName(excludedFile);
-                if (fileDir.Contains(dir))
+                if (isPathInDir(fileDir, dir))
                     return true;
             }
             return false;
+        }
+
+        /// <summary>
+        /// Whether path is dir itself or lies below it; "C:\data2" does not lie below "C:\data".
+        /// </summary>
+        bool isPathInDir(string path, string dir)
+        {
+            return (path + Path.DirectorySeparatorChar).StartsWith(dir.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.Ordinal);
         }
 
         /// <summary>
@@ -563,14 +570,15 @@ namespace RalraRex.Models
 
         public object Clone()
         {
-            // The four dictionaries are shared by reference, not copied, so edits through the
-            // clone change this instance too. The clone gets a new, empty restriction collection.
+            // The four dictionaries are copied, so edits through the clone leave this instance as
+            // it is. The clone keeps this instance's restrictions.
             return new FileBrowserStatePersistence()
             {
-                includeFiles = this.includeFiles,
-                excludeFiles = this.excludeFiles,
-                includeFolders = this.includeFolders,
-                excludeFolders = this.excludeFolders
+                CheckRestrictions = this.CheckRestrictions,
+                includeFiles = new Dictionary<string, bool>(this.includeFiles),
+                excludeFiles = new Dictionary<string, bool>(this.excludeFiles),
+                includeFolders = new Dictionary<string, bool>(this.includeFolders),
+                excludeFolders = new Dictionary<string, bool>(this.excludeFolders)
             };
         }
     }

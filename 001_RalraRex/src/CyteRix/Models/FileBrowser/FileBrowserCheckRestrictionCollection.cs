@@ -12,6 +12,15 @@ namespace CyteRix.Models.FileBrowser
         public event EventHandler CheckRestrictionChanged;
 
         /// <summary>
+        /// Adds a restriction and forwards its settings-changed event as CheckRestrictionChanged.
+        /// </summary>
+        public new void Add(IFileBrowserCheckRestriction restriction)
+        {
+            base.Add(restriction);
+            restriction.RestrictionSettingsChanged += new EventHandler(restriction_RestrictionSettingsChanged);
+        }
+
+        /// <summary>
         /// Disposes each restriction and stops listening to its settings-changed event.
         /// </summary>
         public void Dispose()

@@ -430,9 +430,7 @@ namespace RalraRex.Controls.SkinV2
                         }
                         else
                         {
-                            // The right-aligned hover icon is not shifted by the pressed offset,
-                            // unlike the other three icon placements.
-                            e.Graphics.DrawImage(this._hoverIcon, width - this._iconLeftPadding - this._hoverIcon.Width, yOffset);
+                            e.Graphics.DrawImage(this._hoverIcon, width - this._iconLeftPadding - this._hoverIcon.Width + mouseOffset, yOffset);
                         }
                     }
 
