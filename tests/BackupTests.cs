@@ -341,5 +341,54 @@ namespace RalraRex.Tests
             Assert.Equal(0, StandardQueries.countOnly("SELECT Count(*) FROM version_queue WHERE resourceId = '" + a.id + "'", DB.version_queue));
             Assert.Equal(11, StandardQueries.executeScalarLong("SELECT size FROM file_journal WHERE resourceId = '" + a.id + "'", DB.file_cache));
         }
+
+        [Fact]
+        public void AQueueFileReadBeforeItsWriteEndsGoesOnAfterTheLinesRead()
+        {
+            foreach (bool compressed in new[] { false, true })
+            {
+                Utilities.FileStreamer streamer = new Utilities.FileStreamer(Path.Combine(source, "lines" + compressed + ".queue"), compressed);
+                streamer.init(true);
+                Random random = new Random(1);
+                for (int i = 0; i < 20000; i++)
+                {
+                    streamer.writeLine("line " + i + " " + random.Next());
+                }
+                Assert.StartsWith("line 0 ", streamer.readLine());
+                Assert.StartsWith("line 1 ", streamer.readLine());
+
+                streamer.finishWrite();
+                Assert.StartsWith("line 2 ", streamer.readLine());
+                int count = 3;
+                while (streamer.readLine() != null) count++;
+                Assert.Equal(20000, count);
+                streamer.Dispose();
+            }
+        }
+
+        [Fact]
+        public void ASpilledQueueSegmentKeepsItsOrderAndAFinishedBatchClosesItsSegment()
+        {
+            string name = "orderTest" + device;
+            GenericQueueZipper<BackupQueueItem> segment = new GenericQueueZipper<BackupQueueItem>(name, true, 2);
+            foreach (string path in new[] { "/a", "/b", "/c" })
+            {
+                segment.AddQueueItem(new BackupQueueItem(path, 1, 1, "", ""));
+            }
+            Assert.Equal("/a", segment.Pop().filePath);
+            segment.AddQueueItem(new BackupQueueItem("/d", 1, 1, "", ""));
+            segment.finishWrite();
+            Assert.Equal(new[] { "/b", "/c", "/d" }, new[] { segment.Pop(), segment.Pop(), segment.Pop() }.Select(item => item.filePath));
+            segment.Dispose(true);
+
+            name = "batchTest" + device;
+            Func<int> files = () => Directory.GetFiles(Utilities.SystemInfo.getAppPath(), "*" + name + ".queue", SearchOption.AllDirectories).Length;
+            DualBufferedQueue<BackupQueueItem> queue = new DualBufferedQueue<BackupQueueItem>(name, 10);
+            queue.Add(new BackupQueueItem("/e", 1, 1, "", ""));
+            Assert.Equal(1, files());
+            queue.finishBatch();
+            Assert.Equal(0, files());
+            Assert.Equal("/e", queue.Pop().filePath);
+        }
     }
 }

@@ -256,5 +256,27 @@ namespace RalraRex.Tests
             Assert.Equal(0, rows("up"));
             Assert.Equal("true", Settings.GetSetting(Settings.SettingKey.SyncFolderOutOfSpace).value);
         }
+
+        [Fact]
+        public void DownloadAndActionRecordsAreSavedToTheirOwnTables()
+        {
+            down record = new down();
+            record.Populate("r1", 1, "p", "n", "sum", 2);
+            failed_down failed = new failed_down();
+            failed.Populate("r2", 1, "p", "n", "sum", 2);
+            inAction action = new inAction();
+            action.Populate(Initiator.IN_SYNCER, ActionType.DELETE, "r3", "n", ResourceType.FILE, "", "", "p", 2, "", 0);
+            failed_inAction failedAction = new failed_inAction();
+            failedAction.Populate(Initiator.IN_SYNCER, ActionType.DELETE, "r4", "n", ResourceType.FILE, "", "", "p", 2, "", 0);
+            using (DataController dc = StandardQueries.getControllerFromType(DB.queues))
+            {
+                Assert.Equal(4, record.Save(dc) + failed.Save(dc) + action.Save(dc) + failedAction.Save(dc));
+            }
+
+            Assert.Equal(1, rows("down", "resourceId = 'r1'"));
+            Assert.Equal(1, rows("failed_down", "resourceId = 'r2'"));
+            Assert.Equal(1, rows("inAction", "resourceId = 'r3'"));
+            Assert.Equal(1, rows("failed_inAction", "resourceId = 'r4'"));
+        }
     }
 }

@@ -166,7 +166,10 @@ namespace RalraRex
                                     }
                                     else
                                     {
-                                        fieldName.SetValue(this, sqlDataReader.GetValue(i));
+                                        // The reader returns the column's own type (an integer
+                                        // column gives a 64-bit value), so it is converted to the
+                                        // field's type.
+                                        fieldName.SetValue(this, Convert.ChangeType(sqlDataReader.GetValue(i), fieldType));
                                     }
                                 }
 

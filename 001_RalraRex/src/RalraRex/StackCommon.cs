@@ -47,8 +47,9 @@ namespace RalraRex
 		{
 			try
 			{
-				// OpenOrCreate creates an empty file when the path does not exist, so this check
-				// has that side effect.
+				// A file that does not exist yet is not in use; opening it would create it.
+				if (!File.Exists(path))
+					return false;
 				using(FileStream stream = new FileStream(path, FileMode.OpenOrCreate))
 				{ }
 				return false;

@@ -63,9 +63,9 @@ namespace RalraRex.DatabaseV2
                             }
                             else
                             {
-                                // The field type must accept the value exactly as the reader
-                                // returns it; SetValue does not convert it.
-                                fInfo.SetValue(newObj, sqlDataReader.GetValue(ordinal));
+                                // The reader returns the column's own type (an integer column
+                                // gives a 64-bit value), so it is converted to the field's type.
+                                fInfo.SetValue(newObj, Convert.ChangeType(sqlDataReader.GetValue(ordinal), fInfo.FieldType));
                             }
                         }
                     }
@@ -74,6 +74,8 @@ namespace RalraRex.DatabaseV2
                 reList.Add(newObj);
             }
 
+            sqlDataReader.Close();
+            sqlDataReader.Dispose();
             dc.Dispose();
             cmd.Dispose();
             return reList;

@@ -8,7 +8,7 @@ using RalraRex.Sync;
 namespace RalraRex.DatabaseV2
 {
     /// <summary>
-    /// Has the same fields and Load key as down; it adds nothing.
+    /// Has the same fields and Load key as down; it adds only its own type info.
     /// </summary>
     public class failed_down : down
     {
@@ -16,5 +16,19 @@ namespace RalraRex.DatabaseV2
             : base()
       {
       }
+
+        /// <summary>
+        /// Its own info, so that its rows go to its own table and not to down's.
+        /// </summary>
+        static TypeInfo _typeInfo;
+
+        protected override TypeInfo getTypeInfo()
+        {
+            if (_typeInfo == null)
+            {
+                _typeInfo = initTypeInfo();
+            }
+            return _typeInfo;
+        }
     }
 }

@@ -63,9 +63,9 @@ namespace RalraRex.Queues
             {
                 lock (this)
                 {
-                    // Only a segment already marked readable is finished here, so a segment still
-                    // taking writes keeps its writer open.
-                    if (currentWriteQueue != null && currentWriteQueue.allowFileRead)
+                    // The segment still taking writes is finished and its writer closed; the next
+                    // Add starts a fresh segment.
+                    if (currentWriteQueue != null)
                     {
                         //This prevents the need to lock readers;
                         currentWriteQueue.finishWrite();

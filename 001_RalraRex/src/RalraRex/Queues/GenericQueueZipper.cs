@@ -90,12 +90,13 @@ namespace RalraRex.Queues
             }
             // Items beyond MAX_BUFFER_SIZE go to the file as one JSON line each, so the first
             // items stay in memory and later ones on disk; with a size of 100 the 101st item is
-            // the first written to disk.
-            if (this._buffer.Count >= MAX_BUFFER_SIZE)
+            // the first written to disk. Once the file is used, every later item goes there too,
+            // even when a Pop has freed room in the buffer, so no item overtakes the file's.
+            if (this._buffer.Count >= MAX_BUFFER_SIZE || fileUsed)
             {
                 lock (this.zipperWrite)
                 {
-                    string json = JsonConvert.SerializeObject(item, Formatting.None);
+                    string json = JsonConvert.SerializeObject(item, _jsonSettings);
                     if (SPDebug.FullTrace)
                     {
                         Logger.logMessage(json, Logger.LogFile.ZIP_QUEUES_IN);

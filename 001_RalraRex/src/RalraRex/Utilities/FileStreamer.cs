@@ -36,8 +36,9 @@ namespace RalraRex.Utilities
         }
 
         /// <summary>
-        /// fromReadPosition is a byte offset in the underlying file, not a line count. It is
-        /// applied only when the read streams are rebuilt, and only if it is greater than zero.
+        /// fromReadPosition is a byte offset in the text of the file (after inflating, when
+        /// compressed), not a line count. It is applied only when the read streams are rebuilt,
+        /// and only if it is greater than zero.
         /// Returns false if the old file cannot be deleted or the streams cannot be opened.
         /// </summary>
         public bool init(bool deleteIfExists,int fromReadPosition=0)
@@ -172,11 +173,22 @@ namespace RalraRex.Utilities
             }
 
             // Resumes from a saved offset. The StreamReader buffer is discarded so that text read
-            // before the seek is not returned. With compression, the offset points into Deflate
-            // data rather than to a line start.
+            // before the seek is not returned. An inflater cannot start inside Deflate data, so
+            // with compression the text before the offset is inflated again and skipped.
             if (initInputFileStream && readPosition > 0)
             {
-                inputFileStream.Seek(readPosition, SeekOrigin.Begin);
+                if (compressed)
+                {
+                    byte[] skipped = new byte[4096];
+                    for (long left = readPosition; left > 0; )
+                    {
+                        int count = readStream.Read(skipped, 0, (int)Math.Min(skipped.Length, left));
+                        if (count <= 0) break;
+                        left -= count;
+                    }
+                }
+                else
+                    inputFileStream.Seek(readPosition, SeekOrigin.Begin);
                 readStream.Flush();
                 streamReader.DiscardBufferedData();
             }
@@ -255,13 +267,13 @@ namespace RalraRex.Utilities
                             return null;
                         }
 
-                        // The position saved afterwards is the underlying file position. The
-                        // StreamReader reads ahead in blocks, so this is usually past the end of
-                        // the line just returned.
+                        // The StreamReader reads ahead in blocks, so the file position is past
+                        // the line just returned; the saved position is the end of that line in
+                        // the text, as writeLine wrote it.
                         line = streamReader.ReadLine();
 
                         //now store the read position
-                        readPosition = this.inputFileStream.Position;
+                        readPosition += Encoding.UTF8.GetByteCount(line + Environment.NewLine);
 
                         return line;
                     }
