@@ -14,6 +14,7 @@ namespace RalraRex
 	public class ProgressPanel : Controls.SkinV2.Panel
 	{
 		private IBackupProgress _backupProgress;
+		private EventHandler localeChanged;
         private System.ComponentModel.IContainer components;
         private RalraRex.Controls.SkinV2.ProgressBar totalProgressBar;
         private RalraRex.Controls.SkinV2.ShadowLabel processedLabel;
@@ -37,8 +38,8 @@ namespace RalraRex
 
 			initText();
 
-			// Background thread so it never keeps the process alive; it polls forever and has no
-			// stop signal, so it outlives disposal of the panel.
+			// Background thread so it never keeps the process alive; it polls until the panel is
+			// disposed.
 			var updateThread = new System.Threading.Thread(safeDisplayUpdate);
 			updateThread.IsBackground = true;
 			try
@@ -52,7 +53,8 @@ namespace RalraRex
 			}
 
 			// Re-applies translated captions whenever the locale changes.
-			L.LocaleChanged += (s, e) => initText();
+			localeChanged = (s, e) => initText();
+			L.LocaleChanged += localeChanged;
 
 			// The nested tables are laid out inner first, then the outer table, so the outer one
 			// sizes from current inner sizes.
@@ -75,7 +77,7 @@ namespace RalraRex
 
 		private void safeDisplayUpdate()
 		{
-			while (true)
+			while (!IsDisposed)
 			{
 				try
 				{
@@ -317,6 +319,7 @@ namespace RalraRex
 
         protected override void Dispose(bool disposing)
         {
+            L.LocaleChanged -= localeChanged;
             if (disposing && (components != null))
             {
                 components.Dispose();

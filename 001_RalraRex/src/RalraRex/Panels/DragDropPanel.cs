@@ -89,6 +89,8 @@ namespace RalraRex.Panels
 
 		private Queue<string[]> dropHolder;
 
+		private EventHandler localeChanged;
+
 		public bool fromContextMenu
 		{
 			get
@@ -123,10 +125,11 @@ namespace RalraRex.Panels
 				this.fastTableLayoutPanel1.PerformLayout();
 			};
 			// Re-applies the translated texts when the locale changes.
-			GetText.L.LocaleChanged += delegate(object s, EventArgs e)
+			this.localeChanged = delegate(object s, EventArgs e)
 			{
 				this.initText();
 			};
+			GetText.L.LocaleChanged += this.localeChanged;
 			this.SizeChanged += new EventHandler(this.DragDropPanel_SizeChanged);
 		}
 
@@ -347,10 +350,13 @@ namespace RalraRex.Panels
 		{
 			try
 			{
-				this.prepareBackupController();
-				this._backupController.resumeBackup();
+				// The controller is prepared under the holder's lock, so its flag reset and the
+				// clearing of old drops happen with this enqueue and cannot fall between the
+				// grabber's empty check and its exit.
 				lock (this.dropHolder)
 				{
+					this.prepareBackupController();
+					this._backupController.resumeBackup();
 					this.dropHolder.Enqueue(param as string[]);
 				}
 				this.dropGrabberIdleDone.Set();
@@ -391,15 +397,25 @@ namespace RalraRex.Panels
 			{
 				while (!this._backupController._threadStop)
 				{
-					// This unlocked count check is repeated under the lock below, because another
+					// This unlocked count check is repeated under the lock, because another
 					// thread may drain or fill the queue between the two checks.
 					if (this.dropHolder.Count == 0)
 					{
 						// An empty holder marks queueing as finished on both the controller and
 						// the progress object. A later drop clears these flags again in
-						// prepareBackupController.
-						this._backupController._queueingDone = true;
-						this._progress.queueingComplete = true;
+						// prepareBackupController. The grabber gives up its place under the lock,
+						// so a drop enqueued before is picked up here and one enqueued after
+						// starts a new grabber.
+						lock (this.dropHolder)
+						{
+							if (this.dropHolder.Count > 0)
+							{
+								continue;
+							}
+							this._backupController._queueingDone = true;
+							this._progress.queueingComplete = true;
+							this.grabberThread = null;
+						}
 						break;
 					}
 					else
@@ -584,6 +600,7 @@ namespace RalraRex.Panels
 
 		protected override void Dispose(bool disposing)
 		{
+			GetText.L.LocaleChanged -= this.localeChanged;
 			if (disposing && this.components != null)
 			{
 				this.components.Dispose();

@@ -77,9 +77,9 @@ namespace RalraRex.Scheduling{
 			DateTime lastBackupDateTime = dt.AddDays(-10); // anything before now, will do
 
 			if (ignoreLastBackupTime) {
-				// Midnight of the day being checked, so that day's own start time still counts as
-				// a match when building a calendar range.
-				lastBackupDateTime = new DateTime(dt.Year, dt.Month, dt.Day);
+				// Just before midnight of the day being checked, so that day's own start time, midnight
+				// included, still counts as a match when building a calendar range.
+				lastBackupDateTime = new DateTime(dt.Year, dt.Month, dt.Day).AddTicks(-1);
 			} else {
 				double rawTimestamp = 0;
 				if (double.TryParse (Settings.GetSetting (Settings.SettingKey.LastBackupTimeTimestamp).value, out rawTimestamp))
@@ -173,12 +173,12 @@ namespace RalraRex.Scheduling{
 		static public DateTime[] scheduledDaysDateRange(DateTime dtStart, DateTime dtEnd, string weekDayStateStr, string monthDayStateStr, bool withTime){
 			List<DateTime> outcome = new List<DateTime> ();
 			// iterate every day, per a calculation
-			for (DateTime now = new DateTime(dtStart.Year, dtStart.Month, dtStart.Day); now >= dtStart && now <= dtEnd; now = now.AddDays(1)) {
+			for (DateTime now = new DateTime(dtStart.Year, dtStart.Month, dtStart.Day); now >= dtStart.Date && now <= dtEnd; now = now.AddDays(1)) {
 				DateTime nextBack = nextBackupDue(now, weekDayStateStr, monthDayStateStr, true);
 
 				// Both sides use the same format string, so the comparison only succeeds when the
 				// two values have the same day.
-				if (nextBack.ToString ("YYYYMMdd") == now.ToString ("YYYYMMdd")) {
+				if (nextBack.ToString ("yyyyMMdd") == now.ToString ("yyyyMMdd")) {
 					if (!withTime)
 						nextBack = new DateTime (nextBack.Year, nextBack.Month, nextBack.Day, 0, 0, 0);
 					outcome.Add (nextBack);

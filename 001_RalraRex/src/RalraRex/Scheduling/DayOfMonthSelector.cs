@@ -12,13 +12,15 @@ namespace RalraRex.Scheduling
         private System.ComponentModel.IContainer components = null;
         private CheckBox lastDayCheckbox;
         private Button selectAllButton;
+        private EventHandler localeChanged;
 
         public DayOfMonthSelector()
         {
             InitializeComponent();
             initText();
             initControls();
-            GetText.L.LocaleChanged += new EventHandler((s, e) => { initText(); });
+            localeChanged = new EventHandler((s, e) => { initText(); });
+            GetText.L.LocaleChanged += localeChanged;
         }
 
 
@@ -140,6 +142,7 @@ namespace RalraRex.Scheduling
 
         protected override void Dispose(bool disposing)
         {
+            GetText.L.LocaleChanged -= localeChanged;
             if (disposing && (components != null))
             {
                 components.Dispose();

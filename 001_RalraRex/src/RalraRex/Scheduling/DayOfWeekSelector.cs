@@ -13,6 +13,7 @@ namespace RalraRex.Scheduling
         public event EventHandler ChangesMade;
 
         private List<List<CheckBox>> checkBoxes;
+        private EventHandler localeChanged;
 
         private System.ComponentModel.IContainer components = null;
         private LinkLabel mondayLabel;
@@ -75,7 +76,8 @@ namespace RalraRex.Scheduling
             InitializeComponent();
             initText();
             initControls();
-            GetText.L.LocaleChanged += new EventHandler((s, e) => { initText(); });
+            localeChanged = new EventHandler((s, e) => { initText(); });
+            GetText.L.LocaleChanged += localeChanged;
         }
 
         /// <summary>
@@ -214,6 +216,7 @@ namespace RalraRex.Scheduling
 
         protected override void Dispose(bool disposing)
         {
+            GetText.L.LocaleChanged -= localeChanged;
             if (disposing && (components != null))
             {
                 components.Dispose();

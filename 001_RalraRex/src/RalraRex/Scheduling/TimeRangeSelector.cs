@@ -14,6 +14,7 @@ namespace RalraRex.Scheduling
     public class TimeRangeSelector : UserControl
     {
         private TimeRangeSelectorState tState;
+        private EventHandler localeChanged;
 
         /// <summary>
         /// This is midnight of the local date when the control was created. A time of day is added
@@ -73,7 +74,8 @@ namespace RalraRex.Scheduling
             this.InitializeComponent();
             this.initText();
             // Reapplies the translated labels whenever the language changes at run time.
-            L.LocaleChanged += (s, e) => this.initText();
+            this.localeChanged = (s, e) => this.initText();
+            L.LocaleChanged += this.localeChanged;
         }
 
         private void initText()
@@ -142,6 +144,7 @@ namespace RalraRex.Scheduling
         /// </summary>
         protected override void Dispose(bool disposing)
         {
+            L.LocaleChanged -= this.localeChanged;
             if (disposing && this.components != null)
             {
                 this.components.Dispose();
