@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Globalization;
 using System.Linq;
 using System.Threading;
 using CyteRix.GlobalSettings;
@@ -129,6 +130,38 @@ namespace RalraRex.Tests
         }
 
         [Fact]
+        public void UploadWorkerSendsADeleteWithNoPathAndEachFileOfLikeNames()
+        {
+            queues.addOutgoingAction(ResourceType.FILE, ActionType.DELETE, "", "", put(null, "gone.txt", "g").id);
+            // '_' matches only itself, so sending a_b.txt leaves aXb.txt queued.
+            queues.addToUploadQueue(local("a_b.txt", "u"));
+            queues.addToUploadQueue(local("aXb.txt", "x"));
+            up = new UpQueueProcessor();
+            up.startUpQueueProcessor();
+
+            Assert.True(until(() => !server().Contains("gone.txt") && server().Contains("aXb.txt") && server().Contains("a_b.txt")), server());
+        }
+
+        [Fact]
+        public void WorkersStartAgainAfterAnAbort()
+        {
+            up = new UpQueueProcessor();
+            down = new DownQueueProcessor();
+            up.startUpQueueProcessor();
+            down.startDownQueueProcessor();
+            up.abort();
+            down.abort();
+            Assert.True(until(() => !up.isRunning() && !down.isRunning()));
+
+            up.startUpQueueProcessor();
+            down.startDownQueueProcessor();
+            queues.addToUploadQueue(local("a.txt", "a"));
+            put(null, "r.txt", "remote");
+            pull();
+            Assert.True(until(() => File.Exists(local("r.txt")) && server() == "a.txt r.txt"), server());
+        }
+
+        [Fact]
         public void IndexerSendsWhatChangedWhileNothingWatched()
         {
             string gone = local("gone.txt", "g");
@@ -208,6 +241,49 @@ namespace RalraRex.Tests
         }
 
         [Fact]
+        public void QueuedAndFailedItemsAreKeptWhereTheDecimalSeparatorIsAComma()
+        {
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            try
+            {
+                CultureInfo.DefaultThreadCurrentCulture = Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+                queues.addToDownloadQueue("r1", "unknown parent", 1, "n", "sum", 1.5);
+                queues.addIncomingAction("r2", "p", "Gone", ResourceType.FOLDER, ActionType.RENAME, 2.5, 0, "", local("Gone"), local("Moved"));
+                Assert.Equal(1, rows("down", "mtime = 1.5"));
+                Assert.Equal(1, rows("inAction", "mtime = 2.5"));
+
+                // Neither can be applied, so both wait in the retry queues.
+                down = new DownQueueProcessor();
+                down.startDownQueueProcessor();
+                Assert.True(until(() => rows("failed_down", "mtime = 1.5") == 1 && rows("failed_inAction", "mtime = 2.5") == 1));
+            }
+            finally
+            {
+                CultureInfo.DefaultThreadCurrentCulture = null;
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
+        }
+
+        [Fact]
+        public void ServerFolderRenameMovesOnlyItsOwnJournalRows()
+        {
+            ServerResource renamed = mkdir("a_b");
+            ServerResource sibling = put(mkdir("aXb").id, "s.txt", "sibling");
+            down = new DownQueueProcessor();
+            down.startDownQueueProcessor();
+            pull();
+            Assert.True(until(() => File.Exists(local("aXb/s.txt")) && Directory.Exists(local("a_b"))));
+
+            double changed = ServerStore.Update(s => s.SyncMove(renamed.id, renamed.parentId, "c")).changed;
+            pull();
+            Assert.True(until(() => Settings.GetSetting(Settings.SettingKey.LastSyncSuccessTime).value == changed.ToString()));
+            using (FileManagement files = new FileManagement(EvveLio.Request.RequestObjects.DataSet.SYNC))
+            {
+                Assert.Equal("{syncfolder}\\aXb\\s.txt", files.fullPathFromResourceId(sibling.id));
+            }
+        }
+
+        [Fact]
         public void DownloadGivesWayToAPendingUploadAndReplacesAnIncomingAction()
         {
             queues.addIncomingAction("r1", "p", "n", ResourceType.FILE, ActionType.DELETE, 1, 0, "");
@@ -244,6 +320,12 @@ namespace RalraRex.Tests
             queues.addOutgoingAction(ResourceType.FOLDER, ActionType.DELETE, made, made);
             Assert.Equal(1, rows("outAction", "actionType = 1 AND newPath = '" + made + "'"));
             Assert.Equal(1, rows("outAction"));
+
+            // '_' in a deleted name matches only itself: the action for aXb stays as it is.
+            string other = local("aXb");
+            queues.addOutgoingAction(ResourceType.FOLDER, ActionType.MAKE_DIR, other, other);
+            queues.addOutgoingAction(ResourceType.FILE, ActionType.DELETE, local("a_b"), local("a_b"));
+            Assert.Equal(1, rows("outAction", "actionType = 2 AND newPath = '" + other + "'"));
         }
 
         [Fact]

@@ -12,6 +12,7 @@ using System.Linq;
 using RalraRex.RemoteData.FileManagement;
 using RalraRex.Win32;
 using System.IO;
+using System.Globalization;
 
 namespace RalraRex.Sync
 {
@@ -116,8 +117,7 @@ namespace RalraRex.Sync
 
         /// <summary>
         /// This only sets a flag, and the loop stops at its next check, so an item already in
-        /// progress finishes. If the thread is not running the flag stays false, so a later start
-        /// is not stopped at once.
+        /// progress finishes. A later start clears the flag.
         /// </summary>
         public void abort()
         {
@@ -173,6 +173,7 @@ namespace RalraRex.Sync
         {
             if (!isRunning())
             {
+                _abort = false;
                 _downQueueThread = new
                 Thread(this.process);
                 _downQueueThread.IsBackground = true;
@@ -340,7 +341,7 @@ namespace RalraRex.Sync
                     // Skips the download when the journal already has a server time at or after
                     // this item's mtime, because the local copy is at least this new.
                     if (StandardQueries.countOnly("SELECT Count(*) FROM file_journal WHERE resourceId like '" + DBUtils.sqliteEscapeString(currentDown.resourceId) + "'" +
-                                  " AND servertime >= " + currentDown.mtime, DB.file_cache) != 0)
+                                  " AND servertime >= " + currentDown.mtime.ToString(CultureInfo.InvariantCulture), DB.file_cache) != 0)
                     {
                         Settings.Settings.SetValue(Settings.Settings.SettingKey.LastSyncSuccessTime, currentDown.mtime.ToString());
                         return;
@@ -358,9 +359,11 @@ namespace RalraRex.Sync
                         Settings.Settings.SetValue(Settings.Settings.SettingKey.LastSyncSuccessTime, currentDown.mtime.ToString());
                     }
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
-
+                    // The item was already removed from the queues, so it goes to the retry queue.
+                    Logger.logException(ex, Logger.LogFile.SYNC);
+                    putDownIntoFailedQueue(o as down);
                 }
             }
         }
@@ -371,7 +374,7 @@ namespace RalraRex.Sync
         /// </summary>
         private void putDownIntoFailedQueue(down down)
         {
-            StandardQueries.executeNonQuery(String.Format(@"INSERT INTO failed_down (resourceId, size, parentResourceId, name, checksum, mtime) VALUES ('{0}',{1},'{2}','{3}','{4}',{5});",
+            StandardQueries.executeNonQuery(String.Format(CultureInfo.InvariantCulture, @"INSERT INTO failed_down (resourceId, size, parentResourceId, name, checksum, mtime) VALUES ('{0}',{1},'{2}','{3}','{4}',{5});",
                                                           DBUtils.sqliteEscapeString(down.resourceId),
                                                           down.size,
                                                           DBUtils.sqliteEscapeString(down.parentResourceId),
@@ -383,7 +386,7 @@ namespace RalraRex.Sync
 
         private void putActionIntoFailedQueue(inAction action)
         {
-            StandardQueries.executeNonQuery(String.Format(@"INSERT INTO failed_inAction (initiatedBy, actionType, resourceId, name, resourceType, oldPath, newPath, parentResourceId, mtime, checksum, size) VALUES ({0},{1},'{2}','{3}',{4},'{5}','{6}','{7}',{8},'{9}',{10});",
+            StandardQueries.executeNonQuery(String.Format(CultureInfo.InvariantCulture, @"INSERT INTO failed_inAction (initiatedBy, actionType, resourceId, name, resourceType, oldPath, newPath, parentResourceId, mtime, checksum, size) VALUES ({0},{1},'{2}','{3}',{4},'{5}','{6}','{7}',{8},'{9}',{10});",
                                                           (int)action.initiatedBy,
                                                           (int)action.actionType,
                                                           DBUtils.sqliteEscapeString(action.resourceId),
@@ -490,7 +493,7 @@ namespace RalraRex.Sync
                 // after this mtime.
                 if (_fileManagement.deleteFolderNoAPI(action.resourceId, action.parentResourceId, action.name, action.mtime) ||
                     StandardQueries.countOnly("SELECT Count(*) FROM deleted_cache WHERE resourceId like '" + DBUtils.sqliteEscapeString(action.resourceId) + "'" +
-                              " AND servertime>=" + action.mtime, DB.file_cache) != 0)
+                              " AND servertime>=" + action.mtime.ToString(CultureInfo.InvariantCulture), DB.file_cache) != 0)
                 {
                     Settings.Settings.SetValue(Settings.Settings.SettingKey.LastSyncSuccessTime, action.mtime.ToString());
                 }
@@ -554,7 +557,7 @@ namespace RalraRex.Sync
                             // under the folder. Example: with old "\Docs\" and new "\Papers\",
                             // "\Docs\2020\" becomes "\Papers\2020\". SUBSTR keeps everything after
                             // the old prefix.
-                            string q = String.Format("UPDATE file_journal SET path = '{0}' || SUBSTR(path, LENGTH('{1}')+1, LENGTH(path)-LENGTH('{1}'))  WHERE path like '{1}%'", 
+                            string q = String.Format("UPDATE file_journal SET path = '{0}' || SUBSTR(path, LENGTH('{1}')+1, LENGTH(path)-LENGTH('{1}'))  WHERE SUBSTR(path, 1, LENGTH('{1}')) = '{1}'", 
                                                         DBUtils.sqliteEscapeString(remoteNewPath), DBUtils.sqliteEscapeString(remoteOldPath));
                             StandardQueries.executeNonQuery(q, DB.file_cache);
                         }

@@ -42,6 +42,7 @@ namespace RalraRex.Sync
 
                     _syncTimer = new System.Timers.Timer();
                     _syncTimer.Interval = 2000; //2s
+                    _syncTimer.AutoReset = false;
                     _syncTimer.Elapsed += new ElapsedEventHandler(_syncTimer_Elapsed);
                     _syncTimer.Enabled = true;
                 }

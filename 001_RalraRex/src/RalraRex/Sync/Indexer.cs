@@ -38,6 +38,8 @@ namespace RalraRex.Sync
         }
         public void Dispose()
         {
+            if (_indexTimer != null)
+                _indexTimer.Dispose();
             if (_fileManagement != null)
                 _fileManagement.Dispose();           
             if (_queueMarshall != null)
@@ -63,6 +65,7 @@ namespace RalraRex.Sync
                 if (_indexThread != null)
                     if (_indexThread.IsAlive)
                         return;
+                _stopThread = false;
                 _indexThread = new Thread(new ThreadStart(index));
                 _indexThread.IsBackground = true;
                 _indexThread.Name = "IndexThread";

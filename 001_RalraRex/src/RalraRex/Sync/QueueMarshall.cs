@@ -5,6 +5,7 @@ using CyteRix.GlobalSettings;
 using RalraRex.Database;
 using RalraRex.Utilities;
 using System.IO;
+using System.Globalization;
 using RalraRex.Global.Settings;
 using RalraRex.ResourceLimits;
 using RalraRex.DatabaseV2;
@@ -61,7 +62,7 @@ namespace RalraRex.Sync
             // it will be taken care of because of this queue operation
             StandardQueries.executeNonQuery(string.Format("DELETE FROM inAction WHERE resourceId = '{0}';", DBUtils.sqliteEscapeString(resourceId)), DB.queues);
 
-            string cmdstr = string.Format("INSERT INTO down " +
+            string cmdstr = string.Format(CultureInfo.InvariantCulture, "INSERT INTO down " +
                 "(resourceId, size, parentResourceId, name, checksum, mtime) VALUES " +
                 "('{0}', {1}, '{2}', '{3}', '{4}', {5});",
                 DBUtils.sqliteEscapeString(resourceId), size, DBUtils.sqliteEscapeString(parentResourceId), 
@@ -165,7 +166,7 @@ namespace RalraRex.Sync
                 return;
             }
 
-            string cmdstr = string.Format("INSERT INTO inAction " +
+            string cmdstr = string.Format(CultureInfo.InvariantCulture, "INSERT INTO inAction " +
                 "(initiatedBy, actionType, resourceId, name, resourceType, oldPath, newPath, mtime, parentResourceId, checksum, size) VALUES " +
                 "({0},{1},'{2}','{3}',{4},'{5}','{6}',{7},'{8}','{9}',{10});",
                 (int)_initiator, (int)actionType, 
@@ -195,7 +196,7 @@ namespace RalraRex.Sync
                     if (string.IsNullOrEmpty(resId) && actionType == ActionType.DELETE) // the file was uploaded moved and deleted (fast) EventNewCreated was queue-able but not yet queue from EventMoved
                     {
                         resId = StandardQueries.executeScalarString(string.Format("SELECT resourceId FROM outAction WHERE newPath = '{0}';", DBUtils.sqliteEscapeString(newPath)), DB.queues);
-                        StandardQueries.executeNonQuery(string.Format("UPDATE outAction SET actionType = {0}, oldPath = '{1}', newPath = '{1}', resourceId = '{2}' WHERE newPath like '{1}';", (int)actionType, DBUtils.sqliteEscapeString(newPath), DBUtils.sqliteEscapeString(resId)), DB.queues);
+                        StandardQueries.executeNonQuery(string.Format("UPDATE outAction SET actionType = {0}, oldPath = '{1}', newPath = '{1}', resourceId = '{2}' WHERE newPath = '{1}';", (int)actionType, DBUtils.sqliteEscapeString(newPath), DBUtils.sqliteEscapeString(resId)), DB.queues);
                         return;
                     }
                 }
@@ -237,7 +238,7 @@ namespace RalraRex.Sync
             // The length check stops an empty filePath from matching rows whose newPath is also
             // empty. Without it, every such row would count as a hit. With an empty path, only the
             // resourceId is compared.
-            string whereClause = string.Format("resourceId='{0}' OR (newPath like '{1}' AND length('{1}')!=0)", DBUtils.sqliteEscapeString(resourceId), DBUtils.sqliteEscapeString(filePath));
+            string whereClause = string.Format("resourceId='{0}' OR (newPath = '{1}' AND length('{1}')!=0)", DBUtils.sqliteEscapeString(resourceId), DBUtils.sqliteEscapeString(filePath));
             QueueState state = QueueState.NONE;
             if (StandardQueries.countOnly(QF.select("inAction", "Count(*)", whereClause), DB.queues) != 0)
             {
@@ -258,7 +259,7 @@ namespace RalraRex.Sync
 
             // The up queue stores its path in filePath rather than newPath, so it needs its own
             // clause.
-            whereClause = string.Format("resourceId='{0}' OR (filePath like '{1}' AND length('{1}')!=0)", DBUtils.sqliteEscapeString(resourceId), DBUtils.sqliteEscapeString(filePath));
+            whereClause = string.Format("resourceId='{0}' OR (filePath = '{1}' AND length('{1}')!=0)", DBUtils.sqliteEscapeString(resourceId), DBUtils.sqliteEscapeString(filePath));
             if (StandardQueries.countOnly(QF.select("up", "Count(*)", whereClause), DB.queues) != 0)
             {
                 state |= QueueState.UPLOAD;

@@ -38,6 +38,7 @@ namespace RalraRex.Sync
             {
                 try
                 {
+                    _abort = false;
                     _upQueueThread = new
                     Thread(new ThreadStart(this.process));
                     _upQueueThread.IsBackground = true;
@@ -127,7 +128,7 @@ namespace RalraRex.Sync
                 // such entries are not retried.
                 if (result == true || resId == "")
                 {
-                    StandardQueries.executeNonQuery("DELETE FROM up WHERE filePath like '" + DBUtils.sqliteEscapeString(thisPath) + "'", DB.queues);
+                    StandardQueries.executeNonQuery("DELETE FROM up WHERE filePath = '" + DBUtils.sqliteEscapeString(thisPath) + "'", DB.queues);
                     Shell.SHChangeNotify(thisPath);
 
                 }
@@ -237,14 +238,14 @@ namespace RalraRex.Sync
         /// Looks for an Office owner file ("~$" plus the name) next to the file. It tries the full
         /// name, then the name with its first character dropped when it is exactly 12 characters
         /// long, or its first two dropped when it is longer. Example: "report2024.docx" (15
-        /// characters) also checks "~$port2024.docx". Names that already start with "~$" return
-        /// false.
+        /// characters) also checks "~$port2024.docx". Names that already start with "~$", and an
+        /// empty path such as a delete's, return false.
         /// </summary>
         private bool hasAssociatedOfficeTempFile(string filePath)
         {
             // check for temp office file
             var fileName = Path.GetFileName(filePath);
-            if (fileName.StartsWith("~$"))
+            if (String.IsNullOrEmpty(fileName) || fileName.StartsWith("~$"))
             {
                 return false;
             }
@@ -314,7 +315,7 @@ namespace RalraRex.Sync
         /// </summary>
         private void expungeAction(string resId, string path)
         {
-            string removeQuery = String.Format("DELETE FROM outAction WHERE (resourceId = '{0}' AND length(resourceId) > 0) OR (newPath Like '{1}' AND newPath NOT LIKE '');",
+            string removeQuery = String.Format("DELETE FROM outAction WHERE (resourceId = '{0}' AND length(resourceId) > 0) OR (newPath = '{1}' AND newPath NOT LIKE '');",
                                                 DBUtils.sqliteEscapeString(resId), DBUtils.sqliteEscapeString(path));
             StandardQueries.executeNonQuery(removeQuery, DB.queues);
         }
