@@ -19,6 +19,15 @@ namespace RalraRex.Database
             string output = input.Replace("'", "''");
             return output;
         }
+
+        /// <summary>
+        /// Escapes a value as sqliteEscapeString does, for a LIKE pattern written with ESCAPE '^':
+        /// ^, % and _ then match only themselves.
+        /// </summary>
+        public static string sqliteEscapeLike(string input)
+        {
+            return sqliteEscapeString(input).Replace("^", "^^").Replace("%", "^%").Replace("_", "^_");
+        }
         
         public System.Data.SQLite.SQLiteConnection getConnection(string dbPath)
         {

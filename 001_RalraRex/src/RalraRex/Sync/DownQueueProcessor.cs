@@ -557,8 +557,8 @@ namespace RalraRex.Sync
                             // under the folder. Example: with old "\Docs\" and new "\Papers\",
                             // "\Docs\2020\" becomes "\Papers\2020\". SUBSTR keeps everything after
                             // the old prefix.
-                            string q = String.Format("UPDATE file_journal SET path = '{0}' || SUBSTR(path, LENGTH('{1}')+1, LENGTH(path)-LENGTH('{1}'))  WHERE SUBSTR(path, 1, LENGTH('{1}')) = '{1}'", 
-                                                        DBUtils.sqliteEscapeString(remoteNewPath), DBUtils.sqliteEscapeString(remoteOldPath));
+                            string q = String.Format("UPDATE file_journal SET path = '{0}' || SUBSTR(path, LENGTH('{1}')+1, LENGTH(path)-LENGTH('{1}'))  WHERE path LIKE '{2}%' ESCAPE '^'", 
+                                                        DBUtils.sqliteEscapeString(remoteNewPath), DBUtils.sqliteEscapeString(remoteOldPath), DBUtils.sqliteEscapeLike(remoteOldPath));
                             StandardQueries.executeNonQuery(q, DB.file_cache);
                         }
                     }

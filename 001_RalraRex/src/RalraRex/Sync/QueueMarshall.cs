@@ -196,7 +196,7 @@ namespace RalraRex.Sync
                     if (string.IsNullOrEmpty(resId) && actionType == ActionType.DELETE) // the file was uploaded moved and deleted (fast) EventNewCreated was queue-able but not yet queue from EventMoved
                     {
                         resId = StandardQueries.executeScalarString(string.Format("SELECT resourceId FROM outAction WHERE newPath = '{0}';", DBUtils.sqliteEscapeString(newPath)), DB.queues);
-                        StandardQueries.executeNonQuery(string.Format("UPDATE outAction SET actionType = {0}, oldPath = '{1}', newPath = '{1}', resourceId = '{2}' WHERE newPath = '{1}';", (int)actionType, DBUtils.sqliteEscapeString(newPath), DBUtils.sqliteEscapeString(resId)), DB.queues);
+                        StandardQueries.executeNonQuery(string.Format("UPDATE outAction SET actionType = {0}, oldPath = '{1}', newPath = '{1}', resourceId = '{2}' WHERE newPath LIKE '{3}' ESCAPE '^';", (int)actionType, DBUtils.sqliteEscapeString(newPath), DBUtils.sqliteEscapeString(resId), DBUtils.sqliteEscapeLike(newPath)), DB.queues);
                         return;
                     }
                 }
@@ -238,7 +238,7 @@ namespace RalraRex.Sync
             // The length check stops an empty filePath from matching rows whose newPath is also
             // empty. Without it, every such row would count as a hit. With an empty path, only the
             // resourceId is compared.
-            string whereClause = string.Format("resourceId='{0}' OR (newPath = '{1}' AND length('{1}')!=0)", DBUtils.sqliteEscapeString(resourceId), DBUtils.sqliteEscapeString(filePath));
+            string whereClause = string.Format("resourceId='{0}' OR (newPath LIKE '{2}' ESCAPE '^' AND length('{1}')!=0)", DBUtils.sqliteEscapeString(resourceId), DBUtils.sqliteEscapeString(filePath), DBUtils.sqliteEscapeLike(filePath));
             QueueState state = QueueState.NONE;
             if (StandardQueries.countOnly(QF.select("inAction", "Count(*)", whereClause), DB.queues) != 0)
             {
@@ -259,7 +259,7 @@ namespace RalraRex.Sync
 
             // The up queue stores its path in filePath rather than newPath, so it needs its own
             // clause.
-            whereClause = string.Format("resourceId='{0}' OR (filePath = '{1}' AND length('{1}')!=0)", DBUtils.sqliteEscapeString(resourceId), DBUtils.sqliteEscapeString(filePath));
+            whereClause = string.Format("resourceId='{0}' OR (filePath LIKE '{2}' ESCAPE '^' AND length('{1}')!=0)", DBUtils.sqliteEscapeString(resourceId), DBUtils.sqliteEscapeString(filePath), DBUtils.sqliteEscapeLike(filePath));
             if (StandardQueries.countOnly(QF.select("up", "Count(*)", whereClause), DB.queues) != 0)
             {
                 state |= QueueState.UPLOAD;

@@ -128,7 +128,7 @@ namespace RalraRex.Sync
                 // such entries are not retried.
                 if (result == true || resId == "")
                 {
-                    StandardQueries.executeNonQuery("DELETE FROM up WHERE filePath = '" + DBUtils.sqliteEscapeString(thisPath) + "'", DB.queues);
+                    StandardQueries.executeNonQuery("DELETE FROM up WHERE filePath LIKE '" + DBUtils.sqliteEscapeLike(thisPath) + "' ESCAPE '^'", DB.queues);
                     Shell.SHChangeNotify(thisPath);
 
                 }
@@ -315,8 +315,8 @@ namespace RalraRex.Sync
         /// </summary>
         private void expungeAction(string resId, string path)
         {
-            string removeQuery = String.Format("DELETE FROM outAction WHERE (resourceId = '{0}' AND length(resourceId) > 0) OR (newPath = '{1}' AND newPath NOT LIKE '');",
-                                                DBUtils.sqliteEscapeString(resId), DBUtils.sqliteEscapeString(path));
+            string removeQuery = String.Format("DELETE FROM outAction WHERE (resourceId = '{0}' AND length(resourceId) > 0) OR (newPath LIKE '{1}' ESCAPE '^' AND newPath NOT LIKE '');",
+                                                DBUtils.sqliteEscapeString(resId), DBUtils.sqliteEscapeLike(path));
             StandardQueries.executeNonQuery(removeQuery, DB.queues);
         }
 

@@ -70,7 +70,7 @@ namespace CyteRix.RemoteData.Backup
                     // Each folder adds an OR'd prefix match, so every row under a deleted folder
                     // is removed even if its own id was not in the list. A % or _ in the folder
                     // path is escaped, so it matches only itself.
-                    sbQuery.Append(string.Format(" {0}path LIKE '{1}%' ESCAPE '^'", isFirstItem ? "" : "OR ", DBUtils.sqliteEscapeString(x.Replace("^", "^^").Replace("%", "^%").Replace("_", "^_"))));
+                    sbQuery.Append(string.Format(" {0}path LIKE '{1}%' ESCAPE '^'", isFirstItem ? "" : "OR ", DBUtils.sqliteEscapeLike(x)));
                     isFirstItem = false;
                 }
                 int count = StandardQueries.executeNonQuery(sbQuery.ToString(), DB.file_cache);
