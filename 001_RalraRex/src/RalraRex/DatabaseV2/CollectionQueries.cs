@@ -44,40 +44,47 @@ namespace RalraRex.DatabaseV2
             List<object> reList = new List<object>();
             int ordinal = 0;
 
-            while(sqlDataReader.Read())
+            // The reader, command and controller are released even when a row cannot be read
+            // into the type.
+            try
             {
-                Object newObj = Activator.CreateInstance(retObjType);
-
-                foreach (FieldInfo fInfo in retObjType.GetFields())
+                while(sqlDataReader.Read())
                 {
-                    ordinal = sqlDataReader.GetOrdinal(fInfo.Name);
-                    if (ordinal >= 0)
+                    Object newObj = Activator.CreateInstance(retObjType);
+
+                    foreach (FieldInfo fInfo in retObjType.GetFields())
                     {
-                        // A NULL column leaves the field at its initializer value.
-                        if (sqlDataReader.GetValue(ordinal) != DBNull.Value)
+                        ordinal = sqlDataReader.GetOrdinal(fInfo.Name);
+                        if (ordinal >= 0)
                         {
-                            // Enum.Parse accepts either the enum name or its number as text.
-                            if (fInfo.FieldType.BaseType == typeof(Enum))
+                            // A NULL column leaves the field at its initializer value.
+                            if (sqlDataReader.GetValue(ordinal) != DBNull.Value)
                             {
-                                fInfo.SetValue(newObj, Enum.Parse(fInfo.FieldType, sqlDataReader.GetValue(ordinal).ToString()));
-                            }
-                            else
-                            {
-                                // The reader returns the column's own type (an integer column
-                                // gives a 64-bit value), so it is converted to the field's type.
-                                fInfo.SetValue(newObj, Convert.ChangeType(sqlDataReader.GetValue(ordinal), fInfo.FieldType));
+                                // Enum.Parse accepts either the enum name or its number as text.
+                                if (fInfo.FieldType.BaseType == typeof(Enum))
+                                {
+                                    fInfo.SetValue(newObj, Enum.Parse(fInfo.FieldType, sqlDataReader.GetValue(ordinal).ToString()));
+                                }
+                                else
+                                {
+                                    // The reader returns the column's own type (an integer column
+                                    // gives a 64-bit value), so it is converted to the field's type.
+                                    fInfo.SetValue(newObj, Convert.ChangeType(sqlDataReader.GetValue(ordinal), fInfo.FieldType));
+                                }
                             }
                         }
                     }
+
+                    reList.Add(newObj);
                 }
-
-                reList.Add(newObj);
             }
-
-            sqlDataReader.Close();
-            sqlDataReader.Dispose();
-            dc.Dispose();
-            cmd.Dispose();
+            finally
+            {
+                sqlDataReader.Close();
+                sqlDataReader.Dispose();
+                dc.Dispose();
+                cmd.Dispose();
+            }
             return reList;
         }
 
