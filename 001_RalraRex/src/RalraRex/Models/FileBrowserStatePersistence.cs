@@ -371,8 +371,6 @@ namespace RalraRex.Models
 
         void removeDirChildren(string parentDir, Dictionary<string, bool> dictToRemove)
         {
-            //HACK this is a rough and ready loop which assumes that dirs sharing common beginnings which aren't children don't exist -
-            //when it does, some state that should be kept might be lost.
             List<string> toRemove = new List<string>();
             foreach (string dir in dictToRemove.Keys)
             {
@@ -387,7 +385,7 @@ namespace RalraRex.Models
                 {
                     comparisonPath += comparisonComponents[i] + Path.DirectorySeparatorChar;
                     parentPath += parentComponents[i] + Path.DirectorySeparatorChar;
-                    if (parentComponents[i] == Path.GetFileName(parentDir) && parentPath == comparisonPath)
+                    if (i == parentComponents.Length - 1 && parentPath == comparisonPath)
                         toRemove.Add(dir);
                 }
                 //root check - not sure why this is required - a hole in the algorithm above somewhere..
@@ -418,7 +416,7 @@ namespace RalraRex.Models
                 {
                     comparisonPath += comparisonComponents[i] + Path.DirectorySeparatorChar;
                     parentPath += parentComponents[i] + Path.DirectorySeparatorChar;
-                    if (parentComponents[i] == Path.GetFileName(dir) && parentPath == comparisonPath)
+                    if (i == parentComponents.Length - 1 && parentPath == comparisonPath)
                         return true;
                 }
                 //root check - not sure why this is required - a hole in the algorithm above somewhere..
