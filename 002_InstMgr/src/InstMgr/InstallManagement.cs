@@ -155,25 +155,25 @@ namespace InstMgr
         public static void DeleteEverything()
         {
             string charsToTrim = @"\";
-            string updatePath = Application.StartupPath.TrimEnd(charsToTrim.ToCharArray());
+            string installPath = Application.StartupPath.TrimEnd(charsToTrim.ToCharArray());
             //just in case we can outright delete the entire install directory, avoids individual files trying to delete that's tough to unregister if FAD will do it for us
             try
             {
-                Directory.Delete(updatePath, true);
+                Directory.Delete(installPath, true);
             }
             catch (Exception) { }
 
             // The directory only survives when the recursive delete failed, usually because a file
             // is locked.
-            if (!Directory.Exists(updatePath)) return;
+            if (!Directory.Exists(installPath)) return;
             //look for the files individually instead if the above didn't work
-            foreach (string path in Directory.GetFiles(updatePath))
+            foreach (string path in Directory.GetFiles(installPath))
             {
                 try
                 {
                     string file = Path.GetFileName(path);
                     // A renamed file gets the "DEL_" prefix, so "a.dll" becomes "DEL_a.dll".
-                    File.Move(path, updatePath + "\\DEL_" + file);
+                    File.Move(path, installPath + "\\DEL_" + file);
                 }
                 catch (Exception) { }
             }

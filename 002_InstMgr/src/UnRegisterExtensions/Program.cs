@@ -12,7 +12,7 @@ namespace UnRegisterExtensions
         [STAThread]
         static void Main(string[] args)
         {
-            string launcUninstallCode = "";
+            string launchUninstallCode = "";
             string website = "";
             string urlEndpoint = "";
             bool deleteFiles = false;
@@ -43,7 +43,7 @@ namespace UnRegisterExtensions
 
             if (args.Length >= 4)
             {
-                launcUninstallCode = args[3];
+                launchUninstallCode = args[3];
             }
 
             Console.WriteLine("Killing Service");
@@ -57,16 +57,16 @@ namespace UnRegisterExtensions
 
             // A non-empty code suppresses the questionnaire even when the code is out of range and
             // nothing is launched.
-            if (!String.IsNullOrEmpty(launcUninstallCode))
+            if (!String.IsNullOrEmpty(launchUninstallCode))
             {
                 long luc = 0;
                 // A non-numeric code parses to 0 and is rejected by the range check below.
-                long.TryParse(launcUninstallCode, out luc);
+                long.TryParse(launchUninstallCode, out luc);
                 
                 //luc 5 is the restart code. do not use luc if we're running silent
                 if (!runSilent && luc > 0 && luc <= 6 && luc != 5)
                 {
-                    InstallManagement.launchPartnerUninstall(launcUninstallCode);
+                    InstallManagement.launchPartnerUninstall(launchUninstallCode);
                 }
             }
             //don't go to the questionaire if we're doing a silent uninstall
