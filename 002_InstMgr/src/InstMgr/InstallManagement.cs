@@ -131,7 +131,7 @@ namespace InstMgr
             // Slashes are trimmed so "/uninstall/" and "uninstall" give the same "p" value.
             endpoint = endpoint.Trim(new char[] { '/' });
             // Builds the "i" value "0;0;1;partnerId", for example "0;0;1;3" for partner code 3.
-            string[] syndInfo = new string[] { "0", 0.ToString(), 1.ToString(), partnerId };
+            string[] syndInfo = new string[] { "0", "0", "1", partnerId };
             string url = "http://ep.vendor.example/" + "?i=" + string.Format("{0};{1};{2};{3}", syndInfo);
             url += "&v=0";
             url += "&t=dotnet;0";
@@ -141,10 +141,9 @@ namespace InstMgr
 
         public static void ClearUpdatesFolder()
         {
-            string charsToTrim = @"\";
             // The trailing backslash is trimmed so the joined path never holds a doubled
             // separator.
-            string updatePath = Application.StartupPath.TrimEnd(charsToTrim.ToCharArray()) + "\\~updates";
+            string updatePath = Application.StartupPath.TrimEnd('\\') + "\\~updates";
             try
             {
                 Directory.Delete(updatePath, true);
@@ -154,8 +153,7 @@ namespace InstMgr
 
         public static void DeleteEverything()
         {
-            string charsToTrim = @"\";
-            string installPath = Application.StartupPath.TrimEnd(charsToTrim.ToCharArray());
+            string installPath = Application.StartupPath.TrimEnd('\\');
             //just in case we can outright delete the entire install directory, avoids individual files trying to delete that's tough to unregister if FAD will do it for us
             try
             {
