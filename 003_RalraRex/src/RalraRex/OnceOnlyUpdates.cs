@@ -37,14 +37,14 @@ namespace RalraRex
                 backupStart = new TimeSpan(20, 0, 0);
             if (backupStart.CompareTo(new TimeSpan(20, 0, 0)) == 0)
             {
-                TimeSpan newStartTime = getRandomStartime();
+                TimeSpan newStartTime = getRandomStartTime();
                 Settings.SetValue(Settings.SettingKey.BackupStartTime, newStartTime.ToString());
             }
 
             Settings.SetValue(Settings.SettingKey.BackupStartTimeRandomized, true.ToString());
         }
 
-        private static TimeSpan getRandomStartime()
+        private static TimeSpan getRandomStartTime()
         {
             Random rand = new Random();
             TimeSpan startTime = new TimeSpan(rand.Next(0, 24), rand.Next(0, 4) * 15, 0);
@@ -74,27 +74,27 @@ namespace RalraRex
                 "BackupStartTime",
                 "BackupAutoPauseSelection"
             };
-            string keyNames = "SELECT Key, value FROM settings WHERE Key in('" + string.Join("', '", toUpdate) + "')";
-            DatabaseV2.CollectionQueries.GetQueryResult(keyNames, DatabaseV2.DB.RalraRex, typeof(DatabaseV2.settings)).ConvertAll(o =>
+            string query = "SELECT Key, value FROM settings WHERE Key in('" + string.Join("', '", toUpdate) + "')";
+            DatabaseV2.CollectionQueries.GetQueryResult(query, DatabaseV2.DB.RalraRex, typeof(DatabaseV2.settings)).ConvertAll(o =>
                 {
                     DateTime timeStampValue = DateTime.MinValue;
-                    TimeSpan engineTimeValue = TimeSpan.Zero;
+                    TimeSpan timeSpanValue = TimeSpan.Zero;
                     DatabaseV2.settings settingObj = o as DatabaseV2.settings;
                     string updatedKeyName = string.Empty;
-                    string realNewValue = string.Empty;
+                    string oldValue = string.Empty;
                     ParsedAs typed = ParsedAs.DEFUALT;
                     try
                     {
                         updatedKeyName = settingObj.key + "Timestamp";
-                        realNewValue = settingObj.value;
+                        oldValue = settingObj.value;
                         if (settingObj.key.Equals("BackupAutoPauseSelection", StringComparison.InvariantCultureIgnoreCase))
                         {
                             string[] split = settingObj.value.Split('|');
                             for (int i = 0; i < split.Length - 1; i++)
                             {
-                                if (TimeSpan.TryParse(split[i].Trim(), out engineTimeValue))
+                                if (TimeSpan.TryParse(split[i].Trim(), out timeSpanValue))
                                 {
-                                    split[i] = (StackCommon.localTimeToUTC(engineTimeValue)).ToString();
+                                    split[i] = (StackCommon.localTimeToUTC(timeSpanValue)).ToString();
                                 }
                             }
                             settingObj.value = string.Format("{0}|{1}|{2}", split[0], split[1], split[2]);
@@ -103,8 +103,8 @@ namespace RalraRex
                         }
                         else if (settingObj.key.Equals("BackupStartTime", StringComparison.InvariantCultureIgnoreCase))
                         {
-                            TimeSpan.TryParse(settingObj.value, out engineTimeValue);
-                            settingObj.value = StackCommon.localTimeToUTC(engineTimeValue).ToString();
+                            TimeSpan.TryParse(settingObj.value, out timeSpanValue);
+                            settingObj.value = StackCommon.localTimeToUTC(timeSpanValue).ToString();
                             updatedKeyName = settingObj.key;
                             typed = ParsedAs.SPECIAL_CASE;
                         }
@@ -113,9 +113,9 @@ namespace RalraRex
                             settingObj.value = StackCommon.Timestamp(timeStampValue).ToString();
                             typed = ParsedAs.DATETIME;
                         }
-                        else if (TimeSpan.TryParse(settingObj.value, out engineTimeValue))
+                        else if (TimeSpan.TryParse(settingObj.value, out timeSpanValue))
                         {
-                            settingObj.value = StackCommon.localTimeToUTC(engineTimeValue).ToString();
+                            settingObj.value = StackCommon.localTimeToUTC(timeSpanValue).ToString();
                             typed = ParsedAs.TIMESPAN;
                         }
                         else
@@ -127,7 +127,7 @@ namespace RalraRex
                         string logMessage = string.Format("{4}  {0} => {1}  {2} => {3}",
                             settingObj.key,
                             updatedKeyName,
-                            realNewValue,
+                            oldValue,
                             settingObj.value,
                             typed);
                         Logger.logMessage(logMessage, Logger.LogFile.UTC_MIGRATION);
@@ -152,7 +152,7 @@ namespace RalraRex
 
                         if (i.Equals("BackupStartTime", StringComparison.InvariantCultureIgnoreCase))
                         {
-                            missingSettingObj.Populate(i, getRandomStartime().ToString());
+                            missingSettingObj.Populate(i, getRandomStartTime().ToString());
                         }
                         else if (i.Equals("BackupAutoPauseSelection", StringComparison.InvariantCultureIgnoreCase))
                         {

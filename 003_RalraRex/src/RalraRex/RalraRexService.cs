@@ -36,7 +36,7 @@ namespace RalraRex
 		private System.Timers.Timer _syncTimer;
 		protected RalraRex.Sync.UpQueueProcessor _upQueueProcessor;
 		protected RalraRex.Sync.DownQueueProcessor _downQueueProcessor;
-		protected RalraRex.Sync.FSEventListener _eventor;
+		protected RalraRex.Sync.FSEventListener _fsEventListener;
 		protected System.Timers.Timer _userResourceTimer;
 		protected string[] startArgs;
 		protected RalraRex.InterApp.Remoting.RemotedObjects.RemoteCommands _remoteCommands;
@@ -549,8 +549,8 @@ namespace RalraRex
 							//start fs event monitoring.
 							Logger.logMessage("Initializing sync fs monitor", Logger.LogFile.SERVICE);
 
-							_eventor = new RalraRex.Sync.FSEventListener();
-							_eventor.startListening(SyncPath);
+							_fsEventListener = new RalraRex.Sync.FSEventListener();
+							_fsEventListener.startListening(SyncPath);
 
 							//start the indexer
 							Logger.logMessage("initializing sync indexer", Logger.LogFile.SERVICE);
@@ -870,14 +870,13 @@ namespace RalraRex
 		{
 			try
 			{
-				// This local listener shadows the field. It is used only to read push history and
-				// is never started.
-				PushListener _pushListener = new PushListener(PUSH_SUBSCRIBE_KEY);
+				// This listener is used only to read push history and is never started.
+				PushListener historyListener = new PushListener(PUSH_SUBSCRIBE_KEY);
 
 				string user_id = global::CyteRix.GlobalSettings.Settings.GetSetting(global::CyteRix.GlobalSettings.Settings.SettingKey.UserID).value;
 
 				//Log Req
-				LogRequestMessage recentLogRequest = _pushListener.getMostRecentLogRequest(user_id);
+				LogRequestMessage recentLogRequest = historyListener.getMostRecentLogRequest(user_id);
 				
 				if (recentLogRequest == null)
 				{
@@ -906,7 +905,7 @@ namespace RalraRex
 
 
 				//Repair Req
-				RunRepairRequestMessage recentRepairRequest = _pushListener.getMostRecentRepairRequest(user_id);
+				RunRepairRequestMessage recentRepairRequest = historyListener.getMostRecentRepairRequest(user_id);
 				if (recentRepairRequest != null)
 				{
 					Logger.logMessage("collected RTool request from push history", Logger.LogFile.SERVICE);
@@ -915,7 +914,7 @@ namespace RalraRex
 
 
 				//Manual Sync Req
-				RemoteBackupStartMessage recentRemoteStartMessage = _pushListener.getMostRecentRemoteStartMessage(user_id);
+				RemoteBackupStartMessage recentRemoteStartMessage = historyListener.getMostRecentRemoteStartMessage(user_id);
 				if (recentRemoteStartMessage != null)
 				{
 					// The stored rsm_stamp is compared with the message timestamp so that a remote

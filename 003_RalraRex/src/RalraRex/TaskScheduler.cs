@@ -209,9 +209,9 @@ namespace RalraRex
             bool isDue = AdvancedBackupScheduling.BackupShouldPause();
             if (!isDue)
             {
-                bool bPowerSource = false;
-                bool.TryParse(Settings.GetSetting(Settings.SettingKey.PauseBackupOnBattery).value, out bPowerSource);
-                if (bPowerSource && SystemInfo.isRunningOnBattery())
+                bool bPauseOnBattery = false;
+                bool.TryParse(Settings.GetSetting(Settings.SettingKey.PauseBackupOnBattery).value, out bPauseOnBattery);
+                if (bPauseOnBattery && SystemInfo.isRunningOnBattery())
                 {
                     isDue = true;
                 }
@@ -219,9 +219,9 @@ namespace RalraRex
 
             if (!isDue)
             {
-                bool bScreenSaver1 = false;
-                bool.TryParse(Settings.GetSetting(Settings.SettingKey.OnlyBackupWhenScreenSaverActive).value, out bScreenSaver1);
-                if (bScreenSaver1 && !SystemInfo.screenSaverIsActive())
+                bool bScreenSaver = false;
+                bool.TryParse(Settings.GetSetting(Settings.SettingKey.OnlyBackupWhenScreenSaverActive).value, out bScreenSaver);
+                if (bScreenSaver && !SystemInfo.screenSaverIsActive())
                 {
                     isDue = true;
                 }
@@ -240,15 +240,15 @@ namespace RalraRex
             BackupShouldResumeResult result = AdvancedBackupScheduling.BackupShouldResume();
             bool shouldResume = result.shouldResume || !result.pausingEnabled;
 
-            bool bPowerSource = false;
-            bool.TryParse(Settings.GetSetting(Settings.SettingKey.PauseBackupOnBattery).value, out bPowerSource);
-            shouldResume &= (bPowerSource ? !SystemInfo.isRunningOnBattery() : true);
+            bool bPauseOnBattery = false;
+            bool.TryParse(Settings.GetSetting(Settings.SettingKey.PauseBackupOnBattery).value, out bPauseOnBattery);
+            shouldResume &= (bPauseOnBattery ? !SystemInfo.isRunningOnBattery() : true);
 
             bool bScreenSaver = false;
-            bool bForceUserPause = false;
+            bool bScreenSaverActive = false;
             bool.TryParse(Settings.GetSetting(Settings.SettingKey.OnlyBackupWhenScreenSaverActive).value, out bScreenSaver);
-            bool.TryParse(KVStore.GetValue(KVStore.KVKey.ScreenSaverActive).Value, out bForceUserPause);
-            shouldResume &= (bScreenSaver ? bForceUserPause : true);
+            bool.TryParse(KVStore.GetValue(KVStore.KVKey.ScreenSaverActive).Value, out bScreenSaverActive);
+            shouldResume &= (bScreenSaver ? bScreenSaverActive : true);
 
             return shouldResume;
         }
