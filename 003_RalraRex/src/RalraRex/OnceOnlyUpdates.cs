@@ -47,15 +47,13 @@ namespace RalraRex
         private static TimeSpan getRandomStartTime()
         {
             Random rand = new Random();
-            TimeSpan startTime = new TimeSpan(rand.Next(0, 24), rand.Next(0, 4) * 15, 0);
-
-            return startTime;
+            return new TimeSpan(rand.Next(0, 24), rand.Next(0, 4) * 15, 0);
         }
 
         private static void updateDbFromDatetimeToTimestamp()
         {
             bool isComplete;
-            bool.TryParse(KVStore.GetValue(KVStore.KVKey.MigratedToUtc).Value.ToString(), out isComplete);
+            bool.TryParse(KVStore.GetValue(KVStore.KVKey.MigratedToUtc).Value, out isComplete);
             if (isComplete)
             {
                 return;
@@ -94,7 +92,7 @@ namespace RalraRex
                             {
                                 if (TimeSpan.TryParse(split[i].Trim(), out timeSpanValue))
                                 {
-                                    split[i] = (StackCommon.localTimeToUTC(timeSpanValue)).ToString();
+                                    split[i] = StackCommon.localTimeToUTC(timeSpanValue).ToString();
                                 }
                             }
                             settingObj.value = string.Format("{0}|{1}|{2}", split[0], split[1], split[2]);

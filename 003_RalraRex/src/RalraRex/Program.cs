@@ -37,7 +37,6 @@ namespace RalraRex
   {
    try
    {
-    RalraRexServiceInstaller si = new RalraRexServiceInstaller();
     string fullPath = Assembly.GetExecutingAssembly().Location;
     string[] args = new string[] { fullPath };
 
@@ -53,7 +52,6 @@ namespace RalraRex
   {
    try
    {
-    RalraRexServiceInstaller si = new RalraRexServiceInstaller();
     string path = Assembly.GetExecutingAssembly().Location;
     string[] args = new string[] { "/u", path };
 

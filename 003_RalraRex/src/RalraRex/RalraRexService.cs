@@ -626,10 +626,10 @@ namespace RalraRex
 					Logger.logMessage("Initializing push listener", Logger.LogFile.SERVICE);
 
 					_pushListener = new PushListener(PUSH_SUBSCRIBE_KEY);
-					(_pushListener).SyncNotifyMessageReceived += new PushListener.SyncNotifyMessageReceivedEventArgs(_pushListener_SyncNotifyMessageReceived);
-					(_pushListener).LogRequestMessageReceived += new PushListener.LogRequestMessageReceivedEventArgs(_pushListener_LogRequestMessageReceived);
-					(_pushListener).RunRepairMessageReceived += new PushListener.RunRepairMessageReceivedEventArgs(_pushListener_RunRepairMessageReceived);
-					(_pushListener).RemoteBackupStartMessageReceived += new PushListener.RemoteBackupStartMessageReceivedEventArgs(_pushListener_RemoteBackupStartMessageReceived);
+					_pushListener.SyncNotifyMessageReceived += new PushListener.SyncNotifyMessageReceivedEventArgs(_pushListener_SyncNotifyMessageReceived);
+					_pushListener.LogRequestMessageReceived += new PushListener.LogRequestMessageReceivedEventArgs(_pushListener_LogRequestMessageReceived);
+					_pushListener.RunRepairMessageReceived += new PushListener.RunRepairMessageReceivedEventArgs(_pushListener_RunRepairMessageReceived);
+					_pushListener.RemoteBackupStartMessageReceived += new PushListener.RemoteBackupStartMessageReceivedEventArgs(_pushListener_RemoteBackupStartMessageReceived);
 				}
 				catch (Exception ex)
 				{
@@ -664,7 +664,7 @@ namespace RalraRex
 							checkMissedPushRequestsAsync();
 
 
-							(_pushListener).start(user_id, PushType.All);
+							_pushListener.start(user_id, PushType.All);
 						}
 					}
                 }
