@@ -15,16 +15,16 @@ namespace RalraRex.Controls.SkinV2
     /// </summary>
     public class Button : FastDrawPictureBox
     {
-        private ButtonStyleFactory.ButtonStyles _predifinedButtonStyle;
+        private ButtonStyleFactory.ButtonStyles _predefinedButtonStyle;
         public ButtonStyleFactory.ButtonStyles predifinedButtonStyle
         {
             get
             {
-                return _predifinedButtonStyle;
+                return _predefinedButtonStyle;
             }
             set
             {
-                _predifinedButtonStyle = value;
+                _predefinedButtonStyle = value;
                 // Replaces the whole style object with a fresh one from the factory, so any
                 // colours set on the previous style instance are lost.
                 this.buttonStyle = ButtonStyleFactory.getButtonStyle(value);
@@ -181,16 +181,16 @@ namespace RalraRex.Controls.SkinV2
             }
         }
 
-        bool _showIconSeperator = false;
+        bool _showIconSeparator = false;
         public bool showIconSeperator
         {
             get
             {
-                return _showIconSeperator;
+                return _showIconSeparator;
             }
             set
             {
-                _showIconSeperator = value;
+                _showIconSeparator = value;
                 this.Invalidate();
             }
         }
@@ -435,7 +435,7 @@ namespace RalraRex.Controls.SkinV2
                     }
 
                     //draw icon seperator
-                    if (_showIconSeperator && this._icon != null)
+                    if (_showIconSeparator && this._icon != null)
                     {
                         using (Pen pen = new Pen(this._buttonStyle.BORDER))
                         {
