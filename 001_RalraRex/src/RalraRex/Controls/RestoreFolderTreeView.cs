@@ -138,11 +138,11 @@ namespace RalraRex.Controls
 
 
             //If were forcing a change, dont bother canceling event
-            bool s1c = e.Node.StateImageIndex == 0;
+            bool stateImageChecked = e.Node.StateImageIndex == 0;
             // assignState sets Checked to (state == 0), so for any node set in code these two
             // agree and BeforeCheck is not raised.
-            bool s2c = e.Node.Checked;
-            if (s1c == s2c)
+            bool nodeChecked = e.Node.Checked;
+            if (stateImageChecked == nodeChecked)
                 return;
 
             base.OnBeforeCheck(e);
@@ -211,7 +211,7 @@ namespace RalraRex.Controls
                 refreshNodeStates(Nodes[0]);
 
                 //update root node state
-                CheckState uploadStateValue = CheckState.UNCHECKED;
+                CheckState rootState = CheckState.UNCHECKED;
                 // Root mark from its folder children: all checked gives CHECKED, all unchecked
                 // gives UNCHECKED, any mix or any INTERMEDIATE child gives INTERMEDIATE. For
                 // CHECKED, CHECKED, UNCHECKED the loop stops at the third child. With no folder
@@ -221,10 +221,10 @@ namespace RalraRex.Controls
                 {
                     if (subNode.Tag is FolderDetail == true)
                     {
-                        CheckState valueY = _statePersistance.getDirCheckState(getNodePath(subNode));
+                        CheckState childState = _statePersistance.getDirCheckState(getNodePath(subNode));
                         if (valueSet == false)
                         {
-                            uploadStateValue = valueY;
+                            rootState = childState;
                             valueSet = true;
                         }
                         /*
@@ -233,18 +233,18 @@ namespace RalraRex.Controls
                              CHECKED   INTERMEDIATE     CHECKED   INTERMEDIATE
                          *      INTERMEDIATE   INTERMEDIATE   INTERMEDIATE   INTERMEDIATE
                         */
-                        if ((uploadStateValue == CheckState.CHECKED && valueY != CheckState.CHECKED) ||
-                            (uploadStateValue == CheckState.UNCHECKED && valueY != CheckState.UNCHECKED))
+                        if ((rootState == CheckState.CHECKED && childState != CheckState.CHECKED) ||
+                            (rootState == CheckState.UNCHECKED && childState != CheckState.UNCHECKED))
                         {
                             //skip any more refreshes
-                            uploadStateValue = CheckState.INTERMEDIATE;
+                            rootState = CheckState.INTERMEDIATE;
                             break;
                         }
 
                     }
 
                 }
-                assignState(Nodes[0], (int)uploadStateValue);
+                assignState(Nodes[0], (int)rootState);
 
             }
         }
