@@ -402,8 +402,8 @@ namespace RalraRex.Controls
                 }
                 if (e.Node.Tag is Folder)
                 {
-                    Folder _folder = (Folder)e.Node.Tag;
-                    _statePersistance.setDirCheckState(_folder.path, e.Node.Checked);
+                    Folder folder = (Folder)e.Node.Tag;
+                    _statePersistance.setDirCheckState(folder.path, e.Node.Checked);
                 }
                 base.OnAfterCheck(e);
 
@@ -430,17 +430,17 @@ namespace RalraRex.Controls
                 if (node.Tag is Folder)
                 {
                     Folder folder = (Folder)node.Tag;
-                    Models.CheckState _state = _statePersistance.getDirCheckState(folder.path);
+                    Models.CheckState childState = _statePersistance.getDirCheckState(folder.path);
                     if (!flagFirst)
                     {
-                        state = _state;
+                        state = childState;
                         flagFirst = true;
                     }
                     // The root becomes part-ticked as soon as one top-level node differs from an
                     // unticked first node. The root's state image is pinned to 3 in assignState in
                     // any case.
-                    if (((int)state == 0 && (int)_state != 0) ||
-                        (state == Models.CheckState.UNCHECKED && _state != Models.CheckState.UNCHECKED))
+                    if (((int)state == 0 && (int)childState != 0) ||
+                        (state == Models.CheckState.UNCHECKED && childState != Models.CheckState.UNCHECKED))
                     {
                         state = Models.CheckState.INTERMEDIATE;
                         break;
@@ -489,14 +489,14 @@ namespace RalraRex.Controls
 
             try
             {
-                bool nc = (state == 0);
+                bool isChecked = (state == 0);
                 // A node is repainted only when its state image changes and Checked stays the
                 // same. In that case nothing else would invalidate the checkbox area.
                 bool repaint = !(tn.StateImageIndex == state);
                 if (repaint)
                     tn.StateImageIndex = state;
-                if (tn.Checked != nc)
-                    tn.Checked = nc;
+                if (tn.Checked != isChecked)
+                    tn.Checked = isChecked;
                 else if (repaint)
                     this.Invalidate(GetCheckRect(tn));
             }
@@ -698,7 +698,7 @@ namespace RalraRex.Controls
         /// </summary>
         private void removeNetworkNodes(string networkPathToRemove="")
         {
-            List<int> removeIndexs = new List<int>();
+            List<int> removeIndexes = new List<int>();
             for (int i = 0; i < this.Nodes[0].Nodes.Count; i++)
             {
                 String nText = "";
@@ -716,18 +716,18 @@ namespace RalraRex.Controls
                 {
                     if (String.IsNullOrEmpty(networkPathToRemove))
                     {
-                        removeIndexs.Add(i);
+                        removeIndexes.Add(i);
                     }
                     else
                     {
                         if (this.Nodes[0].Nodes[i].Text.ToLower() == networkPathToRemove.ToLower())
                         {
-                            removeIndexs.Add(i);
+                            removeIndexes.Add(i);
                         }
                     }
                 }
             }
-            foreach (int removeIndex in removeIndexs)
+            foreach (int removeIndex in removeIndexes)
             {
                 try
                 {
