@@ -370,7 +370,7 @@ namespace RalraRex.Controls
             if (_skipCheckEvents)
                 return;
 
-            if ((e.Node.StateImageIndex == 0) == (e.Node.Checked))
+            if ((e.Node.StateImageIndex == (int)Models.CheckState.CHECKED) == (e.Node.Checked))
                 return;
 
             base.OnBeforeCheck(e);
@@ -439,7 +439,7 @@ namespace RalraRex.Controls
                     // The root becomes part-ticked as soon as one top-level node differs from an
                     // unticked first node. The root's state image is pinned to 3 in assignState in
                     // any case.
-                    if (((int)state == 0 && (int)childState != 0) ||
+                    if ((state == Models.CheckState.CHECKED && childState != Models.CheckState.CHECKED) ||
                         (state == Models.CheckState.UNCHECKED && childState != Models.CheckState.UNCHECKED))
                     {
                         state = Models.CheckState.INTERMEDIATE;
@@ -489,7 +489,7 @@ namespace RalraRex.Controls
 
             try
             {
-                bool isChecked = (state == 0);
+                bool isChecked = (state == (int)Models.CheckState.CHECKED);
                 // A node is repainted only when its state image changes and Checked stays the
                 // same. In that case nothing else would invalidate the checkbox area.
                 bool repaint = !(tn.StateImageIndex == state);
@@ -524,7 +524,7 @@ namespace RalraRex.Controls
         {
             // The nodes recorded here are collected during the draw pass and painted over after
             // the WM_PAINT message completes.
-            if (e.Node.StateImageIndex == 1)
+            if (e.Node.StateImageIndex == (int)Models.CheckState.INTERMEDIATE)
             {
                 _intermediateNodes.Add(e.Node);
             }
@@ -575,7 +575,7 @@ namespace RalraRex.Controls
                         // The Normal draw mode (Mono draws no check boxes when owner-drawn) raises
                         // no OnDrawNode, so the visible part-ticked nodes are queued here.
                         for (TreeNode node = TopNode; node != null && node.Bounds.Top < ClientSize.Height; node = node.NextVisibleNode)
-                            if (node.StateImageIndex == 1) _intermediateNodes.Add(node);
+                            if (node.StateImageIndex == (int)Models.CheckState.INTERMEDIATE) _intermediateNodes.Add(node);
                         foreach (TreeNode node in _intermediateNodes)
                         {
                             g.DrawImage(_intermediateImage, GetCheckRect(node).Location);

@@ -138,7 +138,7 @@ namespace RalraRex.Controls
 
 
             //If were forcing a change, dont bother canceling event
-            bool stateImageChecked = e.Node.StateImageIndex == 0;
+            bool stateImageChecked = e.Node.StateImageIndex == (int)CheckState.CHECKED;
             // assignState sets Checked to (state == 0), so for any node set in code these two
             // agree and BeforeCheck is not raised.
             bool nodeChecked = e.Node.Checked;
@@ -275,7 +275,7 @@ namespace RalraRex.Controls
             // matching. _skipCheckEvents is false on return, whatever it was on entry.
             _skipCheckEvents = true;
             //See if node state matches checkbox state
-            bool isChecked = (state == 0);
+            bool isChecked = (state == (int)CheckState.CHECKED);
 
             //Avoid cancel events on double clicking
             //Tiny performance gains
@@ -316,7 +316,7 @@ namespace RalraRex.Controls
         {
             // Nodes drawn in this pass are queued so WndProc can paint the extra image over them
             // once the paint message is done.
-            if (e.Node.StateImageIndex == 1)
+            if (e.Node.StateImageIndex == (int)CheckState.INTERMEDIATE)
             {
                 _intermediateNodes.Add(e.Node);
             }
@@ -373,7 +373,7 @@ namespace RalraRex.Controls
                 // The Normal draw mode (Mono draws no check boxes when owner-drawn) raises no
                 // OnDrawNode, so the visible part-ticked nodes are queued here.
                 for (TreeNode node = TopNode; node != null && node.Bounds.Top < ClientSize.Height; node = node.NextVisibleNode)
-                    if (node.StateImageIndex == 1) _intermediateNodes.Add(node);
+                    if (node.StateImageIndex == (int)CheckState.INTERMEDIATE) _intermediateNodes.Add(node);
                 // 0xF is WM_PAINT. The queue is drawn after the base has painted so the image sits
                 // on top; clearing it means each paint draws only nodes queued in that pass.
                 foreach (TreeNode node in _intermediateNodes)
