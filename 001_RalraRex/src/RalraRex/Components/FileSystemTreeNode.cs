@@ -100,10 +100,10 @@ namespace RalraRex.Components
         {
             foreach (Folder folder in subFolders)
             {
-                string newPath = folder.path.Substring(folder.path.LastIndexOf(System.IO.Path.DirectorySeparatorChar) + 1, folder.path.Length - folder.path.LastIndexOf(System.IO.Path.DirectorySeparatorChar) - 1);
-                if (newPath.StartsWith("$")) { continue; }
+                string folderName = folder.path.Substring(folder.path.LastIndexOf(System.IO.Path.DirectorySeparatorChar) + 1, folder.path.Length - folder.path.LastIndexOf(System.IO.Path.DirectorySeparatorChar) - 1);
+                if (folderName.StartsWith("$")) { continue; }
 
-                TreeNode childnode = node.Nodes.Add(newPath);
+                TreeNode childnode = node.Nodes.Add(folderName);
                 childnode.Tag = folder;
                 childnode.ImageKey = childnode.SelectedImageKey = "folder";
 
