@@ -370,7 +370,7 @@ namespace RalraRex.Controls
             if (_skipCheckEvents)
                 return;
 
-            if ((e.Node.StateImageIndex == 0) == (e.Node.Checked))
+            if ((e.Node.StateImageIndex == (int)Models.CheckState.CHECKED) == (e.Node.Checked))
                 return;
 
             base.OnBeforeCheck(e);
@@ -402,8 +402,8 @@ namespace RalraRex.Controls
                 }
                 if (e.Node.Tag is Folder)
                 {
-                    Folder _folder = (Folder)e.Node.Tag;
-                    _statePersistance.setDirCheckState(_folder.path, e.Node.Checked);
+                    Folder folder = (Folder)e.Node.Tag;
+                    _statePersistance.setDirCheckState(folder.path, e.Node.Checked);
                 }
                 base.OnAfterCheck(e);
 
@@ -430,17 +430,17 @@ namespace RalraRex.Controls
                 if (node.Tag is Folder)
                 {
                     Folder folder = (Folder)node.Tag;
-                    Models.CheckState _state = _statePersistance.getDirCheckState(folder.path);
+                    Models.CheckState childState = _statePersistance.getDirCheckState(folder.path);
                     if (!flagFirst)
                     {
-                        state = _state;
+                        state = childState;
                         flagFirst = true;
                     }
                     // The root becomes part-ticked as soon as one top-level node differs from an
                     // unticked first node. The root's state image is pinned to 3 in assignState in
                     // any case.
-                    if (((int)state == 0 && (int)_state != 0) ||
-                        (state == Models.CheckState.UNCHECKED && _state != Models.CheckState.UNCHECKED))
+                    if ((state == Models.CheckState.CHECKED && childState != Models.CheckState.CHECKED) ||
+                        (state == Models.CheckState.UNCHECKED && childState != Models.CheckState.UNCHECKED))
                     {
                         state = Models.CheckState.INTERMEDIATE;
                         break;
@@ -489,14 +489,14 @@ namespace RalraRex.Controls
 
             try
             {
-                bool nc = (state == 0);
+                bool isChecked = (state == (int)Models.CheckState.CHECKED);
                 // A node is repainted only when its state image changes and Checked stays the
                 // same. In that case nothing else would invalidate the checkbox area.
                 bool repaint = !(tn.StateImageIndex == state);
                 if (repaint)
                     tn.StateImageIndex = state;
-                if (tn.Checked != nc)
-                    tn.Checked = nc;
+                if (tn.Checked != isChecked)
+                    tn.Checked = isChecked;
                 else if (repaint)
                     this.Invalidate(GetCheckRect(tn));
             }
@@ -524,7 +524,7 @@ namespace RalraRex.Controls
         {
             // The nodes recorded here are collected during the draw pass and painted over after
             // the WM_PAINT message completes.
-            if (e.Node.StateImageIndex == 1)
+            if (e.Node.StateImageIndex == (int)Models.CheckState.INTERMEDIATE)
             {
                 _intermediateNodes.Add(e.Node);
             }
@@ -575,7 +575,7 @@ namespace RalraRex.Controls
                         // The Normal draw mode (Mono draws no check boxes when owner-drawn) raises
                         // no OnDrawNode, so the visible part-ticked nodes are queued here.
                         for (TreeNode node = TopNode; node != null && node.Bounds.Top < ClientSize.Height; node = node.NextVisibleNode)
-                            if (node.StateImageIndex == 1) _intermediateNodes.Add(node);
+                            if (node.StateImageIndex == (int)Models.CheckState.INTERMEDIATE) _intermediateNodes.Add(node);
                         foreach (TreeNode node in _intermediateNodes)
                         {
                             g.DrawImage(_intermediateImage, GetCheckRect(node).Location);
@@ -698,7 +698,7 @@ namespace RalraRex.Controls
         /// </summary>
         private void removeNetworkNodes(string networkPathToRemove="")
         {
-            List<int> removeIndexs = new List<int>();
+            List<int> removeIndexes = new List<int>();
             for (int i = 0; i < this.Nodes[0].Nodes.Count; i++)
             {
                 String nText = "";
@@ -716,18 +716,18 @@ namespace RalraRex.Controls
                 {
                     if (String.IsNullOrEmpty(networkPathToRemove))
                     {
-                        removeIndexs.Add(i);
+                        removeIndexes.Add(i);
                     }
                     else
                     {
                         if (this.Nodes[0].Nodes[i].Text.ToLower() == networkPathToRemove.ToLower())
                         {
-                            removeIndexs.Add(i);
+                            removeIndexes.Add(i);
                         }
                     }
                 }
             }
-            foreach (int removeIndex in removeIndexs)
+            foreach (int removeIndex in removeIndexes)
             {
                 try
                 {
