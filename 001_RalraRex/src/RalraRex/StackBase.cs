@@ -85,18 +85,18 @@ namespace RalraRex
 
                     string fieldNames = "";
                     string fieldParams = "";
-                    foreach (FieldInfo fieldName in _classTypeInfo.FieldInfos)
+                    foreach (FieldInfo fieldInfo in _classTypeInfo.FieldInfos)
                     {
-                        fieldNames += fieldName.Name + ",";
-                        fieldParams += "@" + fieldName.Name + ",";
+                        fieldNames += fieldInfo.Name + ",";
+                        fieldParams += "@" + fieldInfo.Name + ",";
 
-                        if (fieldName.FieldType == typeof(Enum))
+                        if (fieldInfo.FieldType == typeof(Enum))
                         {
-                            command.Parameters.Add(new SQLiteParameter("@" + fieldName.Name,fieldName.GetValue(this)));
+                            command.Parameters.Add(new SQLiteParameter("@" + fieldInfo.Name,fieldInfo.GetValue(this)));
                         }
                         else
                         {
-                            command.Parameters.Add(new SQLiteParameter("@" + fieldName.Name, fieldName.GetValue(this)));
+                            command.Parameters.Add(new SQLiteParameter("@" + fieldInfo.Name, fieldInfo.GetValue(this)));
                         }
                     }
 
@@ -138,10 +138,10 @@ namespace RalraRex
                     }
 
                     string fieldNames = "";
-                    foreach (FieldInfo fieldName in _classTypeInfo.FieldInfos)
+                    foreach (FieldInfo fieldInfo in _classTypeInfo.FieldInfos)
                     {
-                        fieldNames += fieldName.Name + ", ";
-                        command.Parameters.Add(new SQLiteParameter("@" + fieldName.Name, fieldName.GetValue(this)));
+                        fieldNames += fieldInfo.Name + ", ";
+                        command.Parameters.Add(new SQLiteParameter("@" + fieldInfo.Name, fieldInfo.GetValue(this)));
                     }
 
                     // Removes the trailing ", ".
@@ -154,22 +154,22 @@ namespace RalraRex
                         if (sqlDataReader.Read())
                         {
                             int i = 0;
-                            foreach (FieldInfo fieldName in _classTypeInfo.FieldInfos)
+                            foreach (FieldInfo fieldInfo in _classTypeInfo.FieldInfos)
                             {
                                 // A NULL column leaves the field's current value unchanged.
                                 if (sqlDataReader.GetValue(i) != DBNull.Value && sqlDataReader.GetValue(i) != null)
                                 {
-                                    Type fieldType = fieldName.FieldType;
+                                    Type fieldType = fieldInfo.FieldType;
                                     if (fieldType.BaseType == typeof(Enum))
                                     {
-                                        fieldName.SetValue(this, Enum.Parse(fieldType, sqlDataReader.GetValue(i).ToString()));
+                                        fieldInfo.SetValue(this, Enum.Parse(fieldType, sqlDataReader.GetValue(i).ToString()));
                                     }
                                     else
                                     {
                                         // The reader returns the column's own type (an integer
                                         // column gives a 64-bit value), so it is converted to the
                                         // field's type.
-                                        fieldName.SetValue(this, Convert.ChangeType(sqlDataReader.GetValue(i), fieldType));
+                                        fieldInfo.SetValue(this, Convert.ChangeType(sqlDataReader.GetValue(i), fieldType));
                                     }
                                 }
 
