@@ -38,8 +38,6 @@ namespace RalraRex.DatabaseV2
                 cmd.Dispose();
                 return new List<object>();
             }
-            int fieldCount = sqlDataReader.FieldCount;
-            List<KeyValuePair<string,Type>> columnNameTypeList = new List<KeyValuePair<string, Type>>();
 
             List<object> reList = new List<object>();
             int ordinal = 0;
