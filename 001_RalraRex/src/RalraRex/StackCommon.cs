@@ -14,8 +14,7 @@ namespace RalraRex
 			// Unspecified is treated as local.
 			TimeSpan t = (inputDate.ToUniversalTime() - new DateTime(1970,1,1,0,0,0));
 			// Rounded to whole seconds, so sub-second precision is lost on a round trip.
-			double outputTimeStamp = Math.Round(t.TotalSeconds,0);
-			return outputTimeStamp;
+			return Math.Round(t.TotalSeconds,0);
 		}
 		
 		public static DateTime Timestamp(double inputTimeStamp)
@@ -23,9 +22,7 @@ namespace RalraRex
 			try
 			{
 				// Unix epoch in UTC; e.g. 86400 gives 2 January 1970 00:00 UTC.
-				DateTime outputDate = new DateTime(1970,1,1,0,0,0,DateTimeKind.Utc);
-				outputDate = outputDate.AddSeconds(inputTimeStamp);
-				return outputDate;
+				return new DateTime(1970,1,1,0,0,0,DateTimeKind.Utc).AddSeconds(inputTimeStamp);
 			}
 			catch (Exception){
 				// Out-of-range timestamps, such as NaN or values past year 9999, make AddSeconds

@@ -68,7 +68,7 @@ namespace CyteRix.GlobalSettings
         /// Byte count below which the low-space warning applies, e.g. a 1024 MB limit at 5% gives
         /// 53687091 bytes.
         /// </summary>
-        public long BackupLowSpacePopupThreshold { get { long thresholdResult = (long)(ResourceLimitAsBytes * LowBackupSpacePercentageThreshold); return thresholdResult; } }
+        public long BackupLowSpacePopupThreshold { get { return (long)(ResourceLimitAsBytes * LowBackupSpacePercentageThreshold); } }
         public double LowBackupSpacePercentageThreshold { get 
             {
                 // 78643200 bytes is 75 * 1024 * 1024; small plans warn at 10% remaining, larger

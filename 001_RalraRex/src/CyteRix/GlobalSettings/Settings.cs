@@ -1096,8 +1096,7 @@ namespace CyteRix.GlobalSettings
                             {
                                 propertyValue = Settings.GetSetting(propertyKey).value;
                                 TypeConverter converter = TypeDescriptor.GetConverter(p.PropertyType);
-                                object x = converter.ConvertFrom(propertyValue);
-                                p.SetValue(newSettings, x, null);
+                                p.SetValue(newSettings, converter.ConvertFrom(propertyValue), null);
                             }
                         }
                     }

@@ -16,8 +16,7 @@ namespace RalraRex.Database
             {
                 return "";
             }
-            string output = input.Replace("'", "''");
-            return output;
+            return input.Replace("'", "''");
         }
 
         /// <summary>
@@ -32,8 +31,7 @@ namespace RalraRex.Database
         public System.Data.SQLite.SQLiteConnection getConnection(string dbPath)
         {
             string connectionString = string.Format("data source={0}", dbPath);
-            System.Data.SQLite.SQLiteConnection conn = new System.Data.SQLite.SQLiteConnection(connectionString);
-            return conn;
+            return new System.Data.SQLite.SQLiteConnection(connectionString);
         }
 
         public System.Data.SQLite.SQLiteCommand getCommand(string dbPath)

@@ -30,8 +30,7 @@ namespace RalraRex.DatabaseV2
                 orderBy = " ORDER BY " + orderBy;
             }
 
-            string retStr = string.Format("SELECT {0} FROM {1}{2}{3}", fields, table, where, orderBy);
-            return retStr;
+            return string.Format("SELECT {0} FROM {1}{2}{3}", fields, table, where, orderBy);
         }
     }
 }
