@@ -34,7 +34,7 @@ namespace CyteRix.GlobalSettings
         /// Fraction between 0 and 1 while usage is under the limit, e.g. 512 MB used of 2048 MB
         /// gives 0.75. With a zero limit the division yields infinity or NaN rather than throwing.
         /// </summary>
-        public double PercentBackupSpaceRemaining { get { return (double)1 - ((double)BackupSpaceUsed / (double)ResourceLimitAsBytes); } }
+        public double PercentBackupSpaceRemaining { get { return 1 - ((double)BackupSpaceUsed / ResourceLimitAsBytes); } }
         
         //HACK: because we separate our Trial which is the only location where Device & Org seperators are needed
         private long _deviceBackupSpaceRemaining = 0;
@@ -74,9 +74,9 @@ namespace CyteRix.GlobalSettings
                 // 78643200 bytes is 75 * 1024 * 1024; small plans warn at 10% remaining, larger
                 // ones at 5%.
                 if (ResourceLimitAsBytes <= 78643200) //75MB or less
-                    return (double)0.10;
+                    return 0.10;
                 else
-                    return (double)0.05;
+                    return 0.05;
             } 
         }
 
