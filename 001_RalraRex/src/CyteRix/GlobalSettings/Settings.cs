@@ -326,9 +326,9 @@ namespace CyteRix.GlobalSettings
                 // The setting is a '|'-separated list; an empty value yields a list with one empty
                 // string, not an empty list.
                 string[] vssDriveList = GetSetting(SettingKey.EnabledVSSDrives).value.Split('|');
-                List<string> newArray = new List<string>();
-                newArray.AddRange(vssDriveList);
-                return newArray;
+                List<string> enabledDrives = new List<string>();
+                enabledDrives.AddRange(vssDriveList);
+                return enabledDrives;
             }
         }
 
