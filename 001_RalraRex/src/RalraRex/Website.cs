@@ -43,14 +43,14 @@ namespace RalraRex
             long.TryParse(Settings.cachedSettings.ComputerSourceID, out computerId);
             string tokenHash = Settings.GetSetting(Settings.SettingKey.TokenHash).value;
             int tickTime = System.Environment.TickCount;
-            long temp = (userId + computerId - 16) * tickTime;
+            long checksumSeed = (userId + computerId - 16) * tickTime;
             string[] splitEndpoints = endpoint.Split('&');
             string endpointCheckSum = endpoint;
             if (splitEndpoints.Length > 0)
             {
                 endpointCheckSum = splitEndpoints[0];
             }
-            string checkSum = EvveLio.Utilities.Hash.MD5(temp + "<CHECKSUM_SALT>" + endpointCheckSum, System.Text.Encoding.UTF8);
+            string checkSum = EvveLio.Utilities.Hash.MD5(checksumSeed + "<CHECKSUM_SALT>" + endpointCheckSum, System.Text.Encoding.UTF8);
             string url = getProtocolString() + "://ep.portal.example/";
             url += "?i=" + string.Format("{0};{1};{2};{3};{4}", userId, computerId, tickTime, partnerId, Settings.cachedSettings.ResolvedPartnerId);
             url += "&v=" + checkSum;
