@@ -326,9 +326,9 @@ namespace CyteRix.GlobalSettings
                 // The setting is a '|'-separated list; an empty value yields a list with one empty
                 // string, not an empty list.
                 string[] vssDriveList = GetSetting(SettingKey.EnabledVSSDrives).value.Split('|');
-                List<string> newArray = new List<string>();
-                newArray.AddRange(vssDriveList);
-                return newArray;
+                List<string> enabledDrives = new List<string>();
+                enabledDrives.AddRange(vssDriveList);
+                return enabledDrives;
             }
         }
 
@@ -1096,8 +1096,7 @@ namespace CyteRix.GlobalSettings
                             {
                                 propertyValue = Settings.GetSetting(propertyKey).value;
                                 TypeConverter converter = TypeDescriptor.GetConverter(p.PropertyType);
-                                object x = converter.ConvertFrom(propertyValue);
-                                p.SetValue(newSettings, x, null);
+                                p.SetValue(newSettings, converter.ConvertFrom(propertyValue), null);
                             }
                         }
                     }
