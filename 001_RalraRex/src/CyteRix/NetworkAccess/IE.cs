@@ -18,7 +18,7 @@ namespace CyteRix.NetworkAccess
         private static object _queueLock = new object();
 
         private static ManualResetEvent _queueHasDataEvent = new ManualResetEvent(false);
-        private static ManualResetEvent _impoersonationRefreshDone = new ManualResetEvent(false);
+        private static ManualResetEvent _impersonationRefreshDone = new ManualResetEvent(false);
 
         private static bool _shouldRefreshImpersonation = true;
         private static List<Impersonate> _impersonations = new List<Impersonate>();
@@ -56,7 +56,7 @@ namespace CyteRix.NetworkAccess
                 {
                     impersonate();
 
-                    _impoersonationRefreshDone.Set();
+                    _impersonationRefreshDone.Set();
                 }
 
                 lock (_queueLock)
@@ -169,14 +169,14 @@ namespace CyteRix.NetworkAccess
         /// </summary>
         public static void refreshImperonations()
         {
-            _impoersonationRefreshDone.Reset();
+            _impersonationRefreshDone.Reset();
 
             _shouldRefreshImpersonation = true;
 
             start();
             _queueHasDataEvent.Set();
 
-            _impoersonationRefreshDone.WaitOne();
+            _impersonationRefreshDone.WaitOne();
         }
 
         /// <summary>

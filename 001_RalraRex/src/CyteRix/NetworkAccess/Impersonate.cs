@@ -142,12 +142,12 @@ namespace CyteRix.NetworkAccess
             int dwFlags = FORMAT_MESSAGE_ALLOCATE_BUFFER | FORMAT_MESSAGE_FROM_SYSTEM | FORMAT_MESSAGE_IGNORE_INSERTS;
 
             IntPtr ptrlpSource = IntPtr.Zero;
-            IntPtr prtArguments = IntPtr.Zero;
+            IntPtr ptrArguments = IntPtr.Zero;
 
-            int retVal = FormatMessage(dwFlags, ref ptrlpSource, errorCode, 0, ref lpMsgBuf, messageSize, &prtArguments);
+            int retVal = FormatMessage(dwFlags, ref ptrlpSource, errorCode, 0, ref lpMsgBuf, messageSize, &ptrArguments);
 
             CloseHandle(ptrlpSource);
-            CloseHandle(prtArguments);
+            CloseHandle(ptrArguments);
 
             // A zero return means no text was produced for the code; an exception is thrown
             // instead of returning an empty message.
