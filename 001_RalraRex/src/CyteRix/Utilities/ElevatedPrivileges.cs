@@ -14,11 +14,11 @@ namespace CyteRix.Utilities
 		/// </summary>
 		public static void runWithElevatedPrivileges(string args)
 		{
-			string paramsFile = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "Configuration Updater.exe");
+			string helperPath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "Configuration Updater.exe");
 			
 			ProcessStartInfo startInfo = new ProcessStartInfo
 			{
-				FileName = paramsFile,
+				FileName = helperPath,
 				CreateNoWindow = true,
 				UseShellExecute = true,
 				Arguments = args

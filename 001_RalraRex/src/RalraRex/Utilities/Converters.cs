@@ -193,9 +193,9 @@ namespace RalraRex.Utilities
 		public static Image resizeImage(Image image, int width, int height)
 		{
 			// Stretches to exactly width x height; aspect ratio is not preserved.
-			using(Bitmap destkopImg = new Bitmap(width, height))
+			using(Bitmap resizedImg = new Bitmap(width, height))
 			{
-				using(Graphics graphics = Graphics.FromImage(destkopImg))
+				using(Graphics graphics = Graphics.FromImage(resizedImg))
 				{
 					graphics.InterpolationMode = InterpolationMode.HighQualityBicubic;
 					graphics.SmoothingMode = SmoothingMode.AntiAlias;
@@ -208,7 +208,7 @@ namespace RalraRex.Utilities
 				//reads from its stream for as long as it lives, so it gets one of its own
 				using(MemoryStream ms = new MemoryStream())
 				{
-					destkopImg.Save(ms, ImageFormat.Png);
+					resizedImg.Save(ms, ImageFormat.Png);
 					return Image.FromStream(new MemoryStream(ms.ToArray()));
 				}
 			}

@@ -304,10 +304,10 @@ namespace RalraRex.Utilities
             string cpu = "";
             // Reads the name of the first CPU core only. Returns "" if the key is missing, or null
             // if the value is missing or not a string.
-            RegistryKey processor_name = Registry.LocalMachine.OpenSubKey(@"HARDWARE\DESCRIPTION\System\CentralProcessor\0", false);
-            if (processor_name != null)
+            RegistryKey processorKey = Registry.LocalMachine.OpenSubKey(@"HARDWARE\DESCRIPTION\System\CentralProcessor\0", false);
+            if (processorKey != null)
             {
-                cpu = processor_name.GetValue("ProcessorNameString") as string;
+                cpu = processorKey.GetValue("ProcessorNameString") as string;
             }
             return cpu;
         }
