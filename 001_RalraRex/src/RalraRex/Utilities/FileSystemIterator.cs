@@ -109,11 +109,11 @@ namespace RalraRex.Utilities
 		 * */
 		public static DateTime convertFileTime(System.Runtime.InteropServices.ComTypes.FILETIME filetime)
 		{
-			long highPart = (long)filetime.dwHighDateTime;
+			long highPart = filetime.dwHighDateTime;
 			highPart = highPart << 32;
 			// The uint cast keeps a low word with its top bit set from going negative: int -1
 			// becomes 4,294,967,295.
-			long highandLow = highPart + (long)(uint)filetime.dwLowDateTime;
+			long highandLow = highPart + (uint)filetime.dwLowDateTime;
 			DateTime result = DateTime.FromFileTimeUtc(highandLow);
 			return result.ToLocalTime(); //change from UTC time to local time
 		}
