@@ -12,7 +12,7 @@ namespace RalraRex
 			try
 			{
 				string strID;
-				strID = strID = "1234567891234567";
+				strID = "1234567891234567";
 				//create an instance of the Managemnt Class with the
 				//Win32_Processor Class
 				ManagementClass mc = new ManagementClass("win32_processor");
@@ -91,8 +91,7 @@ namespace RalraRex
 			// itself.
 			if (drive.IndexOf(":") == 1)
 			{
-				char c = drive[0];
-				drive = c.ToString();
+				drive = drive[0].ToString();
 			}
 			string strVolnum = VolumeSerial(drive);
 			string strCPUNum = CPUID();

@@ -22,8 +22,7 @@ namespace RalraRex.Utilities
             // can throw to the caller.
             if (type.BaseType == typeof(Enum))
             {
-                convertedValue = System.Enum.Parse(type, value);
-                return convertedValue;
+                return System.Enum.Parse(type, value);
             }
 
 

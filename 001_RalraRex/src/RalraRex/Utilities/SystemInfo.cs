@@ -361,8 +361,6 @@ namespace RalraRex.Utilities
 
         public static bool computerIsJoinedToDomain()
         {
-            bool joined = false;
-
             string domain="";
             try
             {
@@ -375,9 +373,7 @@ namespace RalraRex.Utilities
                 
             }
 
-            joined = !String.IsNullOrEmpty(domain);
-
-            return joined;    
+            return !String.IsNullOrEmpty(domain);
         }
 
         public static bool folderIsRedirectedToServer(string folderPath)
