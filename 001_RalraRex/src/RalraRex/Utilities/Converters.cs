@@ -64,7 +64,7 @@ namespace RalraRex.Utilities
 				return bytes.ToString(prefix + GetText.L._p("0 Byte", "0 Bytes", bytes));
 			}
 
-			tmp /= 1024;
+			tmp /= KB;
 			return prefix + tmp.ToString("0.## ") + suffix;
 		}
 
@@ -74,7 +74,7 @@ namespace RalraRex.Utilities
 			double.TryParse(bytes.ToString(), out dblBytes);
 			// Math.Round rounds halves to even: 1536 bytes (1.5) gives 2, 2560 bytes (2.5) also
 			// gives 2.
-			int result = (int)Math.Round((dblBytes / 1024), 0);
+			int result = (int)Math.Round((dblBytes / KB), 0);
 			// Nonzero sizes that round to 0 are shown as 1 KB, e.g. 100 bytes.
 			if(dblBytes > 0 && result == 0)
 				result++;
