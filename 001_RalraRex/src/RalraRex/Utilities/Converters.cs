@@ -64,7 +64,7 @@ namespace RalraRex.Utilities
 				return bytes.ToString(prefix + GetText.L._p("0 Byte", "0 Bytes", bytes));
 			}
 
-			tmp /= 1024;
+			tmp /= KB;
 			return prefix + tmp.ToString("0.## ") + suffix;
 		}
 
@@ -74,7 +74,7 @@ namespace RalraRex.Utilities
 			double.TryParse(bytes.ToString(), out dblBytes);
 			// Math.Round rounds halves to even: 1536 bytes (1.5) gives 2, 2560 bytes (2.5) also
 			// gives 2.
-			int result = (int)Math.Round((dblBytes / 1024), 0);
+			int result = (int)Math.Round((dblBytes / KB), 0);
 			// Nonzero sizes that round to 0 are shown as 1 KB, e.g. 100 bytes.
 			if(dblBytes > 0 && result == 0)
 				result++;
@@ -193,9 +193,9 @@ namespace RalraRex.Utilities
 		public static Image resizeImage(Image image, int width, int height)
 		{
 			// Stretches to exactly width x height; aspect ratio is not preserved.
-			using(Bitmap destkopImg = new Bitmap(width, height))
+			using(Bitmap resizedImg = new Bitmap(width, height))
 			{
-				using(Graphics graphics = Graphics.FromImage(destkopImg))
+				using(Graphics graphics = Graphics.FromImage(resizedImg))
 				{
 					graphics.InterpolationMode = InterpolationMode.HighQualityBicubic;
 					graphics.SmoothingMode = SmoothingMode.AntiAlias;
@@ -208,7 +208,7 @@ namespace RalraRex.Utilities
 				//reads from its stream for as long as it lives, so it gets one of its own
 				using(MemoryStream ms = new MemoryStream())
 				{
-					destkopImg.Save(ms, ImageFormat.Png);
+					resizedImg.Save(ms, ImageFormat.Png);
 					return Image.FromStream(new MemoryStream(ms.ToArray()));
 				}
 			}
