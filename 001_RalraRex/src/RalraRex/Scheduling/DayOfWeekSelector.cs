@@ -137,17 +137,17 @@ namespace RalraRex.Scheduling
         /// </summary>
         private void flipRow(List<CheckBox> boxes)
         {
-            bool clearSomeThings = false;
+            bool checkAll = false;
             foreach (CheckBox cb in boxes)
             {
                 if (!cb.Checked)
                 {
-                    clearSomeThings = true;
+                    checkAll = true;
                     break;
                 }
             }
 
-            foreach (CheckBox cb in boxes) { cb.Checked = clearSomeThings; }
+            foreach (CheckBox cb in boxes) { cb.Checked = checkAll; }
             OnChangesMade();
         }
 
@@ -156,13 +156,13 @@ namespace RalraRex.Scheduling
         /// </summary>
         private void flipColumn(int colIndex)
         {
-            bool clearSomeThings = false;
+            bool checkAll = false;
             foreach (List<CheckBox> row in checkBoxes)
             {
                 if (row.Count <= colIndex) { continue; }
                 if (!row[colIndex].Checked)
                 {
-                    clearSomeThings = true;
+                    checkAll = true;
                     break;
                 }
             }
@@ -170,7 +170,7 @@ namespace RalraRex.Scheduling
             foreach (List<CheckBox> row in checkBoxes)
             {
                 if (row.Count <= colIndex) { continue; }
-                row[colIndex].Checked = clearSomeThings;
+                row[colIndex].Checked = checkAll;
             }
             OnChangesMade();
         }
