@@ -182,11 +182,11 @@ namespace RalraRex.Scheduling
         private void weekClickHandler(object sender, EventArgs e)
         {
             if (!(sender is Control)) { return; }
-            Control cb = sender as Control;
+            Control control = sender as Control;
 
-            if (cb.Tag == null || !(cb.Tag is string)) { return; }
+            if (control.Tag == null || !(control.Tag is string)) { return; }
             int row = -1;
-            if (int.TryParse(cb.Tag.ToString(), out row))
+            if (int.TryParse(control.Tag.ToString(), out row))
             {
                 this.flipRow(checkBoxes[row]);
             }
@@ -199,11 +199,11 @@ namespace RalraRex.Scheduling
         private void dayClickHandler(object sender, EventArgs e)
         {
             if (!(sender is Control)) { return; }
-            Control cb = sender as Control;
+            Control control = sender as Control;
 
-            if (cb.Tag == null || !(cb.Tag is string)) { return; }
+            if (control.Tag == null || !(control.Tag is string)) { return; }
             int col = -1;
-            if (int.TryParse(cb.Tag.ToString(), out col))
+            if (int.TryParse(control.Tag.ToString(), out col))
             {
                 this.flipColumn(col);
             }
