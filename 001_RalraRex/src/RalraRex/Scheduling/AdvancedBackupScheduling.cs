@@ -129,14 +129,12 @@ namespace RalraRex.Scheduling{
 			// check today's week
 			List<List<bool>> weekDayStates = getWeekDayStates ( weekDayStateStr );
 			int dayOfweek = getDayOfWeek ( dt );
-			bool lastWeekOfMonth = isLastWeekOfMonth ( dt );
-			int deltaStart = dayOfweek;
 			DateTime forwardSearcher = dt - dt.TimeOfDay;
 
 			// The loop stops at the first weekday match after the last backup, as the month-day
 			// search does; the limit is an iteration count starting from the day of week, not a
 			// count of days.
-			for ( int i = deltaStart; i < 60 && weekDayDueMatch > lastBackupDateTime; i++ ){
+			for ( int i = dayOfweek; i < 60 && weekDayDueMatch > lastBackupDateTime; i++ ){
 				int weekDayMatch = getDayOfWeek ( forwardSearcher );
 				int nt = nthWeekDayOccurance ( forwardSearcher );
 				bool lastDayOccuranceMonth = isLastWeekDayOccuranceInMonth ( forwardSearcher );
