@@ -135,14 +135,14 @@ namespace RalraRex.Scheduling{
 			// search does; the limit is an iteration count starting from the day of week, not a
 			// count of days.
 			for ( int i = dayOfweek; i < 60 && weekDayDueMatch > lastBackupDateTime; i++ ){
-				int weekDayMatch = getDayOfWeek ( forwardSearcher );
-				int nt = nthWeekDayOccurance ( forwardSearcher );
+				int weekDay = getDayOfWeek ( forwardSearcher );
+				int nth = nthWeekDayOccurance ( forwardSearcher );
 				bool lastDayOccuranceMonth = isLastWeekDayOccuranceInMonth ( forwardSearcher );
 				DateTime candidate = new DateTime ( forwardSearcher.Year, forwardSearcher.Month, forwardSearcher.Day, startTime.Hours, startTime.Minutes, startTime.Seconds);
 				try{
 					// Rows are nth occurrence from first to fifth and columns run Monday to
 					// Sunday; a missing row or column throws and is skipped.
-					if ( weekDayStates [nt - 1] [weekDayMatch] && candidate > lastBackupDateTime ) {
+					if ( weekDayStates [nth - 1] [weekDay] && candidate > lastBackupDateTime ) {
 						weekDayDueMatch = candidate;
 						break;
 					}
@@ -152,7 +152,7 @@ namespace RalraRex.Scheduling{
 				try{
 					// Row five also means the last occurrence, so a month with only four of that
 					// weekday still matches on the fourth.
-					if ( lastDayOccuranceMonth && weekDayStates[ 4 ][ weekDayMatch ] && candidate > lastBackupDateTime ){
+					if ( lastDayOccuranceMonth && weekDayStates[ 4 ][ weekDay ] && candidate > lastBackupDateTime ){
 						weekDayDueMatch = candidate;
 						break;
 					}
