@@ -171,12 +171,12 @@ namespace RalraRex.Scheduling{
 		static public DateTime[] scheduledDaysDateRange(DateTime dtStart, DateTime dtEnd, string weekDayStateStr, string monthDayStateStr, bool withTime){
 			List<DateTime> outcome = new List<DateTime> ();
 			// iterate every day, per a calculation
-			for (DateTime now = new DateTime(dtStart.Year, dtStart.Month, dtStart.Day); now >= dtStart.Date && now <= dtEnd; now = now.AddDays(1)) {
-				DateTime nextBack = nextBackupDue(now, weekDayStateStr, monthDayStateStr, true);
+			for (DateTime day = new DateTime(dtStart.Year, dtStart.Month, dtStart.Day); day >= dtStart.Date && day <= dtEnd; day = day.AddDays(1)) {
+				DateTime nextBack = nextBackupDue(day, weekDayStateStr, monthDayStateStr, true);
 
 				// Both sides use the same format string, so the comparison only succeeds when the
 				// two values have the same day.
-				if (nextBack.ToString ("yyyyMMdd") == now.ToString ("yyyyMMdd")) {
+				if (nextBack.ToString ("yyyyMMdd") == day.ToString ("yyyyMMdd")) {
 					if (!withTime)
 						nextBack = new DateTime (nextBack.Year, nextBack.Month, nextBack.Day, 0, 0, 0);
 					outcome.Add (nextBack);
