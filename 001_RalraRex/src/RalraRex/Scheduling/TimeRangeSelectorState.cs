@@ -98,17 +98,14 @@ namespace RalraRex.Scheduling
                 utcTimeSpan.Hours, 
                 utcTimeSpan.Minutes, 
                 utcTimeSpan.Seconds);
-            var localDatetime = utcDateTime.ToLocalTime();              
 
-            return localDatetime.TimeOfDay;
+            return utcDateTime.ToLocalTime().TimeOfDay;
         }
 
         public string getStateString()
         {
             // TimeSpan prints as hh:mm:ss, which TryParse reads back in the constructor.
-            string str = string.Format("{0}|{1}|{2}", this.startTime, this.endTime, this.enabled ? 1 : 0);
-
-            return str;
+            return string.Format("{0}|{1}|{2}", this.startTime, this.endTime, this.enabled ? 1 : 0);
         }
 
         #endregion
