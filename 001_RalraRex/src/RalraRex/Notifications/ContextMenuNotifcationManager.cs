@@ -41,7 +41,7 @@ namespace RalraRex.Notifications
                     }
                     else
                     {
-                        var handle = (f as ContextNotification).getHandle();
+                        var handle = notification.getHandle();
 
                         // Each window is told to move up only once per call.
                         if (!handleList.Contains(handle))
