@@ -129,22 +129,20 @@ namespace RalraRex.Scheduling{
 			// check today's week
 			List<List<bool>> weekDayStates = getWeekDayStates ( weekDayStateStr );
 			int dayOfweek = getDayOfWeek ( dt );
-			bool lastWeekOfMonth = isLastWeekOfMonth ( dt );
-			int deltaStart = dayOfweek;
 			DateTime forwardSearcher = dt - dt.TimeOfDay;
 
 			// The loop stops at the first weekday match after the last backup, as the month-day
 			// search does; the limit is an iteration count starting from the day of week, not a
 			// count of days.
-			for ( int i = deltaStart; i < 60 && weekDayDueMatch > lastBackupDateTime; i++ ){
-				int weekDayMatch = getDayOfWeek ( forwardSearcher );
-				int nt = nthWeekDayOccurance ( forwardSearcher );
+			for ( int i = dayOfweek; i < 60 && weekDayDueMatch > lastBackupDateTime; i++ ){
+				int weekDay = getDayOfWeek ( forwardSearcher );
+				int nth = nthWeekDayOccurance ( forwardSearcher );
 				bool lastDayOccuranceMonth = isLastWeekDayOccuranceInMonth ( forwardSearcher );
 				DateTime candidate = new DateTime ( forwardSearcher.Year, forwardSearcher.Month, forwardSearcher.Day, startTime.Hours, startTime.Minutes, startTime.Seconds);
 				try{
 					// Rows are nth occurrence from first to fifth and columns run Monday to
 					// Sunday; a missing row or column throws and is skipped.
-					if ( weekDayStates [nt - 1] [weekDayMatch] && candidate > lastBackupDateTime ) {
+					if ( weekDayStates [nth - 1] [weekDay] && candidate > lastBackupDateTime ) {
 						weekDayDueMatch = candidate;
 						break;
 					}
@@ -154,7 +152,7 @@ namespace RalraRex.Scheduling{
 				try{
 					// Row five also means the last occurrence, so a month with only four of that
 					// weekday still matches on the fourth.
-					if ( lastDayOccuranceMonth && weekDayStates[ 4 ][ weekDayMatch ] && candidate > lastBackupDateTime ){
+					if ( lastDayOccuranceMonth && weekDayStates[ 4 ][ weekDay ] && candidate > lastBackupDateTime ){
 						weekDayDueMatch = candidate;
 						break;
 					}
@@ -173,12 +171,12 @@ namespace RalraRex.Scheduling{
 		static public DateTime[] scheduledDaysDateRange(DateTime dtStart, DateTime dtEnd, string weekDayStateStr, string monthDayStateStr, bool withTime){
 			List<DateTime> outcome = new List<DateTime> ();
 			// iterate every day, per a calculation
-			for (DateTime now = new DateTime(dtStart.Year, dtStart.Month, dtStart.Day); now >= dtStart.Date && now <= dtEnd; now = now.AddDays(1)) {
-				DateTime nextBack = nextBackupDue(now, weekDayStateStr, monthDayStateStr, true);
+			for (DateTime day = new DateTime(dtStart.Year, dtStart.Month, dtStart.Day); day >= dtStart.Date && day <= dtEnd; day = day.AddDays(1)) {
+				DateTime nextBack = nextBackupDue(day, weekDayStateStr, monthDayStateStr, true);
 
 				// Both sides use the same format string, so the comparison only succeeds when the
 				// two values have the same day.
-				if (nextBack.ToString ("yyyyMMdd") == now.ToString ("yyyyMMdd")) {
+				if (nextBack.ToString ("yyyyMMdd") == day.ToString ("yyyyMMdd")) {
 					if (!withTime)
 						nextBack = new DateTime (nextBack.Year, nextBack.Month, nextBack.Day, 0, 0, 0);
 					outcome.Add (nextBack);

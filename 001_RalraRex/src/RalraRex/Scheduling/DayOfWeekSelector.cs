@@ -137,17 +137,17 @@ namespace RalraRex.Scheduling
         /// </summary>
         private void flipRow(List<CheckBox> boxes)
         {
-            bool clearSomeThings = false;
+            bool checkAll = false;
             foreach (CheckBox cb in boxes)
             {
                 if (!cb.Checked)
                 {
-                    clearSomeThings = true;
+                    checkAll = true;
                     break;
                 }
             }
 
-            foreach (CheckBox cb in boxes) { cb.Checked = clearSomeThings; }
+            foreach (CheckBox cb in boxes) { cb.Checked = checkAll; }
             OnChangesMade();
         }
 
@@ -156,13 +156,13 @@ namespace RalraRex.Scheduling
         /// </summary>
         private void flipColumn(int colIndex)
         {
-            bool clearSomeThings = false;
+            bool checkAll = false;
             foreach (List<CheckBox> row in checkBoxes)
             {
                 if (row.Count <= colIndex) { continue; }
                 if (!row[colIndex].Checked)
                 {
-                    clearSomeThings = true;
+                    checkAll = true;
                     break;
                 }
             }
@@ -170,7 +170,7 @@ namespace RalraRex.Scheduling
             foreach (List<CheckBox> row in checkBoxes)
             {
                 if (row.Count <= colIndex) { continue; }
-                row[colIndex].Checked = clearSomeThings;
+                row[colIndex].Checked = checkAll;
             }
             OnChangesMade();
         }
@@ -182,11 +182,11 @@ namespace RalraRex.Scheduling
         private void weekClickHandler(object sender, EventArgs e)
         {
             if (!(sender is Control)) { return; }
-            Control cb = sender as Control;
+            Control control = sender as Control;
 
-            if (cb.Tag == null || !(cb.Tag is string)) { return; }
+            if (control.Tag == null || !(control.Tag is string)) { return; }
             int row = -1;
-            if (int.TryParse(cb.Tag.ToString(), out row))
+            if (int.TryParse(control.Tag.ToString(), out row))
             {
                 this.flipRow(checkBoxes[row]);
             }
@@ -199,11 +199,11 @@ namespace RalraRex.Scheduling
         private void dayClickHandler(object sender, EventArgs e)
         {
             if (!(sender is Control)) { return; }
-            Control cb = sender as Control;
+            Control control = sender as Control;
 
-            if (cb.Tag == null || !(cb.Tag is string)) { return; }
+            if (control.Tag == null || !(control.Tag is string)) { return; }
             int col = -1;
-            if (int.TryParse(cb.Tag.ToString(), out col))
+            if (int.TryParse(control.Tag.ToString(), out col))
             {
                 this.flipColumn(col);
             }
