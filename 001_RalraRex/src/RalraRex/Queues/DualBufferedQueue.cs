@@ -9,7 +9,7 @@ namespace RalraRex.Queues
     public class DualBufferedQueue<T> : IQueue<T>
     {
         string name;
-        private Queue<GenericQueueZipper<T>> queueCarrausell;
+        private Queue<GenericQueueZipper<T>> queueCarousel;
         GenericQueueZipper<T> currentWriteQueue;
         GenericQueueZipper<T> currentReadQueue;
         public long Count
@@ -27,7 +27,7 @@ namespace RalraRex.Queues
         {
             this.bufferSize = bufferSize;
             this.name = name;
-            this.queueCarrausell = new Queue<GenericQueueZipper<T>>();
+            this.queueCarousel = new Queue<GenericQueueZipper<T>>();
         }
         public void Add(T item)
         {
@@ -39,7 +39,7 @@ namespace RalraRex.Queues
                 if (currentWriteQueue == null)
                 {
                     currentWriteQueue = new GenericQueueZipper<T>(Guid.NewGuid().ToString() + name, true, bufferSize);
-                    queueCarrausell.Enqueue(currentWriteQueue);
+                    queueCarousel.Enqueue(currentWriteQueue);
                 }
                 else if (currentWriteQueue.allowFileRead)
                 {
@@ -89,11 +89,11 @@ namespace RalraRex.Queues
                 {
                     // Each segment is disposed on its own so a failure on one does not stop the
                     // others from being deleted.
-                    while (queueCarrausell.Count > 0)
+                    while (queueCarousel.Count > 0)
                     {
                         try
                         {
-                            GenericQueueZipper<T> ret = queueCarrausell.Dequeue();
+                            GenericQueueZipper<T> ret = queueCarousel.Dequeue();
                             ret.Dispose(true);
                         }
                         catch (Exception) { }
@@ -137,11 +137,11 @@ namespace RalraRex.Queues
                 // segments are read in the order they were created.
                 if (currentReadQueue == null)
                 {
-                    lock (queueCarrausell)
+                    lock (queueCarousel)
                     {
-                        if (queueCarrausell.Count > 0)
+                        if (queueCarousel.Count > 0)
                         {
-                            currentReadQueue = queueCarrausell.Dequeue();
+                            currentReadQueue = queueCarousel.Dequeue();
                         }
                     }
                 }
@@ -182,7 +182,7 @@ namespace RalraRex.Queues
                             currentReadQueue.Dispose(true);
                             currentReadQueue = null;
                             //Next time try again
-                            if (queueCarrausell.Count > 0)
+                            if (queueCarousel.Count > 0)
                             {
                                 return this.Pop();
                             }

@@ -34,7 +34,7 @@ namespace CyteRix.RemoteData.Queues
         {
             lock (this)
             {
-                addPrioirity(priority);
+                addPriority(priority);
                 _queueLookup[priority].Add(item);
 
                 // _count is changed with Interlocked so that Count can be read without taking the
@@ -129,7 +129,7 @@ namespace CyteRix.RemoteData.Queues
         }
         #endregion IQueue<T> Members
 
-        private void addPrioirity(int priority)
+        private void addPriority(int priority)
         {
             if (!_queueLookup.ContainsKey(priority))
             {
