@@ -182,45 +182,45 @@ namespace CyteRix.RemoteData.Backup
                         // calls can leave the signature cache updated and file_journal not.
                         using (SQLiteTransaction sigTransaction = signatureDb.BeginTransaction())
                         using (SQLiteTransaction fileTransaction = fileDb.BeginTransaction())
-                        using (SQLiteCommand sigCommmand = signatureDb.CreateCommand())
+                        using (SQLiteCommand sigCommand = signatureDb.CreateCommand())
                         using (SQLiteCommand file_journalCommand = fileDb.CreateCommand())
                         {
                             try
                             {
                                 // prepare our commands
-                                sigCommmand.CommandText =
+                                sigCommand.CommandText =
                                     "INSERT OR REPLACE INTO [signature] " +
                                     "([hash], [sig], [resourceId], [sigHash]) " +
                                     "VALUES (?,?,?,?);";
                                 // The parameters are positional, so their order in AddRange must
                                 // match the ? order in CommandText.
-                                SQLiteParameter p1 = sigCommmand.CreateParameter();
-                                SQLiteParameter p2 = sigCommmand.CreateParameter();
-                                SQLiteParameter p3 = sigCommmand.CreateParameter();
-                                SQLiteParameter p6 = sigCommmand.CreateParameter();
-                                sigCommmand.Parameters.AddRange(new SQLiteParameter[] { p1, p2, p3, p6 });
+                                SQLiteParameter p1 = sigCommand.CreateParameter();
+                                SQLiteParameter p2 = sigCommand.CreateParameter();
+                                SQLiteParameter p3 = sigCommand.CreateParameter();
+                                SQLiteParameter p4 = sigCommand.CreateParameter();
+                                sigCommand.Parameters.AddRange(new SQLiteParameter[] { p1, p2, p3, p4 });
 
                                 file_journalCommand.CommandText =
                                     "UPDATE [file_journal] SET [hash]=?, [size]=?, [mtime]=? " +
                                     "WHERE [resourceId]=?;";
-                                SQLiteParameter p4 = file_journalCommand.CreateParameter();
                                 SQLiteParameter p5 = file_journalCommand.CreateParameter();
+                                SQLiteParameter p6 = file_journalCommand.CreateParameter();
                                 SQLiteParameter p7 = file_journalCommand.CreateParameter();
                                 SQLiteParameter p8 = file_journalCommand.CreateParameter();
-                                file_journalCommand.Parameters.AddRange(new SQLiteParameter[] { p4, p5, p7, p8 });
+                                file_journalCommand.Parameters.AddRange(new SQLiteParameter[] { p5, p6, p7, p8 });
 
                                 foreach (version_queue item in items)
                                 {
                                     // The checksum feeds both statements: the signature hash and
                                     // the file_journal hash.
-                                    p1.Value = p4.Value = item.checksum;
+                                    p1.Value = p5.Value = item.checksum;
                                     p2.Value = item.signature;
                                     p3.Value = p8.Value = item.resourceId;
-                                    p6.Value = item.sighash;
-                                    p5.Value = item.size;
+                                    p4.Value = item.sighash;
+                                    p6.Value = item.size;
                                     p7.Value = item.mtime;
 
-                                    sigCommmand.ExecuteNonQuery();
+                                    sigCommand.ExecuteNonQuery();
                                     file_journalCommand.ExecuteNonQuery();
                                 }
 
