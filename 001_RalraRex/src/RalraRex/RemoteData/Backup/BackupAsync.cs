@@ -354,7 +354,7 @@ namespace RalraRex.RemoteData.Backup {
 			    long bytesQueuedStart = progress.bytesTotal;
 			    long filesQueuedStart = progress.totalFiles;
 			    Logger.logMessage("queueing files for drive: " + di.Name, Logger.LogFile.BACKUP);
-			    queueOk = this.queueDirFilesX(di.Name);
+			    queueOk = this.queueDirFiles(di.Name);
 			    if (!queueOk) {
 				Logger.logMessage("queueing aborted", Logger.LogFile.BACKUP);
 				break;
@@ -367,7 +367,7 @@ namespace RalraRex.RemoteData.Backup {
 				long bytesQueuedStart = progress.bytesTotal;
 				long filesQueuedStart = progress.totalFiles;
 				Logger.logMessage("queuing files for network share: " + nsc.sharePath, Logger.LogFile.BACKUP);
-				queueOk = this.queueDirFilesX(nsc.sharePath);
+				queueOk = this.queueDirFiles(nsc.sharePath);
 				if (!queueOk) {
 				    Logger.logMessage("queueing aborted", Logger.LogFile.BACKUP);
 				    break;
@@ -388,7 +388,7 @@ namespace RalraRex.RemoteData.Backup {
 		    }
 
 		    Logger.logMessage("finished queueing files", Logger.LogFile.BACKUP);
-		    // queueOk stays false only when queueDirFilesX returned false, which happens on a
+		    // queueOk stays false only when queueDirFiles returned false, which happens on a
 		    // stop. Drag-drop backups skip queueing, so they never take this path.
 		    if (!_dragDropBackup && !queueOk) {
 			//backup was aborted during queueing
@@ -548,7 +548,7 @@ namespace RalraRex.RemoteData.Backup {
 	    }
 	}
 
-	private bool queueDirFilesX(string dir) {
+	private bool queueDirFiles(string dir) {
 	    // Returning false means a stop, and callers abort queueing. Returning true means continue,
 	    // even when a trial cap was hit.
 	    if (_threadStop) {
@@ -578,7 +578,7 @@ namespace RalraRex.RemoteData.Backup {
 			try {
 			    // The child's return value is ignored. A stop is still seen by the _threadStop
 			    // check on the next entry or in the file loop.
-			    this.queueDirFilesX(childDir);
+			    this.queueDirFiles(childDir);
 			} catch (Exception) { }
 		    }
 		}
