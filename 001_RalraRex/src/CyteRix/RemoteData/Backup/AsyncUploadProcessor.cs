@@ -652,12 +652,12 @@ namespace CyteRix.RemoteData.Backup
                         {
                             // The resumable queue is always drained before the normal upload
                             // queue.
-                            var nextResumable = resumableUploadQueue.Pop();
-                            if (nextResumable == null)
+                            var nextUpload = resumableUploadQueue.Pop();
+                            if (nextUpload == null)
                             {
-                                nextResumable = uploadQueue.Pop();
+                                nextUpload = uploadQueue.Pop();
                             }
-                            if (nextResumable == null)
+                            if (nextUpload == null)
                             {
                                 dontProcessUpload = true;
                                 continue;
@@ -668,9 +668,9 @@ namespace CyteRix.RemoteData.Backup
                             {
                                 lock (progress)
                                 {
-                                    progress.currentFilePath = nextResumable.filePath;
-                                    progress.currentFileName = nextResumable.fileName;
-                                    progress.currentFileSize = nextResumable.size;
+                                    progress.currentFilePath = nextUpload.filePath;
+                                    progress.currentFileName = nextUpload.fileName;
+                                    progress.currentFileSize = nextUpload.size;
                                     progress.currentFileBytesComplete = 0;
                                 }
                             }
@@ -684,22 +684,22 @@ namespace CyteRix.RemoteData.Backup
                             // Delta version uploads send the delta file under the key
                             // "deltaChecksum.deltaSighash". Whole-file uploads send the file
                             // itself under its own key.
-                            if (nextResumable.isVersionUpload && !nextResumable.isWholeFileVersionUpload)
+                            if (nextUpload.isVersionUpload && !nextUpload.isWholeFileVersionUpload)
                             {
-                                uploadFilePath = nextResumable.pathToDelta;
-                                objectKey = nextResumable.deltaChecksum + "." + nextResumable.deltaSighash;
-                                checksum = nextResumable.deltaChecksum;
-                                sizeToUpload = nextResumable.deltaSize;
+                                uploadFilePath = nextUpload.pathToDelta;
+                                objectKey = nextUpload.deltaChecksum + "." + nextUpload.deltaSighash;
+                                checksum = nextUpload.deltaChecksum;
+                                sizeToUpload = nextUpload.deltaSize;
 
                                 // A signed URL is reused until its expiry time and is refreshed
                                 // only when it is missing or expired.
-                                if (nextResumable.deltaSignedUpload == null || nextResumable.deltaSignedUpload.UrlExpiry <= DateTime.UtcNow)
+                                if (nextUpload.deltaSignedUpload == null || nextUpload.deltaSignedUpload.UrlExpiry <= DateTime.UtcNow)
                                 {
                                     try
                                     {
                                         if (sizeToUpload >= RESUMABLE_UPLOAD_SIZE)
                                         {
-                                            nextResumable.deltaSignedUpload = ResumableHelper.getResumableUrl(nextResumable.deltaChecksum, nextResumable.deltaSighash, nextResumable.pathToDelta, client);
+                                            nextUpload.deltaSignedUpload = ResumableHelper.getResumableUrl(nextUpload.deltaChecksum, nextUpload.deltaSighash, nextUpload.pathToDelta, client);
                                         }
                                         else
                                         {
@@ -711,7 +711,7 @@ namespace CyteRix.RemoteData.Backup
                                                 Logger.logMessage(JsonConvert.SerializeObject(response), Logger.LogFile.BACKUP);
                                                 throw new NullReferenceException("Datacheck response returned from server was invalid");
                                             }
-                                            nextResumable.deltaSignedUpload = UploadRequest.fromDataCheckItem(response.check_results[0]);
+                                            nextUpload.deltaSignedUpload = UploadRequest.fromDataCheckItem(response.check_results[0]);
                                         }
                                     }
                                     catch (Exception ex)
@@ -719,7 +719,7 @@ namespace CyteRix.RemoteData.Backup
                                         Logger.logMessage(string.Format("datacheck failed ({0}) : {1}", objectKey, ex.ToString()), Logger.LogFile.BACKUP);
                                     }
                                 }
-                                uploadItem = nextResumable.deltaSignedUpload;
+                                uploadItem = nextUpload.deltaSignedUpload;
                             }
                             else
                             {
@@ -730,22 +730,22 @@ namespace CyteRix.RemoteData.Backup
                                     // length and time. After three failed attempts the file is
                                     // counted as complete and skipped, so progress can still reach
                                     // its end.
-                                    if (nextResumable.failedUploadAttempts < 3)
+                                    if (nextUpload.failedUploadAttempts < 3)
                                     {
-                                        var changedFile = new FileInfo(nextResumable.filePath);
+                                        var changedFile = new FileInfo(nextUpload.filePath);
                                         var modifiedTime = changedFile.LastWriteTime;
-                                        if (modifiedTime.ToBinary() != nextResumable.mtime)
+                                        if (modifiedTime.ToBinary() != nextUpload.mtime)
                                         {
-                                            UploadQueueItem changedUpload = new UploadQueueItem(new DataCheckQueueItem(new BackupQueueItem(nextResumable.filePath, changedFile.Length, changedFile.LastWriteTime.ToBinary(), nextResumable.existingChecksum, nextResumable.existingResourceId), _fileAccessor), _fileAccessor, nextResumable.signedUpload) { failedUploadAttempts = nextResumable.failedUploadAttempts + 1 };
+                                            UploadQueueItem changedUpload = new UploadQueueItem(new DataCheckQueueItem(new BackupQueueItem(nextUpload.filePath, changedFile.Length, changedFile.LastWriteTime.ToBinary(), nextUpload.existingChecksum, nextUpload.existingResourceId), _fileAccessor), _fileAccessor, nextUpload.signedUpload) { failedUploadAttempts = nextUpload.failedUploadAttempts + 1 };
                                             if (!disposed)
                                             {
                                                 // The byte total is adjusted by the difference
                                                 // between the new and old sizes, e.g. 1500 − 1000
                                                 // adds 500.
-                                                progress.incrementBytesTotal(changedFile.Length - nextResumable.size);
+                                                progress.incrementBytesTotal(changedFile.Length - nextUpload.size);
                                             }
-                                            nextResumable.Dispose();
-                                            nextResumable = changedUpload;
+                                            nextUpload.Dispose();
+                                            nextUpload = changedUpload;
                                         }
                                     }
                                     else
@@ -753,10 +753,10 @@ namespace CyteRix.RemoteData.Backup
                                         if (!disposed)
                                         {
                                             progress.incrementFilesComplete(1);
-                                            progress.incrementBytesUploaded(nextResumable.size);
+                                            progress.incrementBytesUploaded(nextUpload.size);
                                         }
-                                        Logger.logMessage("could not upload file: " + nextResumable.filePath + Environment.NewLine + "The file was modified by another process", Logger.LogFile.BACKUP);
-                                        nextResumable.Dispose();
+                                        Logger.logMessage("could not upload file: " + nextUpload.filePath + Environment.NewLine + "The file was modified by another process", Logger.LogFile.BACKUP);
+                                        nextUpload.Dispose();
                                         continue;
                                     }
                                 }
@@ -767,27 +767,27 @@ namespace CyteRix.RemoteData.Backup
                                         if (!disposed)
                                         {
                                             progress.incrementFilesComplete(1);
-                                            progress.incrementBytesUploaded(nextResumable.size);
+                                            progress.incrementBytesUploaded(nextUpload.size);
                                         }
-                                        Logger.logMessage("failed to generate checksum/sighash data for file: " + nextResumable.filePath, Logger.LogFile.BACKUP);
-                                        nextResumable.Dispose();
+                                        Logger.logMessage("failed to generate checksum/sighash data for file: " + nextUpload.filePath, Logger.LogFile.BACKUP);
+                                        nextUpload.Dispose();
                                         continue;
                                     }
                                     catch(Exception) { }
                                 }
-                                uploadFilePath = nextResumable.filePath;
-                                objectKey = nextResumable.key;
-                                checksum = nextResumable.checksum;
-                                sizeToUpload = nextResumable.size;
-                                if (nextResumable.signedUpload == null || nextResumable.signedUpload.UrlExpiry <= DateTime.UtcNow)
+                                uploadFilePath = nextUpload.filePath;
+                                objectKey = nextUpload.key;
+                                checksum = nextUpload.checksum;
+                                sizeToUpload = nextUpload.size;
+                                if (nextUpload.signedUpload == null || nextUpload.signedUpload.UrlExpiry <= DateTime.UtcNow)
                                 {
                                     string methodFailed = "";
                                     try
                                     {
-                                        if (nextResumable.size >= RESUMABLE_UPLOAD_SIZE)
+                                        if (nextUpload.size >= RESUMABLE_UPLOAD_SIZE)
                                         {
                                             methodFailed = "start/upload";
-                                            nextResumable.signedUpload = ResumableHelper.getResumableUrl(checksum, nextResumable.sighash, nextResumable.filePath, client);
+                                            nextUpload.signedUpload = ResumableHelper.getResumableUrl(checksum, nextUpload.sighash, nextUpload.filePath, client);
                                         }
                                         else
                                         {
@@ -795,7 +795,7 @@ namespace CyteRix.RemoteData.Backup
                                             var checkKeys = new List<string>();
                                             checkKeys.Add(objectKey);
                                             FileDataCheckResponseItem dataCheckResponse = client.fileDataCheck(checkKeys).check_results[0];
-                                            nextResumable.signedUpload = UploadRequest.fromDataCheckItem(dataCheckResponse);
+                                            nextUpload.signedUpload = UploadRequest.fromDataCheckItem(dataCheckResponse);
                                         }
                                     }
                                     catch (Exception ex)
@@ -803,14 +803,14 @@ namespace CyteRix.RemoteData.Backup
                                         Logger.logMessage(string.Format("{0} failed ({1}) : {2}", methodFailed, objectKey, ex.ToString()), Logger.LogFile.BACKUP);
                                     }
                                 }
-                                uploadItem = nextResumable.signedUpload;
+                                uploadItem = nextUpload.signedUpload;
                             }
                             try
                             {
                                 // If another item with the same content key finished meanwhile, no
                                 // bytes are sent and the item goes straight to folder creation.
                                 // Version uploads skip this check.
-                                if (!nextResumable.isVersionUpload)
+                                if (!nextUpload.isVersionUpload)
                                 {
                                     lock (keyCacheDictionary)
                                     {
@@ -818,9 +818,9 @@ namespace CyteRix.RemoteData.Backup
                                         {
                                             if (!disposed)
                                             {
-                                                progress.incrementBytesUploaded(nextResumable.getUploadedBytesIncrement(nextResumable.size, true));
+                                                progress.incrementBytesUploaded(nextUpload.getUploadedBytesIncrement(nextUpload.size, true));
                                             }
-                                            folderCreateQueue.Add(new FolderCreateQueueItem(nextResumable, client.deviceId));
+                                            folderCreateQueue.Add(new FolderCreateQueueItem(nextUpload, client.deviceId));
                                             continue;
                                         }
                                     }
@@ -857,7 +857,7 @@ namespace CyteRix.RemoteData.Backup
                                             // to the item.
                                             uploadItem.PauseHandle = _backupController._pausingDone;
                                             uploadItem.Checksum = checksum;
-                                            uploadItem.UserState = nextResumable;
+                                            uploadItem.UserState = nextUpload;
                                             try
                                             {
                                                 using (var uploader = new Uploader(uploadItem))
@@ -894,8 +894,8 @@ namespace CyteRix.RemoteData.Backup
                                                 Logger.logMessage(string.Format("web exception occured during upload (status: {0}) -> {1}", (int)wr.StatusCode, we.Message), Logger.LogFile.BACKUP);
                                                 if (!_retryErrorCodes.Contains((int)wr.StatusCode))
                                                 {
-                                                    nextResumable.signedUpload = null;
-                                                    nextResumable.deltaSignedUpload = null;
+                                                    nextUpload.signedUpload = null;
+                                                    nextUpload.deltaSignedUpload = null;
                                                     ResumableHelper.expungeResumableUpload(objectKey);
                                                     wasFileToLarge = true;
                                                     throw;
@@ -955,14 +955,14 @@ namespace CyteRix.RemoteData.Backup
                                 }
                                 // The bucket is recorded here because the complete and version
                                 // requests need it later.
-                                nextResumable.uploadBucket = uploadItem.Bucket;
-                                if (nextResumable.isVersionUpload)
+                                nextUpload.uploadBucket = uploadItem.Bucket;
+                                if (nextUpload.isVersionUpload)
                                 {
-                                    versionQueue.Add(new CompleteQueueItem(new FolderCreateQueueItem(nextResumable, client.deviceId), ""));
+                                    versionQueue.Add(new CompleteQueueItem(new FolderCreateQueueItem(nextUpload, client.deviceId), ""));
                                 }
                                 else
                                 {
-                                    uploadFinaliserQueue.Add(nextResumable);
+                                    uploadFinaliserQueue.Add(nextUpload);
                                 }
                                 if (isTrial && GlobalSettings.Settings.cachedSettings.TrialFileDelay > 0)
                                 {
@@ -978,7 +978,7 @@ namespace CyteRix.RemoteData.Backup
                                 // Each failure past this point increments the attempt count. The
                                 // item is dropped after its fifth failure and otherwise goes back
                                 // on uploadQueue, whatever queue it came from.
-                                nextResumable.failedUploadAttempts++;
+                                nextUpload.failedUploadAttempts++;
                                 // A resumable session is discarded on failure so that the retry
                                 // starts a new one rather than resuming a broken one.
                                 if (uploadItem != null && uploadItem.IsResumableUrl)
@@ -986,14 +986,14 @@ namespace CyteRix.RemoteData.Backup
                                     ResumableHelper.expungeResumableUpload(objectKey);
                                 }
                                 Logger.logException(ex, Logger.LogFile.BACKUP);
-                                if (nextResumable.failedUploadAttempts > 4)
+                                if (nextUpload.failedUploadAttempts > 4)
                                 {
-                                    nextResumable.Dispose();
-                                    Logger.logMessage("Upload failed after 3 attempts for file: " + nextResumable.filePath, Logger.LogFile.BACKUP);
+                                    nextUpload.Dispose();
+                                    Logger.logMessage("Upload failed after 3 attempts for file: " + nextUpload.filePath, Logger.LogFile.BACKUP);
                                 }
                                 else
                                 {
-                                    uploadQueue.Add(nextResumable);
+                                    uploadQueue.Add(nextUpload);
                                 }
                             }
                             if (!disposed)
