@@ -82,11 +82,11 @@ namespace CyteRix.RemoteData.Backup
         private object DATA_CHECK_POPULATE_LOCK = new object();
         private object DATA_CHECK_LOCK = new object();
         private object UPLOAD_LOCK = new object();
-        private object RESUMEABLE_UPLOAD_LOCK = new object();
+        private object RESUMABLE_UPLOAD_LOCK = new object();
         private object UPLOAD_COMPLETE_LOCK = new object();
         private object FOLDER_CREATE_LOCK = new object();
         private object COMPLETE_LOCK = new object();
-        private object VERSION_COMPLETE__LOCK = new object();
+        private object VERSION_COMPLETE_LOCK = new object();
         private object DB_INSERT_LOCK = new object();
 
         //parameters
@@ -234,7 +234,7 @@ namespace CyteRix.RemoteData.Backup
                     completeHandler = this.processVersions,
                     queuePopCount = versionPop,
                     completeQueue = versionQueue,
-                    LOCK_OBJECT = VERSION_COMPLETE__LOCK,
+                    LOCK_OBJECT = VERSION_COMPLETE_LOCK,
                     id = "processVersions"
                 });
             }
@@ -485,10 +485,10 @@ namespace CyteRix.RemoteData.Backup
                         {
                             // Items with this checksum skip the data check and the upload, and go
                             // straight to folder creation.
-                            var eptyFiles = (from o in queueItems where o.checksum == "d41d8cd98f00b204e9800998ecf8427e" select o).ToList();
+                            var emptyFiles = (from o in queueItems where o.checksum == "d41d8cd98f00b204e9800998ecf8427e" select o).ToList();
                             queueItems.RemoveAll(o => o.checksum == "d41d8cd98f00b204e9800998ecf8427e");
 
-                            foreach (var item in eptyFiles)
+                            foreach (var item in emptyFiles)
                             {
                                 folderCreateQueue.Add(new FolderCreateQueueItem(new UploadQueueItem(item, this._fileAccessor, null), client.deviceId));
                             }
@@ -648,7 +648,7 @@ namespace CyteRix.RemoteData.Backup
                     }
                     lock (UPLOAD_LOCK)
                     {
-                        lock (RESUMEABLE_UPLOAD_LOCK)
+                        lock (RESUMABLE_UPLOAD_LOCK)
                         {
                             // The resumable queue is always drained before the normal upload
                             // queue.
@@ -1452,38 +1452,38 @@ namespace CyteRix.RemoteData.Backup
 
                                         int newFolderCreates = 0;
 
-                                        foreach (var result_irem in result.paths)
+                                        foreach (var resultItem in result.paths)
                                         {
-                                            if (result_irem.operation_result != OperationResult.FAILED)
+                                            if (resultItem.operation_result != OperationResult.FAILED)
                                             {
                                                 // EXISTS still gets its row and id recorded but
                                                 // isn't counted as a newly added folder.
-                                                if (result_irem.operation_result != OperationResult.EXISTS)
+                                                if (resultItem.operation_result != OperationResult.EXISTS)
                                                 {
                                                     newFolderCreates++;
                                                 }
-                                                resourceIdParam.Value = result_irem.resource_id;
-                                                pathParam.Value = client.PathUtils.getParentPath(result_irem.path);
-                                                folderParam.Value = result_irem.folder_name;
+                                                resourceIdParam.Value = resultItem.resource_id;
+                                                pathParam.Value = client.PathUtils.getParentPath(resultItem.path);
+                                                folderParam.Value = resultItem.folder_name;
                                                 mTimeParam.Value = 0;
                                                 cTimeParam.Value = 0;
                                                 cmd.ExecuteNonQuery();
                                                 // Only results whose path matches a requested parent
                                                 // path release the waiting items. Results for
                                                 // intermediate folders are only journaled.
-                                                if (remoteFoldersToCreate.ContainsKey(result_irem.path))
+                                                if (remoteFoldersToCreate.ContainsKey(resultItem.path))
                                                 {
                                                     for (int i = foldersToCreate.Count - 1; i >= 0; i--)
                                                     {
-                                                        if (result_irem.path == foldersToCreate[i].parentPath.TrimEnd('\\'))
+                                                        if (resultItem.path == foldersToCreate[i].parentPath.TrimEnd('\\'))
                                                         {
                                                             if (foldersToCreate[i].uploadQueueItem.isVersionUpload)
                                                             {
-                                                                versionQueue.Add(new CompleteQueueItem(foldersToCreate[i], result_irem.resource_id));
+                                                                versionQueue.Add(new CompleteQueueItem(foldersToCreate[i], resultItem.resource_id));
                                                             }
                                                             else
                                                             {
-                                                                completeQueue.Add(new CompleteQueueItem(foldersToCreate[i], result_irem.resource_id));
+                                                                completeQueue.Add(new CompleteQueueItem(foldersToCreate[i], resultItem.resource_id));
                                                             }
                                                             foldersToCreate.RemoveAt(i);
                                                         }
@@ -2162,10 +2162,10 @@ namespace CyteRix.RemoteData.Backup
                 datacheck = Monitor.TryEnter(DATA_CHECK_LOCK, 1);
                 datacheckpopulate = datacheck ? Monitor.TryEnter(DATA_CHECK_POPULATE_LOCK, 1) : false;
                 upload = datacheckpopulate ? Monitor.TryEnter(UPLOAD_LOCK, 1) : false;
-                resumableupload = upload ? Monitor.TryEnter(RESUMEABLE_UPLOAD_LOCK) : false;
+                resumableupload = upload ? Monitor.TryEnter(RESUMABLE_UPLOAD_LOCK) : false;
                 uploadcomplete = resumableupload ? Monitor.TryEnter(UPLOAD_COMPLETE_LOCK, 1) : false;
                 foldercreate = uploadcomplete ? Monitor.TryEnter(FOLDER_CREATE_LOCK, 1) : false;
-                version = foldercreate ? Monitor.TryEnter(VERSION_COMPLETE__LOCK, 1) : false;
+                version = foldercreate ? Monitor.TryEnter(VERSION_COMPLETE_LOCK, 1) : false;
                 complete = version ? Monitor.TryEnter(COMPLETE_LOCK, 1) : false;
                 dbInsert = complete ? Monitor.TryEnter(DB_INSERT_LOCK, 1) : false;
                 if (dbInsert)
@@ -2208,7 +2208,7 @@ namespace CyteRix.RemoteData.Backup
                 }
                 if (resumableupload)
                 {
-                    Monitor.Exit(RESUMEABLE_UPLOAD_LOCK);
+                    Monitor.Exit(RESUMABLE_UPLOAD_LOCK);
                 }
                 if (uploadcomplete)
                 {
@@ -2224,7 +2224,7 @@ namespace CyteRix.RemoteData.Backup
                 }
                 if (version)
                 {
-                    Monitor.Exit(VERSION_COMPLETE__LOCK);
+                    Monitor.Exit(VERSION_COMPLETE_LOCK);
                 }
                 if (dbInsert)
                 {
