@@ -886,7 +886,7 @@ namespace CyteRix.RemoteData.Backup
                                         // fresh URL.
                                         if (e is WebException)
                                         {
-                                            bool wasFileToLarge = false;
+                                            bool notRetryable = false;
                                             try
                                             {
                                                 var we = (WebException)e;
@@ -897,7 +897,7 @@ namespace CyteRix.RemoteData.Backup
                                                     nextUpload.signedUpload = null;
                                                     nextUpload.deltaSignedUpload = null;
                                                     ResumableHelper.expungeResumableUpload(objectKey);
-                                                    wasFileToLarge = true;
+                                                    notRetryable = true;
                                                     throw;
                                                 }
                                             }
@@ -907,7 +907,7 @@ namespace CyteRix.RemoteData.Backup
                                                 // when there is no response, is swallowed here and
                                                 // the upload is retried. Only the deliberate rethrow
                                                 // above escapes.
-                                                if (wasFileToLarge)
+                                                if (notRetryable)
                                                 {
                                                     throw;
                                                 }
