@@ -1840,11 +1840,11 @@ namespace CyteRix.RemoteData.Backup
             {
                 // Request keys are "a0", "a1" and so on. The server echoes them back as ikey so
                 // each result can be matched to its item.
-                var key = "a" + newKeys.ToString(); ;
+                var key = "a" + newKeys.ToString();
                 var uploadItem = item.folderCreateQueueItem.uploadQueueItem;
-                storeRequestItems.Add(new FileStoreItem(key.ToString(), uploadItem.fileName, item.parentFolderId, uploadItem.size, uploadItem.checksum, uploadItem.sighash, backupId, uploadItem.filePath));
+                storeRequestItems.Add(new FileStoreItem(key, uploadItem.fileName, item.parentFolderId, uploadItem.size, uploadItem.checksum, uploadItem.sighash, backupId, uploadItem.filePath));
 
-                storeDictionary.Add(key.ToString(), item);
+                storeDictionary.Add(key, item);
                 newKeys++;
             }
             //get the file store result and validate each attached item in the response
@@ -1942,14 +1942,14 @@ namespace CyteRix.RemoteData.Backup
                 // share one key sequence and one failure map.
                 if (uploadItem.isWholeFileVersionUpload)
                 {
-                    fullFilesToVersion.Add(new FileStoreVersionRequestItem(key.ToString(), uploadItem.existingResourceId, false, null, null, null, null, uploadItem.size, uploadItem.checksum, uploadItem.sighash, backupId, uploadItem.uploadBucket));
+                    fullFilesToVersion.Add(new FileStoreVersionRequestItem(key, uploadItem.existingResourceId, false, null, null, null, null, uploadItem.size, uploadItem.checksum, uploadItem.sighash, backupId, uploadItem.uploadBucket));
                 }
                 else
                 {
-                    deltaFilesToVersion.Add(new FileQueueVersionRequestItem(key.ToString(), uploadItem.existingResourceId, uploadItem.deltaChecksum, uploadItem.deltaSighash, uploadItem.existingChecksum, uploadItem.existingSighash, uploadItem.size, uploadItem.deltaSize, uploadItem.checksum, uploadItem.sighash, backupId, uploadItem.uploadBucket));
+                    deltaFilesToVersion.Add(new FileQueueVersionRequestItem(key, uploadItem.existingResourceId, uploadItem.deltaChecksum, uploadItem.deltaSighash, uploadItem.existingChecksum, uploadItem.existingSighash, uploadItem.size, uploadItem.deltaSize, uploadItem.checksum, uploadItem.sighash, backupId, uploadItem.uploadBucket));
                 }
 
-                failedCompletes.Add(key.ToString(), item);
+                failedCompletes.Add(key, item);
                 newKeys++;
             }
 
@@ -2325,7 +2325,7 @@ namespace CyteRix.RemoteData.Backup
                     if (uploadItem.isVersionUpload && !uploadItem.isWholeFileVersionUpload)
                     {
                         //convert bytes progressed to relative bytes progressed
-                        long progressedBytes = (long)((float)e.transferred * ((float)uploadItem.size / (float)uploadItem.deltaSize));
+                        long progressedBytes = (long)(e.transferred * ((float)uploadItem.size / uploadItem.deltaSize));
                         progress.currentFileBytesComplete = progressedBytes;
                         progress.incrementBytesUploaded(uploadItem.getUploadedBytesIncrement(progressedBytes, false));
                     }
