@@ -82,11 +82,11 @@ namespace CyteRix.RemoteData.Backup
         private object DATA_CHECK_POPULATE_LOCK = new object();
         private object DATA_CHECK_LOCK = new object();
         private object UPLOAD_LOCK = new object();
-        private object RESUMEABLE_UPLOAD_LOCK = new object();
+        private object RESUMABLE_UPLOAD_LOCK = new object();
         private object UPLOAD_COMPLETE_LOCK = new object();
         private object FOLDER_CREATE_LOCK = new object();
         private object COMPLETE_LOCK = new object();
-        private object VERSION_COMPLETE__LOCK = new object();
+        private object VERSION_COMPLETE_LOCK = new object();
         private object DB_INSERT_LOCK = new object();
 
         //parameters
@@ -234,7 +234,7 @@ namespace CyteRix.RemoteData.Backup
                     completeHandler = this.processVersions,
                     queuePopCount = versionPop,
                     completeQueue = versionQueue,
-                    LOCK_OBJECT = VERSION_COMPLETE__LOCK,
+                    LOCK_OBJECT = VERSION_COMPLETE_LOCK,
                     id = "processVersions"
                 });
             }
@@ -485,10 +485,10 @@ namespace CyteRix.RemoteData.Backup
                         {
                             // Items with this checksum skip the data check and the upload, and go
                             // straight to folder creation.
-                            var eptyFiles = (from o in queueItems where o.checksum == "d41d8cd98f00b204e9800998ecf8427e" select o).ToList();
+                            var emptyFiles = (from o in queueItems where o.checksum == "d41d8cd98f00b204e9800998ecf8427e" select o).ToList();
                             queueItems.RemoveAll(o => o.checksum == "d41d8cd98f00b204e9800998ecf8427e");
 
-                            foreach (var item in eptyFiles)
+                            foreach (var item in emptyFiles)
                             {
                                 folderCreateQueue.Add(new FolderCreateQueueItem(new UploadQueueItem(item, this._fileAccessor, null), client.deviceId));
                             }
@@ -648,16 +648,16 @@ namespace CyteRix.RemoteData.Backup
                     }
                     lock (UPLOAD_LOCK)
                     {
-                        lock (RESUMEABLE_UPLOAD_LOCK)
+                        lock (RESUMABLE_UPLOAD_LOCK)
                         {
                             // The resumable queue is always drained before the normal upload
                             // queue.
-                            var nextResumable = resumableUploadQueue.Pop();
-                            if (nextResumable == null)
+                            var nextUpload = resumableUploadQueue.Pop();
+                            if (nextUpload == null)
                             {
-                                nextResumable = uploadQueue.Pop();
+                                nextUpload = uploadQueue.Pop();
                             }
-                            if (nextResumable == null)
+                            if (nextUpload == null)
                             {
                                 dontProcessUpload = true;
                                 continue;
@@ -668,9 +668,9 @@ namespace CyteRix.RemoteData.Backup
                             {
                                 lock (progress)
                                 {
-                                    progress.currentFilePath = nextResumable.filePath;
-                                    progress.currentFileName = nextResumable.fileName;
-                                    progress.currentFileSize = nextResumable.size;
+                                    progress.currentFilePath = nextUpload.filePath;
+                                    progress.currentFileName = nextUpload.fileName;
+                                    progress.currentFileSize = nextUpload.size;
                                     progress.currentFileBytesComplete = 0;
                                 }
                             }
@@ -684,22 +684,22 @@ namespace CyteRix.RemoteData.Backup
                             // Delta version uploads send the delta file under the key
                             // "deltaChecksum.deltaSighash". Whole-file uploads send the file
                             // itself under its own key.
-                            if (nextResumable.isVersionUpload && !nextResumable.isWholeFileVersionUpload)
+                            if (nextUpload.isVersionUpload && !nextUpload.isWholeFileVersionUpload)
                             {
-                                uploadFilePath = nextResumable.pathToDelta;
-                                objectKey = nextResumable.deltaChecksum + "." + nextResumable.deltaSighash;
-                                checksum = nextResumable.deltaChecksum;
-                                sizeToUpload = nextResumable.deltaSize;
+                                uploadFilePath = nextUpload.pathToDelta;
+                                objectKey = nextUpload.deltaChecksum + "." + nextUpload.deltaSighash;
+                                checksum = nextUpload.deltaChecksum;
+                                sizeToUpload = nextUpload.deltaSize;
 
                                 // A signed URL is reused until its expiry time and is refreshed
                                 // only when it is missing or expired.
-                                if (nextResumable.deltaSignedUpload == null || nextResumable.deltaSignedUpload.UrlExpiry <= DateTime.UtcNow)
+                                if (nextUpload.deltaSignedUpload == null || nextUpload.deltaSignedUpload.UrlExpiry <= DateTime.UtcNow)
                                 {
                                     try
                                     {
                                         if (sizeToUpload >= RESUMABLE_UPLOAD_SIZE)
                                         {
-                                            nextResumable.deltaSignedUpload = ResumableHelper.getResumableUrl(nextResumable.deltaChecksum, nextResumable.deltaSighash, nextResumable.pathToDelta, client);
+                                            nextUpload.deltaSignedUpload = ResumableHelper.getResumableUrl(nextUpload.deltaChecksum, nextUpload.deltaSighash, nextUpload.pathToDelta, client);
                                         }
                                         else
                                         {
@@ -711,7 +711,7 @@ namespace CyteRix.RemoteData.Backup
                                                 Logger.logMessage(JsonConvert.SerializeObject(response), Logger.LogFile.BACKUP);
                                                 throw new NullReferenceException("Datacheck response returned from server was invalid");
                                             }
-                                            nextResumable.deltaSignedUpload = UploadRequest.fromDataCheckItem(response.check_results[0]);
+                                            nextUpload.deltaSignedUpload = UploadRequest.fromDataCheckItem(response.check_results[0]);
                                         }
                                     }
                                     catch (Exception ex)
@@ -719,7 +719,7 @@ namespace CyteRix.RemoteData.Backup
                                         Logger.logMessage(string.Format("datacheck failed ({0}) : {1}", objectKey, ex.ToString()), Logger.LogFile.BACKUP);
                                     }
                                 }
-                                uploadItem = nextResumable.deltaSignedUpload;
+                                uploadItem = nextUpload.deltaSignedUpload;
                             }
                             else
                             {
@@ -730,22 +730,22 @@ namespace CyteRix.RemoteData.Backup
                                     // length and time. After three failed attempts the file is
                                     // counted as complete and skipped, so progress can still reach
                                     // its end.
-                                    if (nextResumable.failedUploadAttempts < 3)
+                                    if (nextUpload.failedUploadAttempts < 3)
                                     {
-                                        var changedFile = new FileInfo(nextResumable.filePath);
+                                        var changedFile = new FileInfo(nextUpload.filePath);
                                         var modifiedTime = changedFile.LastWriteTime;
-                                        if (modifiedTime.ToBinary() != nextResumable.mtime)
+                                        if (modifiedTime.ToBinary() != nextUpload.mtime)
                                         {
-                                            UploadQueueItem changedUpload = new UploadQueueItem(new DataCheckQueueItem(new BackupQueueItem(nextResumable.filePath, changedFile.Length, changedFile.LastWriteTime.ToBinary(), nextResumable.existingChecksum, nextResumable.existingResourceId), _fileAccessor), _fileAccessor, nextResumable.signedUpload) { failedUploadAttempts = nextResumable.failedUploadAttempts + 1 };
+                                            UploadQueueItem changedUpload = new UploadQueueItem(new DataCheckQueueItem(new BackupQueueItem(nextUpload.filePath, changedFile.Length, changedFile.LastWriteTime.ToBinary(), nextUpload.existingChecksum, nextUpload.existingResourceId), _fileAccessor), _fileAccessor, nextUpload.signedUpload) { failedUploadAttempts = nextUpload.failedUploadAttempts + 1 };
                                             if (!disposed)
                                             {
                                                 // The byte total is adjusted by the difference
                                                 // between the new and old sizes, e.g. 1500 − 1000
                                                 // adds 500.
-                                                progress.incrementBytesTotal(changedFile.Length - nextResumable.size);
+                                                progress.incrementBytesTotal(changedFile.Length - nextUpload.size);
                                             }
-                                            nextResumable.Dispose();
-                                            nextResumable = changedUpload;
+                                            nextUpload.Dispose();
+                                            nextUpload = changedUpload;
                                         }
                                     }
                                     else
@@ -753,10 +753,10 @@ namespace CyteRix.RemoteData.Backup
                                         if (!disposed)
                                         {
                                             progress.incrementFilesComplete(1);
-                                            progress.incrementBytesUploaded(nextResumable.size);
+                                            progress.incrementBytesUploaded(nextUpload.size);
                                         }
-                                        Logger.logMessage("could not upload file: " + nextResumable.filePath + Environment.NewLine + "The file was modified by another process", Logger.LogFile.BACKUP);
-                                        nextResumable.Dispose();
+                                        Logger.logMessage("could not upload file: " + nextUpload.filePath + Environment.NewLine + "The file was modified by another process", Logger.LogFile.BACKUP);
+                                        nextUpload.Dispose();
                                         continue;
                                     }
                                 }
@@ -767,27 +767,27 @@ namespace CyteRix.RemoteData.Backup
                                         if (!disposed)
                                         {
                                             progress.incrementFilesComplete(1);
-                                            progress.incrementBytesUploaded(nextResumable.size);
+                                            progress.incrementBytesUploaded(nextUpload.size);
                                         }
-                                        Logger.logMessage("failed to generate checksum/sighash data for file: " + nextResumable.filePath, Logger.LogFile.BACKUP);
-                                        nextResumable.Dispose();
+                                        Logger.logMessage("failed to generate checksum/sighash data for file: " + nextUpload.filePath, Logger.LogFile.BACKUP);
+                                        nextUpload.Dispose();
                                         continue;
                                     }
                                     catch(Exception) { }
                                 }
-                                uploadFilePath = nextResumable.filePath;
-                                objectKey = nextResumable.key;
-                                checksum = nextResumable.checksum;
-                                sizeToUpload = nextResumable.size;
-                                if (nextResumable.signedUpload == null || nextResumable.signedUpload.UrlExpiry <= DateTime.UtcNow)
+                                uploadFilePath = nextUpload.filePath;
+                                objectKey = nextUpload.key;
+                                checksum = nextUpload.checksum;
+                                sizeToUpload = nextUpload.size;
+                                if (nextUpload.signedUpload == null || nextUpload.signedUpload.UrlExpiry <= DateTime.UtcNow)
                                 {
                                     string methodFailed = "";
                                     try
                                     {
-                                        if (nextResumable.size >= RESUMABLE_UPLOAD_SIZE)
+                                        if (nextUpload.size >= RESUMABLE_UPLOAD_SIZE)
                                         {
                                             methodFailed = "start/upload";
-                                            nextResumable.signedUpload = ResumableHelper.getResumableUrl(checksum, nextResumable.sighash, nextResumable.filePath, client);
+                                            nextUpload.signedUpload = ResumableHelper.getResumableUrl(checksum, nextUpload.sighash, nextUpload.filePath, client);
                                         }
                                         else
                                         {
@@ -795,7 +795,7 @@ namespace CyteRix.RemoteData.Backup
                                             var checkKeys = new List<string>();
                                             checkKeys.Add(objectKey);
                                             FileDataCheckResponseItem dataCheckResponse = client.fileDataCheck(checkKeys).check_results[0];
-                                            nextResumable.signedUpload = UploadRequest.fromDataCheckItem(dataCheckResponse);
+                                            nextUpload.signedUpload = UploadRequest.fromDataCheckItem(dataCheckResponse);
                                         }
                                     }
                                     catch (Exception ex)
@@ -803,14 +803,14 @@ namespace CyteRix.RemoteData.Backup
                                         Logger.logMessage(string.Format("{0} failed ({1}) : {2}", methodFailed, objectKey, ex.ToString()), Logger.LogFile.BACKUP);
                                     }
                                 }
-                                uploadItem = nextResumable.signedUpload;
+                                uploadItem = nextUpload.signedUpload;
                             }
                             try
                             {
                                 // If another item with the same content key finished meanwhile, no
                                 // bytes are sent and the item goes straight to folder creation.
                                 // Version uploads skip this check.
-                                if (!nextResumable.isVersionUpload)
+                                if (!nextUpload.isVersionUpload)
                                 {
                                     lock (keyCacheDictionary)
                                     {
@@ -818,9 +818,9 @@ namespace CyteRix.RemoteData.Backup
                                         {
                                             if (!disposed)
                                             {
-                                                progress.incrementBytesUploaded(nextResumable.getUploadedBytesIncrement(nextResumable.size, true));
+                                                progress.incrementBytesUploaded(nextUpload.getUploadedBytesIncrement(nextUpload.size, true));
                                             }
-                                            folderCreateQueue.Add(new FolderCreateQueueItem(nextResumable, client.deviceId));
+                                            folderCreateQueue.Add(new FolderCreateQueueItem(nextUpload, client.deviceId));
                                             continue;
                                         }
                                     }
@@ -857,7 +857,7 @@ namespace CyteRix.RemoteData.Backup
                                             // to the item.
                                             uploadItem.PauseHandle = _backupController._pausingDone;
                                             uploadItem.Checksum = checksum;
-                                            uploadItem.UserState = nextResumable;
+                                            uploadItem.UserState = nextUpload;
                                             try
                                             {
                                                 using (var uploader = new Uploader(uploadItem))
@@ -886,7 +886,7 @@ namespace CyteRix.RemoteData.Backup
                                         // fresh URL.
                                         if (e is WebException)
                                         {
-                                            bool wasFileToLarge = false;
+                                            bool notRetryable = false;
                                             try
                                             {
                                                 var we = (WebException)e;
@@ -894,10 +894,10 @@ namespace CyteRix.RemoteData.Backup
                                                 Logger.logMessage(string.Format("web exception occured during upload (status: {0}) -> {1}", (int)wr.StatusCode, we.Message), Logger.LogFile.BACKUP);
                                                 if (!_retryErrorCodes.Contains((int)wr.StatusCode))
                                                 {
-                                                    nextResumable.signedUpload = null;
-                                                    nextResumable.deltaSignedUpload = null;
+                                                    nextUpload.signedUpload = null;
+                                                    nextUpload.deltaSignedUpload = null;
                                                     ResumableHelper.expungeResumableUpload(objectKey);
-                                                    wasFileToLarge = true;
+                                                    notRetryable = true;
                                                     throw;
                                                 }
                                             }
@@ -907,7 +907,7 @@ namespace CyteRix.RemoteData.Backup
                                                 // when there is no response, is swallowed here and
                                                 // the upload is retried. Only the deliberate rethrow
                                                 // above escapes.
-                                                if (wasFileToLarge)
+                                                if (notRetryable)
                                                 {
                                                     throw;
                                                 }
@@ -955,14 +955,14 @@ namespace CyteRix.RemoteData.Backup
                                 }
                                 // The bucket is recorded here because the complete and version
                                 // requests need it later.
-                                nextResumable.uploadBucket = uploadItem.Bucket;
-                                if (nextResumable.isVersionUpload)
+                                nextUpload.uploadBucket = uploadItem.Bucket;
+                                if (nextUpload.isVersionUpload)
                                 {
-                                    versionQueue.Add(new CompleteQueueItem(new FolderCreateQueueItem(nextResumable, client.deviceId), ""));
+                                    versionQueue.Add(new CompleteQueueItem(new FolderCreateQueueItem(nextUpload, client.deviceId), ""));
                                 }
                                 else
                                 {
-                                    uploadFinaliserQueue.Add(nextResumable);
+                                    uploadFinaliserQueue.Add(nextUpload);
                                 }
                                 if (isTrial && GlobalSettings.Settings.cachedSettings.TrialFileDelay > 0)
                                 {
@@ -978,7 +978,7 @@ namespace CyteRix.RemoteData.Backup
                                 // Each failure past this point increments the attempt count. The
                                 // item is dropped after its fifth failure and otherwise goes back
                                 // on uploadQueue, whatever queue it came from.
-                                nextResumable.failedUploadAttempts++;
+                                nextUpload.failedUploadAttempts++;
                                 // A resumable session is discarded on failure so that the retry
                                 // starts a new one rather than resuming a broken one.
                                 if (uploadItem != null && uploadItem.IsResumableUrl)
@@ -986,14 +986,14 @@ namespace CyteRix.RemoteData.Backup
                                     ResumableHelper.expungeResumableUpload(objectKey);
                                 }
                                 Logger.logException(ex, Logger.LogFile.BACKUP);
-                                if (nextResumable.failedUploadAttempts > 4)
+                                if (nextUpload.failedUploadAttempts > 4)
                                 {
-                                    nextResumable.Dispose();
-                                    Logger.logMessage("Upload failed after 3 attempts for file: " + nextResumable.filePath, Logger.LogFile.BACKUP);
+                                    nextUpload.Dispose();
+                                    Logger.logMessage("Upload failed after 3 attempts for file: " + nextUpload.filePath, Logger.LogFile.BACKUP);
                                 }
                                 else
                                 {
-                                    uploadQueue.Add(nextResumable);
+                                    uploadQueue.Add(nextUpload);
                                 }
                             }
                             if (!disposed)
@@ -1452,38 +1452,38 @@ namespace CyteRix.RemoteData.Backup
 
                                         int newFolderCreates = 0;
 
-                                        foreach (var result_irem in result.paths)
+                                        foreach (var resultItem in result.paths)
                                         {
-                                            if (result_irem.operation_result != OperationResult.FAILED)
+                                            if (resultItem.operation_result != OperationResult.FAILED)
                                             {
                                                 // EXISTS still gets its row and id recorded but
                                                 // isn't counted as a newly added folder.
-                                                if (result_irem.operation_result != OperationResult.EXISTS)
+                                                if (resultItem.operation_result != OperationResult.EXISTS)
                                                 {
                                                     newFolderCreates++;
                                                 }
-                                                resourceIdParam.Value = result_irem.resource_id;
-                                                pathParam.Value = client.PathUtils.getParentPath(result_irem.path);
-                                                folderParam.Value = result_irem.folder_name;
+                                                resourceIdParam.Value = resultItem.resource_id;
+                                                pathParam.Value = client.PathUtils.getParentPath(resultItem.path);
+                                                folderParam.Value = resultItem.folder_name;
                                                 mTimeParam.Value = 0;
                                                 cTimeParam.Value = 0;
                                                 cmd.ExecuteNonQuery();
                                                 // Only results whose path matches a requested parent
                                                 // path release the waiting items. Results for
                                                 // intermediate folders are only journaled.
-                                                if (remoteFoldersToCreate.ContainsKey(result_irem.path))
+                                                if (remoteFoldersToCreate.ContainsKey(resultItem.path))
                                                 {
                                                     for (int i = foldersToCreate.Count - 1; i >= 0; i--)
                                                     {
-                                                        if (result_irem.path == foldersToCreate[i].parentPath.TrimEnd('\\'))
+                                                        if (resultItem.path == foldersToCreate[i].parentPath.TrimEnd('\\'))
                                                         {
                                                             if (foldersToCreate[i].uploadQueueItem.isVersionUpload)
                                                             {
-                                                                versionQueue.Add(new CompleteQueueItem(foldersToCreate[i], result_irem.resource_id));
+                                                                versionQueue.Add(new CompleteQueueItem(foldersToCreate[i], resultItem.resource_id));
                                                             }
                                                             else
                                                             {
-                                                                completeQueue.Add(new CompleteQueueItem(foldersToCreate[i], result_irem.resource_id));
+                                                                completeQueue.Add(new CompleteQueueItem(foldersToCreate[i], resultItem.resource_id));
                                                             }
                                                             foldersToCreate.RemoveAt(i);
                                                         }
@@ -1840,11 +1840,11 @@ namespace CyteRix.RemoteData.Backup
             {
                 // Request keys are "a0", "a1" and so on. The server echoes them back as ikey so
                 // each result can be matched to its item.
-                var key = "a" + newKeys.ToString(); ;
+                var key = "a" + newKeys.ToString();
                 var uploadItem = item.folderCreateQueueItem.uploadQueueItem;
-                storeRequestItems.Add(new FileStoreItem(key.ToString(), uploadItem.fileName, item.parentFolderId, uploadItem.size, uploadItem.checksum, uploadItem.sighash, backupId, uploadItem.filePath));
+                storeRequestItems.Add(new FileStoreItem(key, uploadItem.fileName, item.parentFolderId, uploadItem.size, uploadItem.checksum, uploadItem.sighash, backupId, uploadItem.filePath));
 
-                storeDictionary.Add(key.ToString(), item);
+                storeDictionary.Add(key, item);
                 newKeys++;
             }
             //get the file store result and validate each attached item in the response
@@ -1942,14 +1942,14 @@ namespace CyteRix.RemoteData.Backup
                 // share one key sequence and one failure map.
                 if (uploadItem.isWholeFileVersionUpload)
                 {
-                    fullFilesToVersion.Add(new FileStoreVersionRequestItem(key.ToString(), uploadItem.existingResourceId, false, null, null, null, null, uploadItem.size, uploadItem.checksum, uploadItem.sighash, backupId, uploadItem.uploadBucket));
+                    fullFilesToVersion.Add(new FileStoreVersionRequestItem(key, uploadItem.existingResourceId, false, null, null, null, null, uploadItem.size, uploadItem.checksum, uploadItem.sighash, backupId, uploadItem.uploadBucket));
                 }
                 else
                 {
-                    deltaFilesToVersion.Add(new FileQueueVersionRequestItem(key.ToString(), uploadItem.existingResourceId, uploadItem.deltaChecksum, uploadItem.deltaSighash, uploadItem.existingChecksum, uploadItem.existingSighash, uploadItem.size, uploadItem.deltaSize, uploadItem.checksum, uploadItem.sighash, backupId, uploadItem.uploadBucket));
+                    deltaFilesToVersion.Add(new FileQueueVersionRequestItem(key, uploadItem.existingResourceId, uploadItem.deltaChecksum, uploadItem.deltaSighash, uploadItem.existingChecksum, uploadItem.existingSighash, uploadItem.size, uploadItem.deltaSize, uploadItem.checksum, uploadItem.sighash, backupId, uploadItem.uploadBucket));
                 }
 
-                failedCompletes.Add(key.ToString(), item);
+                failedCompletes.Add(key, item);
                 newKeys++;
             }
 
@@ -2162,10 +2162,10 @@ namespace CyteRix.RemoteData.Backup
                 datacheck = Monitor.TryEnter(DATA_CHECK_LOCK, 1);
                 datacheckpopulate = datacheck ? Monitor.TryEnter(DATA_CHECK_POPULATE_LOCK, 1) : false;
                 upload = datacheckpopulate ? Monitor.TryEnter(UPLOAD_LOCK, 1) : false;
-                resumableupload = upload ? Monitor.TryEnter(RESUMEABLE_UPLOAD_LOCK) : false;
+                resumableupload = upload ? Monitor.TryEnter(RESUMABLE_UPLOAD_LOCK) : false;
                 uploadcomplete = resumableupload ? Monitor.TryEnter(UPLOAD_COMPLETE_LOCK, 1) : false;
                 foldercreate = uploadcomplete ? Monitor.TryEnter(FOLDER_CREATE_LOCK, 1) : false;
-                version = foldercreate ? Monitor.TryEnter(VERSION_COMPLETE__LOCK, 1) : false;
+                version = foldercreate ? Monitor.TryEnter(VERSION_COMPLETE_LOCK, 1) : false;
                 complete = version ? Monitor.TryEnter(COMPLETE_LOCK, 1) : false;
                 dbInsert = complete ? Monitor.TryEnter(DB_INSERT_LOCK, 1) : false;
                 if (dbInsert)
@@ -2208,7 +2208,7 @@ namespace CyteRix.RemoteData.Backup
                 }
                 if (resumableupload)
                 {
-                    Monitor.Exit(RESUMEABLE_UPLOAD_LOCK);
+                    Monitor.Exit(RESUMABLE_UPLOAD_LOCK);
                 }
                 if (uploadcomplete)
                 {
@@ -2224,7 +2224,7 @@ namespace CyteRix.RemoteData.Backup
                 }
                 if (version)
                 {
-                    Monitor.Exit(VERSION_COMPLETE__LOCK);
+                    Monitor.Exit(VERSION_COMPLETE_LOCK);
                 }
                 if (dbInsert)
                 {
@@ -2325,7 +2325,7 @@ namespace CyteRix.RemoteData.Backup
                     if (uploadItem.isVersionUpload && !uploadItem.isWholeFileVersionUpload)
                     {
                         //convert bytes progressed to relative bytes progressed
-                        long progressedBytes = (long)((float)e.transferred * ((float)uploadItem.size / (float)uploadItem.deltaSize));
+                        long progressedBytes = (long)(e.transferred * ((float)uploadItem.size / uploadItem.deltaSize));
                         progress.currentFileBytesComplete = progressedBytes;
                         progress.incrementBytesUploaded(uploadItem.getUploadedBytesIncrement(progressedBytes, false));
                     }
