@@ -23,7 +23,7 @@ namespace RalraRex.Sync
     public class QueueMarshall
     {
         private Initiator _initiator;
-        private FileManagement _fileManagent;
+        private FileManagement _fileManagement;
         /// <summary>
         /// NONE is 1, not 0. resourceQueueState starts at NONE and assigns INACTION with "=" but
         /// ORs the other flags on, so NONE stays set unless the resource is in inAction. For
@@ -35,7 +35,7 @@ namespace RalraRex.Sync
         public QueueMarshall(Initiator initiator)
         {
             _initiator = initiator;
-            _fileManagent = new FileManagement(DataSet.SYNC);    
+            _fileManagement = new FileManagement(DataSet.SYNC);    
         }
 
         public int DownloadQueueCount()
@@ -99,7 +99,7 @@ namespace RalraRex.Sync
                     return;
                 }
 
-                string resourceId = _fileManagent.getResourceIdByPath(filePath);
+                string resourceId = _fileManagement.getResourceIdByPath(filePath);
                 List<object> resourceInfo = CollectionQueries.GetQueryResult("SELECT * FROM file_journal WHERE resourceId='" + DBUtils.sqliteEscapeString(resourceId) + "'", DB.file_cache, typeof(file_journal));
                 //check for the fact that we're already up to date
                 if (resourceInfo.Count > 0)
@@ -189,7 +189,7 @@ namespace RalraRex.Sync
             {
                 if (string.IsNullOrEmpty(resourceId))
                 {
-                    resId = _fileManagent.getResourceIdByPath(newPath);
+                    resId = _fileManagement.getResourceIdByPath(newPath);
                     // With no resourceId known for the path, a pending outAction row that targets
                     // this newPath is rewritten into a delete. That row's resourceId is copied
                     // into it, and no new row is inserted.
@@ -336,8 +336,8 @@ namespace RalraRex.Sync
 
         public void Dispose()
         {
-            if (_fileManagent != null)
-                _fileManagent.Dispose();
+            if (_fileManagement != null)
+                _fileManagement.Dispose();
         }
     }
 }
