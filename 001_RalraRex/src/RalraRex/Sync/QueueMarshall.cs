@@ -285,35 +285,34 @@ namespace RalraRex.Sync
         private int expungeInAction(long resId)
         {
             string whereClause = string.Format("resourceId = '{0}'", resId);
-            return expungFromTable("inAction", whereClause);
+            return expungeFromTable("inAction", whereClause);
         }
 
         private int expungeOutAction(long resId, string path)
         {
             // The newPath != '' check keeps an empty path from matching rows whose path is empty.
             string whereClause = string.Format("resourceId = '{0}' OR (newPath = '{1}' AND newPath != '')", resId, DBUtils.sqliteEscapeString(path));
-            return expungFromTable("outAction", whereClause);
+            return expungeFromTable("outAction", whereClause);
         }
 
         private int expungeDown(string resId)
         {
             string whereClause = string.Format("resourceId = '{0}'", DBUtils.sqliteEscapeString(resId));
-            return expungFromTable("down", whereClause);
+            return expungeFromTable("down", whereClause);
         }
 
         private int expungeUp(long resId, string path)
         {
             string whereClause = string.Format("resourceId = '{0}' OR (newPath = '{1}' AND newPath != '')", resId, DBUtils.sqliteEscapeString(path));
-            return expungFromTable("up", whereClause);
+            return expungeFromTable("up", whereClause);
         }
 
         /*
            generalized method for deleting items
         */
-        private int expungFromTable(string table, string where)
+        private int expungeFromTable(string table, string where)
         {
-            int numRowsAffected = StandardQueries.executeNonQuery(string.Format("DELETE FROM {0} WHERE {1};", table, where), DB.queues);
-            return numRowsAffected;
+            return StandardQueries.executeNonQuery(string.Format("DELETE FROM {0} WHERE {1};", table, where), DB.queues);
         }
 
         /// <summary>
