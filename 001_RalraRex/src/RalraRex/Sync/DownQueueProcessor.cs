@@ -409,12 +409,12 @@ namespace RalraRex.Sync
         private void processActions()
         {
             List<Object> list = CollectionQueries.GetQueryResult("SELECT * FROM inAction ORDER BY mtime", DB.queues, typeof(inAction));
-            inAction[] actions = (inAction[])list.ConvertAll(o => o as inAction).ToArray();
+            inAction[] actions = list.ConvertAll(o => o as inAction).ToArray();
 
             if (actions.Length == 0)
             {
                 list = CollectionQueries.GetQueryResult("SELECT * FROM failed_inAction", DB.queues, typeof(inAction));
-                actions = (inAction[])list.ConvertAll(o => o as inAction).ToArray();
+                actions = list.ConvertAll(o => o as inAction).ToArray();
             }
 
             foreach (inAction action in actions)

@@ -146,7 +146,7 @@ namespace RalraRex.Sync
         private bool processActions()
         {
             List<Object> actionList = CollectionQueries.GetQueryResult("SELECT * FROM outAction", DB.queues, typeof(outAction));
-            outAction[] outActions = (outAction[])actionList.ConvertAll(o => o as outAction).ToArray();
+            outAction[] outActions = actionList.ConvertAll(o => o as outAction).ToArray();
 
             if (outActions.Length == 0)
             {
