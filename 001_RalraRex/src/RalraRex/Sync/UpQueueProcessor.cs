@@ -287,7 +287,6 @@ namespace RalraRex.Sync
         /// </summary>
         private void processRename(outAction action, ResourceType resType)
         {
-            string pathToReturn = action.newPath;
             switch (resType)
             {
                 case ResourceType.DIR:
@@ -305,7 +304,7 @@ namespace RalraRex.Sync
                         break;
                     }
             }
-            Shell.SHChangeNotify(pathToReturn);
+            Shell.SHChangeNotify(action.newPath);
         }
 
         /// <summary>
