@@ -226,9 +226,9 @@ namespace RalraRex.Sync
             }
 
             Logger.logMessage("OUT: create folder " + action.newPath, Logger.LogFile.SYNC);
-            String _id = _fileManagement.createFolder(action.newPath);
+            String resId = _fileManagement.createFolder(action.newPath);
 
-            if (_id != "")
+            if (resId != "")
             {
                 expungeAction(action.resourceId, action.newPath);
             }
