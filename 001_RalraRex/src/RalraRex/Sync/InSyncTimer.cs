@@ -122,14 +122,14 @@ namespace RalraRex.Sync
         private void inSync()
         {
             // Exceptions from the sync are swallowed so the thread still disposes the syncer.
-            IInSyncer inSync = new InSyncer();
+            IInSyncer syncer = new InSyncer();
             try
             {
-                inSync.sync(false);  
+                syncer.sync(false);  
             }
             catch (Exception) { }
-            if (inSync != null)
-                try { inSync.Dispose(); }
+            if (syncer != null)
+                try { syncer.Dispose(); }
                 catch (Exception) { }
         }
     }
