@@ -255,9 +255,9 @@ namespace RalraRex.Push
 
                     _pubnub.Subscribe(channel, ReceiveMessage);
                 }
-                catch (Exception exXx)
+                catch (Exception ex)
                 {
-                    Logger.logException(exXx,Logger.LogFile.PUSH);
+                    Logger.logException(ex,Logger.LogFile.PUSH);
                 }
                 if (_abort != true)
                 {
