@@ -18,7 +18,7 @@ namespace RalraRex.InterApp
             ServiceController sc = null;
             // Only true once the controller was built and its status read without throwing. The
             // later checks depend on that.
-            bool isUpdateExe = false;
+            bool statusRead = false;
             try
             {
                 sc = new ServiceController("RalraRex");
@@ -26,7 +26,7 @@ namespace RalraRex.InterApp
                 {
                     return true;
                 }
-                isUpdateExe = true;
+                statusRead = true;
             }
             catch (Exception ex)
             {
@@ -52,7 +52,7 @@ namespace RalraRex.InterApp
             {
                 // The helper runs when the service could not be queried, or is still not Running
                 // after the direct start attempt.
-                if (!isUpdateExe || sc.Status != ServiceControllerStatus.Running)
+                if (!statusRead || sc.Status != ServiceControllerStatus.Running)
                 {
                     if (useShellExec)
                     {
