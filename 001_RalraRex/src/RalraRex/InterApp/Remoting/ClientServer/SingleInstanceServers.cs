@@ -80,8 +80,7 @@ namespace RalraRex.InterApp.Remoting.ClientServer
 		/// </summary>
 		public static void startAllServers()
 		{
-			object start_LOCK;
-			Monitor.Enter(start_LOCK = SingleInstanceServers.START_LOCK);
+			Monitor.Enter(SingleInstanceServers.START_LOCK);
 			try
 			{
 				Logger.logMessage("starting all servers", Logger.LogFile.REMOTING);
@@ -116,7 +115,7 @@ namespace RalraRex.InterApp.Remoting.ClientServer
 			}
 			finally
 			{
-				Monitor.Exit(start_LOCK);
+				Monitor.Exit(SingleInstanceServers.START_LOCK);
 			}
 		}
 
