@@ -51,9 +51,9 @@ namespace RalraRex.InterApp.Remoting.ClientServer
 				}
 				// Up to 4 attempts with a growing wait of 200, 300, 400, 500 ms (1.4 s in all)
 				// before giving up and returning null.
-				int num = 0;
+				int attempt = 0;
 				RemoteCommands result;
-				while (num < 4)
+				while (attempt < 4)
 				{
 					try
 					{
@@ -62,15 +62,14 @@ namespace RalraRex.InterApp.Remoting.ClientServer
 					catch (Exception ex)
 					{
 						Logger.logException(ex, Logger.LogFile.REMOTING);
-						Logger.logMessage("error getting server-side command object: instance=" + num, Logger.LogFile.REMOTING);
-						Thread.Sleep(100 * num + 200);
-						num++;
+						Logger.logMessage("error getting server-side command object: instance=" + attempt, Logger.LogFile.REMOTING);
+						Thread.Sleep(100 * attempt + 200);
+						attempt++;
 						continue;
 					}
 					return result;
 				}
-				result = null;
-				return result;
+				return null;
 			}
 		}
 
