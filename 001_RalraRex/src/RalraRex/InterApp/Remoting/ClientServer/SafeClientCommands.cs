@@ -24,11 +24,11 @@ namespace RalraRex.InterApp.Remoting.ClientServer
 				}
 				Thread thread = new Thread(new ParameterizedThreadStart(SafeClientCommands.getRemoteCommands));
 				thread.IsBackground = true;
-				SafeClientCommands.CHolder cholder = new SafeClientCommands.CHolder();
-				thread.Start(cholder);
+				SafeClientCommands.CommandsHolder holder = new SafeClientCommands.CommandsHolder();
+				thread.Start(holder);
 				thread.Join(100);
 				// Null when the lookup timed out or failed, since the holder was not filled in time.
-				return (RemoteCommands)cholder.obj;
+				return (RemoteCommands)holder.obj;
 			}
 			catch (Exception)
 			{
@@ -42,16 +42,16 @@ namespace RalraRex.InterApp.Remoting.ClientServer
 		/// </summary>
 		private static void getRemoteCommands(object param)
 		{
-			SafeClientCommands.CHolder cholder = (SafeClientCommands.CHolder)param;
+			SafeClientCommands.CommandsHolder holder = (SafeClientCommands.CommandsHolder)param;
 			try
 			{
-				if (cholder != null)
+				if (holder != null)
 				{
 					while (SingleInstanceClients.commands.remoteObject == null)
 					{
 						Thread.Sleep(10);
 					}
-					cholder.obj = (RemoteCommands)SingleInstanceClients.commands.remoteObject.remotedObject;
+					holder.obj = (RemoteCommands)SingleInstanceClients.commands.remoteObject.remotedObject;
 				}
 			}
 			catch (Exception ex)
@@ -138,7 +138,7 @@ namespace RalraRex.InterApp.Remoting.ClientServer
 			return result;
 		}
 
-		private class CHolder
+		private class CommandsHolder
 		{
 			public object obj;
 		}
