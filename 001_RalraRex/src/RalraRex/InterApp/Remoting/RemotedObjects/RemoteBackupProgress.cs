@@ -133,7 +133,7 @@ namespace RalraRex.InterApp.Remoting.RemotedObjects
 			{
 				if (this.totalFiles != 0L)
 				{
-					return (float)this.queueFilesAnalysed / (float)this.totalFiles;
+					return (float)this.queueFilesAnalysed / this.totalFiles;
 				}
 				return 0f;
 			}
@@ -157,17 +157,15 @@ namespace RalraRex.InterApp.Remoting.RemotedObjects
 			{
 				// Clamped at zero, so stored bytes running ahead of the total never yield a
 				// negative pending count.
-				long num = this.bytesTotal - this.bytesStored;
-				long result;
-				if (num < 0L)
+				long pending = this.bytesTotal - this.bytesStored;
+				if (pending < 0L)
 				{
-					result = 0L;
+					return 0L;
 				}
 				else
 				{
-					result = num;
+					return pending;
 				}
-				return result;
 			}
 		}
 
@@ -193,17 +191,15 @@ namespace RalraRex.InterApp.Remoting.RemotedObjects
 			{
 				// With bytes stored and bytesTotal still 0 the float division gives infinity, not
 				// an exception.
-				long num = this.bytesStored;
-				float result;
-				if (num <= 0L)
+				long stored = this.bytesStored;
+				if (stored <= 0L)
 				{
-					result = 0f;
+					return 0f;
 				}
 				else
 				{
-					result = (float)num / (float)this.bytesTotal;
+					return (float)stored / this.bytesTotal;
 				}
-				return result;
 			}
 		}
 
@@ -211,17 +207,15 @@ namespace RalraRex.InterApp.Remoting.RemotedObjects
 		{
 			get
 			{
-				long num = this.bytesUploaded;
-				float result;
-				if (num <= 0L)
+				long uploaded = this.bytesUploaded;
+				if (uploaded <= 0L)
 				{
-					result = 0f;
+					return 0f;
 				}
 				else
 				{
-					result = (float)num / (float)this.bytesTotal;
+					return (float)uploaded / this.bytesTotal;
 				}
-				return result;
 			}
 		}
 
