@@ -249,8 +249,8 @@ namespace RalraRex.Sync
             {
                 //** do not search all folders uploaded to, if parent folder has not uploaded its children will not */                
                 String query = @"SELECT path || fileName as path, resourceId FROM file_journal WHERE (path like '{syncfolder}\' AND fileName not like '{syncfolder}\') AND length(hash)=0 AND path like '{syncfolder}\%';";
-                List<object> resultsDr = RalraRex.DatabaseV2.CollectionQueries.GetQueryResult(query, RalraRex.DatabaseV2.DB.file_cache, typeof(DatabaseV2.ResultObjects.iFolder)); 
-                foreach (DatabaseV2.ResultObjects.iFolder iFolder in resultsDr)
+                List<object> folders = RalraRex.DatabaseV2.CollectionQueries.GetQueryResult(query, RalraRex.DatabaseV2.DB.file_cache, typeof(DatabaseV2.ResultObjects.iFolder)); 
+                foreach (DatabaseV2.ResultObjects.iFolder iFolder in folders)
                 {
                     string fsPath = _fileManagement.syncPathToFileSystemPath(iFolder.path);
                     if (!Directory.Exists(fsPath)) //owner has moved
@@ -264,7 +264,7 @@ namespace RalraRex.Sync
                 } /* foreach name */
                 try
                 {
-                    resultsDr = null;
+                    folders = null;
                 }
                 catch (Exception) { }
             }
