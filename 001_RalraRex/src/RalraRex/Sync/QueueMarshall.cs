@@ -23,7 +23,7 @@ namespace RalraRex.Sync
     public class QueueMarshall
     {
         private Initiator _initiator;
-        private FileManagement _fileManagent;
+        private FileManagement _fileManagement;
         /// <summary>
         /// NONE is 1, not 0. resourceQueueState starts at NONE and assigns INACTION with "=" but
         /// ORs the other flags on, so NONE stays set unless the resource is in inAction. For
@@ -35,7 +35,7 @@ namespace RalraRex.Sync
         public QueueMarshall(Initiator initiator)
         {
             _initiator = initiator;
-            _fileManagent = new FileManagement(DataSet.SYNC);    
+            _fileManagement = new FileManagement(DataSet.SYNC);    
         }
 
         public int DownloadQueueCount()
@@ -99,7 +99,7 @@ namespace RalraRex.Sync
                     return;
                 }
 
-                string resourceId = _fileManagent.getResourceIdByPath(filePath);
+                string resourceId = _fileManagement.getResourceIdByPath(filePath);
                 List<object> resourceInfo = CollectionQueries.GetQueryResult("SELECT * FROM file_journal WHERE resourceId='" + DBUtils.sqliteEscapeString(resourceId) + "'", DB.file_cache, typeof(file_journal));
                 //check for the fact that we're already up to date
                 if (resourceInfo.Count > 0)
@@ -189,7 +189,7 @@ namespace RalraRex.Sync
             {
                 if (string.IsNullOrEmpty(resourceId))
                 {
-                    resId = _fileManagent.getResourceIdByPath(newPath);
+                    resId = _fileManagement.getResourceIdByPath(newPath);
                     // With no resourceId known for the path, a pending outAction row that targets
                     // this newPath is rewritten into a delete. That row's resourceId is copied
                     // into it, and no new row is inserted.
@@ -285,35 +285,34 @@ namespace RalraRex.Sync
         private int expungeInAction(long resId)
         {
             string whereClause = string.Format("resourceId = '{0}'", resId);
-            return expungFromTable("inAction", whereClause);
+            return expungeFromTable("inAction", whereClause);
         }
 
         private int expungeOutAction(long resId, string path)
         {
             // The newPath != '' check keeps an empty path from matching rows whose path is empty.
             string whereClause = string.Format("resourceId = '{0}' OR (newPath = '{1}' AND newPath != '')", resId, DBUtils.sqliteEscapeString(path));
-            return expungFromTable("outAction", whereClause);
+            return expungeFromTable("outAction", whereClause);
         }
 
         private int expungeDown(string resId)
         {
             string whereClause = string.Format("resourceId = '{0}'", DBUtils.sqliteEscapeString(resId));
-            return expungFromTable("down", whereClause);
+            return expungeFromTable("down", whereClause);
         }
 
         private int expungeUp(long resId, string path)
         {
             string whereClause = string.Format("resourceId = '{0}' OR (newPath = '{1}' AND newPath != '')", resId, DBUtils.sqliteEscapeString(path));
-            return expungFromTable("up", whereClause);
+            return expungeFromTable("up", whereClause);
         }
 
         /*
            generalized method for deleting items
         */
-        private int expungFromTable(string table, string where)
+        private int expungeFromTable(string table, string where)
         {
-            int numRowsAffected = StandardQueries.executeNonQuery(string.Format("DELETE FROM {0} WHERE {1};", table, where), DB.queues);
-            return numRowsAffected;
+            return StandardQueries.executeNonQuery(string.Format("DELETE FROM {0} WHERE {1};", table, where), DB.queues);
         }
 
         /// <summary>
@@ -336,8 +335,8 @@ namespace RalraRex.Sync
 
         public void Dispose()
         {
-            if (_fileManagent != null)
-                _fileManagent.Dispose();
+            if (_fileManagement != null)
+                _fileManagement.Dispose();
         }
     }
 }

@@ -146,7 +146,7 @@ namespace RalraRex.Sync
         private bool processActions()
         {
             List<Object> actionList = CollectionQueries.GetQueryResult("SELECT * FROM outAction", DB.queues, typeof(outAction));
-            outAction[] outActions = (outAction[])actionList.ConvertAll(o => o as outAction).ToArray();
+            outAction[] outActions = actionList.ConvertAll(o => o as outAction).ToArray();
 
             if (outActions.Length == 0)
             {
@@ -226,9 +226,9 @@ namespace RalraRex.Sync
             }
 
             Logger.logMessage("OUT: create folder " + action.newPath, Logger.LogFile.SYNC);
-            String _id = _fileManagement.createFolder(action.newPath);
+            String resId = _fileManagement.createFolder(action.newPath);
 
-            if (_id != "")
+            if (resId != "")
             {
                 expungeAction(action.resourceId, action.newPath);
             }
@@ -287,7 +287,6 @@ namespace RalraRex.Sync
         /// </summary>
         private void processRename(outAction action, ResourceType resType)
         {
-            string pathToReturn = action.newPath;
             switch (resType)
             {
                 case ResourceType.DIR:
@@ -305,7 +304,7 @@ namespace RalraRex.Sync
                         break;
                     }
             }
-            Shell.SHChangeNotify(pathToReturn);
+            Shell.SHChangeNotify(action.newPath);
         }
 
         /// <summary>
